@@ -1,0 +1,13 @@
+namespace PelbeTec.Core.Services;
+
+/// <summary>
+/// The result of trying to restore a saved session at startup.
+/// </summary>
+public enum SessionRestore
+{
+    SignedIn,
+    SignedInOffline,
+    NeedSignIn,
+    SessionEnded,
+    OfflineExpired,
+}

@@ -1,0 +1,108 @@
+using System.Linq;
+using System.Text;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Wordprocessing;
+
+namespace PelbeTec.Words;
+
+public sealed class Bookmark
+{
+    private readonly BookmarkStart? _start;
+    private readonly BookmarkEnd? _end;
+
+    internal Bookmark(BookmarkStart? start, BookmarkEnd? end)
+    {
+        _start = start;
+        _end = end;
+    }
+
+    public string Name
+    {
+        get => _start?.Name?.Value ?? "";
+        set { if (_start != null) _start.Name = value; }
+    }
+
+    // Текст между меткой и её концом. На запись — заменяет этот текст целиком.
+    public string Text
+    {
+        get
+        {
+            var sb = new StringBuilder();
+            foreach (var el in Between())
+            {
+                foreach (var t in el.Descendants<Text>())
+                    sb.Append(t.Text);
+                // Descendants skips the element itself, so a bare Text sibling is added here.
+                if (el is Text single)
+                    sb.Append(single.Text);
+            }
+            return sb.ToString();
+        }
+        set
+        {
+            var parent = _start?.Parent;
+            // A start with no parent gives nothing to replace, so the set is ignored.
+            if (parent is null) return;
+
+            // Берём формат первого хранимого run, чтобы шрифт/размер сохранились.
+            RunProperties? props = null;
+            foreach (var el in Between())
+            {
+                var run = el as Run ?? el.Descendants<Run>().FirstOrDefault();
+                // The properties are cloned because the original run is removed below and an
+                // element can have only one parent.
+                if (run?.RunProperties is not null) { props = (RunProperties)run.RunProperties.CloneNode(true); break; }
+            }
+
+            // ToList takes a snapshot before removal, because Between walks the live sibling
+            // chain.
+            foreach (var el in Between().ToList())
+                el.Remove();
+
+            var newRun = new Run();
+            if (props is not null) newRun.AppendChild(props);
+            AppendTextWithBreaks(newRun, value ?? "");
+            parent.InsertAfter(newRun, _start!);
+        }
+    }
+
+    private System.Collections.Generic.IEnumerable<OpenXmlElement> Between()
+    {
+        if (_start?.Parent is null) yield break;
+
+        OpenXmlElement? next;
+        if (_end != null && _start.Parent == _end.Parent)
+        {
+            // The loop stops at the end marker only when it shares the start's parent; otherwise
+            // every later sibling of the start is walked, so a bookmark crossing paragraphs covers
+            // the rest of the start's paragraph.
+            for (var cur = _start.NextSibling(); cur != null && cur != _end; cur = next)
+            {
+                // The next sibling is read before yielding so callers can remove the current
+                // element without ending the walk.
+                next = cur.NextSibling();
+                yield return cur;
+            }
+        }
+        else
+        {
+            for (var cur = _start.NextSibling(); cur != null; cur = next)
+            {
+                next = cur.NextSibling();
+                yield return cur;
+            }
+        }
+    }
+
+    private static void AppendTextWithBreaks(Run run, string text)
+    {
+        // CRLF and vertical tab become LF, so "a\r\nb\vc" gives three lines joined by two breaks.
+        var lines = text.Replace("\r\n", "\n").Replace('\v', '\n').Split('\n');
+        for (var i = 0; i < lines.Length; i++)
+        {
+            if (i > 0) run.AppendChild(new Break());
+            // Preserve keeps leading and trailing spaces that Word would otherwise drop.
+            run.AppendChild(new Text(lines[i]) { Space = SpaceProcessingModeValues.Preserve });
+        }
+    }
+}

@@ -1,0 +1,252 @@
+using System;
+using System.IO;
+using System.Linq;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using PelbeTec.Ooxml.Html;
+
+namespace PelbeTec.Words
+{
+    /// <summary>Styles du document (seul le style par défaut est exposé).</summary>
+    public sealed class StyleCollection
+    {
+        private readonly Document _doc;
+        internal StyleCollection(Document doc) { _doc = doc; }
+        public int Count { get { return 0; } }
+        /// <summary>
+        /// A fresh detached run is returned each time, so changes to this font never reach the
+        /// document.
+        /// </summary>
+        public Font DefaultFont { get { return new Font(new Run(new RunProperties())); } }
+    }
+    /// <summary>Construction du document à la suite : texte avec le format courant, paragraphes, tableaux.</summary>
+    public sealed class DocumentBuilder
+    {
+        private readonly Document _doc;
+        private readonly DocumentFormat.OpenXml.Wordprocessing.Body _body;
+        /// <summary>
+        /// When null, the next write creates a new paragraph at the end of the body.
+        /// </summary>
+        private DocumentFormat.OpenXml.Wordprocessing.Paragraph _cur;          // paragraphe où s'écrivent les nouveaux éléments
+        private Table _table;
+        private TableRow _row;
+        private TableCell _cell;
+        /// <summary>
+        /// This is used only while it is still a child of the target paragraph. Otherwise
+        /// InsertAtCursor quietly appends to the end.
+        /// </summary>
+        private OpenXmlElement _anchor;  // insertion avant cet élément (déplacement du curseur)
+
+        public BuilderFont Font { get; } = new BuilderFont();
+        public ParagraphFormat ParagraphFormat { get { return new ParagraphFormat(_cur ?? (_cur = NewBodyPara())); } }
+
+        public DocumentBuilder(Document doc)
+        {
+            _doc = doc;
+            _body = doc.BodyEl;
+            // The cursor starts on the last body paragraph, so new text continues it rather than
+            // starting a new one.
+            _cur = _body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().LastOrDefault();
+        }
+
+        private DocumentFormat.OpenXml.Wordprocessing.Paragraph NewBodyPara() { return _body.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); }
+
+        // Paragraphe cible : cellule courante (dernier paragraphe de la cellule) ou curseur.
+        private DocumentFormat.OpenXml.Wordprocessing.Paragraph Target
+        {
+            get
+            {
+                // Inside a cell, text goes to the cell's last paragraph, and _cur is ignored.
+                if (_cell != null) return CellPara();
+                return _cur ?? (_cur = NewBodyPara());
+            }
+        }
+
+        private DocumentFormat.OpenXml.Wordprocessing.Paragraph CellPara()
+        {
+            // A paragraph is created when the cell has none, because a table cell needs at least
+            // one paragraph.
+            return _cell.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().LastOrDefault() ?? _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph());
+        }
+
+        public void Write(string text)
+        {
+            var run = new Run();
+            Font.Apply(run);
+            var t = new Text(text ?? "") { Space = SpaceProcessingModeValues.Preserve };
+            run.AppendChild(t);
+            InsertAtCursor(run);
+        }
+
+        // Insère avant _anchor s'il se trouve encore dans le paragraphe cible, sinon à la fin.
+        private void InsertAtCursor(OpenXmlElement el)
+        {
+            var target = Target;
+            if (_anchor != null && _anchor.Parent == target)
+                target.InsertBefore(el, _anchor);
+            else
+                target.AppendChild(el);
+        }
+
+        public void Writeln(string text = "")
+        {
+            Write(text);
+            // Inside a cell, the new paragraph stays in the cell instead of going to the body.
+            if (_cell != null) _cur = _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); // nouveau paragraphe dans la cellule
+            else _cur = NewBodyPara();
+        }
+
+        public Paragraph InsertParagraph()
+        {
+            _cur = _cell != null ? _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()) : NewBodyPara();
+            return new Paragraph(_cur, _doc);
+        }
+
+        /// <summary>Insère du HTML au curseur : rendu Word si la conversion réussit, sinon texte brut.</summary>
+        public void InsertHtml(string html)
+        {
+            if (string.IsNullOrWhiteSpace(html)) return;
+            var target = Target;
+            try
+            {
+                // The converter output is read as a separate package, and its blocks are cloned
+                // here because elements cannot be shared between documents.
+                var bytes = HtmlToWordHelper.ToDocx(html, false, false);
+                if (bytes != null && bytes.Length > 0)
+                {
+                    using (var ms = new MemoryStream(bytes))
+                    using (var frag = WordprocessingDocument.Open(ms, false))
+                    {
+                        var fragBody = frag.MainDocumentPart?.Document?.Body;
+                        if (fragBody != null)
+                        {
+                            bool inserted = false;
+                            foreach (var child in fragBody.ChildElements.ToList())
+                            {
+                                // The fragment's own page settings are skipped so they do not
+                                // create an extra section.
+                                if (child is SectionProperties) continue;
+                                if (child is DocumentFormat.OpenXml.Wordprocessing.Paragraph p)
+                                {
+                                    // Copie les runs du fragment dans le paragraphe courant
+                                    foreach (var ch in p.ChildElements.ToList())
+                                    {
+                                        if (ch is ParagraphProperties) continue;
+                                        // Paragraph content is merged into the current paragraph,
+                                        // so several HTML paragraphs end up as a single one.
+                                        target.AppendChild(ch.CloneNode(true));
+                                        inserted = true;
+                                    }
+                                }
+                                else
+                                {
+                                    // Each non-paragraph block goes directly after the target, so
+                                    // several such blocks appear in reverse order.
+                                    target.Parent?.InsertAfter(child.CloneNode(true), target);
+                                    inserted = true;
+                                }
+                            }
+                            // Falling through to plain text happens when nothing was copied, as
+                            // well as on an exception.
+                            if (inserted) return;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                PelbeTec.Ooxml.Logging.LogError(ex.ToString());
+            }
+
+            // Fallback : strip balises, decode entités, insérer texte brut
+            var plain = System.Text.RegularExpressions.Regex.Replace(html, "<[^>]+>", " ");
+            plain = System.Net.WebUtility.HtmlDecode(plain);
+            plain = System.Text.RegularExpressions.Regex.Replace(plain, @"\s+", " ").Trim();
+            if (plain.Length > 0)
+            {
+                // The fallback text is appended at the end without applying Font and ignores the
+                // cursor anchor.
+                target.AppendChild(new Run(
+                    new Text(plain) { Space = SpaceProcessingModeValues.Preserve }));
+            }
+        }
+
+        // Déplacement du curseur : juste avant le nœud cible, dans son paragraphe (à la fin si le nœud est le paragraphe).
+        public void MoveTo(Node node)
+        {
+            if (node?.Xml == null) return;
+            var container = node.Xml as DocumentFormat.OpenXml.Wordprocessing.Paragraph ?? node.Xml.Ancestors<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().FirstOrDefault();
+            if (container == null) return;
+            // Moving the cursor leaves any table being built, so later writes go to the paragraph
+            // that was moved to.
+            _cur = container; _cell = null;
+            if (node.Xml == container) { _anchor = null; return; }  // le paragraphe lui-même : append
+            // élément du paragraphe (run / autre Node plus profond) : remonter jusqu'à l'enfant direct
+            OpenXmlElement e = node.Xml;
+            while (e != null && e.Parent != container) e = e.Parent;
+            _anchor = e;
+        }
+
+        public void MoveToDocumentEnd()
+        {
+            _cur = _body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().LastOrDefault();
+            _cell = null; _anchor = null;
+        }
+
+        public void MoveToDocumentStart()
+        {
+            _cur = _body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().FirstOrDefault();
+            _cell = null; _anchor = null;
+        }
+
+        public Paragraph CurrentParagraph { get { return new Paragraph(_cur ?? (_cur = NewBodyPara()), _doc); } }
+
+        // Tableaux construits à la suite.
+        public PelbeTec.Words.Tables.Table StartTable()
+        {
+            // Tables are always appended at the end of the body, whatever the cursor position.
+            _table = _body.AppendChild(new Table());
+            _row = null; _cell = null;
+            return new PelbeTec.Words.Tables.Table(_table, _doc);
+        }
+
+        public PelbeTec.Words.Tables.Cell InsertCell()
+        {
+            // The row is held apart from the table until EndRow, so the cells of an unclosed row
+            // never appear.
+            if (_row == null) _row = new TableRow();
+            _cell = _row.AppendChild(new TableCell(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()));
+            _cur = _cell.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Paragraph>();
+            return new PelbeTec.Words.Tables.Cell(_cell, _doc);
+        }
+
+        // Ferme la ligne courante (ligne suivante à construire ensuite).
+        public PelbeTec.Words.Tables.Row EndRow()
+        {
+            TableRow created = null;
+            // Calling EndRow without cells or a table adds nothing and returns null.
+            if (_row != null && _table != null) { created = _table.AppendChild(_row); _row = null; _cell = null; }
+            return created != null ? new PelbeTec.Words.Tables.Row(created, _doc) : null;
+        }
+
+        // Ferme la ligne et la table ; le curseur retourne après la table.
+        public PelbeTec.Words.Tables.Table EndTable()
+        {
+            EndRow();
+            // Leaving _cur null makes the next write start a fresh paragraph after the table
+            // instead of writing into the last cell.
+            var t = _table; _table = null; _cell = null; _cur = null; // cur null -> NewBodyPara au prochain Writeln
+            return t != null ? new PelbeTec.Words.Tables.Table(t, _doc) : null;
+        }
+
+        /// <summary>Insère le nœud juste après le paragraphe cible.</summary>
+        public Node InsertNode(Node node)
+        {
+            var src = node.Xml;
+            // The element itself is inserted, not a copy, so it must not already have a parent.
+            Target.Parent?.InsertAfter(src, Target);
+            return node;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using DocumentFormat.OpenXml.Wordprocessing;
+using PelbeTec.Words.Replacing;
+using PelbeTec.Words;
+using Table = DocumentFormat.OpenXml.Wordprocessing.Table;
+
+namespace PelbeTec.Words.Tables;
+    /// <summary>
+    /// Wraps a w:tc; CellFormat builds a new wrapper over the same element each time.
+    /// </summary>
+    public sealed class Cell : CompositeNode
+    {
+        public Cell(Document doc) : base(new TableCell(), doc) {}
+        internal Cell(TableCell c, Document doc) : base(c, doc) {}
+        public override NodeType NodeType => NodeType.Cell;
+
+    public CellFormat CellFormat => new((TableCell)Xml);
+}
