@@ -30,6 +30,7 @@ namespace PelbeTec.Migrator
                 return true;
             if (t == typeof(ArrayList) || t == typeof(Hashtable) || t == typeof(BitArray)) return true;
             if (t == typeof(DataSet) || t == typeof(DataTable) || t == typeof(PropertyCollection)) return true;
+            if (t == typeof(Version)) return true; // a DataSet's serialized form carries its remoting version
             return t.Assembly == typeof(object).Assembly && t.FullName == "System.UnitySerializationHolder";
         }
     }
