@@ -6,6 +6,7 @@ using PelbeTec.Words;
 using PelbeTec.Words.Loading;
 using PelbeTec.Words.Tables;
 using System.Text.RegularExpressions;
+using AppHelper = PelbeTec.Core.DocumentEngine.Legacy.TestHelper;
 
 namespace PelbeTec.Core.DocumentEngine.Legacy;
 

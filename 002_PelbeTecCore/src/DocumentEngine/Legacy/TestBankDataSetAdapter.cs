@@ -96,7 +96,7 @@ public static class TestBankDataSetAdapter
             var r = pa.NewRow();
             r["STT"] = stt++; r["Ma"] = d.Ma; r["Ten"] = d.Ten; r["SoLuong"] = d.SoLuong;
             r["Phan"] = d.Phan; r["Diem"] = d.Diem; r["Tron"] = d.Tron; r["NhomTron"] = d.NhomTron;
-            r["SoPhanCon"] = d.SoPhanCon; r["NoiDung"] = d.NoiDung;
+            r["SoPhanCon"] = d.SoPhanCon; r["NoiDung"] = RtfText.ToBoldRtf(d.NoiDung); // the bank keeps plain text; the engine inserts RTF
             pa.Rows.Add(r);
         }
         ds.Tables.Add(pa);

@@ -448,7 +448,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
 
                 StringBuilder sbReport = new StringBuilder();
                 List<string> lsHadReportItem = new List<string>();
-                sbReport.Append("<html><head><meta charset='utf-8'/><style>.cell-h-l{border:1px solid #000} .cell-h{border-top:1px solid #000;border-bottom:1px solid #000;border-right:1px solid #000} .cell-l{border-bottom:1px solid #000;border-right:1px solid #000;border-left:1px solid #000} .cell{border-bottom:1px solid #000;border-right:1px solid #000}</style></head><body><table style='width:100%'><tr><th class='cell-h-l'>" + LegacyShims.Tr("question_code", lang) + "</th><th class='cell-h'>" + LegacyShims.Tr("error", lang) + "</th></tr>");
+                sbReport.Append("<html><head><meta charset='utf-8'/><style>.cell-h-l{border:1px solid #000} .cell-h{border-top:1px solid #000;border-bottom:1px solid #000;border-right:1px solid #000} .cell-l{border-bottom:1px solid #000;border-right:1px solid #000;border-left:1px solid #000} .cell{border-bottom:1px solid #000;border-right:1px solid #000}</style></head><body><table style='width:100%'><tr><th class='cell-h-l'>" + LegacyShims.Translate("question_code", lang) + "</th><th class='cell-h'>" + LegacyShims.Translate("error", lang) + "</th></tr>");
 
                 List<string> rdmDetailArr = new List<string>();
                 List<string> rdmAnswerLevel = new List<string>();
@@ -461,7 +461,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
 
                 Node sectBreak, sectContent, sectAnsContent, sectRun;
                 int firstTest = 1;
-                string folderAnswerKeys = Path.Combine(folder.ToString(), LegacyShims.Tr("answer_key", lang));
+                string folderAnswerKeys = Path.Combine(folder.ToString(), LegacyShims.Translate("answer_key", lang));
                 if (!Directory.Exists(folderAnswerKeys)) Directory.CreateDirectory(folderAnswerKeys);
 
                 // Seeded from the current millisecond only, so two runs started in the same
@@ -472,22 +472,22 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 {
                     logs.Add("BatDau:" + r);
                     DataTable dtMixRule = new DataTable();
-                    dtMixRule.Columns.Add("MAMON").Caption = LegacyShims.Tr("subject_col", lang);
-                    dtMixRule.Columns.Add("MADE").Caption = LegacyShims.Tr("test_col", lang);
-                    dtMixRule.Columns.Add("CAUHOI").Caption = LegacyShims.Tr("mixed_question_col", lang);
-                    dtMixRule.Columns.Add("CAUTRON").Caption = LegacyShims.Tr("question_col", lang);
-                    dtMixRule.Columns.Add("TRONCL1").Caption = LegacyShims.Tr("mixed_answer_col1", lang);
-                    dtMixRule.Columns.Add("TRONCL2").Caption = LegacyShims.Tr("mixed_answer_col2", lang);
-                    dtMixRule.Columns.Add("TRONCL3").Caption = LegacyShims.Tr("mixed_answer_col3", lang);
-                    dtMixRule.Columns.Add("TRONCL4").Caption = LegacyShims.Tr("mixed_answer_col4", lang);
-                    dtMixRule.Columns.Add("TRONCL5").Caption = LegacyShims.Tr("mixed_answer_col5", lang);
-                    dtMixRule.Columns.Add("TRONCL6").Caption = LegacyShims.Tr("mixed_answer_col6", lang);
-                    dtMixRule.Columns.Add("TRONCL7").Caption = LegacyShims.Tr("mixed_answer_col7", lang);
-                    dtMixRule.Columns.Add("TRONCL8").Caption = LegacyShims.Tr("mixed_answer_col8", lang);
+                    dtMixRule.Columns.Add("MAMON").Caption = LegacyShims.Translate("subject_col", lang);
+                    dtMixRule.Columns.Add("MADE").Caption = LegacyShims.Translate("test_col", lang);
+                    dtMixRule.Columns.Add("CAUHOI").Caption = LegacyShims.Translate("mixed_question_col", lang);
+                    dtMixRule.Columns.Add("CAUTRON").Caption = LegacyShims.Translate("question_col", lang);
+                    dtMixRule.Columns.Add("TRONCL1").Caption = LegacyShims.Translate("mixed_answer_col1", lang);
+                    dtMixRule.Columns.Add("TRONCL2").Caption = LegacyShims.Translate("mixed_answer_col2", lang);
+                    dtMixRule.Columns.Add("TRONCL3").Caption = LegacyShims.Translate("mixed_answer_col3", lang);
+                    dtMixRule.Columns.Add("TRONCL4").Caption = LegacyShims.Translate("mixed_answer_col4", lang);
+                    dtMixRule.Columns.Add("TRONCL5").Caption = LegacyShims.Translate("mixed_answer_col5", lang);
+                    dtMixRule.Columns.Add("TRONCL6").Caption = LegacyShims.Translate("mixed_answer_col6", lang);
+                    dtMixRule.Columns.Add("TRONCL7").Caption = LegacyShims.Translate("mixed_answer_col7", lang);
+                    dtMixRule.Columns.Add("TRONCL8").Caption = LegacyShims.Translate("mixed_answer_col8", lang);
                     DataTable dtAnswerPerCode = new DataTable();
-                    dtAnswerPerCode.Columns.Add("MAMON").Caption = LegacyShims.Tr("subject_col", lang);
-                    dtAnswerPerCode.Columns.Add("CAUHOI").Caption = LegacyShims.Tr("question_col", lang);
-                    dtAnswerPerCode.Columns.Add("DAPAN").Caption = LegacyShims.Tr("correct_col", lang);
+                    dtAnswerPerCode.Columns.Add("MAMON").Caption = LegacyShims.Translate("subject_col", lang);
+                    dtAnswerPerCode.Columns.Add("CAUHOI").Caption = LegacyShims.Translate("question_col", lang);
+                    dtAnswerPerCode.Columns.Add("DAPAN").Caption = LegacyShims.Translate("correct_col", lang);
                     List<string> sourceAnsSelected = new List<string>();
 
                     if (isStop)
@@ -498,7 +498,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     List<string> lsChucaiOneTest = new List<string>();
                     // Any existing output with the same name is deleted first. File.Copy would
                     // throw if the target already existed.
-                    string strFileCur = Path.Combine(folder.ToString(), LegacyShims.Tr("original_test", lang) + r.ToString() + ".docx");
+                    string strFileCur = Path.Combine(folder.ToString(), LegacyShims.Translate("original_test", lang) + r.ToString() + ".docx");
                     if (File.Exists(strFileCur))
                     {
                         File.Delete(strFileCur);
@@ -510,7 +510,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     docCur = new Document(strFileCur);
 
                     doc1 = new Document(strFileCur);
-                    string strFileAnswerKeys = Path.Combine(folderAnswerKeys.ToString(), LegacyShims.Tr("original_test_key", lang) + r.ToString() + ".docx");
+                    string strFileAnswerKeys = Path.Combine(folderAnswerKeys.ToString(), LegacyShims.Translate("original_test_key", lang) + r.ToString() + ".docx");
                     if (File.Exists(strFileAnswerKeys.ToString()))
                     {
                         File.Delete(strFileAnswerKeys.ToString());
@@ -572,7 +572,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     Dictionary<int, List<QuestionRange>> rdmAnswerIndex = new Dictionary<int, List<QuestionRange>>();
                     int id = 0;
                     int questionIndex = 0;
-                    statusText = string.Format(LegacyShims.Tr("select_question_test", lang), r.ToString());
+                    statusText = string.Format(LegacyShims.Translate("select_question_test", lang), r.ToString());
                     step = 0;
                     max = dicParts.Count;
                     if (onReport != null) onReport(this, new EventArgs());
@@ -604,17 +604,17 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     AddCells(newRow, 3);
 
                     paraPosition = (Paragraph)newRow.Cells[0].FirstChild;
-                    ((Run)paraPosition.FirstChild).Text = LegacyShims.Tr("question_col_index", lang);
+                    ((Run)paraPosition.FirstChild).Text = LegacyShims.Translate("question_col_index", lang);
                     paraPosition.ParagraphFormat.Style.Font.Bold = true;
                     paraPosition.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
                     paraPosition = (Paragraph)newRow.Cells[1].FirstChild;
-                    ((Run)paraPosition.FirstChild).Text = LegacyShims.Tr("correct_col_label", lang);
+                    ((Run)paraPosition.FirstChild).Text = LegacyShims.Translate("correct_col_label", lang);
                     paraPosition.ParagraphFormat.Style.Font.Bold = true;
                     paraPosition.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
                     paraPosition = (Paragraph)newRow.Cells[2].FirstChild;
-                    ((Run)paraPosition.FirstChild).Text = LegacyShims.Tr("score", lang);
+                    ((Run)paraPosition.FirstChild).Text = LegacyShims.Translate("score", lang);
                     paraPosition.ParagraphFormat.Style.Font.Bold = true;
                     paraPosition.ParagraphFormat.Alignment = ParagraphAlignment.Center;
 
@@ -861,7 +861,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     foreach (int cs in dicParts.Keys)
                     {
                         rdmAnswerIndex.Add(cs, new List<QuestionRange>());
-                        statusText = string.Format("select_part_question", LegacyShims.Tr("Đề {0}: Chọn câu của phần {1}....", lang), r.ToString(), (cs + 1).ToString());
+                        statusText = string.Format("select_part_question", LegacyShims.Translate("Đề {0}: Chọn câu của phần {1}....", lang), r.ToString(), (cs + 1).ToString());
                         logs.Add(statusText);
                         if (onReport != null) onReport(this, new EventArgs());
                         // maxQuestions is the quota from dicParts. Picking stops when it reaches 0
@@ -1157,7 +1157,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         {
                                             ((CompositeNode)newRow.Cells[1]).AppendChild(newRow.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles));
                                         }
-                                        AppendKeyLine(newRow.Cells[1], drSource.Cells[2], RemoveControlChar(((Node)drSource.Cells[3]).Range.Text).Trim(), LegacyShims.Tr("correct_col_label", lang));
+                                        AppendKeyLine(newRow.Cells[1], drSource.Cells[2], RemoveControlChar(((Node)drSource.Cells[3]).Range.Text).Trim(), LegacyShims.Translate("correct_col_label", lang));
                                     }
                                     else
                                     {
@@ -1229,7 +1229,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             if (dtResultH == null)
                             {
                                 dtResultH = new DataTable();
-                                dtResultH.Columns.Add("Câu hỏi").Caption = LegacyShims.Tr("question_col_label", lang);
+                                dtResultH.Columns.Add("Câu hỏi").Caption = LegacyShims.Translate("question_col_label", lang);
                                 // One row per numbered question of the original test. The first
                                 // number is 1 when numbering resets, otherwise testIndex.
                                 for (int i = 0; i < ans.Count; i++)
@@ -1240,11 +1240,11 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     dtResultH.Rows.Add(row);
                                 }
                                 dtAnswerKeys = new DataTable();
-                                dtAnswerKeys.Columns.Add("Mã đề").Caption = LegacyShims.Tr("test_code", lang);
-                                dtAnswerKeys.Columns.Add("Câu hỏi").Caption = LegacyShims.Tr("question_col_label", lang);
+                                dtAnswerKeys.Columns.Add("Mã đề").Caption = LegacyShims.Translate("test_code", lang);
+                                dtAnswerKeys.Columns.Add("Câu hỏi").Caption = LegacyShims.Translate("question_col_label", lang);
 
-                                dtAnswerKeys.Columns.Add("Đáp án").Caption = LegacyShims.Tr("correct_col_label", lang);
-                                dtAnswerKeys.Columns.Add("Điểm").Caption = LegacyShims.Tr("score", lang);
+                                dtAnswerKeys.Columns.Add("Đáp án").Caption = LegacyShims.Translate("correct_col_label", lang);
+                                dtAnswerKeys.Columns.Add("Điểm").Caption = LegacyShims.Translate("score", lang);
                             }
                             // Random test versions
                             for (int i3 = 1; i3 <= countCur; i3++)
@@ -1309,7 +1309,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 bool isUseSpace = true;
                                 step = 0;
                                 max = ans.Count;
-                                statusText = string.Format(LegacyShims.Tr("mixing_test_number", lang), r.ToString() + " - " + i3.ToString() + ":" + strrMa.ToString());
+                                statusText = string.Format(LegacyShims.Translate("mixing_test_number", lang), r.ToString() + " - " + i3.ToString() + ":" + strrMa.ToString());
                                 logs.Add(statusText);
                                 if (onReport != null) onReport(this, new EventArgs());
                                 List<int> dictPartList1 = new List<int>();
@@ -1573,7 +1573,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     {
                                         if (isStop) break;
                                         {
-                                            statusText = string.Format(LegacyShims.Tr("mix_test_number", lang), r, i3, strrMa, questionIndex);
+                                            statusText = string.Format(LegacyShims.Translate("mix_test_number", lang), r, i3, strrMa, questionIndex);
                                             logs.Add(statusText);
                                             step++;
                                             if (onReport != null) onReport(this, new EventArgs());
@@ -2262,7 +2262,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                         sbReport.Append("<tr><td class='cell-l'>");
                                                         sbReport.Append(j2.ToString());
                                                         sbReport.Append("</td><td class='cell'>");
-                                                        sbReport.Append(string.Format(LegacyShims.Tr("answer_no_score", lang), j2));
+                                                        sbReport.Append(string.Format(LegacyShims.Translate("answer_no_score", lang), j2));
                                                         sbReport.Append("</td></tr>");
                                                     }
                                                 }
@@ -2329,7 +2329,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             docCur.Save(strFileCur);
 
                             doc1.UpdateFields();
-                            string fileSaveName = Path.Combine(Path.GetDirectoryName(strFileAnswerKeys), LegacyShims.Tr("solution_file", lang) + "-" + strThisCode + ".docx");
+                            string fileSaveName = Path.Combine(Path.GetDirectoryName(strFileAnswerKeys), LegacyShims.Translate("solution_file", lang) + "-" + strThisCode + ".docx");
 
                             EnsureCellsEndWithParagraph(doc1);
                             doc1.Save(fileSaveName);
@@ -2358,13 +2358,13 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             doc2.Save(strFileAnswerKeys);
                             if (dtMixRule.Rows.Count > 0)
                             {
-                                dtMixRule.TableName = LegacyShims.Tr("mix_rule", lang);
-                                ExcelHelper.SaveExcel(System.IO.Path.Combine(folderAnswerKeys.ToString(), LegacyShims.Tr("mix_rule", lang) + "_" + r.ToString() + ".xlsx"), dtMixRule);
+                                dtMixRule.TableName = LegacyShims.Translate("mix_rule", lang);
+                                ExcelHelper.SaveExcel(System.IO.Path.Combine(folderAnswerKeys.ToString(), LegacyShims.Translate("mix_rule", lang) + "_" + r.ToString() + ".xlsx"), dtMixRule);
                             }
                             if (dtAnswerPerCode.Rows.Count > 0)
                             {
-                                dtAnswerPerCode.TableName = LegacyShims.Tr("answer_key", lang);
-                                ExcelHelper.SaveExcel(System.IO.Path.Combine(folderAnswerKeys.ToString(), LegacyShims.Tr("answer_key", lang) + "_" + r.ToString() + ".xlsx"), dtAnswerPerCode);
+                                dtAnswerPerCode.TableName = LegacyShims.Translate("answer_key", lang);
+                                ExcelHelper.SaveExcel(System.IO.Path.Combine(folderAnswerKeys.ToString(), LegacyShims.Translate("answer_key", lang) + "_" + r.ToString() + ".xlsx"), dtAnswerPerCode);
                             }
                             docCur = null;
                             doc2 = null;
@@ -2420,13 +2420,13 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     {
                         if (dtResultH!=null && !isStop)
                         {
-                            dtResultH.TableName = LegacyShims.Tr("answer_key", lang);
-                            ExcelHelper.SaveExcel(Path.Combine(folderAnswerKeys, LegacyShims.Tr("horizontal_answer_key", lang) + ".xlsx"), dtResultH);
+                            dtResultH.TableName = LegacyShims.Translate("answer_key", lang);
+                            ExcelHelper.SaveExcel(Path.Combine(folderAnswerKeys, LegacyShims.Translate("horizontal_answer_key", lang) + ".xlsx"), dtResultH);
                         }
                         if (dtAnswerKeys!=null && !isStop)
                         {
-                            dtAnswerKeys.TableName = LegacyShims.Tr("answer_key", lang);
-                            ExcelHelper.SaveExcel(Path.Combine(folderAnswerKeys, LegacyShims.Tr("vertical_answer_key", lang) + ".xlsx"), dtAnswerKeys);
+                            dtAnswerKeys.TableName = LegacyShims.Translate("answer_key", lang);
+                            ExcelHelper.SaveExcel(Path.Combine(folderAnswerKeys, LegacyShims.Translate("vertical_answer_key", lang) + ".xlsx"), dtAnswerKeys);
 
                             List<string> lsMaDeExport = new List<string>();
                             foreach (DataRow dr in dtAnswerKeys.Rows)
@@ -2492,7 +2492,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     // rest. lsTest holds only variants, and only when isOneFileOutput is set.
                     if (isOneFileOutput && lsTest.Count > 0 && !isStop)
                     {
-                        string fileTest = System.IO.Path.Combine(folder, LegacyShims.Tr("tests", lang) + Path.GetExtension(lsTest[0]));// Main document file path
+                        string fileTest = System.IO.Path.Combine(folder, LegacyShims.Translate("tests", lang) + Path.GetExtension(lsTest[0]));// Main document file path
                         if (File.Exists(fileTest)) File.Delete(fileTest);
                         File.Move(lsTest[0], fileTest);
                         Document docTarget = new Document(fileTest);
@@ -2501,7 +2501,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
 
                         if (lsTestAns.Count > 0)
                         {
-                            fileTest = System.IO.Path.Combine(folderAnswerKeys, LegacyShims.Tr("answer_key", lang) + Path.GetExtension(lsTestAns[0]));// Main document file path
+                            fileTest = System.IO.Path.Combine(folderAnswerKeys, LegacyShims.Translate("answer_key", lang) + Path.GetExtension(lsTestAns[0]));// Main document file path
                             if (File.Exists(fileTest)) File.Delete(fileTest);
                             File.Move(lsTestAns[0], fileTest);
                             Document ansTarget = new Document(fileTest);
@@ -2535,12 +2535,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 isSuccessed = false;
                 LegacyShims.LogError(ex.ToString());
                 logs.Add("Lỗi trộn: " + ex.Message);
-                statusText = string.Format(LegacyShims.Tr("error_message", lang), ex.Message);
+                statusText = string.Format(LegacyShims.Translate("error_message", lang), ex.Message);
                 if (onReport != null) onReport(this, new EventArgs());
             }
             if (isSuccessed && !isStop)
             {
-                statusText = LegacyShims.Tr("generate_test_success_message", lang);
+                statusText = LegacyShims.Translate("generate_test_success_message", lang);
                 if (onReport != null) onReport(this, new EventArgs());
             }
         }
@@ -2756,13 +2756,18 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
         /// <param name="parent">The parent node.</param>
         /// <param name="rtfString">The RTF string to insert.</param>
         /// <param name="beforeThisNode">Node to insert before.</param>
-        public static void InsertRTFIntoDocument(CompositeNode parent, string rtfString, Node beforeThisNode)
+        /// <param name="lineHeight">Line height index (12 + 6 × index pt) for the inserted paragraphs; below 0 keeps theirs.</param>
+        public static void InsertRTFIntoDocument(CompositeNode parent, string rtfString, Node beforeThisNode, int lineHeight = -1)
         {
             MemoryStream stream = new MemoryStream(new UTF8Encoding().GetBytes(rtfString));
             if (FileFormatUtil.DetectFileFormat(stream).LoadFormat == LoadFormat.Rtf)
             {
                 foreach (Node node in GetBody(new Document(stream)).GetChildNodes(NodeType.Any, false))
                 {
+                    if (lineHeight >= 0 && node is Paragraph p)
+                    {
+                        p.ParagraphFormat.LineSpacing = 12 + 6 * lineHeight;
+                    }
                     if (beforeThisNode != null)
                     {
                         parent.InsertBefore(parent.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles), beforeThisNode);
@@ -3168,6 +3173,14 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     shapes.Add(math2.GetMathRenderer().BoundsInPoints);
                 }
             }
+        }
+
+        /// <summary>
+        /// Pads a string to a length with zeros behind a given leading number, e.g. "7", len 3 and 4 gives "407".
+        /// </summary>
+        public static string FixLength(string s, int len, int prefix)
+        {
+            return s.Length >= len ? s : prefix + new string('0', Math.Max(0, len - s.Length - 1)) + s;
         }
 
         /// <summary>
