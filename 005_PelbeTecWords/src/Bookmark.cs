@@ -48,7 +48,7 @@ public sealed class Bookmark
             RunProperties? props = null;
             foreach (var el in Between())
             {
-                var run = el as Run ?? el.Descendants<Run>().FirstOrDefault();
+                var run = el as DocumentFormat.OpenXml.Wordprocessing.Run ?? el.Descendants<DocumentFormat.OpenXml.Wordprocessing.Run>().FirstOrDefault();
                 // The properties are cloned because the original run is removed below and an
                 // element can have only one parent.
                 if (run?.RunProperties is not null) { props = (RunProperties)run.RunProperties.CloneNode(true); break; }
@@ -59,7 +59,7 @@ public sealed class Bookmark
             foreach (var el in Between().ToList())
                 el.Remove();
 
-            var newRun = new Run();
+            var newRun = new DocumentFormat.OpenXml.Wordprocessing.Run();
             if (props is not null) newRun.AppendChild(props);
             AppendTextWithBreaks(newRun, value ?? "");
             parent.InsertAfter(newRun, _start!);
@@ -94,7 +94,7 @@ public sealed class Bookmark
         }
     }
 
-    private static void AppendTextWithBreaks(Run run, string text)
+    private static void AppendTextWithBreaks(DocumentFormat.OpenXml.Wordprocessing.Run run, string text)
     {
         // CRLF and vertical tab become LF, so "a\r\nb\vc" gives three lines joined by two breaks.
         var lines = text.Replace("\r\n", "\n").Replace('\v', '\n').Split('\n');

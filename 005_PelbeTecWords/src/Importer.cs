@@ -301,13 +301,13 @@ internal static class Importer
         // A styles part with no root element gets an empty one before styles are appended.
         dstPart.Styles ??= new Styles();
 
-        var existing = new HashSet<string>(dstPart.Styles.Elements<Style>().Select(s => s.StyleId?.Value).Where(x => x != null)!, StringComparer.Ordinal);
+        var existing = new HashSet<string>(dstPart.Styles.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>().Select(s => s.StyleId?.Value).Where(x => x != null)!, StringComparer.Ordinal);
         foreach (var id in ids)
         {
             // A style already in the destination wins over the source one, so equal ids keep the
             // destination's formatting.
             if (existing.Contains(id)) continue;
-            var def = srcStyles.Elements<Style>().FirstOrDefault(s => s.StyleId?.Value == id);
+            var def = srcStyles.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>().FirstOrDefault(s => s.StyleId?.Value == id);
             if (def != null)
             {
                 // Only the named style itself is copied; styles it is based on or linked to are

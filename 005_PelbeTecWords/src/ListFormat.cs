@@ -1,4 +1,5 @@
 using System.Linq;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace PelbeTec.Words;
@@ -85,8 +86,8 @@ public sealed class ListFormat
     {
         null => NumberStyle.None,
         _ when f == NumberFormatValues.Decimal => NumberStyle.Arabic,
-        _ when f == NumberFormatValues.UpperLetter => NumberStyle.UppercaseLetter,
-        _ when f == NumberFormatValues.LowerLetter => NumberStyle.LowercaseLetter,
+        _ when f == NumberFormatValues.UpperLetter => NumberStyle.UpperLetter,
+        _ when f == NumberFormatValues.LowerLetter => NumberStyle.LowerLetter,
         _ when f == NumberFormatValues.UpperRoman => NumberStyle.UppercaseRoman,
         _ when f == NumberFormatValues.LowerRoman => NumberStyle.LowercaseRoman,
         _ when f == NumberFormatValues.Bullet => NumberStyle.Bullet,

@@ -261,8 +261,8 @@ public sealed class Range
             int e = s + l;
             // Half-open spans [s, e); a leaf ending exactly at the match start is not touched.
             if (e <= start || s >= end) continue; // no overlap
-            int ov0 = Math.Max(start, s) - s;
-            int ov1 = Math.Min(end, e) - s;
+            int ov0 = System.Math.Max(start, s) - s;
+            int ov1 = System.Math.Min(end, e) - s;
             if (leaf is Text txt)
             {
                 string orig = txt.Text ?? "";
@@ -318,14 +318,14 @@ public sealed class Range
     /// becomes '&amp;', a line mark a w:br, and a paragraph mark splits the paragraph
     /// into a new one carrying the cloned pPr — unless nothing precedes it in the
     /// paragraph, in which case only the run is split.</summary>
-    private static void Materialize(Paragraph first)
+    private static void Materialize(DocumentFormat.OpenXml.Wordprocessing.Paragraph first)
     {
-        var queue = new Queue<Paragraph>();
+        var queue = new Queue<DocumentFormat.OpenXml.Wordprocessing.Paragraph>();
         queue.Enqueue(first);
         while (queue.Count > 0)
         {
             var para = queue.Dequeue();
-            Run? carry = null;
+            DocumentFormat.OpenXml.Wordprocessing.Run? carry = null;
             while (true)
             {
                 // First text leaf carrying a mark char in this paragraph.
@@ -360,12 +360,12 @@ public sealed class Range
                 }
                 // Paragraph: split at this text leaf's own position. The original run
                 // stays and the remainder moves to a fresh run.
-                if (!(txt.Parent is Run curRun) || curRun.Parent != para)
+                if (!(txt.Parent is DocumentFormat.OpenXml.Wordprocessing.Run curRun) || curRun.Parent != para)
                 {
                     txt.Text = before + after;
                     continue;
                 }
-                var newRun = new Run();
+                var newRun = new DocumentFormat.OpenXml.Wordprocessing.Run();
                 if (curRun.RunProperties != null) newRun.AppendChild(curRun.RunProperties.CloneNode(true));
                 if (after.Length > 0)
                 {
@@ -384,7 +384,7 @@ public sealed class Range
             }
             if (carry == null) continue;
             // new paragraph carrying the remainder, with pPr cloned from para
-            var np = new Paragraph();
+            var np = new DocumentFormat.OpenXml.Wordprocessing.Paragraph();
             if (para.ParagraphProperties != null) np.AppendChild(para.ParagraphProperties.CloneNode(true));
             // The carry run and all its following siblings move to the new paragraph; pPr stays as
             // the first child.
@@ -398,7 +398,7 @@ public sealed class Range
     /// <summary>Does the paragraph hold any non-whitespace text, image, or math
     /// BEFORE the carry-run? (pPr is never content.) A blank head would otherwise
     /// open a phantom empty paragraph.</summary>
-    private static bool HasContentBefore(Paragraph para, OpenXmlElement at)
+    private static bool HasContentBefore(DocumentFormat.OpenXml.Wordprocessing.Paragraph para, OpenXmlElement at)
     {
         foreach (var child in ((OpenXmlElement)para).ChildElements)
         {
@@ -406,7 +406,7 @@ public sealed class Range
             if (child is ParagraphProperties) continue;
             // Whitespace-only text does not count as content.
             if (child.Descendants<Text>().Any(x => !string.IsNullOrWhiteSpace(x.Text))) return true;
-            if (child.Descendants().Any(x => x is Drawing || x is EmbeddedObject || x is Picture
+            if (child.Descendants().Any(x => x is DocumentFormat.OpenXml.Wordprocessing.Drawing || x is EmbeddedObject || x is Picture
                                             || x.LocalName == "oMath")) return true;
             // Math elements at the top level count as content even with no Text inside.
             if (child.LocalName == "oMath" || child.LocalName == "oMathPara") return true;
@@ -414,11 +414,11 @@ public sealed class Range
         return false;
     }
 
-    private static IEnumerable<Paragraph> ParagraphsIn(OpenXmlElement scope)
+    private static IEnumerable<DocumentFormat.OpenXml.Wordprocessing.Paragraph> ParagraphsIn(OpenXmlElement scope)
     {
         // A paragraph scope yields itself alone, since Descendants would skip it.
-        if (scope is Paragraph sp) { yield return sp; yield break; }
-        foreach (var p in scope.Descendants<Paragraph>())
+        if (scope is DocumentFormat.OpenXml.Wordprocessing.Paragraph sp) { yield return sp; yield break; }
+        foreach (var p in scope.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>())
             yield return p;
     }
 }

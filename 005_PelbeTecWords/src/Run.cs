@@ -41,7 +41,7 @@ public sealed class Run : Node
     /// </summary>
     private static void WriteText(DocumentFormat.OpenXml.Wordprocessing.Run r, string? value)
     {
-        foreach (var c in r.ChildElements.Where(c => c is Text or TabChar or Break or CarriageReturn).ToList())
+        foreach (var c in r.ChildElements.Where(c => c is DocumentFormat.OpenXml.Wordprocessing.Text or TabChar or Break or CarriageReturn).ToList())
             c.Remove();
         var buf = new StringBuilder();
         // Preserve keeps leading and trailing spaces, which would otherwise be collapsed when the
@@ -60,7 +60,7 @@ public sealed class Run : Node
     public Font Font => new((DocumentFormat.OpenXml.Wordprocessing.Run)Xml);
 
     public bool HasShape => Xml.Descendants()
-        .Any(e => e is Drawing or Picture or EmbeddedObject);
+        .Any(e => e is DocumentFormat.OpenXml.Wordprocessing.Drawing or Picture or EmbeddedObject);
 }
 
 public sealed class RunCollection : System.Collections.Generic.IEnumerable<Run>

@@ -54,7 +54,7 @@ namespace PelbeTec.Words
         /// A document with no section properties still counts as one section, so Count is never
         /// zero.
         /// </summary>
-        public int Count { get { return Math.Max(1, All().Count); } }
+        public int Count { get { return System.Math.Max(1, All().Count); } }
 
         // Blocs de contenu (tout sauf les propriétés de section directes du corps).
         private List<OpenXmlElement> Content()
@@ -160,7 +160,7 @@ namespace PelbeTec.Words
         }
 
         // points -> twips
-        private static int Tw(double pt) { return (int)Math.Round(pt * 20); }
+        private static int Tw(double pt) { return (int)System.Math.Round(pt * 20); }
 
         /// <summary>
         /// Top and bottom are signed in the schema, unlike left and right, which is why they are

@@ -18,7 +18,7 @@ namespace PelbeTec.Words
         /// A fresh detached run is returned each time, so changes to this font never reach the
         /// document.
         /// </summary>
-        public Font DefaultFont { get { return new Font(new Run(new RunProperties())); } }
+        public Font DefaultFont { get { return new Font(new DocumentFormat.OpenXml.Wordprocessing.Run(new RunProperties())); } }
     }
     /// <summary>Construction du document à la suite : texte avec le format courant, paragraphes, tableaux.</summary>
     public sealed class DocumentBuilder
@@ -50,7 +50,14 @@ namespace PelbeTec.Words
             _cur = _body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().LastOrDefault();
         }
 
-        private DocumentFormat.OpenXml.Wordprocessing.Paragraph NewBodyPara() { return _body.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); }
+        private DocumentFormat.OpenXml.Wordprocessing.Paragraph NewBodyPara() { return AppendBlock(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); }
+
+        // The body's closing section properties must stay its last child, so blocks go in ahead of them.
+        private T AppendBlock<T>(T el) where T : OpenXmlElement
+        {
+            if (_body.LastChild is SectionProperties sect) return sect.InsertBeforeSelf(el);
+            return _body.AppendChild(el);
+        }
 
         // Paragraphe cible : cellule courante (dernier paragraphe de la cellule) ou curseur.
         private DocumentFormat.OpenXml.Wordprocessing.Paragraph Target
@@ -72,7 +79,7 @@ namespace PelbeTec.Words
 
         public void Write(string text)
         {
-            var run = new Run();
+            var run = new DocumentFormat.OpenXml.Wordprocessing.Run();
             Font.Apply(run);
             var t = new Text(text ?? "") { Space = SpaceProcessingModeValues.Preserve };
             run.AppendChild(t);
@@ -167,7 +174,7 @@ namespace PelbeTec.Words
             {
                 // The fallback text is appended at the end without applying Font and ignores the
                 // cursor anchor.
-                target.AppendChild(new Run(
+                target.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Run(
                     new Text(plain) { Space = SpaceProcessingModeValues.Preserve }));
             }
         }
@@ -206,7 +213,7 @@ namespace PelbeTec.Words
         public PelbeTec.Words.Tables.Table StartTable()
         {
             // Tables are always appended at the end of the body, whatever the cursor position.
-            _table = _body.AppendChild(new Table());
+            _table = AppendBlock(new Table());
             _row = null; _cell = null;
             return new PelbeTec.Words.Tables.Table(_table, _doc);
         }

@@ -7,7 +7,7 @@ public enum LoadFormat { Auto, Doc, Docx, Rtf, Html, Text }
 /// Unknown is first, so it is 0 and is the default of an unset SaveFormat.
 /// </summary>
 public enum SaveFormat {
-    Unknown, Doc, Docx, Rtf, Html, Text, Pdf, Jpeg, Png,
+    Unknown, Doc, Docx, Rtf, Html, PlainText, Pdf, Jpeg, Png,
 }
 /// <summary>
 /// Values run 0 to 5 in the order listed, so inserting a member renumbers every later one.
@@ -16,14 +16,14 @@ public enum HeaderFooterType {
     HeaderPrimary, HeaderFirst, HeaderEven,
     FooterPrimary, FooterFirst, FooterEven,
 }
-public enum ImportFormatMode { UseDestinationStyles, KeepSourceFormatting, KeepDifferentStyles }
+public enum ImportFormatMode { UseDestinationStyles, KeepSourceFormatting, KeepDifferentStyles, Raw }
 public enum NodeType {
     Any, Document, Section, Body, Paragraph, Run, Table, Row, Cell, Shape,
     OfficeMath, FieldStart, FieldEnd, FieldSeparator, BookmarkStart, BookmarkEnd,
-    SpecialChar, GroupShape, Unknown,
+    SpecialChar, GroupShape, Unknown, StructuredDocumentTag, Drawing, FormField,
 }
 public enum NumberStyle {
-    Arabic, UppercaseRoman, LowercaseRoman, UppercaseLetter, LowercaseLetter, Bullet, None,
+    Arabic, UppercaseRoman, LowercaseRoman, UpperLetter, LowerLetter, Bullet, None,
 }
 public enum Orientation { Portrait, Landscape }
 public enum ParagraphAlignment { Left, Center, Right, Justify, Distributed }

@@ -14,4 +14,16 @@ namespace PelbeTec.Words.Tables;
         public override NodeType NodeType => NodeType.Cell;
 
     public CellFormat CellFormat => new((TableCell)Xml);
+
+    /// <summary>The cell's first paragraph, or null when it holds none.</summary>
+    public Paragraph FirstParagraph
+    {
+        get { var p = Xml.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().FirstOrDefault(); return p == null ? null : new Paragraph(p, Document); }
+    }
+
+    /// <summary>The paragraphs directly in the cell, in order; nested tables are not entered.</summary>
+    public IEnumerable<Paragraph> Paragraphs =>
+        Xml.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().ToList().Select(p => new Paragraph(p, Document));
+
+    public Row ParentRow => Xml.Parent is TableRow r ? new Row(r, Document) : null;
 }

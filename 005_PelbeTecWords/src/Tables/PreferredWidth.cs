@@ -85,7 +85,13 @@ namespace PelbeTec.Words.Tables
 
         public CellMerge VerticalMerge
         {
-            get => CellMerge.None;
+            get
+            {
+                var m = _c.TableCellProperties?.VerticalMerge;
+                if (m == null) return CellMerge.None;
+                // As with horizontal merges, a vMerge with no value continues the cell above.
+                return m.Val != null && m.Val.Value == MergedCellValues.Restart ? CellMerge.First : CellMerge.Previous;
+            }
             set
             {
                 // None leaves any existing vertical merge in place.

@@ -83,7 +83,7 @@ public sealed class Table : CompositeNode
             Tblpr.TableIndentation = new TableIndentation
             {
                 Type  = TableWidthUnitValues.Dxa,
-                Width = (int)Math.Round(value*20)
+                Width = (int)System.Math.Round(value*20)
             };
         }
     }
