@@ -861,7 +861,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     foreach (int cs in dicParts.Keys)
                     {
                         rdmAnswerIndex.Add(cs, new List<QuestionRange>());
-                        statusText = string.Format("select_part_question", LegacyShims.Translate("Đề {0}: Chọn câu của phần {1}....", lang), r.ToString(), (cs + 1).ToString());
+                        statusText = string.Format(LegacyShims.Translate("select_part_question", lang), r.ToString(), (cs + 1).ToString());
                         logs.Add(statusText);
                         if (onReport != null) onReport(this, new EventArgs());
                         // maxQuestions is the quota from dicParts. Picking stops when it reaches 0
