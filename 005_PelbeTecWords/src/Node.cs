@@ -9,7 +9,8 @@ namespace PelbeTec.Words;
 
 /// <summary>
 /// A thin wrapper over one live OpenXml element. Wrappers are made fresh on every access and hold
-/// no state of their own, so two wrappers over the same element see the same content.
+/// no state of their own, so two wrappers over the same element see the same content and are equal
+/// (Equals and ==), as callers comparing nodes expect.
 /// </summary>
 public abstract class Node
 {
@@ -22,6 +23,11 @@ public abstract class Node
     }
 
     internal OpenXmlElement Xml { get; }
+
+    public override bool Equals(object obj) => obj is Node n && ReferenceEquals(n.Xml, Xml);
+    public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(Xml);
+    public static bool operator ==(Node a, Node b) => a is null ? b is null : a.Equals(b);
+    public static bool operator !=(Node a, Node b) => !(a == b);
 
     /// <summary>
     /// The document the node was made for; a Document is its own document.
