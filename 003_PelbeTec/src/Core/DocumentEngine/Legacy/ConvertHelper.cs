@@ -715,7 +715,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // only the last marked letter is kept. True/false appends "Đ" for
                                 // each marked statement and "S" for each unmarked one, giving for
                                 // example "ĐSSĐ".
-                                result = (type == 2 ? result + "Đ" : asc.ToString());
+                                result = (type == 2 ? result + "Đ" : char.ToUpper(asc).ToString());
 
                                 if (type != 2)
                                 {
@@ -862,6 +862,11 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     MoveToNewParagraph(contentCell, new Regex("   #C\\."));
                     MoveToNewParagraph(contentCell, new Regex("   #D\\."));
                     MoveToNewParagraph(contentCell, new Regex("   #E\\."));
+                    // The other answer styles ("A)", "a.", "a)") split before their own markers.
+                    if (fromAsc != 'A' || asSign != ".")
+                        for (char ch = (char)(fromAsc + 1); ch <= fromAsc + 4; ch++)
+                            foreach (string lead in new[] { "\t\\s?", "   ", "\t\\s?#", "   #" })
+                                MoveToNewParagraph(contentCell, new Regex(lead + ch + Regex.Escape(asSign)));
 
                     //Replace space
 
@@ -944,7 +949,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     ? markerHighlighted
                                     : (double)count / (double)totalCount >= 0.3)
                                 {
-                                    result = (type == 2 ? result + "Đ" : asc.ToString());
+                                    result = (type == 2 ? result + "Đ" : char.ToUpper(asc).ToString());
                                     foreach (Run r1 in run.ParentParagraph.Runs)
                                     {
                                         r1.Font.Bold = false;
@@ -1000,7 +1005,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 }
                                 if (!IsMultiOptionParagraph(run.ParentParagraph) && totalCount > 0 && (double)count / (double)totalCount >= 0.7)
                                 {
-                                    result = (type == 2 ? result + "Đ" : asc.ToString());
+                                    result = (type == 2 ? result + "Đ" : char.ToUpper(asc).ToString());
                                     foreach (Run r1 in run.ParentParagraph.Runs)
                                     {
                                         if (r1.Font.Bold)
@@ -1064,7 +1069,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 }
                                 if (isUnder || (double)count / (double)totalCount >= 0.75)
                                 {
-                                    result = (type == 2 ? result + "Đ" : asc.ToString());
+                                    result = (type == 2 ? result + "Đ" : char.ToUpper(asc).ToString());
                                     if (multi)
                                     {
                                         // Several options on one line: only unmark the marker run.
