@@ -18,7 +18,7 @@ public sealed class CoreServicesTests : IDisposable
 
     // NHCH.json as the migrator writes it (its DTOs, in their order); "extra" is a field the model
     // does not know, and the structure lacks the fields the migrator never writes.
-    private const string MigratedBank = """
+    internal const string MigratedBank = """
     {
       "parts": [
         { "ma": "P1", "ten": "Phần 1", "tenTep": "P1.docx", "loaiCH": 1, "soCau": 10, "nhom": "G1", "skillCounts": { "NB": 6, "TH": 4 } },
