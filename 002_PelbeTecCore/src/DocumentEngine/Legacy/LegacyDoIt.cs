@@ -616,7 +616,7 @@ public class LegacyDoIt
                             {
                                 Table tblChiTiet = (Table)bChiTietNghe;
                                 int rowCount = tblChiTiet.Rows.Count;
-                                Dictionary<string, List<object[]>> dicPanQHCL = new Dictionary<string, List<object[]>>();
+                                Dictionary<string, List<object[]>> dicPanQHCL = new Dictionary<string, List<object[]>>(StringComparer.CurrentCultureIgnoreCase);
                                 // The parsed layout of a topic is cached by topic key and reused
                                 // across original tests. It must not be changed after it is built.
                                 if (dicCachePhan.ContainsKey(stCauHoi))
