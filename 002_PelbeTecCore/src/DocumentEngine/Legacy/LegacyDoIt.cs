@@ -731,7 +731,7 @@ public class LegacyDoIt
                                     {
                                         string stPartName = drPhan["Ten"].ToString();
                                         if (stPartName.Length == 0) stPartName = string.Format(LanguageData.Instance.Get("part_index", "Phần số {0}"), iPartIndex);
-                                        OnMessage?.Invoke(string.Format(LanguageData.Instance.Get("not_enough_question_message", "Số lượng câu hỏi ở phần:{0}, mục {1} - {2} còn thiếu {3} câu hỏi"), stPartName, stCauHoi, stNhomMucDo, sLQ));
+                                        OnMessage?.Invoke(string.Format(LanguageData.Instance.Get("not_enough_question_message", "Số lượng câu hỏi ở phần:{0}, mục {1} - {2} còn thiếu {3} câu hỏi"), stPartName, stCauHoi, stNhomMucDo, sLQ - count1));
                                         isStop = true;
                                         break;
                                     }
