@@ -1432,7 +1432,7 @@ public class LegacyDoIt
                     }
                     if (!deSaved) throw new IOException("Không thể lưu đề gốc '" + stOriginalTest + "' sau 4 lần thử.", lastEx);
                     inFlightFiles.Remove(stOriginalTest);
-                    File.WriteAllText(Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("question_list", "DS_CauHoi") + ".txt"), string.Join(",", cauHoiList.ToArray()));
+                    dsCauTrucDaChon.Add(maDe + string.Join(",", cauHoiList.ToArray()));
                     stFileOriginalKey = Path.Combine(dirAnswer.ToString(), LanguageData.Instance.Get("answer_key_original", "DA_DeGoc") + "_" + soDeGoc.ToString() + ".docx");
                     inFlightFiles.Add(stFileOriginalKey);
                     n2 = 4;
@@ -1573,7 +1573,7 @@ public class LegacyDoIt
                     }
                 }
                 // Save list of questions
-                File.WriteAllText(Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("original_test", "DS_CauHoi") + ".txt"), string.Join("\r\n", dsCauTrucDaChon.ToArray()));
+                File.WriteAllText(Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("question_list", "DS_CauHoi") + ".txt"), string.Join("\r\n", dsCauTrucDaChon.ToArray()));
                 if (exceptCauHoiList.Count > 0)
                 {
                     sb.Append("</table></body>");
