@@ -1433,7 +1433,6 @@ public class LegacyDoIt
                     if (!deSaved) throw new IOException("Không thể lưu đề gốc '" + stOriginalTest + "' sau 4 lần thử.", lastEx);
                     inFlightFiles.Remove(stOriginalTest);
                     dsCauTrucDaChon.Add(maDe + string.Join(",", cauHoiList.ToArray()));
-                    stFileOriginalKey = Path.Combine(dirAnswer.ToString(), LanguageData.Instance.Get("answer_key_original", "DA_DeGoc") + "_" + soDeGoc.ToString() + ".docx");
                     inFlightFiles.Add(stFileOriginalKey);
                     n2 = 4;
                     lastEx = null;
