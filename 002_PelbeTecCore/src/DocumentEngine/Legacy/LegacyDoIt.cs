@@ -2455,9 +2455,8 @@ public class LegacyDoIt
                     }
                     if (row1["TRONCL" + j1].ToString().Length > 0)
                     {
-                        // This assumes the TRONCL letters are uppercase, 'A' based. A lowercase
-                        // bullet would give an index 32 too high.
-                        int vt = (int)(row1["TRONCL" + j1].ToString()[0] - 65);
+                        // TRONCL letters of a lowercase bullet count from 'a' as well.
+                        int vt = (int)(char.ToUpper(row1["TRONCL" + j1].ToString()[0]) - 65);
                         k3[j1 - 1] = k2[vt];
                     }
                 }
@@ -2485,9 +2484,10 @@ public class LegacyDoIt
                         tblTronDe.Columns.Add("TRONCL" + j1);
                     }
                     // This is a substring test: the original key letters, such as "B" or "AC", are
-                    // searched for the original letter placed in slot j1, and the slot letter is
-                    // recorded. An empty cell matches any key, because every string contains "".
-                    if (str[0].Contains(row1["TRONCL" + j1].ToString()))
+                    // searched, in either case, for the original letter placed in slot j1, and the
+                    // slot letter is recorded. An empty cell matches any key, because every string
+                    // contains "".
+                    if (str[0].ToUpper().Contains(row1["TRONCL" + j1].ToString().ToUpper()))
                     {
                         khoas.Add(((char)(j1 + 64)).ToString());
                     }
