@@ -2629,9 +2629,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             if (beginScore >= 0)
             {
                 double tmpDblDiem = 0;
-                // A number at the very end is parsed without mapping "," to ".", and it is not
-                // rounded.
-                double.TryParse(st.Substring(beginScore), out tmpDblDiem);
+                // A number at the very end is not rounded.
+                double.TryParse(st.Substring(beginScore).Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out tmpDblDiem);
                 return (beginScore > 0 ? st.Substring(0, beginScore) : "") + (tmpDblDiem * factor);
             }
             return st;
