@@ -1931,10 +1931,10 @@ public class LegacyDoIt
             if (isStop) break;
             QuestionRange q = addedQs[i];
             List<QuestionRangeContent> queKeys = addedQs[i].subQuestions;
-            // Part header by order
-            if (!isTronAll && gINDEXES.Contains(count) && dicHeader.ContainsKey(gINDEXES.IndexOf(count)) && dicHeader[gINDEXES.IndexOf(count)] != null && dicHeader[gINDEXES.IndexOf(count)].Trim().Length > 0)
+            // Header of the part whose block starts at this question (blocks may have swapped)
+            if (!isTronAll && gINDEXES.Contains(count) && dicHeader.ContainsKey(preListOfKeys[gINDEXES.IndexOf(count)]) && dicHeader[preListOfKeys[gINDEXES.IndexOf(count)]] != null && dicHeader[preListOfKeys[gINDEXES.IndexOf(count)]].Trim().Length > 0)
             {
-                AppHelper.InsertRTFIntoDocument(bNoiDung, dicHeader[gINDEXES.IndexOf(count)], childNode, lineHeight);
+                AppHelper.InsertRTFIntoDocument(bNoiDung, dicHeader[preListOfKeys[gINDEXES.IndexOf(count)]], childNode, lineHeight);
                 if (restartIndex)
                 {
                     // With restart numbering, this makes count + tuCau - 1 equal 1 on the next
