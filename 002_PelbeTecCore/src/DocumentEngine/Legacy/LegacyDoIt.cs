@@ -1797,13 +1797,16 @@ public class LegacyDoIt
             List<QuestionRange> addedQsPart = new List<QuestionRange>(dicRange[childIndex]);
             List<int> addedQsIndex = new List<int>();
             gINDEXES.Add(orderCount);
+            // The part's first answer-sheet number in the original part order, the order of
+            // lsDapAn; it differs from orderCount (the printed number) once NhomTron swaps parts.
+            int originalOrder = 1 + dicPart.Keys.Where(k => k < childIndex).Sum(k => dicRange[k].Sum(x => x.subQuestions.Count > 1 ? x.subQuestions.Count - 1 : 1));
             // Whole-part shuffling applies only to variants and, as set below, only when no
             // question in the part spans several rows.
             bool firstTable = iMaDeCon > 0;
             for (int i = 0; i < addedQsPart.Count; i++)
             {
                 if (isStop) break;
-                addedQsIndex.Add(orderCount);
+                addedQsIndex.Add(originalOrder);
                 // A group question (stem plus sub-questions) holds one answer-sheet row per
                 // sub-question, so it takes subQuestions.Count - 1 rows because the stem has no
                 // key. A lone question still takes exactly one row. Example: a stem with 3
@@ -1814,10 +1817,11 @@ public class LegacyDoIt
                 // below is turned off for this variant, so row ranges in dsGROrder stay
                 // contiguous.
                 if (skipRow > 1) firstTable = false;
-                // Keyed by the question's first answer-sheet number; the shuffled order is later
-                // expanded back into rows through this count. Each orderCount value is added once,
-                // because orderCount only grows.
-                dsGROrder.Add(orderCount, skipRow);
+                // Keyed by the question's first answer-sheet number in the original order; the
+                // shuffled order is later expanded back into rows through this count. Each value is
+                // added once, because the parts' number ranges do not overlap.
+                dsGROrder.Add(originalOrder, skipRow);
+                originalOrder += skipRow;
                 for (int j1 = 0; j1 < skipRow; j1++)
                 {
                     if (isStop) break;
