@@ -91,12 +91,14 @@ public static class TestBankDataSetAdapter
         pa.Columns.Add("SoPhanCon", typeof(int));
         pa.Columns.Add("NoiDung", typeof(string));
         stt = 1;
+        // SoPhanCon 0 (unset, as the migrator writes an empty cell) stays DBNull, which the engine
+        // reads as a part that moves alone within its NhomTron group.
         foreach (var d in bank.Details)
         {
             var r = pa.NewRow();
             r["STT"] = stt++; r["Ma"] = d.Ma; r["Ten"] = d.Ten; r["SoLuong"] = d.SoLuong;
             r["Phan"] = d.Phan; r["Diem"] = d.Diem; r["Tron"] = d.Tron; r["NhomTron"] = d.NhomTron;
-            r["SoPhanCon"] = d.SoPhanCon; r["NoiDung"] = RtfText.ToBoldRtf(d.NoiDung); // the bank keeps plain text; the engine inserts RTF
+            r["SoPhanCon"] = d.SoPhanCon > 0 ? d.SoPhanCon : DBNull.Value; r["NoiDung"] = RtfText.ToBoldRtf(d.NoiDung); // the bank keeps plain text; the engine inserts RTF
             pa.Rows.Add(r);
         }
         ds.Tables.Add(pa);
