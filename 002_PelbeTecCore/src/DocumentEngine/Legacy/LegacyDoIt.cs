@@ -616,7 +616,7 @@ public class LegacyDoIt
                             {
                                 Table tblChiTiet = (Table)bChiTietNghe;
                                 int rowCount = tblChiTiet.Rows.Count;
-                                Dictionary<string, List<object[]>> dicPanQHCL = new Dictionary<string, List<object[]>>();
+                                Dictionary<string, List<object[]>> dicPanQHCL = new Dictionary<string, List<object[]>>(StringComparer.CurrentCultureIgnoreCase);
                                 // The parsed layout of a topic is cached by topic key and reused
                                 // across original tests. It must not be changed after it is built.
                                 if (dicCachePhan.ContainsKey(stCauHoi))
@@ -731,7 +731,7 @@ public class LegacyDoIt
                                     {
                                         string stPartName = drPhan["Ten"].ToString();
                                         if (stPartName.Length == 0) stPartName = string.Format(LanguageData.Instance.Get("part_index", "Phần số {0}"), iPartIndex);
-                                        OnMessage?.Invoke(string.Format(LanguageData.Instance.Get("not_enough_question_message", "Số lượng câu hỏi ở phần:{0}, mục {1} - {2} còn thiếu {3} câu hỏi"), stPartName, stCauHoi, stNhomMucDo, sLQ));
+                                        OnMessage?.Invoke(string.Format(LanguageData.Instance.Get("not_enough_question_message", "Số lượng câu hỏi ở phần:{0}, mục {1} - {2} còn thiếu {3} câu hỏi"), stPartName, stCauHoi, stNhomMucDo, sLQ - count1));
                                         isStop = true;
                                         break;
                                     }
@@ -1432,8 +1432,7 @@ public class LegacyDoIt
                     }
                     if (!deSaved) throw new IOException("Không thể lưu đề gốc '" + stOriginalTest + "' sau 4 lần thử.", lastEx);
                     inFlightFiles.Remove(stOriginalTest);
-                    File.WriteAllText(Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("question_list", "DS_CauHoi") + ".txt"), string.Join(",", cauHoiList.ToArray()));
-                    stFileOriginalKey = Path.Combine(dirAnswer.ToString(), LanguageData.Instance.Get("answer_key_original", "DA_DeGoc") + "_" + soDeGoc.ToString() + ".docx");
+                    dsCauTrucDaChon.Add(maDe + string.Join(",", cauHoiList.ToArray()));
                     inFlightFiles.Add(stFileOriginalKey);
                     n2 = 4;
                     lastEx = null;
@@ -1573,7 +1572,7 @@ public class LegacyDoIt
                     }
                 }
                 // Save list of questions
-                File.WriteAllText(Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("original_test", "DS_CauHoi") + ".txt"), string.Join("\r\n", dsCauTrucDaChon.ToArray()));
+                File.WriteAllText(Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("question_list", "DS_CauHoi") + ".txt"), string.Join("\r\n", dsCauTrucDaChon.ToArray()));
                 if (exceptCauHoiList.Count > 0)
                 {
                     sb.Append("</table></body>");
@@ -1798,13 +1797,16 @@ public class LegacyDoIt
             List<QuestionRange> addedQsPart = new List<QuestionRange>(dicRange[childIndex]);
             List<int> addedQsIndex = new List<int>();
             gINDEXES.Add(orderCount);
+            // The part's first answer-sheet number in the original part order, the order of
+            // lsDapAn; it differs from orderCount (the printed number) once NhomTron swaps parts.
+            int originalOrder = 1 + dicPart.Keys.Where(k => k < childIndex).Sum(k => dicRange[k].Sum(x => x.subQuestions.Count > 1 ? x.subQuestions.Count - 1 : 1));
             // Whole-part shuffling applies only to variants and, as set below, only when no
             // question in the part spans several rows.
             bool firstTable = iMaDeCon > 0;
             for (int i = 0; i < addedQsPart.Count; i++)
             {
                 if (isStop) break;
-                addedQsIndex.Add(orderCount);
+                addedQsIndex.Add(originalOrder);
                 // A group question (stem plus sub-questions) holds one answer-sheet row per
                 // sub-question, so it takes subQuestions.Count - 1 rows because the stem has no
                 // key. A lone question still takes exactly one row. Example: a stem with 3
@@ -1815,10 +1817,11 @@ public class LegacyDoIt
                 // below is turned off for this variant, so row ranges in dsGROrder stay
                 // contiguous.
                 if (skipRow > 1) firstTable = false;
-                // Keyed by the question's first answer-sheet number; the shuffled order is later
-                // expanded back into rows through this count. Each orderCount value is added once,
-                // because orderCount only grows.
-                dsGROrder.Add(orderCount, skipRow);
+                // Keyed by the question's first answer-sheet number in the original order; the
+                // shuffled order is later expanded back into rows through this count. Each value is
+                // added once, because the parts' number ranges do not overlap.
+                dsGROrder.Add(originalOrder, skipRow);
+                originalOrder += skipRow;
                 for (int j1 = 0; j1 < skipRow; j1++)
                 {
                     if (isStop) break;
@@ -1932,10 +1935,10 @@ public class LegacyDoIt
             if (isStop) break;
             QuestionRange q = addedQs[i];
             List<QuestionRangeContent> queKeys = addedQs[i].subQuestions;
-            // Part header by order
-            if (!isTronAll && gINDEXES.Contains(count) && dicHeader.ContainsKey(gINDEXES.IndexOf(count)) && dicHeader[gINDEXES.IndexOf(count)] != null && dicHeader[gINDEXES.IndexOf(count)].Trim().Length > 0)
+            // Header of the part whose block starts at this question (blocks may have swapped)
+            if (!isTronAll && gINDEXES.Contains(count) && dicHeader.ContainsKey(preListOfKeys[gINDEXES.IndexOf(count)]) && dicHeader[preListOfKeys[gINDEXES.IndexOf(count)]] != null && dicHeader[preListOfKeys[gINDEXES.IndexOf(count)]].Trim().Length > 0)
             {
-                AppHelper.InsertRTFIntoDocument(bNoiDung, dicHeader[gINDEXES.IndexOf(count)], childNode, lineHeight);
+                AppHelper.InsertRTFIntoDocument(bNoiDung, dicHeader[preListOfKeys[gINDEXES.IndexOf(count)]], childNode, lineHeight);
                 if (restartIndex)
                 {
                     // With restart numbering, this makes count + tuCau - 1 equal 1 on the next
@@ -2456,9 +2459,8 @@ public class LegacyDoIt
                     }
                     if (row1["TRONCL" + j1].ToString().Length > 0)
                     {
-                        // This assumes the TRONCL letters are uppercase, 'A' based. A lowercase
-                        // bullet would give an index 32 too high.
-                        int vt = (int)(row1["TRONCL" + j1].ToString()[0] - 65);
+                        // TRONCL letters of a lowercase bullet count from 'a' as well.
+                        int vt = (int)(char.ToUpper(row1["TRONCL" + j1].ToString()[0]) - 65);
                         k3[j1 - 1] = k2[vt];
                     }
                 }
@@ -2486,9 +2488,10 @@ public class LegacyDoIt
                         tblTronDe.Columns.Add("TRONCL" + j1);
                     }
                     // This is a substring test: the original key letters, such as "B" or "AC", are
-                    // searched for the original letter placed in slot j1, and the slot letter is
-                    // recorded. An empty cell matches any key, because every string contains "".
-                    if (str[0].Contains(row1["TRONCL" + j1].ToString()))
+                    // searched, in either case, for the original letter placed in slot j1, and the
+                    // slot letter is recorded. An empty cell matches any key, because every string
+                    // contains "".
+                    if (str[0].ToUpper().Contains(row1["TRONCL" + j1].ToString().ToUpper()))
                     {
                         khoas.Add(((char)(j1 + 64)).ToString());
                     }
