@@ -344,7 +344,7 @@ public static class HtmlToWordHelper
             _lineStart = true;
         }
 
-        private void AddRun(Paragraph para, Format? fmt, OpenXmlElement content)
+        private void AddRun(Paragraph para, Format fmt, OpenXmlElement content)
         {
             var run = new Run();
             var rPr = RunProperties(fmt);
@@ -356,9 +356,8 @@ public static class HtmlToWordHelper
         }
 
         // Children in the schema order: rFonts, b, i, sz, szCs, u.
-        private RunProperties? RunProperties(Format? fmt)
+        private RunProperties? RunProperties(Format fmt)
         {
-            if (fmt == null) return null;
             var rPr = new RunProperties();
             if (_keepFonts && fmt.Font != null)
                 rPr.AppendChild(new RunFonts { Ascii = fmt.Font, HighAnsi = fmt.Font, ComplexScript = fmt.Font });
@@ -432,15 +431,11 @@ public static class HtmlToWordHelper
             // border="n" draws every cell; a CSS border on the table draws only its frame.
             if (gridBorders || HasBorder(css, "border"))
             {
-                var borders = new TableBorders(
-                    new TopBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" },
-                    new LeftBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" },
-                    new BottomBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" },
-                    new RightBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" });
+                var borders = new TableBorders(Line<TopBorder>(), Line<LeftBorder>(), Line<BottomBorder>(), Line<RightBorder>());
                 if (gridBorders)
                 {
-                    borders.AppendChild(new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" });
-                    borders.AppendChild(new InsideVerticalBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" });
+                    borders.AppendChild(Line<InsideHorizontalBorder>());
+                    borders.AppendChild(Line<InsideVerticalBorder>());
                 }
                 tblPr.AppendChild(borders);
             }
@@ -509,12 +504,16 @@ public static class HtmlToWordHelper
             bool bottom = Side(css, "border-bottom", all), right = Side(css, "border-right", all);
             if (!top && !left && !bottom && !right) return null;
             var borders = new TableCellBorders();
-            if (top) borders.AppendChild(new TopBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" });
-            if (left) borders.AppendChild(new LeftBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" });
-            if (bottom) borders.AppendChild(new BottomBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" });
-            if (right) borders.AppendChild(new RightBorder { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" });
+            if (top) borders.AppendChild(Line<TopBorder>());
+            if (left) borders.AppendChild(Line<LeftBorder>());
+            if (bottom) borders.AppendChild(Line<BottomBorder>());
+            if (right) borders.AppendChild(Line<RightBorder>());
             return borders;
         }
+
+        // The one border HTML gets here: a thin single black line.
+        private static T Line<T>() where T : BorderType, new() =>
+            new T { Val = BorderValues.Single, Size = 4, Space = 0, Color = "000000" };
 
         private static bool Side(Dictionary<string, string> css, string name, bool all)
         {
