@@ -43,8 +43,7 @@ public sealed class Body : CompositeNode
         var last = _sectionNodes == null ? null : ChildXml.LastOrDefault();
         if (last is WP.Paragraph p && p.ParagraphProperties?.SectionProperties != null) last.InsertBeforeSelf(x);
         else if (last != null) last.InsertAfterSelf(x);
-        else if (Xml.LastChild is WP.SectionProperties sect) sect.InsertBeforeSelf(x);
-        else Xml.AppendChild(x);
+        else AppendBlock(Xml, x);
         _sectionNodes?.Add(x);
         return newChild;
     }

@@ -240,6 +240,10 @@ public abstract class CompositeNode : Node, IEnumerable<Node>
         return e;
     }
 
+    /// <summary>Appends to the parent, ahead of a body's closing section properties, which must stay its last child.</summary>
+    internal static T AppendBlock<T>(OpenXmlElement parent, T x) where T : OpenXmlElement =>
+        parent.LastChild is WP.SectionProperties sect ? sect.InsertBeforeSelf(x) : parent.AppendChild(x);
+
     public IEnumerator<Node> GetEnumerator() => GetChildNodes(NodeType.Any, false).GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

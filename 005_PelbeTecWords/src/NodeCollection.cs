@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DocumentFormat.OpenXml;
-using WP = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace PelbeTec.Words;
 
@@ -33,8 +32,7 @@ public sealed class NodeCollection : IEnumerable<Node>
     public void Add(Node node)
     {
         var x = CompositeNode.Detach(node.Xml);
-        if (_parent?.LastChild is WP.SectionProperties sect) sect.InsertBeforeSelf(x);
-        else _parent?.AppendChild(x);
+        if (_parent != null) CompositeNode.AppendBlock(_parent, x);
         _items.Add(x);
     }
 

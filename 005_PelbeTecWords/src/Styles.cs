@@ -50,14 +50,7 @@ namespace PelbeTec.Words
             _cur = _body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().LastOrDefault();
         }
 
-        private DocumentFormat.OpenXml.Wordprocessing.Paragraph NewBodyPara() { return AppendBlock(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); }
-
-        // The body's closing section properties must stay its last child, so blocks go in ahead of them.
-        private T AppendBlock<T>(T el) where T : OpenXmlElement
-        {
-            if (_body.LastChild is SectionProperties sect) return sect.InsertBeforeSelf(el);
-            return _body.AppendChild(el);
-        }
+        private DocumentFormat.OpenXml.Wordprocessing.Paragraph NewBodyPara() { return CompositeNode.AppendBlock(_body, new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); }
 
         // Paragraphe cible : cellule courante (dernier paragraphe de la cellule) ou curseur.
         private DocumentFormat.OpenXml.Wordprocessing.Paragraph Target
@@ -213,7 +206,7 @@ namespace PelbeTec.Words
         public PelbeTec.Words.Tables.Table StartTable()
         {
             // Tables are always appended at the end of the body, whatever the cursor position.
-            _table = AppendBlock(new Table());
+            _table = CompositeNode.AppendBlock(_body, new Table());
             _row = null; _cell = null;
             return new PelbeTec.Words.Tables.Table(_table, _doc);
         }
