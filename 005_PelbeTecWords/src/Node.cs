@@ -174,7 +174,7 @@ public abstract class CompositeNode : Node, IEnumerable<Node>
 
     /// <summary>
     /// Shallow: direct children of the type; deep: every descendant node of the type, in
-    /// document order. Only a shallow collection can add or clear children.
+    /// document order. Only a shallow collection adds what it is given to this node.
     /// </summary>
     public NodeCollection GetChildNodes(NodeType type, bool isDeep)
     {

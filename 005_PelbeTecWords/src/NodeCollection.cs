@@ -5,7 +5,8 @@ namespace PelbeTec.Words;
 
 /// <summary>
 /// A snapshot of nodes taken when the collection is made. When it was made with a parent (a
-/// shallow GetChildNodes), Add, Insert and Clear change that parent as well as the list.
+/// shallow GetChildNodes), Add and Insert change that parent as well as the list; Clear takes the
+/// listed nodes out of the document either way.
 /// </summary>
 public sealed class NodeCollection : IEnumerable<Node>
 {
