@@ -16,10 +16,7 @@ namespace PelbeTec.Words.Tables;
     public CellFormat CellFormat => new((TableCell)Xml);
 
     /// <summary>The cell's first paragraph, or null when it holds none.</summary>
-    public Paragraph FirstParagraph
-    {
-        get { var p = Xml.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().FirstOrDefault(); return p == null ? null : new Paragraph(p, Document); }
-    }
+    public Paragraph FirstParagraph => Paragraphs.FirstOrDefault();
 
     /// <summary>The paragraphs directly in the cell, in order; nested tables are not entered.</summary>
     public IEnumerable<Paragraph> Paragraphs =>
