@@ -9,8 +9,8 @@ namespace PelbeTec.Words;
 
 /// <summary>
 /// A thin wrapper over one live OpenXml element. Wrappers are made fresh on every access and hold
-/// no state of their own, so two wrappers over the same element see the same content and are equal
-/// (Equals and ==), as callers comparing nodes expect.
+/// no state of their own (only a section's Body keeps its span of blocks); two wrappers over the
+/// same element are equal (Equals and ==), as callers comparing nodes expect.
 /// </summary>
 public abstract class Node
 {
