@@ -22,7 +22,7 @@ public sealed class Document : CompositeNode
     public Document(string fileName) : this(Load(File.ReadAllBytes(fileName), LoadFormat.Auto, null)) { }
 
     /// <summary>Reads a .docx package, RTF or HTML from the stream's current position.</summary>
-    public Document(Stream stream) : this(Load(ReadAll(stream), LoadFormat.Auto, null)) { }
+    public Document(Stream stream) : this(stream, null) { }
 
     /// <summary>As <see cref="Document(Stream)"/>, taking the format and text encoding from the options.</summary>
     public Document(Stream stream, LoadOptions loadOptions)
