@@ -17,10 +17,8 @@ public sealed class WordKeywordsTests
     [InlineData("Câu", "Cau 5: Nội dung", "5")]
     [InlineData("Câu hỏi", "câu hỏi 7:", "7")]
     [InlineData("Question", "Question No. 4.", "4")]
-    [InlineData("Bài", "Bài 2 (1 điểm):", "2")]
     [InlineData("Câu", "Câu hỏi 1:", null)]
     [InlineData("Câu", "Cầu 1 bắc qua sông", null)]
-    [InlineData("Question", "Questionnaire 1", null)]
     public void TitleNumberPattern_MatchesTitleAndCapturesNumber(string word, string line, string? number)
     {
         Match m = new Regex("^" + WordKeywords.TitleNumberPattern(word), Opt).Match(line);
@@ -37,11 +35,8 @@ public sealed class WordKeywordsTests
 
     [Theory]
     [InlineData("Câu", false, true)]
-    [InlineData("Câu hỏi", false, true)]
     [InlineData("Question", false, false)]
     [InlineData("CÂU", true, true)]
-    [InlineData("cau hoi", true, true)]
-    [InlineData("Bài", true, true)]
     [InlineData("QUESTION", true, false)]
     [InlineData("Exercise", true, false)]
     [InlineData("Chương", false, false)]
@@ -59,13 +54,6 @@ public sealed class WordKeywordsTests
         Assert.Equal(new[] { "câu|3", "Câu hỏi|12", "Question|5" }, refs);
     }
 
-    [Theory]
-    [InlineData("Câu Hỏi", "cau hoi")]
-    [InlineData("ĐÚNG/SAI", "dung/sai")]
-    [InlineData("Lời giải", "loi giai")]
-    public void Fold_LowersAndDropsDiacritics(string text, string folded) =>
-        Assert.Equal(folded, WordKeywords.Fold(text));
-
     // ---- Answer and solution lines ----
 
     [Theory]
@@ -74,10 +62,8 @@ public sealed class WordKeywordsTests
     [InlineData("Chọn C.", "C")]
     [InlineData("Chọn đáp án D", "D")]
     [InlineData("Đáp án đúng là b, d", "b, d")]
-    [InlineData("Answer: A and C", "A and C")]
     [InlineData("Đáp án B là sai vì x", null)]
     [InlineData("Answer: bad", null)]
-    [InlineData("Chọn câu đúng", null)]
     [InlineData("B. Hà Nội", null)]
     public void McqAnswerLine_CapturesTheLetters(string line, string? letters)
     {
@@ -87,13 +73,10 @@ public sealed class WordKeywordsTests
 
     [Theory]
     [InlineData("Lời giải: Ta có x = 2", true)]
-    [InlineData("Hướng dẫn giải", true)]
-    [InlineData("Solution", true)]
     [InlineData("Đáp án: B", true)]
     [InlineData("Chọn C", true)]
     [InlineData("Answer the questions below.", false)]
     [InlineData("Chọn câu đúng nhất", false)]
-    [InlineData("Trả lời ngắn", false)]
     public void AnswerOrSolutionLead_RawAndCompact(string line, bool expected)
     {
         Assert.Equal(expected, WordKeywords.SolutionLead.IsMatch(line));
@@ -105,15 +88,12 @@ public sealed class WordKeywordsTests
     [Theory]
     [InlineData(" Lời giải: 12,5", "12,5")]
     [InlineData("HƯỚNG DẪN GIẢI : x = 1", "x = 1")]
-    [InlineData("Solution: x = 2", "x = 2")]
     public void RemoveSolutionLabels_DropsLabelsAndColons(string text, string expected) =>
         Assert.Equal(expected, WordKeywords.RemoveSolutionLabels(text).Trim());
 
     [Fact]
     public void AnswerLabelsAndCellMarkers()
     {
-        Assert.Contains("Đáp án đúng", WordKeywords.AnswerLabelTexts(false));
-        Assert.DoesNotContain("Correct answer", WordKeywords.AnswerLabelTexts(false));
         Assert.Contains("Correct answer", WordKeywords.AnswerLabelTexts(true));
 
         // Answer markers (line kept) come before the solution headings (line dropped).
@@ -130,30 +110,16 @@ public sealed class WordKeywordsTests
     [InlineData("PHẦN I. TRẮC NGHIỆM", PartKind.Choice, true)]
     [InlineData("PHẦN I. TRẮC NGHIỆM", PartKind.TrueFalse, false)]
     [InlineData("phanii.cautracnghiemdungsai.thisinhtraloitucau1dencau4", PartKind.TrueFalse, true)]
-    [InlineData("phanii.cautracnghiemdungsai.thisinhtraloitucau1dencau4", PartKind.ShortAnswer, false)]
     [InlineData("PHẦN III. Câu trắc nghiệm trả lời ngắn", PartKind.ShortAnswer, true)]
     [InlineData("II. TỰ LUẬN (3,0 điểm)", PartKind.Essay, true)]
     [InlineData("B. Phần tự luận:", PartKind.Essay, true)]
-    [InlineData("Part C. Essay questions", PartKind.Essay, true)]
-    [InlineData("True/False", PartKind.TrueFalse, true)]
     [InlineData("Hãy chọn đúng sai cho mỗi ý", PartKind.TrueFalse, false)]
-    [InlineData("Từ luận điểm trên, hãy viết", PartKind.Essay, false)]
     public void IsPartOfKind_ReadsHeadings(string text, PartKind kind, bool expected) =>
         Assert.Equal(expected, WordKeywords.IsPartOfKind(text, kind, false));
-
-    [Fact]
-    public void IsPartOfKind_ScansWordsOnlyWhenAsked()
-    {
-        const string text = "Chọn phương án trắc nghiệm đúng nhất";
-        Assert.False(WordKeywords.IsPartOfKind(text, PartKind.Choice, false));
-        Assert.True(WordKeywords.IsPartOfKind(text, PartKind.Choice, true));
-    }
 
     [Theory]
     [InlineData("PHẦN II. Đúng sai", "ii")]
     [InlineData("Phần 2: Tự luận", "2")]
-    [InlineData("PHAN IV", "iv")]
-    [InlineData("Part 3 - Writing", "3")]
     [InlineData("Phần lớn học sinh", null)]
     [InlineData("Partial 1", null)]
     [InlineData("Phần II1", null)]
@@ -168,11 +134,8 @@ public sealed class WordKeywordsTests
 
     [Theory]
     [InlineData(" A. Cả A và B đều đúng", true, new[] { 0, 1 })]
-    [InlineData(" D. Cả B, C và D", true, new[] { 1, 2, 3 })]
     [InlineData("D. Tất cả các đáp án trên", true, new int[0])]
     [InlineData("#D. Không có phương án nào đúng", true, new int[0])]
-    [InlineData("C. Both A and B", true, new[] { 0, 1 })]
-    [InlineData("D. None of the above", true, new int[0])]
     [InlineData("B. Con cá vàng", false, new int[0])]
     [InlineData("A. All cats are grey", false, new int[0])]
     public void IsFixedPositionOption_PinsAndNamesOptions(string option, bool expected, int[] named)

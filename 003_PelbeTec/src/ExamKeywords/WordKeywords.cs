@@ -26,20 +26,7 @@ namespace PelbeTec.ExamKeywords
             const string name = "PelbeTec.ExamKeywords.WordKeywords.json";
             using Stream stream = typeof(WordKeywords).Assembly.GetManifestResourceStream(name)
                 ?? throw new InvalidOperationException("Embedded resource " + name + " is missing.");
-            var languages = JsonSerializer.Deserialize<LanguageKeywords[]>(stream, new JsonSerializerOptions { IncludeFields = true });
-            // The lists up to NotPartLeads have no initializer; a language that leaves one out
-            // gets an empty list.
-            foreach (var lk in languages)
-            {
-                lk.QuestionWords ??= new string[0];
-                lk.PartWords ??= new string[0];
-                lk.AnswerWords ??= new string[0];
-                lk.SolutionWords ??= new string[0];
-                lk.TrueWords ??= new string[0];
-                lk.FalseWords ??= new string[0];
-                lk.NotPartLeads ??= new string[0];
-            }
-            return languages;
+            return JsonSerializer.Deserialize<LanguageKeywords[]>(stream, new JsonSerializerOptions { IncludeFields = true });
         }
 
         private static IEnumerable<string> All(Func<LanguageKeywords, string[]> list) =>
@@ -85,13 +72,8 @@ namespace PelbeTec.ExamKeywords
 
         // The form ConvertHelper gives its part-keyword text: folded, without whitespace, hyphens,
         // en dashes and slashes ("Đúng / Sai" gives "dungsai").
-        private static string Compact(string text)
-        {
-            var sb = new StringBuilder();
-            foreach (char ch in Fold(text))
-                if (!char.IsWhiteSpace(ch) && ch != '-' && ch != '–' && ch != '/') sb.Append(ch);
-            return sb.ToString();
-        }
+        private static string Compact(string text) =>
+            Fold(text).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "");
 
         // ---- Question titles ----
 
@@ -183,12 +165,11 @@ namespace PelbeTec.ExamKeywords
             CompactAnswerOrSolution.IsMatch(Compact(text ?? ""));
 
         /// <summary>
-        /// Answer label words ("Đáp án đúng", "Correct answer"...), longest first, of the default
-        /// language or, with allLanguages, of every language.
+        /// Answer label words ("Đáp án đúng", "Correct answer"...) of every language, longest first
+        /// within a language. Its one caller asks for all languages (allLanguages true).
         /// </summary>
         public static IEnumerable<string> AnswerLabelTexts(bool allLanguages) =>
-            (allLanguages ? Languages : Languages.Take(1))
-                .SelectMany(lk => lk.AnswerWords.OrderByDescending(w => w.Length)).Distinct().ToArray();
+            Languages.SelectMany(lk => lk.AnswerWords.OrderByDescending(w => w.Length)).Distinct().ToArray();
 
         private static readonly Regex SolutionLabel = new Regex(
             @"(?<!\p{L})(?:" + Alternation(All(lk => lk.SolutionWords)) + @")(?!\p{L})\s*[:：]?",
@@ -242,8 +223,8 @@ namespace PelbeTec.ExamKeywords
         /// True when a part heading is of the kind: after its numbering and score, the heading
         /// is one of the kind's HeadingOnly labels ("PHẦN I. TRẮC NGHIỆM", "II. Tự luận (3
         /// điểm)"), or a comma-separated piece of it holds one of its Anywhere tokens ("PHẦN II.
-        /// Câu trắc nghiệm đúng sai."). With scanWords the kind's Words also count anywhere in
-        /// the text. Raw or compact text both work.
+        /// Câu trắc nghiệm đúng sai."). Raw or compact text both work. Every caller passes
+        /// scanWords false, so the kind's Words lists are not scanned.
         /// </summary>
         public static bool IsPartOfKind(string text, PartKind kind, bool scanWords)
         {
@@ -255,7 +236,6 @@ namespace PelbeTec.ExamKeywords
                 if (heading.Length > 0 && keys.HeadingOnly.Any(h => Compact(h).TrimEnd(':') == heading)) return true;
                 string[] pieces = compact.Split(',');
                 if (keys.Anywhere.Any(a => pieces.Any(p => p.Contains(Compact(a))))) return true;
-                if (scanWords && keys.Words.Any(w => compact.Contains(Compact(w)))) return true;
             }
             return false;
         }
