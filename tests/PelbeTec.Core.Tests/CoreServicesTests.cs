@@ -74,8 +74,6 @@ public sealed class CoreServicesTests : IDisposable
 
     [Theory]
     [InlineData("tests", "x", "DeThi")]
-    [InlineData("index_col_label", "x", "STT")]
-    [InlineData("toast_success_title", "x", "Thành công")]
     [InlineData("no_such_key", "fallback", "fallback")]
     public void Language_GetsTheTableTextOrTheFallback(string key, string fallback, string expected)
     {

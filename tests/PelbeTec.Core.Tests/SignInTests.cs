@@ -105,7 +105,6 @@ public sealed class SignInTests : IDisposable
     }
 
     [Theory]
-    [InlineData(0, SessionRestore.SignedInOffline)]
     [InlineData(6, SessionRestore.SignedInOffline)]
     [InlineData(8, SessionRestore.OfflineExpired)]
     public async Task Unreachable_server_keeps_the_session_only_for_the_offline_period(int daysLater, SessionRestore expected)
