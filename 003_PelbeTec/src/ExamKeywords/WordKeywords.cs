@@ -70,7 +70,7 @@ namespace PelbeTec.ExamKeywords
         /// <summary>Lower-cased text without diacritics ("Câu Hỏi" gives "cau hoi", "Đúng" gives "dung").</summary>
         public static string Fold(string text) => LegacyShims.ConvertAsc(text).ToLowerInvariant();
 
-        // The form ConvertHelper gives its part-keyword text: folded, without whitespace, hyphens,
+        // The form ConvertHelper gives its part-keyword text: folded, without spaces, hyphens,
         // en dashes and slashes ("Đúng / Sai" gives "dungsai").
         private static string Compact(string text) =>
             Fold(text).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "");
