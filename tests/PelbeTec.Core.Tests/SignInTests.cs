@@ -58,7 +58,7 @@ public sealed class SignInTests : IDisposable
 
         var store = Store();
         Assert.Equal(SessionRestore.SignedIn, await store.RestoreAsync(client));
-        Assert.Equal("gv@example.test", store.Account?.Email);
+        Assert.Equal("gv@example.test", store.Load()?.Account?.Email);
     }
 
     [Theory]

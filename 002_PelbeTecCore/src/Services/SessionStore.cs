@@ -22,9 +22,6 @@ public sealed class SessionStore
 
     public string FilePath { get; }
 
-    /// <summary>The account of the session restored or saved last.</summary>
-    public DesktopAccountInfo? Account { get; private set; }
-
     public SessionStore(string folder, ISecretProtector protector, TimeProvider? time = null)
     {
         FilePath = Path.Combine(folder, FileName);
@@ -58,14 +55,9 @@ public sealed class SessionStore
         var json = JsonSerializer.SerializeToUtf8Bytes(new SavedSession(token, account, _time.GetUtcNow()));
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         File.WriteAllBytes(FilePath, _protector.Protect(json));
-        Account = account;
     }
 
-    public void Clear()
-    {
-        File.Delete(FilePath);
-        Account = null;
-    }
+    public void Clear() => File.Delete(FilePath);
 
     /// <summary>
     /// The start-up check of the saved session: NeedSignIn with nothing saved; SignedIn when the
@@ -90,7 +82,6 @@ public sealed class SessionStore
             default:
                 if (_time.GetUtcNow() - saved.VerifiedAt > OfflinePeriod)
                     return SessionRestore.OfflineExpired;
-                Account = saved.Account;
                 return SessionRestore.SignedInOffline;
         }
     }
