@@ -21,7 +21,7 @@ public sealed class LanguageData
     /// The current language. The engine reads it without a null check, so the first read loads
     /// the default language; setting it switches the language for the engine and the app.
     /// </summary>
-    public static LanguageData? Instance
+    public static LanguageData Instance
     {
         get => _instance ??= Load(DefaultLanguage);
         set

@@ -22,9 +22,9 @@ public sealed class Localizer : INotifyPropertyChanged
     /// Null for a key the table lacks, so a binding shows its TargetNullValue (the markup's
     /// Default).
     /// </summary>
-    public string? this[string key] => LanguageData.Instance?.Get(key, null);
+    public string? this[string key] => LanguageData.Instance.Get(key, null);
 
     /// <summary>The text of a key, or the fallback (the key itself when none is given).</summary>
     public string T(string key, string? fallback = null) =>
-        LanguageData.Instance?.Get(key, fallback ?? key) ?? fallback ?? key;
+        LanguageData.Instance.Get(key, fallback ?? key);
 }
