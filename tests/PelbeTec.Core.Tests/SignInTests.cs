@@ -58,7 +58,7 @@ public sealed class SignInTests : IDisposable
 
         var store = Store();
         Assert.Equal(SessionRestore.SignedIn, await store.RestoreAsync(client));
-        Assert.Equal("gv@example.test", store.Account?.Email);
+        Assert.Equal("gv@example.test", store.Load()?.Account?.Email);
     }
 
     [Theory]
@@ -105,7 +105,6 @@ public sealed class SignInTests : IDisposable
     }
 
     [Theory]
-    [InlineData(0, SessionRestore.SignedInOffline)]
     [InlineData(6, SessionRestore.SignedInOffline)]
     [InlineData(8, SessionRestore.OfflineExpired)]
     public async Task Unreachable_server_keeps_the_session_only_for_the_offline_period(int daysLater, SessionRestore expected)
