@@ -47,9 +47,6 @@ public class SignInViewModel : ViewModelBase
     /// <summary>The outcome of the last attempt; Cancelled until one ends. Closing the window by its frame leaves it as it is.</summary>
     public SignInResult Result { get; private set; } = SignInResult.Cancelled;
 
-    /// <summary>The signed-in account after an approval.</summary>
-    public DesktopAccountInfo? Account { get; private set; }
-
     public string WarningMessage { get; }
     public bool HasWarning => WarningMessage.Length > 0;
 
@@ -105,7 +102,6 @@ public class SignInViewModel : ViewModelBase
             {
                 case { Status: DevicePollStatus.Approved, Token: { } token }:
                     _store.Save(token, answer.Account);
-                    Account = answer.Account;
                     Result = SignInResult.Approved;
                     StopWaiting();
                     window?.Close(Result);

@@ -73,7 +73,6 @@ public class TestBankViewModel : ViewModelBase
 
     public string BankFolder { get; }
     public string BankFilePath => BankStore.FilePath(BankFolder);
-    public TestBank Bank => _bank;
 
     public ObservableCollection<TestPart> Parts { get; } = [];
     /// <summary>The grid's selected rows (the view mirrors them here; drags carry them).</summary>
@@ -161,7 +160,6 @@ public class TestBankViewModel : ViewModelBase
         foreach (var skill in _bank.Skills)
             Skills.Add(skill);
         RebuildGroups();
-        OnPropertyChanged(nameof(Bank));
         SkillsChanged?.Invoke(this, EventArgs.Empty);
 
         if (!File.Exists(BankFilePath) && File.Exists(LegacyFilePath))
@@ -436,9 +434,9 @@ public class TestBankViewModel : ViewModelBase
     /// <summary>
     /// Each .docx becomes a part (TenTep = its file name, Ten = the name without extension),
     /// copied into the bank folder first when it lies elsewhere, and counted. Other files are
-    /// refused. Returns the new parts.
+    /// refused.
     /// </summary>
-    public async Task<List<TestPart>> AddFilesAsync(IEnumerable<string> paths)
+    private async Task AddFilesAsync(IEnumerable<string> paths)
     {
         var added = new List<TestPart>();
         var refused = new List<string>();
@@ -460,13 +458,12 @@ public class TestBankViewModel : ViewModelBase
         }
         if (refused.Count > 0)
             ToastService.ShowWarning(string.Format(T("bank_files_refused", "Chỉ nhận tệp .docx: {0}"), string.Join(", ", refused)));
-        if (added.Count == 0) return added;
+        if (added.Count == 0) return;
 
         SelectedPart = added[^1];
         await RecountAsync(added, report: false);
         RefreshWarnings();
         ToastService.ShowSuccess(string.Format(T("bank_files_added", "Đã thêm {0} phần."), added.Count));
-        return added;
     }
 
     /// <summary>
