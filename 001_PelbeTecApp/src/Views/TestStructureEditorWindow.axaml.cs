@@ -147,7 +147,7 @@ namespace PelbeTec.App.Views
             MinWidth = 1000;
             MinHeight = 600;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            Localize(this, TitleProperty, "editor_title", services);
+            WindowXamlBuilders.SetLocalized(this, TitleProperty, "editor_title", services);
 
             var root = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
             Content = root;
@@ -159,7 +159,7 @@ namespace PelbeTec.App.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             hint.Classes.Add("muted");
-            Localize(hint, TextBlock.TextProperty, "editor_no_structure", services);
+            WindowXamlBuilders.SetLocalized(hint, TextBlock.TextProperty, "editor_no_structure", services);
             hint.Bind(Visual.IsVisibleProperty, new Binding("!HasStructure"));
             Grid.SetRow(hint, 1);
             root.Children.Add(hint);
@@ -187,14 +187,14 @@ namespace PelbeTec.App.Views
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 Padding = new Thickness(12, 8)
             };
-            BindResourceValue(bar, Border.BackgroundProperty, "Brush.Surface2");
-            BindResourceValue(bar, Border.BorderBrushProperty, "Brush.Border");
+            WindowXamlBuilders.BindResource(bar, Border.BackgroundProperty, "Brush.Surface2");
+            WindowXamlBuilders.BindResource(bar, Border.BorderBrushProperty, "Brush.Border");
 
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,260,Auto,*,Auto"), ColumnSpacing = 8 };
             bar.Child = grid;
 
             var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeight.SemiBold };
-            Localize(label, TextBlock.TextProperty, "editor_label_structure", services);
+            WindowXamlBuilders.SetLocalized(label, TextBlock.TextProperty, "editor_label_structure", services);
             grid.Children.Add(label);
 
             var picker = new ComboBox
@@ -396,7 +396,7 @@ namespace PelbeTec.App.Views
             grid.Columns.Add(Column("editor_col_level", new DataGridLength(96), services,
                 new FuncDataTemplate<AllocationRow>((_, _) => BuildLevelPicker())));
             var count = new DataGridTextColumn { Binding = new Binding(nameof(AllocationRow.Count)), Width = new DataGridLength(84) };
-            Localize(count, DataGridColumn.HeaderProperty, "editor_col_count", services);
+            WindowXamlBuilders.SetLocalized(count, DataGridColumn.HeaderProperty, "editor_col_count", services);
             grid.Columns.Add(count);
             var problem = Column("editor_col_problem", new DataGridLength(1, DataGridLengthUnitType.Star), services,
                 new FuncDataTemplate<AllocationRow>((_, _) =>
@@ -462,8 +462,8 @@ namespace PelbeTec.App.Views
                 MaxHeight = 170
             };
             Grid.SetRow(bar, 2);
-            BindResourceValue(bar, Border.BackgroundProperty, "Brush.Surface2");
-            BindResourceValue(bar, Border.BorderBrushProperty, "Brush.Border");
+            WindowXamlBuilders.BindResource(bar, Border.BackgroundProperty, "Brush.Surface2");
+            WindowXamlBuilders.BindResource(bar, Border.BorderBrushProperty, "Brush.Border");
 
             var stack = new StackPanel { Spacing = 4 };
             bar.Child = new ScrollViewer { Content = stack };
@@ -475,7 +475,7 @@ namespace PelbeTec.App.Views
             var error = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeight.SemiBold };
             error.Bind(TextBlock.TextProperty, new Binding("GenerateError"));
             error.Bind(Visual.IsVisibleProperty, new Binding("HasGenerateError"));
-            BindResourceValue(error, TextBlock.ForegroundProperty, DangerBrushKey);
+            WindowXamlBuilders.BindResource(error, TextBlock.ForegroundProperty, DangerBrushKey);
             stack.Children.Add(error);
 
             var files = new ItemsControl
@@ -521,7 +521,7 @@ namespace PelbeTec.App.Views
         private static TextBlock Label(string key, IServiceProvider services)
         {
             var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
-            Localize(label, TextBlock.TextProperty, key, services);
+            WindowXamlBuilders.SetLocalized(label, TextBlock.TextProperty, key, services);
             return label;
         }
 
@@ -554,7 +554,7 @@ namespace PelbeTec.App.Views
             {
                 var entry = new ComboBoxItem { Content = item };
                 if (services != null)
-                    Localize(entry, ContentControl.ContentProperty, item, services);
+                    WindowXamlBuilders.SetLocalized(entry, ContentControl.ContentProperty, item, services);
                 box.Items.Add(entry);
             }
             box.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding(path) { Mode = BindingMode.TwoWay });
@@ -564,7 +564,7 @@ namespace PelbeTec.App.Views
         private static CheckBox Check(string key, string path, IServiceProvider services)
         {
             var box = new CheckBox();
-            Localize(box, ContentControl.ContentProperty, key, services);
+            WindowXamlBuilders.SetLocalized(box, ContentControl.ContentProperty, key, services);
             box.Bind(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
             return box;
         }
@@ -572,32 +572,19 @@ namespace PelbeTec.App.Views
         private static DataGridTemplateColumn Column(string headerKey, DataGridLength width, IServiceProvider services, IDataTemplate cell)
         {
             var column = new DataGridTemplateColumn { Width = width, CellTemplate = cell };
-            Localize(column, DataGridColumn.HeaderProperty, headerKey, services);
+            WindowXamlBuilders.SetLocalized(column, DataGridColumn.HeaderProperty, headerKey, services);
             return column;
         }
 
         private Button CommandButton(string contentKey, string commandPath, bool passWindow, IServiceProvider services)
         {
             var button = new Button();
-            Localize(button, ContentControl.ContentProperty, contentKey, services);
+            WindowXamlBuilders.SetLocalized(button, ContentControl.ContentProperty, contentKey, services);
             button.Bind(Button.CommandProperty, new Binding(commandPath));
             // Commands that open a picker or a dialog get the window as their owner.
             if (passWindow)
                 button.CommandParameter = this;
             return button;
-        }
-
-        private static void BindResourceValue(Control control, AvaloniaProperty property, string key) =>
-            control.Bind(property, control.GetResourceObservable(key));
-
-        private static void Localize(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider services)
-        {
-            // The extension gives a binding, so the text follows the language.
-            var value = new TExtension(key).ProvideValue(services);
-            if (value is BindingBase binding)
-                target.Bind(property, binding);
-            else
-                target.SetValue(property, value);
         }
 
         private const string DangerBrushKey = "Brush.Danger";
@@ -898,14 +885,14 @@ namespace PelbeTec.App.Views
                 return card;
             }
 
-            private static void BindResource(Control control, AvaloniaProperty property, string key)
+            public static void BindResource(Control control, AvaloniaProperty property, string key)
             {
                 // Binding to the resource observable rather than reading the resource once keeps the
                 // brush updated when the theme or resource lookup changes.
                 control.Bind(property, control.GetResourceObservable(key));
             }
 
-            private static void SetLocalized(Control control, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
+            public static void SetLocalized(AvaloniaObject control, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
             {
                 // The localization extension may return a binding, which keeps the text live when the
                 // language changes, or a fixed value; both cases are applied.
