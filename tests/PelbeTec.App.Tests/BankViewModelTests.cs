@@ -180,6 +180,7 @@ public sealed class BankViewModelTests : IDisposable
 
         var vm = new TestBankViewModel(_folder);
 
+        Assert.True(vm.IsEmpty);
         Assert.True(vm.HasWarnings);
         Assert.Contains("NHCH.xml", Assert.Single(vm.Warnings).Header);
     }

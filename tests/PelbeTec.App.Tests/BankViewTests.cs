@@ -32,29 +32,6 @@ public sealed class BankViewTests : IDisposable
     }
 
     [Fact]
-    public void ViewModel_loads_the_bank_folder_into_parts_groups_and_skills()
-    {
-        var vm = new TestBankViewModel(WriteBank());
-
-        Assert.False(vm.IsEmpty);
-        Assert.Equal(["P1", "P2", "P3"], vm.Parts.Select(p => p.Ma));
-        Assert.Equal(["NB", "TH", "VD"], vm.Skills.Select(s => s.Ma));
-        // Roots in TT order; G3 sits under its parent G2.
-        Assert.Equal(["Đại số", "Hình học"], vm.Groups.Select(g => g.Name));
-        Assert.Equal("G3", Assert.Single(vm.Groups[1].Children).Ma);
-    }
-
-    [Fact]
-    public void ViewModel_of_a_folder_without_a_bank_is_empty()
-    {
-        var vm = new TestBankViewModel(_folder);
-
-        Assert.True(vm.IsEmpty);
-        Assert.Empty(vm.Groups);
-        Assert.Empty(vm.Skills);
-    }
-
-    [Fact]
     public async Task Main_window_builds_the_bank_view_with_its_grid_and_tree()
     {
         var folder = WriteBank();
@@ -63,6 +40,12 @@ public sealed class BankViewTests : IDisposable
             var window = HeadlessApp.MainWindowFor(folder);
             window.Show();
             var view = Assert.IsType<TestBankView>(window.Content);
+            var vm = Assert.IsType<TestBankViewModel>(view.DataContext);
+            Assert.Equal(["P1", "P2", "P3"], vm.Parts.Select(p => p.Ma));
+            Assert.Equal(["NB", "TH", "VD"], vm.Skills.Select(s => s.Ma));
+            // Roots in TT order; G3 sits under its parent G2.
+            Assert.Equal(["Đại số", "Hình học"], vm.Groups.Select(g => g.Name));
+            Assert.Equal("G3", Assert.Single(vm.Groups[1].Children).Ma);
 
             var grid = view.FindControl<DataGrid>("PartsGrid");
             var tree = view.FindControl<TreeView>("GroupTreeView");
