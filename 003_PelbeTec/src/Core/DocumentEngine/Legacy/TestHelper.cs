@@ -2765,6 +2765,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 {
                     if (lineHeight >= 0 && node is Paragraph p)
                     {
+                        p.ParagraphFormat.LineSpacingRule = LineSpacingRule.Exactly;
                         p.ParagraphFormat.LineSpacing = 12 + 6 * lineHeight;
                     }
                     if (beforeThisNode != null)
