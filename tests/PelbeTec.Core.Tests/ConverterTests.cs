@@ -113,22 +113,26 @@ public sealed class ConverterTests : IDisposable
         else Assert.Contains(warning, Assert.Single(result.Warnings));
     }
 
-    [Fact]
-    public void Convert_TrueFalsePart_GivesPartRowAndTrueFalseKey()
+    [Theory]
+    [InlineData("<g2> PHẦN II. Đúng sai", "<g4> PHẦN III. Tự luận")]
+    [InlineData("PHẦN II. ĐÚNG SAI", "PHẦN III. TỰ LUẬN")]   // plain headings, typed by their words
+    public void Convert_TrueFalseAndEssayParts_GivePartRowsTypesAndTrueFalseKey(string trueFalse, string essay)
     {
         string raw = Docx("raw", [
-            [R("<g2> PHẦN II. Đúng sai")],
+            [R(trueFalse)],
             [R("Câu 1: Xét tính đúng sai:")],
-            [R("a) 2 là số chẵn", "u")], [R("b) 3 là số chẵn")], [R("c) 5 là số lẻ", "u")], [R("d) 1 là số nguyên tố")]]);
+            [R("a) 2 là số chẵn", "u")], [R("b) 3 là số chẵn")], [R("c) 5 là số lẻ", "u")], [R("d) 1 là số nguyên tố")],
+            [R(essay)],
+            [R("Câu 2: Chứng minh 2 + 2 = 4.")]]);
         string output = Path.Combine(_dir, "out.docx");
 
         var result = QuestionConverter.Convert(raw, output);
 
         Assert.True(result.Success, result.Error);
-        Assert.Equal((2, 0), (result.QuestionCount, result.MultipleChoiceQuestionCount));   // the part row counts as a row
+        Assert.Equal((4, 0), (result.QuestionCount, result.MultipleChoiceQuestionCount));   // the part rows count as rows
         Assert.Empty(result.Warnings);
         var rows = TableRows(output);
-        Assert.Equal(("GR", "ĐSĐS", "ĐS"), (rows[1][4], rows[2][3], rows[2][4]));
+        Assert.Equal(("GR", "ĐSĐS", "ĐS", "GR", "TL"), (rows[1][4], rows[2][3], rows[2][4], rows[3][4], rows[4][4]));
     }
 
     [Fact]

@@ -224,11 +224,12 @@ namespace PelbeTec.ExamKeywords
         /// is one of the kind's HeadingOnly labels ("PHẦN I. TRẮC NGHIỆM", "II. Tự luận (3
         /// điểm)"), or a comma-separated piece of it holds one of its Anywhere tokens ("PHẦN II.
         /// Câu trắc nghiệm đúng sai."). Raw or compact text both work. Every caller passes
-        /// scanWords false, so the kind's Words lists are not scanned.
+        /// scanWords false, so the kind's Words lists are not scanned. A paragraph mark or other
+        /// white space at either end is ignored.
         /// </summary>
         public static bool IsPartOfKind(string text, PartKind kind, bool scanWords)
         {
-            string compact = Compact(text ?? "");
+            string compact = Compact(text ?? "").Trim();
             string heading = PartTrail.Replace(PartLead.Replace(compact, "", 1), "");
             foreach (var lk in Languages)
             {
