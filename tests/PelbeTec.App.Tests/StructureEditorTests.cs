@@ -7,6 +7,7 @@ using PelbeTec.App.ViewModels;
 using PelbeTec.App.Views;
 using PelbeTec.Core.DocumentEngine;
 using PelbeTec.Core.Models;
+using PelbeTec.Core.Persistence;
 using Xunit;
 
 namespace PelbeTec.App.Tests;
@@ -102,14 +103,14 @@ public sealed class StructureEditorTests : IDisposable
     [Fact]
     public async Task Generate_makes_the_variant_tests_or_reports_the_missing_questions()
     {
-        var bank = SampleBank.Write(_folder, questions: 5);
+        var bank = await SampleBank.Write(_folder, questions: 5);
         var vm = new TestStructureEditorViewModel(bank, _folder);
         vm.NewStructureCommand.Execute(null);
         vm.SelectedStructure!.SoDeHoanVi = 2;
         vm.SelectedStructure.MaDe = "3";
         vm.AddSectionCommand.Execute(null);
         vm.AddAllocationCommand.Execute(null);
-        vm.SelectedAllocation!.PartMa = "P1";
+        vm.SelectedAllocation!.PartMa = bank.Parts[0].Ma;
         vm.SelectedAllocation.Count = 4;
         SampleBank.WriteTemplates(_folder, vm.SelectedStructure.Ma);
         var output = Path.Combine(_folder, "out");
@@ -148,10 +149,10 @@ public sealed class StructureEditorTests : IDisposable
     }
 }
 
-/// <summary>A bank folder with one converted part P1 and a structure's two templates.</summary>
+/// <summary>A bank folder with one converted part, added as "Có" after the conversion adds it, and a structure's two templates.</summary>
 internal static class SampleBank
 {
-    public static TestBank Write(string folder, int questions)
+    public static async Task<TestBank> Write(string folder, int questions)
     {
         var raw = Path.Combine(folder, "raw.docx");
         var paragraphs = new List<Paragraph>();
@@ -164,14 +165,12 @@ internal static class SampleBank
                     : P($"{option}. Phương án {option}{i}"));
         }
         WriteDocx(raw, paragraphs);
-        var part = Path.Combine(folder, "P1.docx");
-        var converted = QuestionConverter.Convert(raw, part);
+        var converted = QuestionConverter.Convert(raw, Path.Combine(folder, "P1.docx"));
         Assert.True(converted.Success, converted.Error);
-        var count = QuestionCounter.Count(part, 1);
-        return new TestBank
-        {
-            Parts = [new() { Ma = "P1", Ten = "Chương 1", TenTep = "P1.docx", LoaiCH = 1, SoCau = count.Total, SkillCounts = count.BySkill }],
-        };
+        var bank = new TestBankViewModel(folder);
+        await bank.AddConvertedAsync(converted);
+        bank.Save();
+        return BankStore.Load(folder);
     }
 
     public static void WriteTemplates(string folder, string structure)

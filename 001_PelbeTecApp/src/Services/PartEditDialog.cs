@@ -35,10 +35,12 @@ public static class PartEditDialog
             ColumnSpacing = 8,
             Children = { file, browse },
         };
-        // LoaiCH 0: every row of the file's table is a question; 1: grouped questions.
+        // LoaiCH as the engine reads it: 0 questions without options, keyed by their solution
+        // tables; 1 questions with options, shuffled into variants.
         var type = new ComboBox
         {
-            ItemsSource = new[] { loc.T("part_type_single", "Câu hỏi đơn"), loc.T("part_type_group", "Câu hỏi nhóm") },
+            ItemsSource = new[] { loc.T("part_type_single", "Câu hỏi không phương án (đáp án theo bảng lời giải)"),
+                loc.T("part_type_group", "Câu hỏi có phương án (trộn thành các đề hoán vị)") },
             SelectedIndex = initial.LoaiCH == 1 ? 1 : 0,
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };

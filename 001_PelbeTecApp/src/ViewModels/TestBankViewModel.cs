@@ -434,9 +434,9 @@ public class TestBankViewModel : ViewModelBase
     /// <summary>
     /// Each .docx becomes a part (TenTep = its file name, Ten = the name without extension),
     /// copied into the bank folder first when it lies elsewhere, and counted. Other files are
-    /// refused.
+    /// refused. The parts get the question type loaiCH.
     /// </summary>
-    private async Task AddFilesAsync(IEnumerable<string> paths)
+    private async Task AddFilesAsync(IEnumerable<string> paths, int loaiCH = 0)
     {
         var added = new List<TestPart>();
         var refused = new List<string>();
@@ -452,6 +452,7 @@ public class TestBankViewModel : ViewModelBase
                 Ma = NewCode(Parts.Select(p => p.Ma)),
                 Ten = Path.GetFileNameWithoutExtension(path),
                 TenTep = IntoBankFolder(path),
+                LoaiCH = loaiCH,
             };
             Parts.Add(part);
             added.Add(part);
@@ -665,8 +666,15 @@ public class TestBankViewModel : ViewModelBase
             report += "\n\n" + T("convert_warnings", "Lưu ý:") + "\n• " + string.Join("\n• ", result.Warnings);
         report += "\n\n" + T("convert_add_ask", "Thêm tệp kết quả vào ngân hàng?");
         if (await ConfirmDialog.ShowAsync(owner, T("convert_title", "Chuyển đổi tệp"), report))
-            await AddFilesAsync([result.OutputPath]);
+            await AddConvertedAsync(result);
     }
+
+    /// <summary>
+    /// Adds a converted file as a part: of type 1 (questions with options, which the engine
+    /// shuffles into variants) when the conversion found multiple-choice questions, else of type 0.
+    /// </summary>
+    public Task AddConvertedAsync(QuestionConverter.Result result) =>
+        AddFilesAsync([result.OutputPath], result.MultipleChoiceQuestionCount > 0 ? 1 : 0);
 
     // ---- Skills ----
 
