@@ -18,14 +18,15 @@ public sealed class StructureEditorTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    // P1 holds six questions of level "1", P2 two of "nb" and three of "th"; S1 has two sections
+    // P1 holds six questions of level "1", P2 two of "NB" (a migrated bank's case) and three of
+    // "th" (a recount's); S1 has two sections
     // around a section of S2.
     private static TestBank Bank() => new()
     {
         Parts =
         [
             new() { Ma = "P1", Ten = "Chương 1", TenTep = "P1.docx", LoaiCH = 1, SoCau = 6, SkillCounts = { ["1"] = 6 } },
-            new() { Ma = "P2", Ten = "Chương 2", TenTep = "P2.docx", LoaiCH = 1, SoCau = 5, SkillCounts = { ["nb"] = 2, ["th"] = 3 } },
+            new() { Ma = "P2", Ten = "Chương 2", TenTep = "P2.docx", LoaiCH = 1, SoCau = 5, SkillCounts = { ["NB"] = 2, ["th"] = 3 } },
         ],
         Structures = [new() { Ma = "S1", Ten = "Kiểm tra 15 phút" }, new() { Ma = "S2", Ten = "Khác" }],
         Details =
@@ -53,13 +54,14 @@ public sealed class StructureEditorTests : IDisposable
         // A picked part starts at its first level.
         vm.SelectedAllocation!.PartMa = "P2";
         vm.SelectedAllocation.Count = 1;
-        Assert.Equal("P1^1^5$P2^NB^2$P2^nb^1", bank.Details[0].Phan);
+        Assert.Equal("P1^1^5$P2^NB^2$P2^NB^1", bank.Details[0].Phan);
         Assert.Equal(8, bank.Details[0].SoLuong);
     }
 
     [Theory]
     [InlineData("P1^1^6", false)]
-    [InlineData("P2^TH^3", false)]
+    [InlineData("P2^TH^3", false)]          // levels compare ignoring case
+    [InlineData("P2^nb^2", false)]
     [InlineData("P1^1^7", true)]           // more than the part holds
     [InlineData("P1^1^4$P1^1^3", true)]    // rows of one part and level add up
     [InlineData("P9^1^1", true)]           // no such part
@@ -143,6 +145,11 @@ public sealed class StructureEditorTests : IDisposable
             Assert.Same(vm.Sections[0], list.SelectedItem);
             var grids = window.GetVisualDescendants().OfType<DataGrid>().ToList();
             Assert.Contains(grids, g => ReferenceEquals(g.ItemsSource, vm.Sections[0].Allocations));
+            // A renamed structure shows its new name in the picker at once.
+            vm.SelectedStructure!.Ten = "Giữa kỳ";
+            window.UpdateLayout();
+            var picker = window.GetVisualDescendants().OfType<ComboBox>().First(c => c.SelectedItem == vm.SelectedStructure);
+            Assert.Contains(picker.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Giữa kỳ");
             window.Close();
         }, CancellationToken.None);
         Assert.Equal(1, saved);

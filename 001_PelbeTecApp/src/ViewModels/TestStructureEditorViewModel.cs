@@ -59,8 +59,11 @@ public class AllocationRow : ViewModelBase
     /// <summary>The levels the part holds questions of (its skill-count keys).</summary>
     public IReadOnlyList<string> Levels => Part?.SkillCounts.Keys.OrderBy(k => k, StringComparer.Ordinal).ToList() ?? [];
 
-    /// <summary>The part's questions of this level; the engine looks levels up lower-cased.</summary>
-    public int Available => Part?.SkillCounts.GetValueOrDefault(Level.Trim().ToLowerInvariant()) ?? 0;
+    /// <summary>
+    /// The part's questions of this level, whatever the case of its stored key: the engine
+    /// compares levels ignoring case.
+    /// </summary>
+    public int Available => Part?.SkillCounts.Where(k => string.Equals(k.Key.Trim(), Level.Trim(), StringComparison.OrdinalIgnoreCase)).Sum(k => k.Value) ?? 0;
 
     public bool HasError { get => _hasError; set => SetField(ref _hasError, value); }
 
