@@ -22,9 +22,11 @@ internal static class HeadlessApp
 
     public static HeadlessUnitTestSession Session => _session ??= StartSignedIn();
 
+    // Not made yet, like ~/.config on a first start: the app makes it.
+    public static readonly string ConfigHome = Path.Combine(Directory.CreateTempSubdirectory("pelbetec-home-").FullName, ".config");
+
     [ModuleInitializer]
-    internal static void UseTemporarySettingsFolder() =>
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("pelbetec-config-").FullName);
+    internal static void UseTemporarySettingsFolder() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
 
     private static HeadlessUnitTestSession StartSignedIn()
     {

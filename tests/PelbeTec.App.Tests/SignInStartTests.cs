@@ -46,6 +46,7 @@ public sealed class SignInStartTests : IDisposable
 
         Assert.IsType<MainWindow>(opened);
         Assert.False(quit);
+        Assert.True(File.Exists(Path.Combine(HeadlessApp.ConfigHome, "PelbeTec", "session.dat")));
         // The next start restores the saved session and goes straight to the main window.
         await HeadlessApp.Session.Dispatch(() => HeadlessApp.MainWindowFor(_folder), CancellationToken.None);
     }

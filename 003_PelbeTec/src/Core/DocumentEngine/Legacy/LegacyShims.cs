@@ -54,7 +54,7 @@ public static class LegacyShims
         // Every failure is swallowed so logging never throws into the caller.
         try
         {
-            var folder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "PelbeTec");
+            var folder = PelbeTec.Core.Services.AppServices.SettingPath;
             Directory.CreateDirectory(folder);
             File.AppendAllText(Path.Combine(folder, "LogError.txt"),
                 System.DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ":" + error + "\r\n");
