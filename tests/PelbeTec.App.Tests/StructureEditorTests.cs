@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using DocumentFormat.OpenXml;
@@ -145,6 +146,14 @@ public sealed class StructureEditorTests : IDisposable
             Assert.Same(vm.Sections[0], list.SelectedItem);
             var grids = window.GetVisualDescendants().OfType<DataGrid>().ToList();
             Assert.Contains(grids, g => ReferenceEquals(g.ItemsSource, vm.Sections[0].Allocations));
+            // Each section card shows its name beside its count and points, not under them.
+            foreach (var card in window.GetVisualDescendants().OfType<Avalonia.Controls.Border>().Where(b => b.Classes.Contains("sectionCard")))
+            {
+                var texts = card.GetVisualDescendants().OfType<TextBlock>().ToList();
+                var name = texts.Single(t => t.Text == ((SectionRow)card.DataContext!).Name);
+                var points = texts.Single(t => t.Text == ((SectionRow)card.DataContext!).AllocatedScore);
+                Assert.True(name.TranslatePoint(new Point(name.Bounds.Width, 0), card)!.Value.X <= points.TranslatePoint(default, card)!.Value.X);
+            }
             // A renamed structure shows its new name in the picker at once.
             vm.SelectedStructure!.Ten = "Giữa kỳ";
             window.UpdateLayout();

@@ -820,11 +820,9 @@ namespace PelbeTec.App.Views
                 errorBar.BindClass("error", new Binding("HasError"), null);
                 BindResource(errorBar, Border.BackgroundProperty, "Brush.Accent");
 
-                var header = new StackPanel
-                {
-                    Orientation = Orientation.Horizontal,
-                    Spacing = 5
-                };
+                // The warning docks left and the name fills the rest of the column, so a long name
+                // is trimmed there instead of running on under the points.
+                var header = new DockPanel { HorizontalSpacing = 5 };
                 grid.Children.Add(header);
                 Grid.SetRow(header, 0);
                 Grid.SetColumn(header, 1);
