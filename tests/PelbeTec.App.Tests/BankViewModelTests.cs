@@ -186,6 +186,23 @@ public sealed class BankViewModelTests : IDisposable
     }
 
     [Fact]
+    public void Migrator_run_collects_a_long_error_stream_and_its_output()
+    {
+        // A migrator that fills the error pipe before it writes its output.
+        var exe = Path.Combine(AppContext.BaseDirectory, "Migrator", "PelbeTec.Migrator.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        File.WriteAllText(exe, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' e >&2\necho done\nexit 3\n");
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            var run = PelbeTec.App.Services.MigratorRunner.MigrateBankAsync(_folder);
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal((3, "done\n", 200000), (run.Result.ExitCode, run.Result.Output, run.Result.Error.Length));
+        }
+        finally { Directory.Delete(Path.GetDirectoryName(exe)!, true); }
+    }
+
+    [Fact]
     public async Task Grid_header_box_ticks_every_part_and_rows_follow_moves()
     {
         OpenBank();

@@ -61,4 +61,21 @@ public sealed class BankViewTests : IDisposable
             window.Close();
         }, CancellationToken.None);
     }
+
+    [Fact]
+    public async Task Menu_entries_pass_the_owner_window_to_their_commands()
+    {
+        var folder = WriteBank();
+        await HeadlessApp.Session.Dispatch(() =>
+        {
+            var window = HeadlessApp.MainWindowFor(folder);
+            window.Show();
+            // The grid's context menu opens in a popup, outside the window's visual tree.
+            var grid = ((TestBankView)window.Content!).FindControl<DataGrid>("PartsGrid")!;
+            grid.ContextMenu!.Open(grid);
+            Assert.Same(window, Assert.IsType<MenuItem>(grid.ContextMenu.Items[0]).CommandParameter);
+            grid.ContextMenu.Close();
+            window.Close();
+        }, CancellationToken.None);
+    }
 }

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Avalonia;
 using Avalonia.Headless;
 using PelbeTec.App.Views;
 using PelbeTec.Core.Services;
@@ -32,10 +33,14 @@ internal static class HeadlessApp
     {
         Server = SignInStandIn.Start(new SignInStandIn.Options { Port = 0, Interval = 1, ExpiresIn = 60, SlowDownStep = 1 });
         Environment.SetEnvironmentVariable(DesktopAuthClient.ServerUrlVariable, Server.BaseAddress.AbsoluteUri);
-        var session = HeadlessUnitTestSession.StartNew(typeof(App));
+        var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
         Task.Run(SignIn).GetAwaiter().GetResult(); // off the test thread, whose context the awaits would wait for
         return session;
     }
+
+    /// <summary>Popups in windows of their own, as on a desktop, not in the window's overlay.</summary>
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { OverlayPopups = false });
 
     /// <summary>A device code approved on the stand-in's page, its session saved where the app's start reads it.</summary>
     public static async Task SignIn()

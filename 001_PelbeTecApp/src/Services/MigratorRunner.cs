@@ -53,10 +53,11 @@ public static class MigratorRunner
         try
         {
             using var p = Process.Start(psi)!;
-            // Stdout is read to the end before stderr; output is collected fully before the exit
-            // code is checked.
-            var stdout = await p.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
+            // Stdout and stderr are read together, so a full pipe on either cannot stall the other;
+            // output is collected fully before the exit code is checked.
+            var stdoutRead = p.StandardOutput.ReadToEndAsync();
             var stderr = await p.StandardError.ReadToEndAsync().ConfigureAwait(false);
+            var stdout = await stdoutRead.ConfigureAwait(false);
             await p.WaitForExitAsync().ConfigureAwait(false);
             // Success means exit code 0; anything else keeps the captured output for display.
             return new Result { Success = p.ExitCode == 0, ExitCode = p.ExitCode, Output = stdout, Error = stderr };

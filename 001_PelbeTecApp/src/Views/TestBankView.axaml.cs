@@ -53,6 +53,8 @@ public partial class TestBankView : UserControl
     private bool _suppressedMultiCollapse;
     private TestPart? _pressedRowPart;
     private bool _dragHappened;
+    // The view model whose SkillsChanged the view listens to.
+    private TestBankViewModel? _skillsSource;
 
     public TestBankView()
     {
@@ -399,12 +401,17 @@ public partial class TestBankView : UserControl
 
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        if (DataContext is TestBankViewModel vm)
+        if (_skillsSource != null)
+            _skillsSource.SkillsChanged -= OnSkillsChanged;
+        _skillsSource = DataContext as TestBankViewModel;
+        if (_skillsSource is { } vm)
         {
             RebuildSkillColumns(vm);
-            vm.SkillsChanged += (_, _) => RebuildSkillColumns(vm);
+            vm.SkillsChanged += OnSkillsChanged;
         }
     }
+
+    private void OnSkillsChanged(object? sender, EventArgs e) => RebuildSkillColumns((TestBankViewModel)sender!);
 
     // DataGrid nhận file drop và xếp lại phần khi kéo đè lên. Intake: thả file nguồn vào grid → nhập (HandleDroppedFilesAsync); kéo hàng để xếp thứ tự.
 
@@ -783,10 +790,11 @@ public partial class TestBankView : UserControl
 
     /// <summary>
     /// The item parameter lets the same opacity and hit-test pair apply to any row selector, such
-    /// as a plain, hovered or selected tree item.
+    /// as a plain, hovered or selected tree item. Only the item's own row (its child Border) is
+    /// searched, not the rows of nested items.
     /// </summary>
     private static Style RowActionsStyle(Func<Selector?, Selector> item, double opacity, bool hitTestVisible) =>
-        new(x => item(x).Descendant().OfType<Button>().Class("row-actions"))
+        new(x => item(x).Child().OfType<Border>().Descendant().OfType<Button>().Class("row-actions"))
         {
             Setters =
             {
@@ -1148,11 +1156,12 @@ public partial class TestBankView : UserControl
     private static void BindCommand(AvaloniaObject target, AvaloniaProperty commandProperty, string path) =>
         target.Bind(commandProperty, new ReflectionBinding(path));
 
-    // The owning window is passed as the command parameter.
+    // The owning window is passed as the command parameter, found through the logical tree so
+    // that a menu entry in a popup reaches it too.
     private static void BindWindowParameter(AvaloniaObject target, AvaloniaProperty parameterProperty) =>
         target.Bind(parameterProperty, new ReflectionBinding
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+            RelativeSource = Ancestor<Window>()
         });
 
     private static void BindResource(StyledElement target, AvaloniaProperty property, string key) =>
