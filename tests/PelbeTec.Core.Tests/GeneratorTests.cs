@@ -140,6 +140,44 @@ public sealed class GeneratorTests : IDisposable
             AssertKeysMatch(file);
     }
 
+    // True/false statements under a lower-case answer style: each variant's key is the statements' truth in printed order.
+    [Fact]
+    public void Generate_TrueFalseKeysFollowTheShuffle_WithLowercaseBullets()
+    {
+        var (bank, structure, _) = MakeBank();
+        structure.KieuDapAn = 2;
+        string[] truth = ["đúng", "sai", "sai", "đúng"];
+        var rows = new List<W.TableRow> { Row("STT", "Mã", "Nội dung", "Đáp án", "Loại", "Mức độ") };
+        for (int q = 1; q <= 4; q++)
+            rows.Add(Row(Cell(P($"{q}")), Cell(P($"CH.{q:0000}")), Cell([P($"Xét các mệnh đề {q}:"), .. "abcd".Select((l, i) => P($"{l}. Mệnh đề {truth[i]} {l}{q}"))]),
+                Cell(P("ĐSSĐ")), Cell(P("ĐS")), Cell(P("1"))));
+        SaveDocx(Path.Combine(Bank, "P1.docx"), new W.Table(rows));
+
+        var result = LegacyTestGenerator.Generate(bank, structure, Bank, Out);
+
+        Assert.True(result.Success, result.Error);
+        var sheet = Sheet(Path.Combine(Out, "DapAn", "DapAn_DeTron_Ngang.xlsx"));
+        foreach (var file in result.Files)
+        {
+            var statements = Regex.Matches(Text(file.TestPath), @"[a-d]\) Mệnh đề (đúng|sai) [a-d](\d)");
+            var printed = statements.GroupBy(m => m.Groups[2].Value).Select(g => string.Concat(g.Select(m => m.Groups[1].Value == "đúng" ? "Đ" : "S")));
+            Assert.Equal(printed, sheet.Skip(1).Select(r => r[sheet[0].IndexOf(file.Code)]));
+        }
+    }
+
+    // With restart numbering the original's key sheet numbers its questions from 1, as printed.
+    [Fact]
+    public void Generate_RestartIndex_NumbersTheKeySheetFromOne()
+    {
+        var (bank, structure, _) = MakeBank();
+        structure.RestartIndex = true;
+
+        var result = LegacyTestGenerator.Generate(bank, structure, Bank, Out);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal(["1", "2", "3", "4"], Sheet(Path.Combine(Out, "DapAn", "DapAn_1.xlsx")).Skip(1).Select(r => r[1]));
+    }
+
     [Theory]
     [InlineData("count", "Số lượng câu hỏi ở phần:Phần 1, mục p1 - 1 còn thiếu 1 câu hỏi")]
     [InlineData("details", "Cấu trúc không có phần nào.")]

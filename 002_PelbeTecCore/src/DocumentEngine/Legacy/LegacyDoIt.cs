@@ -1386,7 +1386,7 @@ public class LegacyDoIt
                             if (isStop) break;
                             DataRow drDapAn = tblDapAn.NewRow();
                             drDapAn["MAMON"] = "TN";
-                            drDapAn["CAUHOI"] = i + (restartIndex ? 0 : startAnswer);
+                            drDapAn["CAUHOI"] = i + (restartIndex ? 1 : startAnswer);
                             drDapAn["DAPAN"] = lsDapAn[i][0];
                             tblDapAn.Rows.Add(drDapAn);
                         }
