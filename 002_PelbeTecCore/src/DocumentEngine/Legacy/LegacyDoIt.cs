@@ -1491,9 +1491,8 @@ public class LegacyDoIt
                     if (ii == listRowCount + 1)
                     {
                         colCount += 2;
-                        // Wrapping restarts at row 2, so from the second column pair on, row 1
-                        // stays empty.
-                        ii = 2;
+                        // Wrapping restarts at row 1, the first row under the header.
+                        ii = 1;
                     }
                 }
                 for (int i = 0; i < tblDSCauHoiDaChon.Rows.Count; i++)
@@ -1865,9 +1864,9 @@ public class LegacyDoIt
                 var addedQsGroup = addedQsPart.GroupBy(x => x.topic + "_" + x.level);
                 List<QuestionRange> tmp1 = new List<QuestionRange>();
                 List<int> addedQsIndexOrder1 = new List<int>(addedQsIndex);
-                // This is a separate generator seeded by the current millisecond. Two runs in the
-                // same millisecond would shuffle alike.
-                Random rand1 = new Random(DateTime.Now.Millisecond);
+                // This is a separate generator seeded from the shared one, so each part and variant
+                // draws its own order.
+                Random rand1 = new Random(rand.Next());
                 foreach (IGrouping<string, QuestionRange> vv in addedQsGroup)
                 {
                     List<QuestionRange> gIn = vv.ToList();
@@ -1964,7 +1963,7 @@ public class LegacyDoIt
                 if (isStop) break;
                 OnStatusText?.Invoke(string.Format(
                             LanguageData.Instance.Get("mix_test_number", "Trộn đề {0}-{1}:{2} - Câu: {3}"),
-                            iMaDe, iMaDe, stMaDeCon, count));
+                            iMaDe, iMaDeCon, stMaDeCon, count));
                 OnProgressValue?.Invoke(_progressValue++);
                 bool flag = queKeys[j1].contents.Count > 0;
                 Table tableAnswerKey = null;
