@@ -136,6 +136,25 @@ public sealed class ConverterTests : IDisposable
     }
 
     [Fact]
+    public void Convert_TagFormat_GivesQuestionRowsWithKeys()
+    {
+        string raw = Docx("raw", [
+            [R("<1> Thủ đô của Việt Nam là?")],
+            [R("<$> Huế")], [R("<$> Hà Nội", "u")], [R("<$> Đà Nẵng")], [R("<$> Sài Gòn")],
+            [R("<2> Xét tính đúng sai:")],
+            [R("<Đ> 2 là số chẵn")], [R("<S> 3 là số chẵn")], [R("<T> 5 là số lẻ")], [R("<F> 1 là số nguyên tố")]]);
+        string output = Path.Combine(_dir, "out.docx");
+
+        var result = QuestionConverter.Convert(raw, output);
+
+        Assert.True(result.Success, result.Error);
+        var rows = TableRows(output);
+        Assert.Equal(3, rows.Count);
+        Assert.Equal(("B", "", "ĐSĐS", "ĐS"), (rows[1][3], rows[1][4], rows[2][3], rows[2][4]));
+        Assert.Equal("Thủ đô của Việt Nam là?|A.  Huế|B.  Hà Nội|C.  Đà Nẵng|D.  Sài Gòn", rows[1][2]);
+    }
+
+    [Fact]
     public void Convert_MissingInput_FailsWithMessage()
     {
         string missing = Path.Combine(_dir, "none.docx");

@@ -3052,7 +3052,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     break;
                                 }
                             }
-                        lidx.Add(new int[] { i, type });
+                        // Type 0 starts a question; the question's own type rides along.
+                        lidx.Add(new int[] { i, 0, type });
                     }
                 }
                 for (int i = 0; i < lidx.Count; i++)
@@ -3062,7 +3063,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     int to = (i == lidx.Count - 1 ? lstnodes.Count : lidx[i + 1][0]);
                     if (type == 0)
                     {
-                        rowc = AddQuestionRow(type, asTitle, asSign, tablec, lstnodes.GetRange(from, to - from), null, null, null, null, ref stt, ref qtp);
+                        rowc = AddQuestionRow(lidx[i][2], asTitle, asSign, tablec, lstnodes.GetRange(from, to - from), null, null, null, null, ref stt, ref qtp);
                     }
                     else
                     {
