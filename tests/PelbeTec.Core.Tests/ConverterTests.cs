@@ -155,6 +155,20 @@ public sealed class ConverterTests : IDisposable
     }
 
     [Fact]
+    public void Convert_HashFormat_LongStemParagraphStaysInItsQuestion()
+    {
+        var paragraphs = Questions("#").Concat(Questions("#")).ToList();   // twelve "# n: …" questions
+        paragraphs.Insert(1, [R(string.Concat(Enumerable.Repeat("Đoạn dẫn dài của câu hỏi. ", 15)))]);
+        string output = Path.Combine(_dir, "out.docx");
+
+        var result = QuestionConverter.Convert(Docx("raw", paragraphs), output);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal((12, 12), (result.QuestionCount, result.AnswerCount));
+        Assert.Contains("|Đoạn dẫn dài", TableRows(output)[1][2]);
+    }
+
+    [Fact]
     public void Convert_MissingInput_FailsWithMessage()
     {
         string missing = Path.Combine(_dir, "none.docx");

@@ -2707,10 +2707,10 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             }
                         }
                         string asc = LegacyShims.ConvertAsc(s).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
-                        // A line over 300 characters seen before any question, a part keyword, or
-                        // a part number starts a part. The keyword loop below only recognises
-                        // true/false and short-answer parts.
-                        if (s.Length > 300 || IsPartCauHoiLuaChon(asc) || IsPartDungSai(asc) || IsPartTraLoiNgan(asc) || int.TryParse(s1, out _) || arr.Contains(s1))
+                        // A line over 300 characters seen before any question or after a
+                        // question's options, a part keyword, or a part number starts a part. The
+                        // keyword loop below only recognises true/false and short-answer parts.
+                        if (findQS && s.Length > 300 || IsPartCauHoiLuaChon(asc) || IsPartDungSai(asc) || IsPartTraLoiNgan(asc) || int.TryParse(s1, out _) || arr.Contains(s1))
                             isQs = true;
                         if (isQs)
                         {
