@@ -34,13 +34,15 @@ public sealed class TestHelperDoItTests : IDisposable
         return Save(doc, name);
     }
 
-    // A raw "Câu n: …" test whose correct option marker is underlined, converted to the question table.
-    private string MakeConvertedSource()
+    // A raw "Câu n: …" test whose correct option marker is underlined, converted to the question table;
+    // a heading line before question 4 makes it a second part.
+    private string MakeConvertedSource(bool twoParts = false)
     {
         var doc = new Document();
         var b = new DocumentBuilder(doc);
         for (int q = 1; q <= Correct.Length; q++)
         {
+            if (twoParts && q == 4) b.Writeln("PHẦN II. Trắc nghiệm tiếp");
             b.Writeln($"Câu {q}: Câu hỏi số {q}?");
             foreach (var letter in "ABCD")
             {
@@ -104,5 +106,29 @@ public sealed class TestHelperDoItTests : IDisposable
                 Assert.Equal(((char)('A' + landed)).ToString(), keys[(code, int.Parse(m.Groups[1].Value))]);
             }
         }
+    }
+
+    [Fact]
+    public void DoIt_ResetNumberingPerPart_EveryVariantAndThePerCodeKeyStartAt1()
+    {
+        string src = MakeConvertedSource(twoParts: true);
+        string tpl = MakeDoc("test_tpl.docx", "Mã đề: {MADE}", "{NOIDUNG}", "--- HẾT ---");
+        string keyTpl = MakeDoc("key_tpl.docx", "Mã đề: {MADE}", "{NOIDUNG}", "");
+        string outDir = Path.Combine(_dir, "out");
+        var helper = new TestHelper();
+
+        helper.DoIt(new Document(src), true, outDir, tpl, keyTpl, "", "", "", "", 45,
+            false, true, "Câu", ".", 0, 0, 0, 0, 2, "vi", ["101", "102"]);
+
+        Assert.True(helper.isSuccessed);
+        foreach (string code in new[] { "101", "102" })
+        {
+            string text = new Document(Path.Combine(outDir, $"1.{code[2]}_{code}.docx")).GetText();
+            Assert.Equal("123123", string.Concat(Regex.Matches(text, @"Câu (-?\d+)\.Câu hỏi").Select(m => m.Groups[1].Value)));
+        }
+        using var xlsx = SpreadsheetDocument.Open(Path.Combine(outDir, "DapAn", "DapAn_1.xlsx"), false);
+        var numbers = xlsx.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Sheet.Row>().Skip(1)
+            .Select(r => r.Elements<Sheet.Cell>().ElementAt(1).InnerText);
+        Assert.Equal(["1", "2", "3", "4", "5", "6"], numbers);
     }
 }

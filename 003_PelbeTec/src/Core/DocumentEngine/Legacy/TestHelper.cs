@@ -1266,6 +1266,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 dtResultH.Columns.Add(strMaD).Caption = strrMa;
                                 bool isEmptyParagraph = false;
                                 questionIndex = 1;
+                                // A part header of the previous variant may have moved testIndex.
+                                testIndex = 1;
                                 // File name "r.i3_code.docx", e.g. "1.2_102.docx".
                                 strTotalTestCur = Path.Combine(folder.ToString(), r.ToString() + "." + i3 + "_" + strrMa.ToString() + ".docx");
                                 if (File.Exists(strTotalTestCur.ToString())) File.Delete(strTotalTestCur.ToString());
@@ -2349,7 +2351,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 if (isStop) break;
                                 DataRow drUpdate = dtAnswerPerCode.NewRow();
                                 drUpdate["MAMON"] = "TN";
-                                drUpdate["CAUHOI"] = i6 + (resetIndex ? 0 : testIndex);
+                                drUpdate["CAUHOI"] = i6 + (resetIndex ? 1 : testIndex);
                                 drUpdate["DAPAN"] = ans[i6][0];
                                 dtAnswerPerCode.Rows.Add(drUpdate);
                             }
