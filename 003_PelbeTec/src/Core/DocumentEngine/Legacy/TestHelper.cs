@@ -2224,7 +2224,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     if (LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "DT" || LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "CAL")
                                     {
                                         mixedAnswers[j3 - newIndex] = stA1[0];
-                                        dtResultH.Rows[j3 - newIndex]["Đề " + strrMa] = stA1[0];
+                                        dtResultH.Rows[j3 - newIndex][strMaD] = stA1[0];
                                     }
                                     else
                                     {
@@ -2275,7 +2275,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                             // "Đ/S" form.
                                             rdmAnsNew = rdmAnsNew.Replace("D", "Đ");
                                             mixedAnswers[j3 - newIndex] = rdmAnsNew;
-                                            dtResultH.Rows[j3 - newIndex]["Đề " + strrMa] = rdmAnsNew;
+                                            dtResultH.Rows[j3 - newIndex][strMaD] = rdmAnsNew;
                                         }
                                         else
                                         {
@@ -2303,7 +2303,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                 }
                                             }
                                             mixedAnswers[j3 - newIndex] = lsCharAns.Count > 0 ? lsCharAns[0].ToString() : "";
-                                            dtResultH.Rows[j3 - newIndex]["Đề " + strrMa] = mixedAnswers[j3 - newIndex];
+                                            dtResultH.Rows[j3 - newIndex][strMaD] = mixedAnswers[j3 - newIndex];
                                         }
                                     }
                                     DataRow drk = dtAnswerKeys.NewRow();
@@ -3264,7 +3264,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         dr = new AnswerContent();
                         dr.contents = new List<Node>();
                         lsAnswerPos.Add(dr);
-                        if (((Paragraph)sourceNodes[k]).Range.Text.Trim().StartsWith("#" + nextMarker))
+                        if (((Paragraph)sourceNodes[k]).Range.Text.Trim().StartsWith("#" + midMarker))
                         {
                             dr.isFixed = true;
                             ((Paragraph)sourceNodes[k]).Range.Replace(new Regex("^" + Regex.Escape("#" + next + " " + dapAnEnd)), nextMarker);
