@@ -1266,6 +1266,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 dtResultH.Columns.Add(strMaD).Caption = strrMa;
                                 bool isEmptyParagraph = false;
                                 questionIndex = 1;
+                                // A part header of the previous variant may have moved testIndex.
+                                testIndex = 1;
                                 // File name "r.i3_code.docx", e.g. "1.2_102.docx".
                                 strTotalTestCur = Path.Combine(folder.ToString(), r.ToString() + "." + i3 + "_" + strrMa.ToString() + ".docx");
                                 if (File.Exists(strTotalTestCur.ToString())) File.Delete(strTotalTestCur.ToString());
@@ -2222,7 +2224,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     if (LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "DT" || LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "CAL")
                                     {
                                         mixedAnswers[j3 - newIndex] = stA1[0];
-                                        dtResultH.Rows[j3 - newIndex]["Đề " + strrMa] = stA1[0];
+                                        dtResultH.Rows[j3 - newIndex][strMaD] = stA1[0];
                                     }
                                     else
                                     {
@@ -2273,7 +2275,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                             // "Đ/S" form.
                                             rdmAnsNew = rdmAnsNew.Replace("D", "Đ");
                                             mixedAnswers[j3 - newIndex] = rdmAnsNew;
-                                            dtResultH.Rows[j3 - newIndex]["Đề " + strrMa] = rdmAnsNew;
+                                            dtResultH.Rows[j3 - newIndex][strMaD] = rdmAnsNew;
                                         }
                                         else
                                         {
@@ -2301,7 +2303,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                 }
                                             }
                                             mixedAnswers[j3 - newIndex] = lsCharAns.Count > 0 ? lsCharAns[0].ToString() : "";
-                                            dtResultH.Rows[j3 - newIndex]["Đề " + strrMa] = mixedAnswers[j3 - newIndex];
+                                            dtResultH.Rows[j3 - newIndex][strMaD] = mixedAnswers[j3 - newIndex];
                                         }
                                     }
                                     DataRow drk = dtAnswerKeys.NewRow();
@@ -2349,7 +2351,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 if (isStop) break;
                                 DataRow drUpdate = dtAnswerPerCode.NewRow();
                                 drUpdate["MAMON"] = "TN";
-                                drUpdate["CAUHOI"] = i6 + (resetIndex ? 0 : testIndex);
+                                drUpdate["CAUHOI"] = i6 + (resetIndex ? 1 : testIndex);
                                 drUpdate["DAPAN"] = ans[i6][0];
                                 dtAnswerPerCode.Rows.Add(drUpdate);
                             }
@@ -3262,7 +3264,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         dr = new AnswerContent();
                         dr.contents = new List<Node>();
                         lsAnswerPos.Add(dr);
-                        if (((Paragraph)sourceNodes[k]).Range.Text.Trim().StartsWith("#" + nextMarker))
+                        if (((Paragraph)sourceNodes[k]).Range.Text.Trim().StartsWith("#" + midMarker))
                         {
                             dr.isFixed = true;
                             ((Paragraph)sourceNodes[k]).Range.Replace(new Regex("^" + Regex.Escape("#" + next + " " + dapAnEnd)), nextMarker);
