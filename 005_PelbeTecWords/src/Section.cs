@@ -139,22 +139,22 @@ namespace PelbeTec.Words
         /// change the document.
         /// </summary>
         private SectionProperties Sect { get { return _sect ?? _body.GetFirstChild<SectionProperties>() ?? _body.AppendChild(new SectionProperties()); } }
-        private PageMargin Mar { get { return Sect.GetFirstChild<PageMargin>() ?? Sect.AppendChild(new PageMargin()); } }
-        private PageSize Sz { get { return Sect.GetFirstChild<PageSize>() ?? Sect.AppendChild(new PageSize()); } }
+        private PageMargin Mar { get { var m = Sect.GetFirstChild<PageMargin>(); if (m == null) Sect.AddChild(m = new PageMargin()); return m; } }
+        private PageSize Sz { get { var z = Sect.GetFirstChild<PageSize>(); if (z == null) Sect.AddChild(z = new PageSize()); return z; } }
 
         // Type de saut de section : nouvelle page ou continu (même page).
         public SectionStart SectionStart
         {
-            // Only an explicit NextPage reads as NewPage. A missing type element reads as
-            // Continuous.
-            get { return Sect.GetFirstChild<SectionType>()?.Val?.Value == SectionMarkValues.NextPage ? SectionStart.NewPage : SectionStart.Continuous; }
+            // NextPage reads as NewPage, and so does a missing type or value, the format's default.
+            // Any other type reads as Continuous.
+            get { return (Sect.GetFirstChild<SectionType>()?.Val?.Value ?? SectionMarkValues.NextPage) == SectionMarkValues.NextPage ? SectionStart.NewPage : SectionStart.Continuous; }
             set
             {
                 var st = Sect.GetFirstChild<SectionType>();
                 var v = value == SectionStart.NewPage ? SectionMarkValues.NextPage : SectionMarkValues.Continuous;
-                // The type is prepended rather than appended because the schema orders it ahead of
-                // the other section children.
-                if (st == null) Sect.PrependChild(new SectionType { Val = v });
+                // AddChild puts the type at its schema place, after any header and footer
+                // references and ahead of the page settings.
+                if (st == null) Sect.AddChild(new SectionType { Val = v });
                 else st.Val = v;
             }
         }
@@ -199,7 +199,7 @@ namespace PelbeTec.Words
                 var pg = Sect.GetFirstChild<PageNumberType>();
                 if (value)
                 {
-                    if (pg == null) pg = Sect.AppendChild(new PageNumberType());
+                    if (pg == null) Sect.AddChild(pg = new PageNumberType());
                     pg.Start = 1;
                 }
                 else if (pg != null) pg.Start = null;
@@ -211,7 +211,7 @@ namespace PelbeTec.Words
         {
             // When no start number is set, the getter reports 1.
             get { var s = Sect.GetFirstChild<PageNumberType>(); return s != null && s.Start != null ? s.Start.Value : 1; }
-            set { var pg = Sect.GetFirstChild<PageNumberType>() ?? Sect.AppendChild(new PageNumberType()); pg.Start = value; }
+            set { var pg = Sect.GetFirstChild<PageNumberType>(); if (pg == null) Sect.AddChild(pg = new PageNumberType()); pg.Start = value; }
         }
     }
 }

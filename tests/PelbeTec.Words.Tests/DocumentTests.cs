@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Text;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
 using PelbeTec.Words;
 using PelbeTec.Words.Loading;
 using PelbeTec.Words.Replacing;
@@ -28,6 +29,15 @@ public sealed class DocumentTests : IDisposable
         var body = new W.Body(paragraphs.Select(t => new W.Paragraph(new W.Run(new W.Text(t) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }))));
         body.AppendChild(new W.SectionProperties(new W.HeaderReference { Type = W.HeaderFooterValues.Default, Id = main.GetIdOfPart(header) }));
         main.Document = new W.Document(body);
+        return path;
+    }
+
+    /// <summary>A .docx whose main part <paramref name="fill"/> writes.</summary>
+    private string MakeDocx(Action<MainDocumentPart> fill)
+    {
+        string path = Path.Combine(_dir, Guid.NewGuid() + ".docx");
+        using var pkg = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
+        fill(pkg.AddMainDocumentPart());
         return path;
     }
 
@@ -171,5 +181,32 @@ public sealed class DocumentTests : IDisposable
         var fromRtf = new Document(rs);
         Assert.Equal("Line one\r\nCâu 2\tx", fromRtf.ToString(SaveFormat.PlainText).TrimEnd());
         Assert.True(((Run)fromRtf.GetChild(NodeType.Run, 0, true)).Font.Bold);
+    }
+
+    [Fact]
+    public void SectionTypeMergeBordersAndMargins_KeepSchemaOrder()
+    {
+        var doc = new Document(MakeDocx(main =>
+        {
+            var header = main.AddNewPart<HeaderPart>();
+            header.Header = new W.Header(new W.Paragraph());
+            main.Document = new W.Document(new W.Body(
+                new W.Table(new W.TableProperties(new W.TableLook { Val = "04A0" }), new W.TableGrid(new W.GridColumn { Width = "2000" }),
+                    new W.TableRow(new W.TableCell(new W.TableCellProperties(new W.TableCellVerticalAlignment { Val = W.TableVerticalAlignmentValues.Center }), new W.Paragraph()))),
+                new W.Paragraph(),
+                new W.SectionProperties(new W.HeaderReference { Type = W.HeaderFooterValues.Default, Id = main.GetIdOfPart(header) }, new W.DocGrid { LinePitch = 360 })));
+        }));
+        doc.FirstSection.PageSetup.SectionStart = SectionStart.Continuous;
+        doc.FirstSection.PageSetup.RestartPageNumbering = true;
+        var table = (Table)doc.GetChild(NodeType.Table, 0, true);
+        table.FirstRow!.FirstCell!.CellFormat.HorizontalMerge = CellMerge.First;
+        table.SetDefaultCellMargins();
+        table.SetBorders(LineStyle.Single, 0.5, Color.Black);
+        string path = Path.Combine(_dir, "ordered.docx");
+        doc.Save(path);
+
+        using var pkg = WordprocessingDocument.Open(path, false);
+        Assert.Empty(new OpenXmlValidator().Validate(pkg).Select(e => e.Node?.LocalName + ": " + e.Description));
+        Assert.Equal(SectionStart.Continuous, new Document(path).FirstSection.PageSetup.SectionStart);
     }
 }

@@ -42,7 +42,7 @@ namespace PelbeTec.Words.Tables
                 // two; None leaves it with none.
                 Tcpr.RemoveAllChildren<HorizontalMerge>();
                 if (value == CellMerge.None) return;
-                Tcpr.AppendChild(new HorizontalMerge { Val = value == CellMerge.First ? MergedCellValues.Restart : MergedCellValues.Continue });
+                Tcpr.HorizontalMerge = new HorizontalMerge { Val = value == CellMerge.First ? MergedCellValues.Restart : MergedCellValues.Continue };
             }
         }
 
@@ -186,7 +186,7 @@ namespace PelbeTec.Words.Tables
             // Color is written as six hex digits RGB; alpha is dropped.
             string hex = $"{color.R:X2}{color.G:X2}{color.B:X2}";
             BorderType B<T>() where T : BorderType, new() => new T { Val = val, Size = sz, Color = hex };
-            tblPr.AppendChild(new TableBorders(B<TopBorder>(), B<LeftBorder>(), B<BottomBorder>(), B<RightBorder>(), B<InsideHorizontalBorder>(), B<InsideVerticalBorder>()));
+            tblPr.TableBorders = new TableBorders(B<TopBorder>(), B<LeftBorder>(), B<BottomBorder>(), B<RightBorder>(), B<InsideHorizontalBorder>(), B<InsideVerticalBorder>());
         }
 
         /// <summary>
@@ -199,11 +199,11 @@ namespace PelbeTec.Words.Tables
             var tblPr = t.GetFirstChild<TableProperties>();
             if (tblPr == null) tblPr = t.PrependChild(new TableProperties());
             tblPr.RemoveAllChildren<TableCellMarginDefault>();
-            tblPr.AppendChild(new TableCellMarginDefault(
+            tblPr.TableCellMarginDefault = new TableCellMarginDefault(
                 new TopMargin { Type = TableWidthUnitValues.Dxa, Width = "0" },
                 new TableCellLeftMargin { Type = TableWidthValues.Dxa, Width = (short)leftRightTwips },
                 new BottomMargin { Type = TableWidthUnitValues.Dxa, Width = "0" },
-                new TableCellRightMargin { Type = TableWidthValues.Dxa, Width = (short)leftRightTwips }));
+                new TableCellRightMargin { Type = TableWidthValues.Dxa, Width = (short)leftRightTwips });
         }
     }
 }
