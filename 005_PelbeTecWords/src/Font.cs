@@ -22,6 +22,18 @@ namespace PelbeTec.Words
         /// </summary>
         private WP.RunProperties Rpr => _r.RunProperties ?? (_r.RunProperties = _r.PrependChildSafe());
 
+        /// <summary>
+        /// A stand-in run for a paragraph mark carries that mark as an annotation; every write
+        /// copies the run's properties back to the mark.
+        /// </summary>
+        private void Sync()
+        {
+            var mark = _r.Annotation<WP.ParagraphMarkRunProperties>();
+            if (mark == null) return;
+            mark.RemoveAllChildren();
+            foreach (var c in _r.RunProperties?.ChildElements ?? Enumerable.Empty<OpenXmlElement>()) mark.AppendChild(c.CloneNode(true));
+        }
+
         /// <summary>Effective run property: the run-explicit element, else the one
         /// inherited through the style chain / document defaults.</summary>
         private T Effective<T>() where T : OpenXmlElement =>
@@ -48,12 +60,14 @@ namespace PelbeTec.Words
                 }
                 return null;
             }
-            // The order is run style, then paragraph style, then docDefaults. The first hit wins.
+            // The order is run style, then paragraph style (the default one when the paragraph names
+            // none), then docDefaults. The first hit wins.
             T x = FromStyleChain(styles, _r.RunProperties?.RunStyle?.Val);
             if (x == null)
             {
                 var para = _r.Ancestors<WP.Paragraph>().FirstOrDefault();
-                x = FromStyleChain(styles, para?.ParagraphProperties?.ParagraphStyleId?.Val);
+                x = FromStyleChain(styles, para?.ParagraphProperties?.ParagraphStyleId?.Val?.Value
+                    ?? styles.Elements<WP.Style>().FirstOrDefault(st => st.Type?.Value == WP.StyleValues.Paragraph && st.Default?.Value == true)?.StyleId?.Value);
                 if (x == null)
                     x = styles.DocDefaults?.RunPropertiesDefault?.RunPropertiesBaseStyle?.GetFirstChild<T>();
             }
@@ -76,6 +90,7 @@ namespace PelbeTec.Words
                 else if (IsOn(Inherited<WP.Bold>()))
                     Rpr.Bold = new WP.Bold { Val = OnOffValue.FromBoolean(false) }; // explicit off overrides run style
                 else _r.RunProperties?.RemoveAllChildren<WP.Bold>();
+                Sync();
             }
         }
 
@@ -88,6 +103,7 @@ namespace PelbeTec.Words
                 else if (IsOn(Inherited<WP.Italic>()))
                     Rpr.Italic = new WP.Italic { Val = OnOffValue.FromBoolean(false) };
                 else _r.RunProperties?.RemoveAllChildren<WP.Italic>();
+                Sync();
             }
         }
 
@@ -114,6 +130,7 @@ namespace PelbeTec.Words
                         Rpr.Underline = new WP.Underline { Val = WP.UnderlineValues.None };
                     else _r.RunProperties?.RemoveAllChildren<WP.Underline>();
                 }
+                Sync();
             }
         }
 
@@ -130,9 +147,10 @@ namespace PelbeTec.Words
             set
             {
                 // Zero or a negative size clears the explicit size rather than storing it.
-                if (value <= 0) { _r.RunProperties?.RemoveAllChildren<WP.FontSize>(); return; }
+                if (value <= 0) { _r.RunProperties?.RemoveAllChildren<WP.FontSize>(); Sync(); return; }
                 // Half-points are truncated, so 10.3 pt stores "20" and reads back as 10.
                 Rpr.FontSize = new WP.FontSize { Val = ((int)(value * 2)).ToString() };
+                Sync();
             }
         }
 
@@ -149,12 +167,14 @@ namespace PelbeTec.Words
                     // Clears only the two slots the setter writes, so other font slots and the
                     // rFonts element stay.
                     if (f != null) { f.Ascii = null; f.HighAnsi = null; }
+                    Sync();
                     return;
                 }
                 var rpr = Rpr;
                 var fonts = rpr.RunFonts ?? (rpr.RunFonts = new WP.RunFonts());
                 fonts.Ascii = value;
                 fonts.HighAnsi = value;
+                Sync();
             }
         }
 
@@ -163,7 +183,7 @@ namespace PelbeTec.Words
         {
             get => ParseHex(Effective<WP.Color>()?.Val?.Value);
             // Written as six hex digits, RRGGBB. Alpha is dropped, so Color.Empty writes "000000".
-            set => Rpr.Color = new WP.Color { Val = $"{value.R:X2}{value.G:X2}{value.B:X2}" };
+            set { Rpr.Color = new WP.Color { Val = $"{value.R:X2}{value.G:X2}{value.B:X2}" }; Sync(); }
         }
 
         /// <summary>Text highlight colour (<c>w:highlight</c>). Mapped onto red, green, blue
@@ -177,7 +197,7 @@ namespace PelbeTec.Words
             }
             // A colour outside every threshold writes highlight none rather than removing the
             // element.
-            set => Rpr.Highlight = new WP.Highlight { Val = ColorToHighlight(value) };
+            set { Rpr.Highlight = new WP.Highlight { Val = ColorToHighlight(value) }; Sync(); }
         }
 
         /// <summary>RRGGBB → Color, Color.Empty otherwise ("auto" included).</summary>
@@ -200,7 +220,7 @@ namespace PelbeTec.Words
             // The tests run in order, so the first match wins. For example, (230,60,60) maps to
             // Red and (230,230,50) maps to Yellow.
             if (c.R > 200 && c.G < 80 && c.B < 80) return WP.HighlightColorValues.Red;
-            if (c.G > 150 && c.R < 120 && c.B < 120) return WP.HighlightColorValues.Green;
+            if (c.G >= 128 && c.R < 120 && c.B < 120) return WP.HighlightColorValues.Green;
             if (c.B > 150 && c.R < 120 && c.G < 120) return WP.HighlightColorValues.Blue;
             if (c.R > 200 && c.G > 200 && c.B < 100) return WP.HighlightColorValues.Yellow;
             return WP.HighlightColorValues.None;

@@ -20,13 +20,14 @@ public sealed class HeaderFooterCollection
       var mainPart = _doc.Package.MainDocumentPart;
       if (mainPart == null) return null;
       // Without a main document part no header or footer can be resolved, so every position yields
-      // null.
+      // null. A primary position with no default reference falls back to a part that no first or
+      // even reference takes.
       return t switch
       {
-        HeaderFooterType.HeaderPrimary => Wrap(HeaderBy(HeaderFooterValues.Default) ?? mainPart.HeaderParts.FirstOrDefault()),
+        HeaderFooterType.HeaderPrimary => Wrap(HeaderBy(HeaderFooterValues.Default) ?? mainPart.HeaderParts.FirstOrDefault(h => h != HeaderBy(HeaderFooterValues.First) && h != HeaderBy(HeaderFooterValues.Even))),
         HeaderFooterType.HeaderFirst => Wrap(HeaderBy(HeaderFooterValues.First)),
         HeaderFooterType.HeaderEven => Wrap(HeaderBy(HeaderFooterValues.Even)),
-        HeaderFooterType.FooterPrimary => Wrap(FooterBy(HeaderFooterValues.Default) ?? mainPart.FooterParts.FirstOrDefault()),
+        HeaderFooterType.FooterPrimary => Wrap(FooterBy(HeaderFooterValues.Default) ?? mainPart.FooterParts.FirstOrDefault(f => f != FooterBy(HeaderFooterValues.First) && f != FooterBy(HeaderFooterValues.Even))),
         HeaderFooterType.FooterFirst => Wrap(FooterBy(HeaderFooterValues.First)),
         HeaderFooterType.FooterEven => Wrap(FooterBy(HeaderFooterValues.Even)),
         _ => null

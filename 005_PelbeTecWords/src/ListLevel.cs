@@ -12,6 +12,6 @@ public sealed class ListLevel
   public char TrailingCharacter { get; set; }
   public int StartAt { get; set; }
 
-  /// <summary>Font for the number marker, backed by a detached run.</summary>
-  public Font Font => new(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.RunProperties()));
+  /// <summary>Font for the number marker, backed by one detached run kept with the level.</summary>
+  public Font Font { get; } = new(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.RunProperties()));
 }

@@ -1,10 +1,11 @@
+using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace PelbeTec.Words;
 
 /// <summary>Paragraph style surface. Ensures the paragraph has a paragraph-mark <c>rPr</c> and exposes a font
-/// over a stand-in run.</summary>
+/// over a stand-in run that writes through to it.</summary>
 public sealed class Style
 {
   private readonly DocumentFormat.OpenXml.Wordprocessing.Paragraph _p;
@@ -19,21 +20,22 @@ public sealed class Style
     var ppr = _p.ParagraphProperties ??= new ParagraphProperties();
     // The paragraph-mark rPr is created if absent, so merely reading Font adds it to the
     // paragraph.
-    var mark = ppr.GetFirstChild<ParagraphMarkRunProperties>() ?? ppr.AppendChild(new ParagraphMarkRunProperties());
-    // The returned run is new and holds its own empty rPr rather than the mark's, so formatting
-    // set through Font does not reach the paragraph mark.
+    var mark = ppr.ParagraphMarkRunProperties ??= new ParagraphMarkRunProperties();
+    // The returned run is new and holds a copy of the mark's properties; Font copies each change
+    // back to the mark.
     return _ShadowRun(mark);
   }
 
-  // Builds a new stand-in Run with an empty rPr, tagged as a paragraph-mark shadow.
+  // Builds a new stand-in Run over a copy of the mark's rPr, tagged as a paragraph-mark shadow.
   private static DocumentFormat.OpenXml.Wordprocessing.Run _ShadowRun(ParagraphMarkRunProperties mark)
   {
     var r = new DocumentFormat.OpenXml.Wordprocessing.Run();
-    var rPr = new RunProperties();
+    var rPr = new RunProperties(mark.ChildElements.Select(c => c.CloneNode(true)));
     r.AppendChild(rPr);
     // Marks the run with an attribute named "st" in namespace "x" so it can be told apart from
     // real runs.
     r.SetAttribute(new OpenXmlAttribute("st", "mark", "x", "1")); // remember we're shadowing
+    r.AddAnnotation(mark);
     return r;
   }
 }

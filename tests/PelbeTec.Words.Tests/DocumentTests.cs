@@ -184,6 +184,24 @@ public sealed class DocumentTests : IDisposable
     }
 
     [Fact]
+    public void Formatting_GreenHighlightParagraphMarkAndDefaultSectionStart_ReadBackAfterSaving()
+    {
+        var doc = new Document(MakeDocxWithHeader("H", "one"));
+        Assert.Equal(SectionStart.NewPage, doc.FirstSection.PageSetup.SectionStart);   // no w:type: next page
+        var p = (Paragraph)doc.GetChild(NodeType.Paragraph, 0, true);
+        p.Runs[0].Font.HighlightColor = Color.Green;
+        p.ParagraphFormat.Style.Font.Bold = true;
+        p.ParagraphFormat.Style.Font.Size = 14;
+        string path = Path.Combine(_dir, "marks.docx");
+        doc.Save(path);
+
+        var back = (Paragraph)new Document(path).GetChild(NodeType.Paragraph, 0, true);
+        Assert.Equal(Color.Green, back.Runs[0].Font.HighlightColor);
+        Assert.True(back.ParagraphFormat.Style.Font.Bold);
+        Assert.Equal(14, back.ParagraphFormat.Style.Font.Size);
+    }
+
+    [Fact]
     public void SectionTypeMergeBordersAndMargins_KeepSchemaOrder()
     {
         var doc = new Document(MakeDocx(main =>
