@@ -73,9 +73,9 @@ public sealed class Bookmark
         OpenXmlElement? next;
         if (_end != null && _start.Parent == _end.Parent)
         {
-            // The loop stops at the end marker only when it shares the start's parent; otherwise
-            // every later sibling of the start is walked, so a bookmark crossing paragraphs covers
-            // the rest of the start's paragraph.
+            // The loop stops at the end marker when it shares the start's parent; a bookmark
+            // crossing paragraphs of one body or cell is walked by the next branch, and any other
+            // covers the rest of the start's paragraph.
             for (var cur = _start.NextSibling(); cur != null && cur != _end; cur = next)
             {
                 // The next sibling is read before yielding so callers can remove the current
@@ -83,6 +83,14 @@ public sealed class Bookmark
                 next = cur.NextSibling();
                 yield return cur;
             }
+        }
+        else if (_start.Parent is DocumentFormat.OpenXml.Wordprocessing.Paragraph sp && _end?.Parent is DocumentFormat.OpenXml.Wordprocessing.Paragraph ep && sp.ElementsAfter().Contains(ep))
+        {
+            // The rest of the start's paragraph, the blocks between, then the end's paragraph up
+            // to the end marker; that paragraph keeps its properties.
+            foreach (var el in _start.ElementsAfter().Concat(sp.ElementsAfter().TakeWhile(b => b != ep))
+                         .Concat(ep.ChildElements.TakeWhile(e => e != _end).Where(e => e is not ParagraphProperties)).ToList())
+                yield return el;
         }
         else
         {

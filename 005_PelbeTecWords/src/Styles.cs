@@ -92,14 +92,16 @@ namespace PelbeTec.Words
         public void Writeln(string text = "")
         {
             Write(text);
-            // Inside a cell, the new paragraph stays in the cell instead of going to the body.
+            // Inside a cell, the new paragraph stays in the cell instead of going to the body;
+            // elsewhere it follows the current paragraph.
             if (_cell != null) _cur = _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); // nouveau paragraphe dans la cellule
-            else _cur = NewBodyPara();
+            else _cur = _cur?.Parent != null ? _cur.InsertAfterSelf(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()) : NewBodyPara();
         }
 
         public Paragraph InsertParagraph()
         {
-            _cur = _cell != null ? _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()) : NewBodyPara();
+            _cur = _cell != null ? _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph())
+                : _cur?.Parent != null ? _cur.InsertAfterSelf(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()) : NewBodyPara();
             return new Paragraph(_cur, _doc);
         }
 
@@ -122,28 +124,29 @@ namespace PelbeTec.Words
                         if (fragBody != null)
                         {
                             bool inserted = false;
+                            OpenXmlElement last = target;
                             foreach (var child in fragBody.ChildElements.ToList())
                             {
                                 // The fragment's own page settings are skipped so they do not
                                 // create an extra section.
                                 if (child is SectionProperties) continue;
-                                if (child is DocumentFormat.OpenXml.Wordprocessing.Paragraph p)
+                                if (child is DocumentFormat.OpenXml.Wordprocessing.Paragraph p && !inserted)
                                 {
                                     // Copie les runs du fragment dans le paragraphe courant
                                     foreach (var ch in p.ChildElements.ToList())
                                     {
                                         if (ch is ParagraphProperties) continue;
-                                        // Paragraph content is merged into the current paragraph,
-                                        // so several HTML paragraphs end up as a single one.
+                                        // The first paragraph's content is merged into the current
+                                        // paragraph; later paragraphs are inserted as blocks below.
                                         target.AppendChild(ch.CloneNode(true));
                                         inserted = true;
                                     }
                                 }
                                 else
                                 {
-                                    // Each non-paragraph block goes directly after the target, so
-                                    // several such blocks appear in reverse order.
-                                    target.Parent?.InsertAfter(child.CloneNode(true), target);
+                                    // Each later block goes after the one inserted before it, so
+                                    // the blocks keep the fragment's order.
+                                    last = target.Parent?.InsertAfter(child.CloneNode(true), last);
                                     inserted = true;
                                 }
                             }

@@ -227,4 +227,23 @@ public sealed class DocumentTests : IDisposable
         Assert.Empty(new OpenXmlValidator().Validate(pkg).Select(e => e.Node?.LocalName + ": " + e.Description));
         Assert.Equal(SectionStart.Continuous, new Document(path).FirstSection.PageSetup.SectionStart);
     }
+
+    [Fact]
+    public void BookmarkAcrossParagraphsAndBuilderAtAMovedCursor_KeepTextInOrder()
+    {
+        var doc = new Document(MakeDocx(main => main.Document = new W.Document(new W.Body(
+            new W.Paragraph(new W.Run(new W.Text("a")), new W.BookmarkStart { Id = "1", Name = "bm" }, new W.Run(new W.Text("one"))),
+            new W.Paragraph(new W.Run(new W.Text("two")), new W.BookmarkEnd { Id = "1" }, new W.Run(new W.Text("tail")))))));
+        Assert.Equal("onetwo", doc.Range.Bookmarks["bm"]!.Text);
+        doc.Range.Bookmarks["bm"]!.Text = "X";
+        Assert.Equal("aX\rtail\r", doc.GetText());
+
+        var built = new Document(MakeDocxWithHeader("H", "one", "two", "three"));
+        var b = new DocumentBuilder(built);
+        b.MoveTo(built.FirstSection.Body.GetChildNodes(NodeType.Paragraph, false)[1]);
+        b.Writeln("x");
+        b.Writeln("y");
+        b.InsertHtml("<p>p1</p><p>p2</p><table><tr><td>t1</td></tr></table><table><tr><td>t2</td></tr></table>");
+        Assert.Equal("one\rtwox\ry\rp1\rp2\rt1\a\at2\a\athree\r", built.GetText());
+    }
 }
