@@ -79,8 +79,8 @@ internal static class Importer
                     // images and embedded objects, which carry the source type over.
                     HeaderPart np = dstMain.AddNewPart<HeaderPart>();
                     using (var s = hp.GetStream()) np.FeedData(s);
-                    // Header and footer markup is copied byte for byte, so images it refers to
-                    // must be copied too under the same ids.
+                    // Header and footer markup is copied byte for byte, so the parts and links it
+                    // refers to must be copied too under the same ids.
                     CopyChildParts(hp, np);
                     return dstMain.GetIdOfPart(np);
                 }
@@ -117,11 +117,15 @@ internal static class Importer
                         np.FeedData(s);
                         break;
                     }
-                    default: break;
+                    // Any other child part is copied whole under its id as well.
+                    default: dst.AddPart(pair.OpenXmlPart, pair.RelationshipId); break;
                 }
             }
             catch { /* ignore */ }
         }
+        // Hyperlinks and other external targets are relationships, not parts, and keep their ids too.
+        foreach (var h in src.HyperlinkRelationships) dst.AddHyperlinkRelationship(h.Uri, h.IsExternal, h.Id);
+        foreach (var e in src.ExternalRelationships) dst.AddExternalRelationship(e.RelationshipType, e.Uri, e.Id);
     }
 
     // ---------- image / picture remap ----------
@@ -152,6 +156,13 @@ internal static class Importer
             string? rid = fr.Id?.Value;
             string? nr = string.IsNullOrEmpty(rid) ? null : CopyPart(rid, srcMain, dstMain);
             if (nr != null) fr.Id = nr; else fr.Remove();
+        }
+
+        // Links: w:hyperlink r:id names a link relationship of the source, which is added anew.
+        foreach (var hl in clone.Descendants<Hyperlink>().Concat(clone is Hyperlink l ? new[] { l } : System.Array.Empty<Hyperlink>()))
+        {
+            var rel = srcMain.HyperlinkRelationships.FirstOrDefault(r => r.Id == hl.Id?.Value);
+            if (rel != null) hl.Id = dstMain.AddHyperlinkRelationship(rel.Uri, rel.IsExternal).Id;
         }
 
         // VML pictures/objects: v:imagedata r:id, o:OLEObject r:id

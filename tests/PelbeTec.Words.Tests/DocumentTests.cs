@@ -246,4 +246,28 @@ public sealed class DocumentTests : IDisposable
         b.InsertHtml("<p>p1</p><p>p2</p><table><tr><td>t1</td></tr></table><table><tr><td>t2</td></tr></table>");
         Assert.Equal("one\rtwox\ry\rp1\rp2\rt1\a\at2\a\athree\r", built.GetText());
     }
+
+    [Fact]
+    public void AppendDocument_HeaderAndBodyHyperlinksKeepTheirRelationships()
+    {
+        var src = new Document(MakeDocx(main =>
+        {
+            var header = main.AddNewPart<HeaderPart>();
+            header.AddHyperlinkRelationship(new Uri("https://example.com/"), true, "rIdLink");
+            header.Header = new W.Header(new W.Paragraph(new W.Hyperlink(new W.Run(new W.Text("link"))) { Id = "rIdLink" }));
+            main.AddHyperlinkRelationship(new Uri("https://example.org/"), true, "rIdBody");
+            main.Document = new W.Document(new W.Body(new W.Paragraph(new W.Hyperlink(new W.Run(new W.Text("second"))) { Id = "rIdBody" }),
+                new W.SectionProperties(new W.HeaderReference { Type = W.HeaderFooterValues.Default, Id = main.GetIdOfPart(header) })));
+        }));
+        var dst = new Document(MakeDocxWithHeader("Header A", "first"));
+        dst.AppendDocument(src, ImportFormatMode.UseDestinationStyles);
+        string path = Path.Combine(_dir, "linked.docx");
+        dst.Save(path);
+
+        using var pkg = WordprocessingDocument.Open(path, false);
+        var part = pkg.MainDocumentPart!.HeaderParts.Single(h => h.Header.InnerText == "link");
+        Assert.Equal("https://example.com/", part.HyperlinkRelationships.Single(r => r.Id == "rIdLink").Uri.ToString());
+        var id = pkg.MainDocumentPart.Document.Body!.Descendants<W.Hyperlink>().Single().Id!.Value;
+        Assert.Equal("https://example.org/", pkg.MainDocumentPart.HyperlinkRelationships.Single(r => r.Id == id).Uri.ToString());
+    }
 }
