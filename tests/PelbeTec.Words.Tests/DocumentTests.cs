@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Text;
 using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
 using PelbeTec.Words;
 using PelbeTec.Words.Loading;
 using PelbeTec.Words.Replacing;
@@ -28,6 +29,15 @@ public sealed class DocumentTests : IDisposable
         var body = new W.Body(paragraphs.Select(t => new W.Paragraph(new W.Run(new W.Text(t) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }))));
         body.AppendChild(new W.SectionProperties(new W.HeaderReference { Type = W.HeaderFooterValues.Default, Id = main.GetIdOfPart(header) }));
         main.Document = new W.Document(body);
+        return path;
+    }
+
+    /// <summary>A .docx whose main part <paramref name="fill"/> writes.</summary>
+    private string MakeDocx(Action<MainDocumentPart> fill)
+    {
+        string path = Path.Combine(_dir, Guid.NewGuid() + ".docx");
+        using var pkg = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
+        fill(pkg.AddMainDocumentPart());
         return path;
     }
 
@@ -171,5 +181,93 @@ public sealed class DocumentTests : IDisposable
         var fromRtf = new Document(rs);
         Assert.Equal("Line one\r\nCâu 2\tx", fromRtf.ToString(SaveFormat.PlainText).TrimEnd());
         Assert.True(((Run)fromRtf.GetChild(NodeType.Run, 0, true)).Font.Bold);
+    }
+
+    [Fact]
+    public void Formatting_GreenHighlightParagraphMarkAndDefaultSectionStart_ReadBackAfterSaving()
+    {
+        var doc = new Document(MakeDocxWithHeader("H", "one"));
+        Assert.Equal(SectionStart.NewPage, doc.FirstSection.PageSetup.SectionStart);   // no w:type: next page
+        var p = (Paragraph)doc.GetChild(NodeType.Paragraph, 0, true);
+        p.Runs[0].Font.HighlightColor = Color.Green;
+        p.ParagraphFormat.Style.Font.Bold = true;
+        p.ParagraphFormat.Style.Font.Size = 14;
+        string path = Path.Combine(_dir, "marks.docx");
+        doc.Save(path);
+
+        var back = (Paragraph)new Document(path).GetChild(NodeType.Paragraph, 0, true);
+        Assert.Equal(Color.Green, back.Runs[0].Font.HighlightColor);
+        Assert.True(back.ParagraphFormat.Style.Font.Bold);
+        Assert.Equal(14, back.ParagraphFormat.Style.Font.Size);
+    }
+
+    [Fact]
+    public void SectionTypeMergeBordersAndMargins_KeepSchemaOrder()
+    {
+        var doc = new Document(MakeDocx(main =>
+        {
+            var header = main.AddNewPart<HeaderPart>();
+            header.Header = new W.Header(new W.Paragraph());
+            main.Document = new W.Document(new W.Body(
+                new W.Table(new W.TableProperties(new W.TableLook { Val = "04A0" }), new W.TableGrid(new W.GridColumn { Width = "2000" }),
+                    new W.TableRow(new W.TableCell(new W.TableCellProperties(new W.TableCellVerticalAlignment { Val = W.TableVerticalAlignmentValues.Center }), new W.Paragraph()))),
+                new W.Paragraph(),
+                new W.SectionProperties(new W.HeaderReference { Type = W.HeaderFooterValues.Default, Id = main.GetIdOfPart(header) }, new W.DocGrid { LinePitch = 360 })));
+        }));
+        doc.FirstSection.PageSetup.SectionStart = SectionStart.Continuous;
+        doc.FirstSection.PageSetup.RestartPageNumbering = true;
+        var table = (Table)doc.GetChild(NodeType.Table, 0, true);
+        table.FirstRow!.FirstCell!.CellFormat.HorizontalMerge = CellMerge.First;
+        table.SetDefaultCellMargins();
+        table.SetBorders(LineStyle.Single, 0.5, Color.Black);
+        string path = Path.Combine(_dir, "ordered.docx");
+        doc.Save(path);
+
+        using var pkg = WordprocessingDocument.Open(path, false);
+        Assert.Empty(new OpenXmlValidator().Validate(pkg).Select(e => e.Node?.LocalName + ": " + e.Description));
+        Assert.Equal(SectionStart.Continuous, new Document(path).FirstSection.PageSetup.SectionStart);
+    }
+
+    [Fact]
+    public void BookmarkAcrossParagraphsAndBuilderAtAMovedCursor_KeepTextInOrder()
+    {
+        var doc = new Document(MakeDocx(main => main.Document = new W.Document(new W.Body(
+            new W.Paragraph(new W.Run(new W.Text("a")), new W.BookmarkStart { Id = "1", Name = "bm" }, new W.Run(new W.Text("one"))),
+            new W.Paragraph(new W.Run(new W.Text("two")), new W.BookmarkEnd { Id = "1" }, new W.Run(new W.Text("tail")))))));
+        Assert.Equal("onetwo", doc.Range.Bookmarks["bm"]!.Text);
+        doc.Range.Bookmarks["bm"]!.Text = "X";
+        Assert.Equal("aX\rtail\r", doc.GetText());
+
+        var built = new Document(MakeDocxWithHeader("H", "one", "two", "three"));
+        var b = new DocumentBuilder(built);
+        b.MoveTo(built.FirstSection.Body.GetChildNodes(NodeType.Paragraph, false)[1]);
+        b.Writeln("x");
+        b.Writeln("y");
+        b.InsertHtml("<p>p1</p><p>p2</p><table><tr><td>t1</td></tr></table><table><tr><td>t2</td></tr></table>");
+        Assert.Equal("one\rtwox\ry\rp1\rp2\rt1\a\at2\a\athree\r", built.GetText());
+    }
+
+    [Fact]
+    public void AppendDocument_HeaderAndBodyHyperlinksKeepTheirRelationships()
+    {
+        var src = new Document(MakeDocx(main =>
+        {
+            var header = main.AddNewPart<HeaderPart>();
+            header.AddHyperlinkRelationship(new Uri("https://example.com/"), true, "rIdLink");
+            header.Header = new W.Header(new W.Paragraph(new W.Hyperlink(new W.Run(new W.Text("link"))) { Id = "rIdLink" }));
+            main.AddHyperlinkRelationship(new Uri("https://example.org/"), true, "rIdBody");
+            main.Document = new W.Document(new W.Body(new W.Paragraph(new W.Hyperlink(new W.Run(new W.Text("second"))) { Id = "rIdBody" }),
+                new W.SectionProperties(new W.HeaderReference { Type = W.HeaderFooterValues.Default, Id = main.GetIdOfPart(header) })));
+        }));
+        var dst = new Document(MakeDocxWithHeader("Header A", "first"));
+        dst.AppendDocument(src, ImportFormatMode.UseDestinationStyles);
+        string path = Path.Combine(_dir, "linked.docx");
+        dst.Save(path);
+
+        using var pkg = WordprocessingDocument.Open(path, false);
+        var part = pkg.MainDocumentPart!.HeaderParts.Single(h => h.Header.InnerText == "link");
+        Assert.Equal("https://example.com/", part.HyperlinkRelationships.Single(r => r.Id == "rIdLink").Uri.ToString());
+        var id = pkg.MainDocumentPart.Document.Body!.Descendants<W.Hyperlink>().Single().Id!.Value;
+        Assert.Equal("https://example.org/", pkg.MainDocumentPart.HyperlinkRelationships.Single(r => r.Id == id).Uri.ToString());
     }
 }
