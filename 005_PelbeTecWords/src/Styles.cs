@@ -51,6 +51,8 @@ namespace PelbeTec.Words
         }
 
         private DocumentFormat.OpenXml.Wordprocessing.Paragraph NewBodyPara() { return CompositeNode.AppendBlock(_body, new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); }
+        // A new paragraph right after the current one; without one, at the end of the body.
+        private DocumentFormat.OpenXml.Wordprocessing.Paragraph NextBodyPara() { return _cur?.Parent != null ? _cur.InsertAfterSelf(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()) : NewBodyPara(); }
 
         // Paragraphe cible : cellule courante (dernier paragraphe de la cellule) ou curseur.
         private DocumentFormat.OpenXml.Wordprocessing.Paragraph Target
@@ -95,13 +97,12 @@ namespace PelbeTec.Words
             // Inside a cell, the new paragraph stays in the cell instead of going to the body;
             // elsewhere it follows the current paragraph.
             if (_cell != null) _cur = _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); // nouveau paragraphe dans la cellule
-            else _cur = _cur?.Parent != null ? _cur.InsertAfterSelf(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()) : NewBodyPara();
+            else _cur = NextBodyPara();
         }
 
         public Paragraph InsertParagraph()
         {
-            _cur = _cell != null ? _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph())
-                : _cur?.Parent != null ? _cur.InsertAfterSelf(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()) : NewBodyPara();
+            _cur = _cell != null ? _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()) : NextBodyPara();
             return new Paragraph(_cur, _doc);
         }
 
