@@ -7,7 +7,7 @@ namespace PelbeTec.Migrator
     internal static class LegacyCrypto
     {
         private const int BufferSize = 131072;
-        private const ulong FcTag = 18158797384510146255uL;
+        private const ulong FileTag = 18158797384510146255uL;
 
         private static SymmetricAlgorithm CreateRijndael(string password, byte[] salt)
         {
@@ -21,33 +21,32 @@ namespace PelbeTec.Migrator
 
         public static byte[] Decrypt(byte[] cipher, string password)
         {
-            using MemoryStream memoryStream = new MemoryStream(cipher);
-            using MemoryStream memoryStream2 = new MemoryStream();
-            byte[] array = new byte[16];
-            memoryStream.Read(array, 0, 16);
-            byte[] array2 = new byte[16];
-            memoryStream.Read(array2, 0, 16);
-            SymmetricAlgorithm symmetricAlgorithm = CreateRijndael(password, array2);
-            symmetricAlgorithm.IV = array;
-            using (CryptoStream stream = new CryptoStream(memoryStream, symmetricAlgorithm.CreateDecryptor(), CryptoStreamMode.Read))
+            using MemoryStream input = new MemoryStream(cipher);
+            using MemoryStream output = new MemoryStream();
+            byte[] iv = new byte[16];
+            input.Read(iv, 0, 16);
+            byte[] salt = new byte[16];
+            input.Read(salt, 0, 16);
+            SymmetricAlgorithm symmetricAlgorithm = CreateRijndael(password, salt);
+            symmetricAlgorithm.IV = iv;
+            using (CryptoStream stream = new CryptoStream(input, symmetricAlgorithm.CreateDecryptor(), CryptoStreamMode.Read))
             {
                 BinaryReader binaryReader = new BinaryReader(stream);
-                long num = binaryReader.ReadInt64();
-                if (binaryReader.ReadUInt64() != FcTag)
+                long remaining = binaryReader.ReadInt64();
+                if (binaryReader.ReadUInt64() != FileTag)
                     throw new InvalidDataException("File corrupted or wrong password (tag mismatch).");
-                long num2 = num;
                 byte[] buffer = new byte[BufferSize];
-                while (num2 > 0)
+                while (remaining > 0)
                 {
-                    int num3 = (int)Math.Min(num2, buffer.Length);
-                    int num4 = stream.Read(buffer, 0, num3);
-                    if (num4 <= 0)
+                    int count = (int)Math.Min(remaining, buffer.Length);
+                    int read = stream.Read(buffer, 0, count);
+                    if (read <= 0)
                         break;
-                    memoryStream2.Write(buffer, 0, num4);
-                    num2 -= num4;
+                    output.Write(buffer, 0, read);
+                    remaining -= read;
                 }
             }
-            return memoryStream2.ToArray();
+            return output.ToArray();
         }
     }
 }

@@ -154,7 +154,7 @@ namespace PelbeTec.Migrator.Tests
             using CryptoStream cs = new CryptoStream(fs, aes.CreateEncryptor(), CryptoStreamMode.Write);
             BinaryWriter writer = new BinaryWriter(cs);
             writer.Write((long)payload.Length);
-            writer.Write((ulong)Constant("LegacyCrypto", "FcTag"));
+            writer.Write((ulong)Constant("LegacyCrypto", "FileTag"));
             writer.Write(payload);
         }
 
