@@ -12,8 +12,8 @@ public sealed class OfficeMath : Node
 
     public override NodeType NodeType => NodeType.OfficeMath;
 
-    /// <summary>Renderer placeholder.</summary>
-    public NodeRendererStub GetMathRenderer() => new NodeRendererStub();
+    /// <summary>A renderer for the math; it reports empty bounds (see <see cref="NodeRenderer"/>).</summary>
+    public NodeRenderer GetMathRenderer() => new NodeRenderer();
 
     /// <summary>
     /// Falls back to "oMath" when no element is captured.

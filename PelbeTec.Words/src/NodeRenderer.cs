@@ -2,8 +2,8 @@ using System.Drawing;
 
 namespace PelbeTec.Words;
 
-/// <summary>Inert node-renderer surface, kept so call sites that reference node/page rendering still compile.</summary>
-public sealed class NodeRendererStub
+/// <summary>Node renderer with no layout behind it: the package model has no pages to measure or draw.</summary>
+public sealed class NodeRenderer
 {
   /// <summary>
   /// Always reports an empty size and empty bounds, and the save methods write nothing.
