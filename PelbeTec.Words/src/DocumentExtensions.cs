@@ -1,7 +1,7 @@
 namespace PelbeTec.Words;
 
-/// <summary>Extension keeping translated call sites callable without the VBA object model.</summary>
-public static class ShimCompat
+/// <summary>Extension methods on <see cref="Document"/>.</summary>
+public static class DocumentExtensions
 {
     /// <summary>VBA <c>doc.ComputeStatistics(wdStatisticPages)</c> — there is no pagination in the
     /// package model, so this always reports 1 page.</summary>
