@@ -171,7 +171,7 @@ namespace PelbeTec.Words.Tables
         public double LineWidth { set => El().Size = (uint)System.Math.Max(1, System.Math.Round(value * 8)); }
     }
 
-    public static class TableShimExtensions
+    public static class TableExtensions
     {
         public static void SetBorders(this Table table, LineStyle style, double widthPt, System.Drawing.Color color)
         {
