@@ -20,7 +20,7 @@ namespace PelbeTec.Words
         /// Created lazily, so reading a property never adds an empty rPr. Only setters that write a
         /// value go through here.
         /// </summary>
-        private WP.RunProperties Rpr => _r.RunProperties ?? (_r.RunProperties = _r.PrependChildSafe());
+        private WP.RunProperties Rpr => _r.RunProperties ?? (_r.RunProperties = _r.PrependRunProperties());
 
         /// <summary>
         /// A stand-in run for a paragraph mark carries that mark as an annotation; every write
@@ -241,7 +241,7 @@ namespace PelbeTec.Words
     internal static class OoxmlExt
     {
         /// <summary>Prepend a RunProperties child preserving child ORDER (rPr must be first).</summary>
-        public static WP.RunProperties PrependChildSafe(this WP.Run r)
+        public static WP.RunProperties PrependRunProperties(this WP.Run r)
         {
             var rpr = new WP.RunProperties();
             // rPr has to be the first child of a run for the schema order, which is why it is
@@ -251,7 +251,7 @@ namespace PelbeTec.Words
         }
 
         /// <summary>Prepend a ParagraphProperties child preserving child ORDER (pPr must be first).</summary>
-        public static WP.ParagraphProperties PrependChildSafePpr(this WP.Paragraph p)
+        public static WP.ParagraphProperties PrependParagraphProperties(this WP.Paragraph p)
         {
             var pPr = new WP.ParagraphProperties();
             p.PrependChild(pPr);
