@@ -23,11 +23,11 @@ public sealed class Style
     var mark = ppr.ParagraphMarkRunProperties ??= new ParagraphMarkRunProperties();
     // The returned run is new and holds a copy of the mark's properties; Font copies each change
     // back to the mark.
-    return _ShadowRun(mark);
+    return ShadowRun(mark);
   }
 
   // Builds a new stand-in Run over a copy of the mark's rPr, tagged as a paragraph-mark shadow.
-  private static DocumentFormat.OpenXml.Wordprocessing.Run _ShadowRun(ParagraphMarkRunProperties mark)
+  private static DocumentFormat.OpenXml.Wordprocessing.Run ShadowRun(ParagraphMarkRunProperties mark)
   {
     var r = new DocumentFormat.OpenXml.Wordprocessing.Run();
     var rPr = new RunProperties(mark.ChildElements.Select(c => c.CloneNode(true)));
