@@ -10,7 +10,7 @@ public static class ControlChar
     /// is built from it.
     /// </summary>
     public const char LineBreakChar = (char)11;
-    public static readonly string LineBreak = ((char)11).ToString();
+    public static readonly string LineBreak = LineBreakChar.ToString();
     public static readonly string ParagraphBreak = ((char)13).ToString();
     public static readonly string PageBreak = ((char)12).ToString();
     /// <summary>

@@ -15,7 +15,7 @@ public sealed class Range
     /// Kept equal to ControlChar.LineBreakChar so '&amp;l' in a find pattern matches the text
     /// produced for line-break leaves.
     /// </summary>
-    private const char LineBreakChar = '\u000B';
+    private const char LineBreakChar = ControlChar.LineBreakChar;
     /// <summary>
     /// Private-use characters stand in for replacement control sequences until Materialize turns
     /// them into structure; replacement text that already holds these characters is realized the
