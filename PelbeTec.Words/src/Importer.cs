@@ -21,7 +21,7 @@ internal static class Importer
     /// </summary>
     public static OpenXmlElement Import(OpenXmlElement srcXml, bool deep, MainDocumentPart? srcMain, MainDocumentPart? dstMain, ImportFormatMode mode)
     {
-        OpenXmlElement xml = (OpenXmlElement)srcXml.CloneNode(deep);
+        OpenXmlElement xml = srcXml.CloneNode(deep);
 
         // Within one document every relationship, list and style already resolves, so only a
         // cross-document import needs remapping.
@@ -192,7 +192,7 @@ internal static class Importer
     {
         // w:numId / val>0 (only valid numbering instances; 0 = no numbering)
         var numIdEls = clone.Descendants<NumberingId>()
-            .Where(n => n.Parent is NumberingProperties && (int?)n.Val?.Value is > 0)
+            .Where(n => n.Parent is NumberingProperties && n.Val?.Value is > 0)
             .ToList();
         // Nothing to rebind, so no numbering part is created in the destination.
         if (numIdEls.Count == 0) return;
@@ -202,7 +202,7 @@ internal static class Importer
 
         foreach (var el in numIdEls)
         {
-            int srcId = (int)el.Val!.Value!;
+            int srcId = el.Val!.Value;
             // Caching per source id makes every paragraph of one source list point at the same new
             // instance, keeping the sequence continuous.
             if (!map.TryGetValue(srcId, out int newId))
@@ -218,7 +218,7 @@ internal static class Importer
 
     private static int CopyNumbering(int srcId, Numbering srcNumbering, MainDocumentPart dstMain)
     {
-        NumberingInstance? src = srcNumbering.Elements<NumberingInstance>().FirstOrDefault(n => n.NumberID != null && (int)n.NumberID.Value! == srcId);
+        NumberingInstance? src = srcNumbering.Elements<NumberingInstance>().FirstOrDefault(n => n.NumberID != null && n.NumberID.Value == srcId);
         int? srcAbsId = src?.AbstractNumId?.Val?.Value;
         if (srcAbsId == null) return 0;
 
@@ -236,7 +236,7 @@ internal static class Importer
         {
             int? absId = existing.AbstractNumId?.Val?.Value;
             if (absId == null) continue;
-            var def = numbering.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId != null && (int)a.AbstractNumberId.Value! == absId.Value);
+            var def = numbering.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId != null && a.AbstractNumberId.Value == absId.Value);
             // Only the first matching destination instance is reused; its numbering continues
             // rather than restarting.
             if (def != null && Signature(def, existing) == sig)
@@ -245,10 +245,10 @@ internal static class Importer
 
         // New abstract id is one above the highest present, or 0 when the destination has none
         // (DefaultIfEmpty(-1) + 1); e.g. ids 0,3,5 give 6.
-        int newAbsId = (numbering.Elements<AbstractNum>().Select(a => (int?)a.AbstractNumberId?.Value ?? 0).DefaultIfEmpty(-1).Max()) + 1;
+        int newAbsId = (numbering.Elements<AbstractNum>().Select(a => a.AbstractNumberId?.Value ?? 0).DefaultIfEmpty(-1).Max()) + 1;
         // New list instance id starts at 1 when none exist, since 0 means "no numbering"; e.g. ids
         // 1,2,7 give 8.
-        int newNumId = (numbering.Elements<NumberingInstance>().Select(n => (int?)n.NumberID?.Value ?? 0).DefaultIfEmpty(0).Max()) + 1;
+        int newNumId = (numbering.Elements<NumberingInstance>().Select(n => n.NumberID?.Value ?? 0).DefaultIfEmpty(0).Max()) + 1;
 
         var newAbs = (AbstractNum)srcAbs.CloneNode(true);
         newAbs.AbstractNumberId = newAbsId;
@@ -273,7 +273,7 @@ internal static class Importer
 
     private static AbstractNum? ResolveAbstract(Numbering numbering, int abstractId)
     {
-        var abs = numbering.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId != null && (int)a.AbstractNumberId.Value! == abstractId);
+        var abs = numbering.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId != null && a.AbstractNumberId.Value == abstractId);
         // Follows at most four numStyleLink hops so a cycle of links through several definitions
         // cannot loop forever.
         for (int i = 0; i < 4 && abs != null; i++)   // follow numStyleLink (cap 4)

@@ -51,11 +51,11 @@ public sealed class ListFormat
 
         // The paragraph's id names a numbering instance, which in turn points at the abstract
         // definition holding the levels.
-        var num = numbering.Elements<NumberingInstance>().FirstOrDefault(n => (int?)n.NumberID?.Value == numId);
+        var num = numbering.Elements<NumberingInstance>().FirstOrDefault(n => n.NumberID?.Value == numId);
         int? abstractId = num?.AbstractNumId?.Val?.Value;
         if (abstractId == null) return (null, null);
 
-        var abs = numbering.Elements<AbstractNum>().FirstOrDefault(a => (int?)a.AbstractNumberId?.Value == abstractId);
+        var abs = numbering.Elements<AbstractNum>().FirstOrDefault(a => a.AbstractNumberId?.Value == abstractId);
         if (abs == null) return (null, null);
 
         int ilvl = np!.NumberingLevelReference?.Val?.Value ?? 0;

@@ -400,7 +400,7 @@ public sealed class Range
     /// open a phantom empty paragraph.</summary>
     private static bool HasContentBefore(DocumentFormat.OpenXml.Wordprocessing.Paragraph para, OpenXmlElement at)
     {
-        foreach (var child in ((OpenXmlElement)para).ChildElements)
+        foreach (var child in para.ChildElements)
         {
             if (ReferenceEquals(child, at)) return false;
             if (child is ParagraphProperties) continue;
