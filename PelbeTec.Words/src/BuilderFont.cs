@@ -1,6 +1,6 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
-using DocsColor = System.Drawing.Color;
+using DrawingColor = System.Drawing.Color;
 
 namespace PelbeTec.Words;
 
@@ -10,7 +10,7 @@ public sealed class BuilderFont
   public bool Bold { get; set; }
   public bool Italic { get; set; }
   public Underline Underline { get; set; }
-  public DocsColor Color { get; set; } = DocsColor.Empty;
+  public DrawingColor Color { get; set; } = DrawingColor.Empty;
   public double Size { get; set; }
   public string? Name { get; set; }
 
@@ -21,7 +21,7 @@ public sealed class BuilderFont
     Underline = Underline.None;
     Size = 0;
     Name = null;
-    Color = DocsColor.Empty;
+    Color = DrawingColor.Empty;
   }
 
   internal void Apply(DocumentFormat.OpenXml.Wordprocessing.Run r)
