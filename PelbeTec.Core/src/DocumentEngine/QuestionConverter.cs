@@ -253,14 +253,14 @@ public static class QuestionConverter
             // Rows with five or fewer cells have no column 4 and are skipped.
             if (row.Cells.Count <= 4) continue;
 
-            string correctAnswer = row.Cells[4].GetText().Trim(markers);
+            string questionType = row.Cells[4].GetText().Trim(markers);
             // Only rows with an empty column 4 count as multiple choice; column 3 holding any text
             // marks the answer as found.
-            if (correctAnswer.Length > 0) continue;
+            if (questionType.Length > 0) continue;
 
             multipleChoice++;
-            string markedAnswer = row.Cells[3].GetText().Trim(markers);
-            if (markedAnswer.Length > 0)
+            string correctAnswer = row.Cells[3].GetText().Trim(markers);
+            if (correctAnswer.Length > 0)
             {
                 withAnswer++;
             }
