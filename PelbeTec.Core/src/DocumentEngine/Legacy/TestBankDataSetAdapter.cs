@@ -17,24 +17,24 @@ public static class TestBankDataSetAdapter
         var ds = new DataSet();
 
         // Table[0] = parts, plus one MTN_<skillMa> column per skill
-        var hid = new DataTable();
-        hid.Columns.Add("STT", typeof(int));
-        hid.Columns.Add("Ma", typeof(string));
-        hid.Columns.Add("Ten", typeof(string));
-        hid.Columns.Add("TenTep", typeof(string));
-        hid.Columns.Add("LoaiCH", typeof(int));
-        hid.Columns.Add("SoCau", typeof(int));
-        hid.Columns.Add("Nhom", typeof(string));
+        var parts = new DataTable();
+        parts.Columns.Add("STT", typeof(int));
+        parts.Columns.Add("Ma", typeof(string));
+        parts.Columns.Add("Ten", typeof(string));
+        parts.Columns.Add("TenTep", typeof(string));
+        parts.Columns.Add("LoaiCH", typeof(int));
+        parts.Columns.Add("SoCau", typeof(int));
+        parts.Columns.Add("Nhom", typeof(string));
         // Skill columns come before any part row is built, so every part row carries them. Skills
         // with an empty Ma or a repeated Ma add no column.
         foreach (var s in bank.Skills)                    // MTN_<skillMa>
-            if (!string.IsNullOrEmpty(s.Ma) && !hid.Columns.Contains("MTN_" + s.Ma))
-                hid.Columns.Add("MTN_" + s.Ma, typeof(int));
+            if (!string.IsNullOrEmpty(s.Ma) && !parts.Columns.Contains("MTN_" + s.Ma))
+                parts.Columns.Add("MTN_" + s.Ma, typeof(int));
         // STT is 1-based and follows list order, so three parts get 1, 2 and 3.
         int stt = 1;
         foreach (var p in bank.Parts)
         {
-            var r = hid.NewRow();
+            var r = parts.NewRow();
             r["STT"] = stt++; r["Ma"] = p.Ma; r["Ten"] = p.Ten; r["TenTep"] = p.TenTep;
             r["LoaiCH"] = p.LoaiCH; r["SoCau"] = p.SoCau; r["Nhom"] = p.Nhom;
             // Counts for a skill key with no matching column are dropped silently. Skills with no
@@ -42,66 +42,66 @@ public static class TestBankDataSetAdapter
             foreach (var kv in p.SkillCounts)
             {
                 string col = "MTN_" + kv.Key;
-                if (hid.Columns.Contains(col)) r[col] = kv.Value;
+                if (parts.Columns.Contains(col)) r[col] = kv.Value;
             }
-            hid.Rows.Add(r);
+            parts.Rows.Add(r);
         }
-        ds.Tables.Add(hid);
+        ds.Tables.Add(parts);
 
         // Table[1] = structures (BatDauLai/LuiDong are left empty)
-        var deGoc = new DataTable();
-        deGoc.Columns.Add("STT", typeof(int));
-        deGoc.Columns.Add("Ma", typeof(string));
-        deGoc.Columns.Add("Ten", typeof(string));
-        deGoc.Columns.Add("ThoiGian", typeof(int));
-        deGoc.Columns.Add("Tron", typeof(bool));
-        deGoc.Columns.Add("TieuDeCau", typeof(string));
-        deGoc.Columns.Add("CuoiDe", typeof(string));
-        deGoc.Columns.Add("TieuDe", typeof(string));
-        deGoc.Columns.Add("MaDe", typeof(string));
-        deGoc.Columns.Add("ThoiLuong", typeof(string));
-        deGoc.Columns.Add("KhoangCachPA", typeof(string));
+        var structures = new DataTable();
+        structures.Columns.Add("STT", typeof(int));
+        structures.Columns.Add("Ma", typeof(string));
+        structures.Columns.Add("Ten", typeof(string));
+        structures.Columns.Add("ThoiGian", typeof(int));
+        structures.Columns.Add("Tron", typeof(bool));
+        structures.Columns.Add("TieuDeCau", typeof(string));
+        structures.Columns.Add("CuoiDe", typeof(string));
+        structures.Columns.Add("TieuDe", typeof(string));
+        structures.Columns.Add("MaDe", typeof(string));
+        structures.Columns.Add("ThoiLuong", typeof(string));
+        structures.Columns.Add("KhoangCachPA", typeof(string));
         // BatDauLai and LuiDong are declared so the engine finds them, but no row ever sets them,
         // so they stay DBNull.
-        deGoc.Columns.Add("BatDauLai", typeof(string));
-        deGoc.Columns.Add("LuiDong", typeof(string));
+        structures.Columns.Add("BatDauLai", typeof(string));
+        structures.Columns.Add("LuiDong", typeof(string));
         // Each table restarts numbering at 1, so STT is unique only within one table.
         stt = 1;
         foreach (var st in bank.Structures)
         {
-            var r = deGoc.NewRow();
+            var r = structures.NewRow();
             r["STT"] = stt++; r["Ma"] = st.Ma; r["Ten"] = st.Ten; r["ThoiGian"] = st.ThoiGian;
             r["Tron"] = st.Tron; r["TieuDeCau"] = st.TieuDeCau; r["CuoiDe"] = st.CuoiDe;
             r["TieuDe"] = st.TieuDe; r["MaDe"] = st.MaDe; r["ThoiLuong"] = st.ThoiLuong;
             r["KhoangCachPA"] = st.KhoangCachPA;
-            deGoc.Rows.Add(r);
+            structures.Rows.Add(r);
         }
-        ds.Tables.Add(deGoc);
+        ds.Tables.Add(structures);
 
         // Table[2] = all structure details
-        var pa = new DataTable();
-        pa.Columns.Add("STT", typeof(int));
-        pa.Columns.Add("Ma", typeof(string));
-        pa.Columns.Add("Ten", typeof(string));
-        pa.Columns.Add("SoLuong", typeof(int));
-        pa.Columns.Add("Phan", typeof(string));
-        pa.Columns.Add("Diem", typeof(string));
-        pa.Columns.Add("Tron", typeof(bool));
-        pa.Columns.Add("NhomTron", typeof(string));
-        pa.Columns.Add("SoPhanCon", typeof(int));
-        pa.Columns.Add("NoiDung", typeof(string));
+        var details = new DataTable();
+        details.Columns.Add("STT", typeof(int));
+        details.Columns.Add("Ma", typeof(string));
+        details.Columns.Add("Ten", typeof(string));
+        details.Columns.Add("SoLuong", typeof(int));
+        details.Columns.Add("Phan", typeof(string));
+        details.Columns.Add("Diem", typeof(string));
+        details.Columns.Add("Tron", typeof(bool));
+        details.Columns.Add("NhomTron", typeof(string));
+        details.Columns.Add("SoPhanCon", typeof(int));
+        details.Columns.Add("NoiDung", typeof(string));
         stt = 1;
         // SoPhanCon 0 (unset, as the migrator writes an empty cell) stays DBNull, which the engine
         // reads as a part that moves alone within its NhomTron group.
         foreach (var d in bank.Details)
         {
-            var r = pa.NewRow();
+            var r = details.NewRow();
             r["STT"] = stt++; r["Ma"] = d.Ma; r["Ten"] = d.Ten; r["SoLuong"] = d.SoLuong;
             r["Phan"] = d.Phan; r["Diem"] = d.Diem; r["Tron"] = d.Tron; r["NhomTron"] = d.NhomTron;
             r["SoPhanCon"] = d.SoPhanCon > 0 ? d.SoPhanCon : DBNull.Value; r["NoiDung"] = RtfText.ToBoldRtf(d.NoiDung); // the bank keeps plain text; the engine inserts RTF
-            pa.Rows.Add(r);
+            details.Rows.Add(r);
         }
-        ds.Tables.Add(pa);
+        ds.Tables.Add(details);
 
         // Table[3] = settings as Name/Value pairs
         var settings = new DataTable();
