@@ -3,7 +3,7 @@ using PelbeTec.Core.Services;
 
 namespace PelbeTec.Core.DocumentEngine.Legacy;
 
-/// <summary>Install the real translator into every legacy shim exactly
+/// <summary>Install LanguageData as the legacy engine's translator exactly
 /// once, on any first use of the legacy surface. <see cref="ModuleInitializerAttribute"/>
 /// runs before any managed type in this module is touched, so no legacy
 /// method ever observes the unwired LegacyShims.Translator.</summary>
