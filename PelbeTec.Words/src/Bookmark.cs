@@ -22,7 +22,7 @@ public sealed class Bookmark
         set { if (_start != null) _start.Name = value; }
     }
 
-    // Текст между меткой и её концом. На запись — заменяет этот текст целиком.
+    // The text between the bookmark's start and its end. Setting it replaces that whole text.
     public string Text
     {
         get
@@ -44,7 +44,7 @@ public sealed class Bookmark
             // A start with no parent gives nothing to replace, so the set is ignored.
             if (parent is null) return;
 
-            // Берём формат первого хранимого run, чтобы шрифт/размер сохранились.
+            // Takes the format of the first run held, so that the font and size are kept.
             RunProperties? props = null;
             foreach (var el in Between())
             {

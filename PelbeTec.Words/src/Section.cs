@@ -8,7 +8,7 @@ using PelbeTec.Ooxml.Html;
 
 namespace PelbeTec.Words
 {
-    /// <summary>Section du document : corps, mise en page, en-têtes et pieds de page.</summary>
+    /// <summary>A section of the document: body, page setup, headers and footers.</summary>
     public sealed class Section
     {
         private readonly Document _doc;
@@ -16,7 +16,7 @@ namespace PelbeTec.Words
         /// When null, the section reads and writes the body-level section properties, which
         /// describe the last section of the document.
         /// </summary>
-        private readonly SectionProperties _sect; // null => "corps" (dernières propriétés en fin de document)
+        private readonly SectionProperties _sect; // null => "body" (the last properties, at the document's end)
         private readonly List<OpenXmlElement> _nodes;
 
         internal Section(Document doc) { _doc = doc; _sect = null; }
@@ -31,13 +31,13 @@ namespace PelbeTec.Words
         public NodeCollection GetChildNodes(NodeType type, bool isDeep) { return Body.GetChildNodes(type, isDeep); }
     }
 
-    /// <summary>Sections d'un document dans l'ordre ; chacune reprend les éléments de son tronçon.</summary>
+    /// <summary>A document's sections in order; each takes the elements of its stretch.</summary>
     public sealed class SectionCollection : System.Collections.Generic.IEnumerable<Section>
     {
         private readonly Document _doc;
         internal SectionCollection(Document doc) { _doc = doc; }
 
-        // Blocs de section dans l'ordre du document (dernier = propriétés du corps).
+        // Section blocks in document order (the last = the body's properties).
         private List<SectionProperties> All()
         {
             // Section breaks other than the last are sectPr elements inside paragraph properties.
@@ -56,7 +56,7 @@ namespace PelbeTec.Words
         /// </summary>
         public int Count { get { return System.Math.Max(1, All().Count); } }
 
-        // Blocs de contenu (tout sauf les propriétés de section directes du corps).
+        // Content blocks (all but the body's direct section properties).
         private List<OpenXmlElement> Content()
         {
             // The body's direct sectPr is left out so that content indices refer only to real
@@ -64,7 +64,7 @@ namespace PelbeTec.Words
             return _doc.BodyEl.ChildElements.Where(e => !(e is SectionProperties)).ToList();
         }
 
-        // Index du dernier élément appartenant au tronçon terminé par 'sect' (-1 si final).
+        // Index of the last element of the stretch that 'sect' ends (-1 if final).
         private static int EndIndex(List<OpenXmlElement> content, SectionProperties sect)
         {
             // The final body sectPr ends no span of its own, so -1 makes the caller stretch the
@@ -73,7 +73,7 @@ namespace PelbeTec.Words
             // The sectPr sits under pPr under the paragraph. The loop climbs from that paragraph
             // until it reaches a top-level body block, so a break inside a table resolves to the
             // whole table.
-            OpenXmlElement node = sect.Parent.Parent;            // paragraphe portant les propriétés
+            OpenXmlElement node = sect.Parent.Parent;            // paragraph that carries the properties
             while (node != null)
             {
                 int idx = content.FindIndex(e => e == node);
@@ -125,11 +125,11 @@ namespace PelbeTec.Words
         }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
-    /// <summary>Mise en page : marges, format papier, orientation, saut de section et numérotation des pages.</summary>
+    /// <summary>Page setup: margins, paper size, orientation, section break and page numbering.</summary>
     public sealed class PageSetup
     {
         private readonly DocumentFormat.OpenXml.Wordprocessing.Body _body;
-        private readonly SectionProperties _sect; // null => propriétés du corps
+        private readonly SectionProperties _sect; // null => the body's properties
 
         internal PageSetup(DocumentFormat.OpenXml.Wordprocessing.Body body) { _body = body; }
         internal PageSetup(SectionProperties sect) { _sect = sect; }
@@ -142,7 +142,7 @@ namespace PelbeTec.Words
         private PageMargin Mar { get { var m = Sect.GetFirstChild<PageMargin>(); if (m == null) Sect.AddChild(m = new PageMargin()); return m; } }
         private PageSize Sz { get { var z = Sect.GetFirstChild<PageSize>(); if (z == null) Sect.AddChild(z = new PageSize()); return z; } }
 
-        // Type de saut de section : nouvelle page ou continu (même page).
+        // Section break type: new page or continuous (same page).
         public SectionStart SectionStart
         {
             // NextPage reads as NewPage, and so does a missing type or value, the format's default.
@@ -191,7 +191,7 @@ namespace PelbeTec.Words
             }
         }
 
-        /// <summary>Recommencer la numérotation des pages au début de cette section (ex. : chaque copie).</summary>
+        /// <summary>Restarts page numbering at the start of this section (e.g. every copy).</summary>
         public bool RestartPageNumbering
         {
             set
@@ -206,7 +206,7 @@ namespace PelbeTec.Words
             }
         }
 
-        /// <summary>Numéro de page de départ de cette section (définit aussi la reprise).</summary>
+        /// <summary>This section's starting page number (setting it also restarts numbering).</summary>
         public int PageStartingNumber
         {
             // When no start number is set, the getter reports 1.

@@ -8,7 +8,7 @@ using PelbeTec.Ooxml.Html;
 
 namespace PelbeTec.Words
 {
-    /// <summary>Styles du document (seul le style par défaut est exposé).</summary>
+    /// <summary>The document's styles (only the default style is exposed).</summary>
     public sealed class StyleCollection
     {
         private readonly Document _doc;
@@ -20,7 +20,7 @@ namespace PelbeTec.Words
         /// </summary>
         public Font DefaultFont { get { return new Font(new DocumentFormat.OpenXml.Wordprocessing.Run(new RunProperties())); } }
     }
-    /// <summary>Construction du document à la suite : texte avec le format courant, paragraphes, tableaux.</summary>
+    /// <summary>Builds the document in sequence: text in the current format, paragraphs, tables.</summary>
     public sealed class DocumentBuilder
     {
         private readonly Document _doc;
@@ -28,7 +28,7 @@ namespace PelbeTec.Words
         /// <summary>
         /// When null, the next write creates a new paragraph at the end of the body.
         /// </summary>
-        private DocumentFormat.OpenXml.Wordprocessing.Paragraph _cur;          // paragraphe où s'écrivent les nouveaux éléments
+        private DocumentFormat.OpenXml.Wordprocessing.Paragraph _cur;          // paragraph that new elements are written into
         private Table _table;
         private TableRow _row;
         private TableCell _cell;
@@ -36,7 +36,7 @@ namespace PelbeTec.Words
         /// This is used only while it is still a child of the target paragraph. Otherwise
         /// InsertAtCursor quietly appends to the end.
         /// </summary>
-        private OpenXmlElement _anchor;  // insertion avant cet élément (déplacement du curseur)
+        private OpenXmlElement _anchor;  // insert before this element (the cursor was moved)
 
         public BuilderFont Font { get; } = new BuilderFont();
         public ParagraphFormat ParagraphFormat { get { return new ParagraphFormat(_cur ?? (_cur = NewBodyPara())); } }
@@ -54,7 +54,7 @@ namespace PelbeTec.Words
         // A new paragraph right after the current one; without one, at the end of the body.
         private DocumentFormat.OpenXml.Wordprocessing.Paragraph NextBodyPara() { return _cur?.Parent != null ? _cur.InsertAfterSelf(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()) : NewBodyPara(); }
 
-        // Paragraphe cible : cellule courante (dernier paragraphe de la cellule) ou curseur.
+        // Target paragraph: the current cell (its last paragraph) or the cursor.
         private DocumentFormat.OpenXml.Wordprocessing.Paragraph Target
         {
             get
@@ -81,7 +81,7 @@ namespace PelbeTec.Words
             InsertAtCursor(run);
         }
 
-        // Insère avant _anchor s'il se trouve encore dans le paragraphe cible, sinon à la fin.
+        // Inserts before _anchor while it is still in the target paragraph, else at the end.
         private void InsertAtCursor(OpenXmlElement el)
         {
             var target = Target;
@@ -96,7 +96,7 @@ namespace PelbeTec.Words
             Write(text);
             // Inside a cell, the new paragraph stays in the cell instead of going to the body;
             // elsewhere it follows the current paragraph.
-            if (_cell != null) _cur = _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); // nouveau paragraphe dans la cellule
+            if (_cell != null) _cur = _cell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()); // new paragraph in the cell
             else _cur = NextBodyPara();
         }
 
@@ -106,7 +106,7 @@ namespace PelbeTec.Words
             return new Paragraph(_cur, _doc);
         }
 
-        /// <summary>Insère du HTML au curseur : rendu Word si la conversion réussit, sinon texte brut.</summary>
+        /// <summary>Inserts HTML at the cursor: as Word content when the conversion succeeds, else as plain text.</summary>
         public void InsertHtml(string html)
         {
             if (string.IsNullOrWhiteSpace(html)) return;
@@ -133,7 +133,7 @@ namespace PelbeTec.Words
                                 if (child is SectionProperties) continue;
                                 if (child is DocumentFormat.OpenXml.Wordprocessing.Paragraph p && !inserted)
                                 {
-                                    // Copie les runs du fragment dans le paragraphe courant
+                                    // Copies the fragment's runs into the current paragraph
                                     foreach (var ch in p.ChildElements.ToList())
                                     {
                                         if (ch is ParagraphProperties) continue;
@@ -163,7 +163,7 @@ namespace PelbeTec.Words
                 PelbeTec.Ooxml.Logging.LogError(ex.ToString());
             }
 
-            // Fallback : strip balises, decode entités, insérer texte brut
+            // Fallback: strip tags, decode entities, insert plain text
             var plain = System.Text.RegularExpressions.Regex.Replace(html, "<[^>]+>", " ");
             plain = System.Net.WebUtility.HtmlDecode(plain);
             plain = System.Text.RegularExpressions.Regex.Replace(plain, @"\s+", " ").Trim();
@@ -176,7 +176,7 @@ namespace PelbeTec.Words
             }
         }
 
-        // Déplacement du curseur : juste avant le nœud cible, dans son paragraphe (à la fin si le nœud est le paragraphe).
+        // Moves the cursor to just before the target node, in its paragraph (to its end when the node is the paragraph).
         public void MoveTo(Node node)
         {
             if (node?.Xml == null) return;
@@ -185,8 +185,8 @@ namespace PelbeTec.Words
             // Moving the cursor leaves any table being built, so later writes go to the paragraph
             // that was moved to.
             _cur = container; _cell = null;
-            if (node.Xml == container) { _anchor = null; return; }  // le paragraphe lui-même : append
-            // élément du paragraphe (run / autre Node plus profond) : remonter jusqu'à l'enfant direct
+            if (node.Xml == container) { _anchor = null; return; }  // the paragraph itself: append
+            // an element inside the paragraph (a run or a deeper node): climb to the direct child
             OpenXmlElement e = node.Xml;
             while (e != null && e.Parent != container) e = e.Parent;
             _anchor = e;
@@ -206,7 +206,7 @@ namespace PelbeTec.Words
 
         public Paragraph CurrentParagraph { get { return new Paragraph(_cur ?? (_cur = NewBodyPara()), _doc); } }
 
-        // Tableaux construits à la suite.
+        // Tables built in sequence.
         public PelbeTec.Words.Tables.Table StartTable()
         {
             // Tables are always appended at the end of the body, whatever the cursor position.
@@ -225,7 +225,7 @@ namespace PelbeTec.Words
             return new PelbeTec.Words.Tables.Cell(_cell, _doc);
         }
 
-        // Ferme la ligne courante (ligne suivante à construire ensuite).
+        // Ends the current row (the next row is built after it).
         public PelbeTec.Words.Tables.Row EndRow()
         {
             TableRow created = null;
@@ -234,17 +234,17 @@ namespace PelbeTec.Words
             return created != null ? new PelbeTec.Words.Tables.Row(created, _doc) : null;
         }
 
-        // Ferme la ligne et la table ; le curseur retourne après la table.
+        // Ends the row and the table; the cursor returns after the table.
         public PelbeTec.Words.Tables.Table EndTable()
         {
             EndRow();
             // Leaving _cur null makes the next write start a fresh paragraph after the table
             // instead of writing into the last cell.
-            var t = _table; _table = null; _cell = null; _cur = null; // cur null -> NewBodyPara au prochain Writeln
+            var t = _table; _table = null; _cell = null; _cur = null; // cur null -> NewBodyPara on the next Writeln
             return t != null ? new PelbeTec.Words.Tables.Table(t, _doc) : null;
         }
 
-        /// <summary>Insère le nœud juste après le paragraphe cible.</summary>
+        /// <summary>Inserts the node just after the target paragraph.</summary>
         public Node InsertNode(Node node)
         {
             var src = node.Xml;

@@ -28,7 +28,7 @@ public static class Logging
 
         try
         {
-            // 1️⃣ client‑supplied sink wins
+            // 1. a client-supplied sink wins
             if (Sink != null)
             {
                 // When a Sink is set the method returns here, so neither trace nor file output
@@ -37,10 +37,10 @@ public static class Logging
                 return;
             }
 
-            // 2️⃣ fallback: Trace/Debug
+            // 2. fallback: Trace/Debug
             Trace.WriteLine(message);
 
-            // 3️⃣ optional file log
+            // 3. optional file log
             string? dir = LogDirectory;
             // With no LogDirectory the log goes to a logs folder under the app's base directory.
             if (string.IsNullOrEmpty(dir))
