@@ -147,7 +147,7 @@ namespace PelbeTec.App.Views
             MinWidth = 1000;
             MinHeight = 600;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            WindowXamlBuilders.SetLocalized(this, TitleProperty, "editor_title", services);
+            LayoutHelpers.SetLocalized(this, TitleProperty, "editor_title", services);
 
             var root = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
             Content = root;
@@ -159,7 +159,7 @@ namespace PelbeTec.App.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             hint.Classes.Add("muted");
-            WindowXamlBuilders.SetLocalized(hint, TextBlock.TextProperty, "editor_no_structure", services);
+            LayoutHelpers.SetLocalized(hint, TextBlock.TextProperty, "editor_no_structure", services);
             hint.Bind(Visual.IsVisibleProperty, new Binding("!HasStructure"));
             Grid.SetRow(hint, 1);
             root.Children.Add(hint);
@@ -187,14 +187,14 @@ namespace PelbeTec.App.Views
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 Padding = new Thickness(12, 8)
             };
-            WindowXamlBuilders.BindResource(bar, Border.BackgroundProperty, "Brush.Surface2");
-            WindowXamlBuilders.BindResource(bar, Border.BorderBrushProperty, "Brush.Border");
+            LayoutHelpers.BindResource(bar, Border.BackgroundProperty, "Brush.Surface2");
+            LayoutHelpers.BindResource(bar, Border.BorderBrushProperty, "Brush.Border");
 
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,260,Auto,*,Auto"), ColumnSpacing = 8 };
             bar.Child = grid;
 
             var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeight.SemiBold };
-            WindowXamlBuilders.SetLocalized(label, TextBlock.TextProperty, "editor_label_structure", services);
+            LayoutHelpers.SetLocalized(label, TextBlock.TextProperty, "editor_label_structure", services);
             grid.Children.Add(label);
 
             var picker = new ComboBox
@@ -275,8 +275,8 @@ namespace PelbeTec.App.Views
             codes.Columns.Add(new DataGridTemplateColumn
             {
                 Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-                CellTemplate = new FuncDataTemplate<CodeEntry>((_, _) => WindowXamlBuilders.BuildCellText()),
-                CellEditingTemplate = new FuncDataTemplate<CodeEntry>((_, _) => WindowXamlBuilders.BuildCellEditor())
+                CellTemplate = new FuncDataTemplate<CodeEntry>((_, _) => LayoutHelpers.BuildCellText()),
+                CellEditingTemplate = new FuncDataTemplate<CodeEntry>((_, _) => LayoutHelpers.BuildCellEditor())
             });
             AddRow(form, codes, null);
             var codeButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -306,7 +306,7 @@ namespace PelbeTec.App.Views
                 ItemTemplate = new FuncDataTemplate<SectionRow>((_, _) =>
                 {
                     var item = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 4 };
-                    item.Children.Add((Control)WindowXamlBuilders.BuildSectionCard(services));
+                    item.Children.Add((Control)LayoutHelpers.BuildSectionCard(services));
                     var buttons = BuildSectionButtons(services);
                     buttons.Bind(DataContextProperty, new Binding(nameof(SectionRow.Detail)));
                     Grid.SetColumn(buttons, 1);
@@ -396,7 +396,7 @@ namespace PelbeTec.App.Views
             grid.Columns.Add(Column("editor_col_level", new DataGridLength(96), services,
                 new FuncDataTemplate<AllocationRow>((_, _) => BuildLevelPicker())));
             var count = new DataGridTextColumn { Binding = new Binding(nameof(AllocationRow.Count)), Width = new DataGridLength(84) };
-            WindowXamlBuilders.SetLocalized(count, DataGridColumn.HeaderProperty, "editor_col_count", services);
+            LayoutHelpers.SetLocalized(count, DataGridColumn.HeaderProperty, "editor_col_count", services);
             grid.Columns.Add(count);
             var problem = Column("editor_col_problem", new DataGridLength(1, DataGridLengthUnitType.Star), services,
                 new FuncDataTemplate<AllocationRow>((_, _) =>
@@ -462,8 +462,8 @@ namespace PelbeTec.App.Views
                 MaxHeight = 170
             };
             Grid.SetRow(bar, 2);
-            WindowXamlBuilders.BindResource(bar, Border.BackgroundProperty, "Brush.Surface2");
-            WindowXamlBuilders.BindResource(bar, Border.BorderBrushProperty, "Brush.Border");
+            LayoutHelpers.BindResource(bar, Border.BackgroundProperty, "Brush.Surface2");
+            LayoutHelpers.BindResource(bar, Border.BorderBrushProperty, "Brush.Border");
 
             var stack = new StackPanel { Spacing = 4 };
             bar.Child = new ScrollViewer { Content = stack };
@@ -475,14 +475,14 @@ namespace PelbeTec.App.Views
             var error = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeight.SemiBold };
             error.Bind(TextBlock.TextProperty, new Binding("GenerateError"));
             error.Bind(Visual.IsVisibleProperty, new Binding("HasGenerateError"));
-            WindowXamlBuilders.BindResource(error, TextBlock.ForegroundProperty, DangerBrushKey);
+            LayoutHelpers.BindResource(error, TextBlock.ForegroundProperty, DangerBrushKey);
             stack.Children.Add(error);
 
             var files = new ItemsControl
             {
                 ItemTemplate = new FuncDataTemplate<string>((_, _) =>
                 {
-                    var file = (TextBlock)WindowXamlBuilders.BuildTextBlockRootAlt(services);
+                    var file = (TextBlock)LayoutHelpers.BuildFileText(services);
                     file.Margin = new Thickness(0, 0, 16, 0);
                     return file;
                 }),
@@ -497,7 +497,7 @@ namespace PelbeTec.App.Views
             stack.Children.Add(warningsCaption);
             var warnings = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)WindowXamlBuilders.BuildTextBlockRoot(services))
+                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)LayoutHelpers.BuildWarningText(services))
             };
             warnings.Bind(ItemsControl.ItemsSourceProperty, new Binding("GenerateWarnings"));
             stack.Children.Add(warnings);
@@ -521,7 +521,7 @@ namespace PelbeTec.App.Views
         private static TextBlock Label(string key, IServiceProvider services)
         {
             var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
-            WindowXamlBuilders.SetLocalized(label, TextBlock.TextProperty, key, services);
+            LayoutHelpers.SetLocalized(label, TextBlock.TextProperty, key, services);
             return label;
         }
 
@@ -554,7 +554,7 @@ namespace PelbeTec.App.Views
             {
                 var entry = new ComboBoxItem { Content = item };
                 if (services != null)
-                    WindowXamlBuilders.SetLocalized(entry, ContentControl.ContentProperty, item, services);
+                    LayoutHelpers.SetLocalized(entry, ContentControl.ContentProperty, item, services);
                 box.Items.Add(entry);
             }
             box.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding(path) { Mode = BindingMode.TwoWay });
@@ -564,7 +564,7 @@ namespace PelbeTec.App.Views
         private static CheckBox Check(string key, string path, IServiceProvider services)
         {
             var box = new CheckBox();
-            WindowXamlBuilders.SetLocalized(box, ContentControl.ContentProperty, key, services);
+            LayoutHelpers.SetLocalized(box, ContentControl.ContentProperty, key, services);
             box.Bind(ToggleButton.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
             return box;
         }
@@ -572,14 +572,14 @@ namespace PelbeTec.App.Views
         private static DataGridTemplateColumn Column(string headerKey, DataGridLength width, IServiceProvider services, IDataTemplate cell)
         {
             var column = new DataGridTemplateColumn { Width = width, CellTemplate = cell };
-            WindowXamlBuilders.SetLocalized(column, DataGridColumn.HeaderProperty, headerKey, services);
+            LayoutHelpers.SetLocalized(column, DataGridColumn.HeaderProperty, headerKey, services);
             return column;
         }
 
         private Button CommandButton(string contentKey, string commandPath, bool passWindow, IServiceProvider services)
         {
             var button = new Button();
-            WindowXamlBuilders.SetLocalized(button, ContentControl.ContentProperty, contentKey, services);
+            LayoutHelpers.SetLocalized(button, ContentControl.ContentProperty, contentKey, services);
             button.Bind(Button.CommandProperty, new Binding(commandPath));
             // Commands that open a picker or a dialog get the window as their owner.
             if (passWindow)
@@ -751,9 +751,9 @@ namespace PelbeTec.App.Views
             }
         }
 
-        private class WindowXamlBuilders
+        private class LayoutHelpers
         {
-            public static object BuildTextBlockRoot(IServiceProvider serviceProvider)
+            public static object BuildWarningText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock
                 {
@@ -767,7 +767,7 @@ namespace PelbeTec.App.Views
                 return text;
             }
 
-            public static object BuildTextBlockRootAlt(IServiceProvider serviceProvider)
+            public static object BuildFileText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock
                 {
