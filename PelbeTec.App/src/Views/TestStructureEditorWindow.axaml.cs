@@ -306,7 +306,7 @@ namespace PelbeTec.App.Views
                 ItemTemplate = new FuncDataTemplate<SectionRow>((_, _) =>
                 {
                     var item = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 4 };
-                    item.Children.Add((Control)LayoutHelpers.BuildSectionCard(services));
+                    item.Children.Add(LayoutHelpers.BuildSectionCard(services));
                     var buttons = BuildSectionButtons(services);
                     buttons.Bind(DataContextProperty, new Binding(nameof(SectionRow.Detail)));
                     Grid.SetColumn(buttons, 1);
@@ -482,11 +482,11 @@ namespace PelbeTec.App.Views
             {
                 ItemTemplate = new FuncDataTemplate<string>((_, _) =>
                 {
-                    var file = (TextBlock)LayoutHelpers.BuildFileText(services);
+                    var file = LayoutHelpers.BuildFileText(services);
                     file.Margin = new Thickness(0, 0, 16, 0);
                     return file;
                 }),
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildWrapItemsPanel())
+                ItemsPanel = new FuncTemplate<Panel?>(() => BuildWrapItemsPanel())
             };
             files.Bind(ItemsControl.ItemsSourceProperty, new Binding("GeneratedFiles"));
             files.Bind(Visual.IsVisibleProperty, new Binding("HasGeneratedFiles"));
@@ -497,7 +497,7 @@ namespace PelbeTec.App.Views
             stack.Children.Add(warningsCaption);
             var warnings = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)LayoutHelpers.BuildWarningText(services))
+                ItemTemplate = new FuncDataTemplate<string>((_, _) => LayoutHelpers.BuildWarningText(services))
             };
             warnings.Bind(ItemsControl.ItemsSourceProperty, new Binding("GenerateWarnings"));
             stack.Children.Add(warnings);
@@ -680,7 +680,7 @@ namespace PelbeTec.App.Views
             return panel;
         }
 
-        private static Control BuildWrapItemsPanel()
+        private static Panel BuildWrapItemsPanel()
         {
             return new WrapPanel();
         }
@@ -753,7 +753,7 @@ namespace PelbeTec.App.Views
 
         private class LayoutHelpers
         {
-            public static object BuildWarningText(IServiceProvider serviceProvider)
+            public static TextBlock BuildWarningText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock
                 {
@@ -767,7 +767,7 @@ namespace PelbeTec.App.Views
                 return text;
             }
 
-            public static object BuildFileText(IServiceProvider serviceProvider)
+            public static TextBlock BuildFileText(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock
                 {
@@ -779,7 +779,7 @@ namespace PelbeTec.App.Views
                 return text;
             }
 
-            public static object BuildSectionCard(IServiceProvider serviceProvider)
+            public static Control BuildSectionCard(IServiceProvider serviceProvider)
             {
                 var card = new Border
                 {
