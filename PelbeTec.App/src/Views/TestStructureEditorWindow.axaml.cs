@@ -836,7 +836,7 @@ namespace PelbeTec.App.Views
                 header.Children.Add(warning);
                 // The warning marker and its tooltip appear only while HasError is true.
                 warning.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
-                BindResource(warning, TextBlock.ForegroundProperty, "Brush.Danger");
+                BindResource(warning, TextBlock.ForegroundProperty, DangerBrushKey);
                 SetLocalized(warning, ToolTip.TipProperty, "editor_alloc_row_error_tip", serviceProvider);
 
                 var name = new TextBlock
