@@ -203,9 +203,7 @@ public partial class TestBankView : UserControl
         // A row drag is armed only when a part is already selected, because the drag payload falls
         // back to SelectedPart.
         if (vm.SelectedPart == null) return;
-        var dragSource = e.Source as Visual;
-        if (dragSource == null) return;
-        var row = dragSource.FindAncestorOfType<DataGridRow>(true);
+        var row = source.FindAncestorOfType<DataGridRow>(true);
         if (row == null) return;
         _pointerDownAt = e.GetPosition(_partsGrid);
         _pendingPressedArgs = e;
