@@ -232,8 +232,8 @@ public partial class TestBankView : UserControl
             vm.SelectedParts.Add(p);
     }
 
-    // Phát hiện kéo-thả dạng phần để xếp thứ tự trong nhóm (đáp ứng "Sắp xếp nhiều phần
-    // hơn"). Nếu ô lưới chỉ nhận file (AllowDrop) thì người dùng không thể kéo phần trong
+    // Phát hiện kéo-thả dạng phần để xếp thứ tự trong nhóm.
+    // Nếu ô lưới chỉ nhận file (AllowDrop) thì người dùng không thể kéo phần trong
     // lưới; thay vào đó dùng DoDragDropAsync với dữ liệu MIME tùy chỉnh "pelbetec-part:{Ma}".
     private async void OnPartsGridPointerMoved(object? sender, PointerEventArgs e)
     {
