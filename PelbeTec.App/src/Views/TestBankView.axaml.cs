@@ -203,9 +203,7 @@ public partial class TestBankView : UserControl
         // A row drag is armed only when a part is already selected, because the drag payload falls
         // back to SelectedPart.
         if (vm.SelectedPart == null) return;
-        var dragSource = e.Source as Visual;
-        if (dragSource == null) return;
-        var row = dragSource.FindAncestorOfType<DataGridRow>(true);
+        var row = source.FindAncestorOfType<DataGridRow>(true);
         if (row == null) return;
         _pointerDownAt = e.GetPosition(_partsGrid);
         _pendingPressedArgs = e;
@@ -234,8 +232,8 @@ public partial class TestBankView : UserControl
             vm.SelectedParts.Add(p);
     }
 
-    // Phát hiện kéo-thả dạng phần để xếp thứ tự trong nhóm (đáp ứng "Sắp xếp nhiều phần
-    // hơn"). Nếu ô lưới chỉ nhận file (AllowDrop) thì người dùng không thể kéo phần trong
+    // Phát hiện kéo-thả dạng phần để xếp thứ tự trong nhóm.
+    // Nếu ô lưới chỉ nhận file (AllowDrop) thì người dùng không thể kéo phần trong
     // lưới; thay vào đó dùng DoDragDropAsync với dữ liệu MIME tùy chỉnh "pelbetec-part:{Ma}".
     private async void OnPartsGridPointerMoved(object? sender, PointerEventArgs e)
     {
