@@ -1176,7 +1176,7 @@ public partial class TestBankView : UserControl
             target.SetValue(property, value);
     }
 
-    /// <summary>路径树组行模板：文件夹图标、组名，以及带弹出菜单的「⋯」操作按钮。</summary>
+    /// <summary>The group tree's row template: a folder glyph, the group's name and a "⋯" action button with a popup menu.</summary>
     private Control BuildGroupRow(IServiceProvider serviceProvider)
     {
         var border = new Border();
@@ -1200,7 +1200,7 @@ public partial class TestBankView : UserControl
         };
         border.Child = grid;
 
-        // 文件夹图标随所在树节点的展开状态切换
+        // The folder glyph follows whether its tree node is expanded
         var icon = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
@@ -1256,7 +1256,7 @@ public partial class TestBankView : UserControl
         return border;
     }
 
-    /// <summary>菜单项的命令取自所在 TreeView 的 DataContext；需要时把所在窗口作为命令参数。</summary>
+    /// <summary>A menu entry's command comes from its TreeView's DataContext; where needed its window is the command parameter.</summary>
     private static MenuItem CreateGroupMenuItem(string headerKey, string commandName, bool passWindow, IServiceProvider serviceProvider)
     {
         var item = new MenuItem();

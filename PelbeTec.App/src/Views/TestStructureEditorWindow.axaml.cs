@@ -56,10 +56,10 @@ namespace PelbeTec.App.Views
             }
         }
 
-        // ---- Helper para localizar el VM desde handlers de botones ----
+        // ---- Helper that finds the view model for the button handlers ----
         private TestStructureEditorViewModel? Vm => DataContext as TestStructureEditorViewModel;
 
-        // ---- Handlers Subir / Bajar / Eliminar para Estructura ----
+        // ---- Up / Down / Remove handlers for the structure's sections ----
         private void OnSectionRowUp(object sender, RoutedEventArgs e)
         {
             var vm = Vm;
@@ -97,7 +97,7 @@ namespace PelbeTec.App.Views
             vm.RemoveDetailCommand.Execute(this);
         }
 
-        // ---- Handlers Subir / Bajar / Eliminar para Asignaciones ----
+        // ---- Up / Down / Remove handlers for the allocations ----
         private void OnAllocationRowUp(object sender, RoutedEventArgs e)
         {
             var vm = Vm;
