@@ -642,7 +642,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
 
                     Table tblMain = null;
                     int trueAnswerCount = 0;
-                    int tfAnswerCount = 0;
+                    int fillAnswerCount = 0;
                     int totalAnswers = 0;
                     logs.Add("Lay danh sach cau hoi");
                     Dictionary<int, string> rdmScore = new Dictionary<int, string>();
@@ -690,7 +690,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             }
                             else if (strLoai == "DT" || strLoai == "FILL")
                             {
-                                tfAnswerCount++;
+                                fillAnswerCount++;
                             }
 
                             if (!questions.ContainsKey(numberPart))
@@ -708,7 +708,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // Scans member rows until a closing row (0, KT, END) or the next
                                 // header row.
                                 int nextRow = j + 1;
-                                bool hasEndDate = IsPrCode(strLoai);
+                                bool keepWhole = IsPrCode(strLoai);
                                 var memberTypes = new List<string>();
                                 for (; nextRow < tblMain.Rows.Count; nextRow++)
                                 {
@@ -717,7 +717,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     memberTypes.Add(LegacyShims.ConvertAsc(memberValue.Trim()));
                                     if (memberValue == "0" || memberValue == "KT" || memberValue == "END")
                                     {
-                                        hasEndDate = true;
+                                        keepWhole = true;
                                         // A closing row is taken into the group. The nextRow++
                                         // then the nextRow-- at line 645 leave nextRow on the
                                         // closing row itself.
@@ -735,7 +735,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // A closed group, a PR-type group, or text mode keeps the group as
                                 // a single entry spanning rows j..nextRow. Otherwise every member
                                 // becomes its own question.
-                                if (hasEndDate | rdmText)
+                                if (keepWhole | rdmText)
                                 {
                                     questions[numberPart].Add(new object[] { j, nextRow, strMa, "1", kytu, strLoai, memberTypes });
                                     // Members exclude the header row, so a header at row 10 with
@@ -818,35 +818,35 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         }
                     }
                     removeChilds.Sort();
-                    foreach (int state in removeChilds)
+                    foreach (int removedPart in removeChilds)
                     {
                         int ix = -1;
                         foreach (int key in dicParts.Keys)
                         {
-                            if (key < state && questions.ContainsKey(key))
+                            if (key < removedPart && questions.ContainsKey(key))
                             {
                                 ix = key;
                             }
                         }
                         if (ix >= 0)
                         {
-                            dicParts[ix] = dicParts[ix] + dicParts[state];
+                            dicParts[ix] = dicParts[ix] + dicParts[removedPart];
                         }
                         // A removed part with no lower present part simply loses its quota.
-                        dicParts.Remove(state);
+                        dicParts.Remove(removedPart);
                     }
                     string minScore = "1";
                     string validScores = "0 0.25 0.5 1";
-                    string tfDtScore = "0.5";
+                    string fillScore = "0.5";
                     // The default score per plain question shares what is left of 10 points after
                     // DS/TF (1 each) and DT/FILL (0.5 each). Example: 4 DS, 2 DT and 20 answers in
                     // all gives avg 5. (10 - 5) / (20 - 4 - 2) = 5/14 for each of the other 14.
                     if (trueAnswerCount > 0)
                     {
-                        double avgTrueAnswers = trueAnswerCount + tfAnswerCount * 0.5;
+                        double avgTrueAnswers = trueAnswerCount + fillAnswerCount * 0.5;
                         if (avgTrueAnswers < 10)
                         {
-                            double rate = (10 - avgTrueAnswers) / (totalAnswers - trueAnswerCount - tfAnswerCount);
+                            double rate = (10 - avgTrueAnswers) / (totalAnswers - trueAnswerCount - fillAnswerCount);
                             minScore = rate.ToString();
                         }
                         else
@@ -972,13 +972,13 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         }
                         // FGR parts keep source order, so index 0 is always taken. Other parts
                         // pick at random.
-                        bool isRNKRandom = fgrParts.Contains(cs);
+                        bool keepSourceOrder = fgrParts.Contains(cs);
                         while (indexLeft.Count > 0 && questions[cs].Count > 0 && maxQuestions > 0)
                         {
                             if (isStop) break;
                             string strMa1 = "";
                             int state = 0;
-                            int randIndex = isRNKRandom ? 0 : rand.Next(indexLeft.Count);
+                            int randIndex = keepSourceOrder ? 0 : rand.Next(indexLeft.Count);
                             state = indexLeft[randIndex];
                             // Saved questions come first, in saved order. Next come the
                             // candidates, and then any remaining index.
@@ -992,7 +992,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             }
                             else if (detailQuestion.Count > 0)
                             {
-                                int nextIndex = isRNKRandom ? 0 : rand.Next(detailQuestion.Count);
+                                int nextIndex = keepSourceOrder ? 0 : rand.Next(detailQuestion.Count);
                                 state = detailQuestion[nextIndex];
                                 strMa1 = questions[cs][state][2].ToString().Trim();
                                 detailQuestion.Remove(state);
@@ -1061,7 +1061,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     }
                                     else
                                     {
-                                        strDiem = rs.qtype == "DS" || rs.qtype == "TF" ? validScores : rs.qtype == "DT" || rs.qtype == "FILL" ? tfDtScore : minScore;
+                                        strDiem = rs.qtype == "DS" || rs.qtype == "TF" ? validScores : rs.qtype == "DT" || rs.qtype == "FILL" ? fillScore : minScore;
                                         if (rs.qtype != "DS" && rs.qtype != "TF" && rs.qtype != "DT" && rs.qtype != "FILL")
                                         {
                                             double dblScore = GetScoreFromText(((Node)drSource.Cells[3]).GetText().Trim());
@@ -2449,7 +2449,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             for (int maxCode = 0; maxCode < lsMaDeExport.Count;)
                             {
                                 List<string> listCodeOne = new List<string>();
-                                List<string> strRename = new List<string>();
+                                List<string> codeAnswers = new List<string>();
                                 for (int i4 = 0; i4 < maxSoCot; i4++)
                                 {
                                     if (maxCode + i4 >= lsMaDeExport.Count)
@@ -2478,8 +2478,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     }
                                     // Builds "code":"answers", where multi-letter answers are
                                     // wrapped in "|" and a blank stands for an empty key.
-                                    // strRename is not used after the loop.
-                                    strRename.Add("\"" + codeCur + "\":\"" + string.Join("", listAnswer.ToArray()).Replace("||", "|").TrimStart('|').TrimEnd('|') + "\"");
+                                    // codeAnswers is not used after the loop.
+                                    codeAnswers.Add("\"" + codeCur + "\":\"" + string.Join("", listAnswer.ToArray()).Replace("||", "|").TrimStart('|').TrimEnd('|') + "\"");
                                 }
                                 maxCode = maxCode + maxSoCot;
                             }
