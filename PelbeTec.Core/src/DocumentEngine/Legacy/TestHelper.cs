@@ -637,7 +637,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     }
 
                     List<string> rdmSaved = new List<string>();
-                    Node nodeBody1 = GetBody(docSourceQuestions).GetChild(NodeType.Table, 0, true);// Nếu không có bảng thì để nguyên
+                    Node sourceTable = GetBody(docSourceQuestions).GetChild(NodeType.Table, 0, true);// Nếu không có bảng thì để nguyên
                     Dictionary<int, List<object[]>> questions = new Dictionary<int, List<object[]>>();
 
                     Table tblMain = null;
@@ -646,9 +646,9 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     int totalAnswers = 0;
                     logs.Add("Lay danh sach cau hoi");
                     Dictionary<int, string> rdmScore = new Dictionary<int, string>();
-                    if (nodeBody1 != null)
+                    if (sourceTable != null)
                     {
-                        tblMain = (Table)nodeBody1;
+                        tblMain = (Table)sourceTable;
                         int rowCount1 = tblMain.Rows.Count;
                         int numberPart = -1;
                         for (int j = 1; j < rowCount1; j++)
@@ -1314,14 +1314,14 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 statusText = string.Format(LegacyShims.Translate("mixing_test_number", lang), r.ToString() + " - " + i3.ToString() + ":" + strrMa.ToString());
                                 logs.Add(statusText);
                                 if (onReport != null) onReport(this, new EventArgs());
-                                List<int> dictPartList1 = new List<int>();
-                                dictPartList1 = new List<int>();
+                                List<int> partKeys = new List<int>();
+                                partKeys = new List<int>();
                                 foreach (int key in dicParts.Keys)
                                 {
-                                    dictPartList1.Add(key);
+                                    partKeys.Add(key);
                                 }
 
-                                foreach (int key in dictPartList1)
+                                foreach (int key in partKeys)
                                 {
                                     if (isStop) break;
                                     List<QuestionRange> listPart = new List<QuestionRange>(rdmAnswerIndex[key]);
@@ -1581,7 +1581,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                             if (onReport != null) onReport(this, new EventArgs());
                                             double dblScoreMd = 1;
                                             bool questionCreated = ddSub[i4].contents.Count > 0;
-                                            Table drui = null;
+                                            Table layoutTable = null;
                                             Table tbl1 = null;
                                             // A single table with one or two columns as the
                                             // content is treated as a layout table, and the title
@@ -1593,27 +1593,27 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     tbl1 = (Table)ddSub[i4].contents[0];
                                                     if (tbl1.FirstRow.Cells.Count == 1 || tbl1.FirstRow.Cells.Count == 2)
                                                     {
-                                                        drui = tbl1;
+                                                        layoutTable = tbl1;
                                                     }
                                                 }
                                                 else if (ddSub[i4].contents[0] is CompositeNode)
                                                 {
-                                                    var dc1 = (CompositeNode)ddSub[i4].contents[0];
-                                                    if (dc1.FirstChild is Table)
+                                                    var container = (CompositeNode)ddSub[i4].contents[0];
+                                                    if (container.FirstChild is Table)
                                                     {
-                                                        var dr1 = (Table)dc1.FirstChild;
-                                                        if (dr1.FirstRow.Cells.Count == 1 || dr1.FirstRow.Cells.Count == 2)
+                                                        var innerTable = (Table)container.FirstChild;
+                                                        if (innerTable.FirstRow.Cells.Count == 1 || innerTable.FirstRow.Cells.Count == 2)
                                                         {
-                                                            drui = dr1;
+                                                            layoutTable = innerTable;
                                                         }
                                                     }
                                                 }
                                             }
-                                            bool treeTest = true;
+                                            bool isFirstContent = true;
                                             // isEmptyParagraph is set when the previous question
                                             // had no options. A blank line is then added before a
                                             // layout-table question.
-                                            if (isEmptyParagraph && questionCreated && drui != null)
+                                            if (isEmptyParagraph && questionCreated && layoutTable != null)
                                             {
                                                 AddParagraph(compositeNodeTest, "", sectRun);
                                             }
@@ -1623,7 +1623,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                 {
                                                     AddParagraph(compositeNodeTest, "", sectRun); // Bổ sung khi ghép đôi mà tách thì cần giãn cái dòng tiêu đề
                                                 }
-                                                if (drui == null)
+                                                if (layoutTable == null)
                                                 {
                                                     paraPosition = AddParagraph(compositeNodeTest, strQuestion + (questionIndex + testIndex - 1).ToString() + strSign, sectRun);
                                                     paraPosition.ParagraphFormat.SpaceBefore = (float)spaceQ;
@@ -1650,7 +1650,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     // The first content paragraph is merged into the
                                                     // title paragraph, so the number and the question
                                                     // text share one line.
-                                                    if (treeTest && node1 is Paragraph)
+                                                    if (isFirstContent && node1 is Paragraph)
                                                     {
                                                         pNewQ = (Paragraph)node1;
                                                         paraPosition.ParagraphFormat.Alignment = pNewQ.ParagraphFormat.Alignment;
@@ -1663,7 +1663,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     {
                                                         ImportNode(compositeNodeTest, node1, sectRun);
                                                     }
-                                                    treeTest = false;
+                                                    isFirstContent = false;
                                                 }
                                             }
                                             logs.Add("Dan dap an");
@@ -1859,20 +1859,20 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                                 ansText = ansText + " " + node.GetText();
                                                             }
                                                             string ansUnmodified = ansText;
-                                                            string[] bB = ansText.ToLower().Split(' ');
-                                                            for (int j5 = 0; j5 < bB.Length; j5++)
+                                                            string[] tokens = ansText.ToLower().Split(' ');
+                                                            for (int j5 = 0; j5 < tokens.Length; j5++)
                                                             {
                                                                 // Single letters a..m are upper-cased, so "a và b"
                                                                 // reads "A và B" for the match below.
-                                                                if (bB[j5].Length == 1 && bB[j5][0] >= 'a' && bB[j5][0] <= 'm')
+                                                                if (tokens[j5].Length == 1 && tokens[j5][0] >= 'a' && tokens[j5][0] <= 'm')
                                                                 {
-                                                                    bB[j5] = bB[j5].ToUpper();
+                                                                    tokens[j5] = tokens[j5].ToUpper();
                                                                 }
                                                             }
                                                             // Strips this option's own leading letter and dot.
                                                             // This only works on the lower-case form, which was
                                                             // upper-cased just above.
-                                                            ansText = string.Join(" ", bB).Trim().TrimStart((char)(j3 + 97)).TrimStart('.'); // Bỏ bớt phần thừa nếu text: a Chọn a hay a.Chọn a
+                                                            ansText = string.Join(" ", tokens).Trim().TrimStart((char)(j3 + 97)).TrimStart('.'); // Bỏ bớt phần thừa nếu text: a Chọn a hay a.Chọn a
                                                             var marks = new List<int>();
                                                             // Options that name other options, e.g. "both A and
                                                             // B", pin themselves and the options they name.
@@ -2011,14 +2011,14 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                                 }
                                                             }
                                                         }
-                                                        Run aC = new Run(paraPosition.Document);
+                                                        Run letterRun = new Run(paraPosition.Document);
                                                         // DS options get lower-case "a) ", all others get
                                                         // "A. ". asciiAnswerCounter starts at 65, so DS adds
                                                         // 32.
-                                                        string rST = (ddSub[i4].qtype == "DS" ? (char)(asciiAnswerCounter + (asciiAnswerCounter >= 97 ? 0 : 32)) + ") " : (char)asciiAnswerCounter + ". ");
-                                                        aC.Text=rST;
-                                                        aC.Font.Bold = true;
-                                                        ((CompositeNode)paraPosition).GetChildNodes(NodeType.Any, false).Insert(0, aC);
+                                                        string letterText = (ddSub[i4].qtype == "DS" ? (char)(asciiAnswerCounter + (asciiAnswerCounter >= 97 ? 0 : 32)) + ") " : (char)asciiAnswerCounter + ". ");
+                                                        letterRun.Text=letterText;
+                                                        letterRun.Font.Bold = true;
+                                                        ((CompositeNode)paraPosition).GetChildNodes(NodeType.Any, false).Insert(0, letterRun);
                                                         // Removes trailing blank runs from the end of the
                                                         // copied option, going into nested nodes. Runs with
                                                         // shapes are kept.
@@ -2178,7 +2178,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     }
                                                     // isUseSpace is written here but not read anywhere
                                                     // in this method.
-                                                    if (drui == null || drui.Rows[0].Cells.Count == 1)
+                                                    if (layoutTable == null || layoutTable.Rows[0].Cells.Count == 1)
                                                     {
                                                         isUseSpace = questionCreated;
                                                     }
@@ -2214,22 +2214,22 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 for (int i4 = 0; i4 < answerNumbers.Count; i4++)
                                 {
                                     if (isStop) break;
-                                    DataRow dru1 = answerNumbers[i4];
-                                    int j2 = int.Parse(dru1["CAUHOI"].ToString());
-                                    int j3 = int.Parse(dru1["CAUTRON"].ToString());
+                                    DataRow mixRow = answerNumbers[i4];
+                                    int j2 = int.Parse(mixRow["CAUHOI"].ToString());
+                                    int j3 = int.Parse(mixRow["CAUTRON"].ToString());
                                     int newIndex = resetIndex ? 1 : testIndex;
                                     // j2 - newIndex turns a number into a 0-based index in ans.
                                     // With resetIndex and newIndex 1, number 1 -> index 0.
-                                    string[] stA1 = ans[j2 - newIndex];
-                                    if (LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "DT" || LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "CAL")
+                                    string[] keyEntry = ans[j2 - newIndex];
+                                    if (LegacyShims.ConvertAsc(keyEntry[1]).ToUpper() == "DT" || LegacyShims.ConvertAsc(keyEntry[1]).ToUpper() == "CAL")
                                     {
-                                        mixedAnswers[j3 - newIndex] = stA1[0];
-                                        dtResultH.Rows[j3 - newIndex][strMaD] = stA1[0];
+                                        mixedAnswers[j3 - newIndex] = keyEntry[0];
+                                        dtResultH.Rows[j3 - newIndex][strMaD] = keyEntry[0];
                                     }
                                     else
                                     {
-                                        string strTmp = LegacyShims.ConvertAsc(stA1[0]).ToUpper().Trim();
-                                        bool tmpBool = false;
+                                        string strTmp = LegacyShims.ConvertAsc(keyEntry[0]).ToUpper().Trim();
+                                        bool isTrueFalseKey = false;
                                         // A key made only of T, F, D, S letters, such as "ĐSSĐ"
                                         // after ASCII conversion, is handled as true/false even
                                         // without a DS or TF type.
@@ -2238,29 +2238,29 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                             int ic = 0;
                                             foreach (char cU in strTmp)
                                                 if (cU == 'T' || cU == 'F' || cU == 'D' || cU == 'S') ic++;
-                                            tmpBool = (ic == strTmp.Length);
+                                            isTrueFalseKey = (ic == strTmp.Length);
                                         }
-                                        if (tmpBool || LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "DS" || LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "TF")
+                                        if (isTrueFalseKey || LegacyShims.ConvertAsc(keyEntry[1]).ToUpper() == "DS" || LegacyShims.ConvertAsc(keyEntry[1]).ToUpper() == "TF")
                                         {
-                                            char[] chs11 = (LegacyShims.ConvertAsc(stA1[0]).ToUpper()).ToCharArray().Where(x => x == 'D' || x == 'S' || x == 'T' || x == 'F').ToArray();
-                                            char[] chs12 = new char[chs11.Length];
-                                            for (int j5 = 1; j5 <= chs11.Length; j5++)
+                                            char[] keyLetters = (LegacyShims.ConvertAsc(keyEntry[0]).ToUpper()).ToCharArray().Where(x => x == 'D' || x == 'S' || x == 'T' || x == 'F').ToArray();
+                                            char[] mixedLetters = new char[keyLetters.Length];
+                                            for (int j5 = 1; j5 <= keyLetters.Length; j5++)
                                             {
                                                 if (!dtMixRule.Columns.Contains("TRONCL" + (j5)))
                                                 {
                                                     dtMixRule.Columns.Add("TRONCL" + (j5));
                                                 }
-                                                string rdmAns = dru1["TRONCL" + j5].ToString();
+                                                string rdmAns = mixRow["TRONCL" + j5].ToString();
                                                 // The mix rule letter gives the original sub-item.
                                                 // Missing or out-of-range letters keep the item in
                                                 // place and add a row to the report.
                                                 int index = rdmAns.Length > 0 ? (int)rdmAns[0] - 65 : j5 - 1;
-                                                if (index < 0 || index >= chs11.Length)
+                                                if (index < 0 || index >= keyLetters.Length)
                                                 {
                                                     index = j5 - 1;
-                                                    if (!lsHadReportItem.Contains(stA1[0]))
+                                                    if (!lsHadReportItem.Contains(keyEntry[0]))
                                                     {
-                                                        lsHadReportItem.Add(stA1[0]);
+                                                        lsHadReportItem.Add(keyEntry[0]);
                                                         sbReport.Append("<tr><td class='cell-l'>");
                                                         sbReport.Append(j2.ToString());
                                                         sbReport.Append("</td><td class='cell'>");
@@ -2268,9 +2268,9 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                         sbReport.Append("</td></tr>");
                                                     }
                                                 }
-                                                chs12[j5 - 1] = chs11[index];
+                                                mixedLetters[j5 - 1] = keyLetters[index];
                                             }
-                                            string rdmAnsNew = new string(chs12);
+                                            string rdmAnsNew = new string(mixedLetters);
                                             // D goes back to Đ, so the key uses the Vietnamese
                                             // "Đ/S" form.
                                             rdmAnsNew = rdmAnsNew.Replace("D", "Đ");
@@ -2280,7 +2280,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         else
                                         {
                                             List<string> lsCharAns = new List<string>();
-                                            int sizeAns = int.Parse(stA1[3]);
+                                            int sizeAns = int.Parse(keyEntry[3]);
                                             // At least five letters are checked, so keys up to E
                                             // are found even when fewer options were detected.
                                             if (sizeAns < 5)
@@ -2297,7 +2297,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                 // A new letter is correct when its original letter
                                                 // appears in the source key. Only the first match is
                                                 // kept.
-                                                if (stA1[0].Contains(dru1["TRONCL" + j4].ToString()))
+                                                if (keyEntry[0].Contains(mixRow["TRONCL" + j4].ToString()))
                                                 {
                                                     lsCharAns.Add(((char)(j4 + 64)).ToString());
                                                 }
@@ -2311,13 +2311,13 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     drk["Câu hỏi"] = j3;
                                     drk["Đáp án"] = mixedAnswers[j3 - newIndex];
                                     // An empty score defaults to 1 in the vertical key.
-                                    if (string.IsNullOrEmpty(stA1[2]))
+                                    if (string.IsNullOrEmpty(keyEntry[2]))
                                     {
                                         drk["Điểm"] = 1;
                                     }
                                     else
                                     {
-                                        drk["Điểm"] = stA1[2];
+                                        drk["Điểm"] = keyEntry[2];
                                     }
                                     dtAnswerKeys.Rows.Add(drk);
                                 }
@@ -2462,18 +2462,18 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     List<string> listAnswer = new List<string>();
                                     foreach (DataRow dr in subQuestionsCur)
                                     {
-                                        string strMx2 = dr["Đáp án"].ToString();
-                                        if (strMx2.Length == 0)
+                                        string answer = dr["Đáp án"].ToString();
+                                        if (answer.Length == 0)
                                         {
                                             listAnswer.Add(" ");
                                         }
-                                        else if (strMx2.Length > 1)
+                                        else if (answer.Length > 1)
                                         {
-                                            listAnswer.Add("|" + strMx2 + "|");
+                                            listAnswer.Add("|" + answer + "|");
                                         }
                                         else
                                         {
-                                            listAnswer.Add(strMx2);
+                                            listAnswer.Add(answer);
                                         }
                                     }
                                     // Builds "code":"answers", where multi-letter answers are
