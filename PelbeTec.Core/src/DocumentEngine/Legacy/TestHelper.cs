@@ -662,10 +662,10 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             {
                                 continue;
                             }
-                            string strMa = RemoveControlChar(((Node)drValues.Cells[1]).Range.Text).Trim();
+                            string strMa = RemoveControlChar(drValues.Cells[1].Range.Text).Trim();
                             string strLoai = "";
                             string kytu = "";
-                            strLoai = LegacyShims.ConvertAsc(RemoveControlChar(((Node)drValues.Cells[4]).Range.Text).Trim().ToUpper());
+                            strLoai = LegacyShims.ConvertAsc(RemoveControlChar(drValues.Cells[4].Range.Text).Trim().ToUpper());
                             // A header row opens a new part and stores its score text. That score
                             // overrides per-question scores at line 919.
                             if (strLoai == "1" || strLoai == "NH" || IsGroupCode(strLoai) || IsPrCode(strLoai))
@@ -675,7 +675,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 {
                                     fgrParts.Add(numberPart);
                                 }
-                                rdmScore[numberPart] = RemoveControlChar(((Node)drValues.Cells[3]).Range.Text).Trim();
+                                rdmScore[numberPart] = RemoveControlChar(drValues.Cells[3].Range.Text).Trim();
                             }
                             else if (numberPart < 0)
                             {
@@ -713,7 +713,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 for (; nextRow < tblMain.Rows.Count; nextRow++)
                                 {
                                     drValues = tblMain.Rows[nextRow];
-                                    string memberValue = RemoveControlChar(((Node)drValues.Cells[4]).Range.Text).Trim();
+                                    string memberValue = RemoveControlChar(drValues.Cells[4].Range.Text).Trim();
                                     memberTypes.Add(LegacyShims.ConvertAsc(memberValue.Trim()));
                                     if (memberValue == "0" || memberValue == "KT" || memberValue == "END")
                                     {
@@ -752,8 +752,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     for (int prIdx = j + 1; prIdx <= nextRow; prIdx++)
                                     {
                                         if (tblMain.Rows[prIdx].Cells[0].CellFormat.VerticalMerge == CellMerge.Previous) continue;
-                                        strLoai = LegacyShims.ConvertAsc(RemoveControlChar(((Node)tblMain.Rows[prIdx].Cells[4]).Range.Text).Trim().ToUpper());
-                                        strMa = RemoveControlChar(((Node)tblMain.Rows[prIdx].Cells[1]).Range.Text).Trim();
+                                        strLoai = LegacyShims.ConvertAsc(RemoveControlChar(tblMain.Rows[prIdx].Cells[4].Range.Text).Trim().ToUpper());
+                                        strMa = RemoveControlChar(tblMain.Rows[prIdx].Cells[1].Range.Text).Trim();
                                         questions[numberPart].Add(new object[] { prIdx, prIdx, strMa, "1", kytu, strLoai });
                                         totalAnswers++;
                                     }
@@ -762,17 +762,17 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     int nd = nextRow + 1;
                                     while (nd < tblMain.Rows.Count)
                                     {
-                                        string ndType = LegacyShims.ConvertAsc(RemoveControlChar(((Node)tblMain.Rows[nd].Cells[4]).Range.Text).Trim().ToUpper());
+                                        string ndType = LegacyShims.ConvertAsc(RemoveControlChar(tblMain.Rows[nd].Cells[4].Range.Text).Trim().ToUpper());
                                         if (!IsPrCode(ndType))
                                         {
                                             break;
                                         }
-                                        string ndMa = RemoveControlChar(((Node)tblMain.Rows[nd].Cells[1]).Range.Text).Trim();
+                                        string ndMa = RemoveControlChar(tblMain.Rows[nd].Cells[1].Range.Text).Trim();
                                         int ndEnd = nd + 1;
                                         var ndMemberTypes = new List<string>();
                                         while (ndEnd < tblMain.Rows.Count)
                                         {
-                                            string ndMember = LegacyShims.ConvertAsc(RemoveControlChar(((Node)tblMain.Rows[ndEnd].Cells[4]).Range.Text).Trim().ToUpper());
+                                            string ndMember = LegacyShims.ConvertAsc(RemoveControlChar(tblMain.Rows[ndEnd].Cells[4].Range.Text).Trim().ToUpper());
                                             if (ndMember == "1" || ndMember == "NH" || IsGroupCode(ndMember) || IsPrCode(ndMember))
                                             {
                                                 break;
@@ -800,7 +800,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             else
                             {
                                 // Normal question with kind=0
-                                strLoai = RemoveControlChar(((Node)drValues.Cells[4]).Range.Text).Trim();
+                                strLoai = RemoveControlChar(drValues.Cells[4].Range.Text).Trim();
                                 questions[numberPart].Add(new object[] { j, j, strMa, "1", kytu, strLoai });
                                 totalAnswers++;
                             }
@@ -1064,7 +1064,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         strDiem = rs.qtype == "DS" || rs.qtype == "TF" ? validScores : rs.qtype == "DT" || rs.qtype == "FILL" ? fillScore : minScore;
                                         if (rs.qtype != "DS" && rs.qtype != "TF" && rs.qtype != "DT" && rs.qtype != "FILL")
                                         {
-                                            double dblScore = GetScoreFromText(((Node)drSource.Cells[3]).GetText().Trim());
+                                            double dblScore = GetScoreFromText(drSource.Cells[3].GetText().Trim());
                                             if (dblScore > 0)
                                             {
                                                 strDiem = dblScore.ToString();
@@ -1152,12 +1152,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     // branch below is not reached with this data.
                                     if (questions[cs][state][3].ToString() == "1" || questions[cs][state][3].ToString() == "FIXED")
                                     {
-                                        ((CompositeNode)newRow.Cells[1]).GetChildNodes(NodeType.Any, false).Clear();
-                                        foreach (Node node in ((CompositeNode)drSource.Cells[2]).GetChildNodes(NodeType.Any, false))
+                                        newRow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
+                                        foreach (Node node in drSource.Cells[2].GetChildNodes(NodeType.Any, false))
                                         {
-                                            ((CompositeNode)newRow.Cells[1]).AppendChild(newRow.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles));
+                                            newRow.Cells[1].AppendChild(newRow.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles));
                                         }
-                                        AppendKeyLine(newRow.Cells[1], drSource.Cells[2], RemoveControlChar(((Node)drSource.Cells[3]).Range.Text).Trim(), LegacyShims.Translate("correct_col_label", lang));
+                                        AppendKeyLine(newRow.Cells[1], drSource.Cells[2], RemoveControlChar(drSource.Cells[3].Range.Text).Trim(), LegacyShims.Translate("correct_col_label", lang));
                                     }
                                     else
                                     {
@@ -1185,12 +1185,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                         isRowGroup = false;
                                                         newRow = tblB.Rows[tblB.Rows.Count - 1];
                                                     }
-                                                    ((CompositeNode)newRow.Cells[1]).GetChildNodes(NodeType.Any, false).Clear();
-                                                    foreach (Node node in ((CompositeNode)drX.Cells[2]).GetChildNodes(NodeType.Any, false))
+                                                    newRow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
+                                                    foreach (Node node in drX.Cells[2].GetChildNodes(NodeType.Any, false))
                                                     {
-                                                        ((CompositeNode)newRow.Cells[1]).AppendChild(newRow.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles));
+                                                        newRow.Cells[1].AppendChild(newRow.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles));
                                                     }
-                                                    newRow.Cells[2].FirstParagraph.Runs[0].Text=((Node)drX.Cells[3]).Range.Text;
+                                                    newRow.Cells[2].FirstParagraph.Runs[0].Text=drX.Cells[3].Range.Text;
                                                 }
                                                 else break;
                                             }
@@ -1204,7 +1204,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         // ans holds one entry per numbered question, in original
                                         // order: {key, type, score, option count}. Passage rows
                                         // are not included.
-                                        ans.Add(new string[] { RemoveControlChar(((Node)drSource.Cells[3]).Range.Text).Trim(), strCurLoai, strDiem, rs.answers.Count.ToString() });
+                                        ans.Add(new string[] { RemoveControlChar(drSource.Cells[3].Range.Text).Trim(), strCurLoai, strDiem, rs.answers.Count.ToString() });
                                     }
                                     isMixedQuestion = false;
                                 }
@@ -1215,7 +1215,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             // reordered per test.
                             rdmAnswerIndex[cs].Add(new QuestionRange { id = id, subQuestions = subQuestions, mixChildren = IsMixedPrCode((string)questions[cs][state][5]),
                                 type = (string)questions[cs][state][3],
-                                contents = questionCount1 == 0 ? ((CompositeNode)tblMain.Rows[int.Parse(questions[cs][state][0].ToString())].Cells[2]).GetChildNodes(NodeType.Any, false).ToList() : new List<Node>() });
+                                contents = questionCount1 == 0 ? tblMain.Rows[int.Parse(questions[cs][state][0].ToString())].Cells[2].GetChildNodes(NodeType.Any, false).ToList() : new List<Node>() });
                             // ids are spaced by the entry size plus 5, so they stay unique within
                             // the test.
                             id += questionCount1 + 5;
@@ -1470,9 +1470,9 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         {
                                             // Mixed question group (FGR)
                                             Row drMainX = tblMain.Rows[mapFgrStart[indexAns.IndexOf(questionIndex)]];
-                                            if (((Node)drMainX.Cells[2]).GetText().Trim().Length > 2)
+                                            if (drMainX.Cells[2].GetText().Trim().Length > 2)
                                             {
-                                                foreach (Node nquest in ((CompositeNode)drMainX.Cells[2]).GetChildNodes(NodeType.Any, false))
+                                                foreach (Node nquest in drMainX.Cells[2].GetChildNodes(NodeType.Any, false))
                                                 {
                                                     Node nnquest = ImportNode(compositeNodeTest, nquest, sectRun);
                                                     if (nnquest.NodeType == NodeType.Paragraph)
@@ -1654,7 +1654,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     {
                                                         pNewQ = (Paragraph)node1;
                                                         paraPosition.ParagraphFormat.Alignment = pNewQ.ParagraphFormat.Alignment;
-                                                        foreach (Node node2 in ((CompositeNode)pNewQ).GetChildNodes(NodeType.Any, false))
+                                                        foreach (Node node2 in pNewQ.GetChildNodes(NodeType.Any, false))
                                                         {
                                                             ImportNode(paraPosition, node2);
                                                         }
@@ -1835,7 +1835,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     }
                                                     if (!questionCreated)
                                                     {
-                                                        ((CompositeNode)tblAns.Rows[0].Cells[0]).GetChildNodes(NodeType.Any, false).Clear();
+                                                        tblAns.Rows[0].Cells[0].GetChildNodes(NodeType.Any, false).Clear();
                                                         tblAns.Rows[0].Cells[0].CellFormat.PreferredWidth = PreferredWidth.FromPoints(40 + strQuestion.Length * 5);
                                                         paraPosition = AddParagraph(tblAns.Rows[0].Cells[0], strQuestion + (questionIndex + testIndex - 1).ToString() + strSign);
                                                         paraPosition.Runs[0].Font.Bold = true;
@@ -1965,7 +1965,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                             tblAns.Rows[current].Cells[colCounter].CellFormat.PreferredWidth = PreferredWidth.FromPercent(100 / columnMin);
                                                         }
                                                         logs.Add("Dan noi dung da");
-                                                        ((CompositeNode)tblAns.Rows[current].Cells[colCounter]).GetChildNodes(NodeType.Any, false).Clear();
+                                                        tblAns.Rows[current].Cells[colCounter].GetChildNodes(NodeType.Any, false).Clear();
                                                         paraPosition = AddParagraph(tblAns.Rows[current].Cells[colCounter]);
                                                         paraPosition.ParagraphFormat.SpaceBefore = (float)spaceA;
                                                         paraPosition.ParagraphFormat.LineSpacing = (12 + lineHeight * 6);
@@ -1977,7 +1977,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                             {
                                                                 Paragraph pC = (Paragraph)node1;
                                                                 paraPosition.ParagraphFormat.Alignment = pC.ParagraphFormat.Alignment;
-                                                                foreach (Node node2 in (CompositeNode)pC)
+                                                                foreach (Node node2 in pC)
                                                                 {
                                                                     Node impNode = paraPosition.Document.ImportNode(node2, true, ImportFormatMode.UseDestinationStyles);
                                                                     paraPosition.AppendChild(impNode);
@@ -2018,7 +2018,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                         string letterText = (ddSub[i4].qtype == "DS" ? (char)(asciiAnswerCounter + (asciiAnswerCounter >= 97 ? 0 : 32)) + ") " : (char)asciiAnswerCounter + ". ");
                                                         letterRun.Text=letterText;
                                                         letterRun.Font.Bold = true;
-                                                        ((CompositeNode)paraPosition).GetChildNodes(NodeType.Any, false).Insert(0, letterRun);
+                                                        paraPosition.GetChildNodes(NodeType.Any, false).Insert(0, letterRun);
                                                         // Removes trailing blank runs from the end of the
                                                         // copied option, going into nested nodes. Runs with
                                                         // shapes are kept.
@@ -2054,12 +2054,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     {
                                                         foreach (Cell c1 in r2.Cells)
                                                         {
-                                                            while (((CompositeNode)c1).GetChildNodes(NodeType.Any, false).Count > 0 && ((CompositeNode)c1).GetChildNodes(NodeType.Any, false)[((CompositeNode)c1).GetChildNodes(NodeType.Any, false).Count - 1].NodeType == NodeType.Paragraph)
+                                                            while (c1.GetChildNodes(NodeType.Any, false).Count > 0 && c1.GetChildNodes(NodeType.Any, false)[c1.GetChildNodes(NodeType.Any, false).Count - 1].NodeType == NodeType.Paragraph)
                                                             {
-                                                                Paragraph para1 = (Paragraph)((CompositeNode)c1).GetChildNodes(NodeType.Any, false)[((CompositeNode)c1).GetChildNodes(NodeType.Any, false).Count - 1];
-                                                                while (((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Count > 0 && ((CompositeNode)para1).GetChildNodes(NodeType.Any, false)[((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Count - 1].NodeType == NodeType.Run)
+                                                                Paragraph para1 = (Paragraph)c1.GetChildNodes(NodeType.Any, false)[c1.GetChildNodes(NodeType.Any, false).Count - 1];
+                                                                while (para1.GetChildNodes(NodeType.Any, false).Count > 0 && para1.GetChildNodes(NodeType.Any, false)[para1.GetChildNodes(NodeType.Any, false).Count - 1].NodeType == NodeType.Run)
                                                                 {
-                                                                    Run r3 = (Run)((CompositeNode)para1).GetChildNodes(NodeType.Any, false)[((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Count - 1];
+                                                                    Run r3 = (Run)para1.GetChildNodes(NodeType.Any, false)[para1.GetChildNodes(NodeType.Any, false).Count - 1];
                                                                     if (r3.HasShape)
                                                                     {
                                                                         break;
@@ -2071,7 +2071,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                                     }
                                                                     r3.Remove();
                                                                 }
-                                                                if (((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Count != 0)
+                                                                if (para1.GetChildNodes(NodeType.Any, false).Count != 0)
                                                                 {
                                                                     break;
                                                                 }
@@ -2111,16 +2111,16 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                             int countWhiteSpace = 0;
                                                             foreach (Cell cellAns in ansRow.Cells)
                                                             {
-                                                                Node[] rem = ((CompositeNode)cellAns).GetChildNodes(NodeType.Any, false).ToArray();
+                                                                Node[] rem = cellAns.GetChildNodes(NodeType.Any, false).ToArray();
                                                                 for (int m1 = 0; m1 < rem.Length; m1++)
                                                                 {
                                                                     Node node = rem[m1];
                                                                     if (node.NodeType == NodeType.Paragraph)
                                                                     {
                                                                         para1.ParagraphFormat.Alignment = ((Paragraph)node).ParagraphFormat.Alignment;
-                                                                        foreach (Node n in ((CompositeNode)(Paragraph)node).GetChildNodes(NodeType.Any, false).ToArray())
+                                                                        foreach (Node n in ((Paragraph)node).GetChildNodes(NodeType.Any, false).ToArray())
                                                                         {
-                                                                            ((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Add(n.Clone(true));
+                                                                            para1.GetChildNodes(NodeType.Any, false).Add(n.Clone(true));
                                                                         }
                                                                     }
                                                                     else if (node.NodeType == NodeType.Table)
@@ -2143,14 +2143,14 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                                     {
                                                                         try
                                                                         {
-                                                                            ((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Add(node.Clone(true));
+                                                                            para1.GetChildNodes(NodeType.Any, false).Add(node.Clone(true));
                                                                         }
                                                                         catch (Exception exNodeClone)
                                                                         {
                                                                             string snapshot = node.ToString(SaveFormat.PlainText).Trim();
                                                                             if (!string.IsNullOrEmpty(snapshot))
                                                                             {
-                                                                                ((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Add(new Run(((Node)tblAns).Document) { Text = snapshot });
+                                                                                para1.GetChildNodes(NodeType.Any, false).Add(new Run(tblAns.Document) { Text = snapshot });
                                                                             }
                                                                             LegacyShims.LogError($"[TableToText] Unexpected NodeType: {node.NodeType} | Text: '{snapshot}' | {exNodeClone.Message}");
                                                                         }
@@ -2161,7 +2161,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                                 // one.
                                                                 if (ansRow.Cells.Count > 1 && countWhiteSpace != ansRow.Cells.Count)
                                                                 {
-                                                                    ((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Add(new Run(((Node)tblAns).Document) { Text = "\t" });
+                                                                    para1.GetChildNodes(NodeType.Any, false).Add(new Run(tblAns.Document) { Text = "\t" });
                                                                 }
                                                             }
                                                         }
@@ -3121,7 +3121,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 do
                 {
                     curRow = (Row)curRow.NextSibling;
-                    result[1].AddRange(((CompositeNode)curRow.Cells[2]).GetChildNodes(NodeType.Any, false).ToArray());
+                    result[1].AddRange(curRow.Cells[2].GetChildNodes(NodeType.Any, false).ToArray());
                 }
                 while (curRow.NextSibling != null && curRow.NextSibling is Row
                     && ((Row)curRow.NextSibling).FirstCell.CellFormat.VerticalMerge == CellMerge.Previous);
