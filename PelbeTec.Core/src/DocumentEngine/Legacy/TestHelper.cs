@@ -1315,7 +1315,6 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 logs.Add(statusText);
                                 if (onReport != null) onReport(this, new EventArgs());
                                 List<int> partKeys = new List<int>();
-                                partKeys = new List<int>();
                                 foreach (int key in dicParts.Keys)
                                 {
                                     partKeys.Add(key);
