@@ -408,7 +408,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 logs.Add("calculate question count");
                 CalculateQuestionCount(docSourceQuestions);
 
-                // The pattern is lowercased at line 369, so the "[A-Z]" classes become "[a-z]". It
+                // The pattern is lowercased below, so the "[A-Z]" classes become "[a-z]". It
                 // matches options such as "cả A và B", whose letters decide which options must
                 // keep their position.
                 string strMixPattern = contentLang == "vi"
@@ -506,7 +506,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     File.Copy(templateFile, strFileCur);
 
                     // docCur and doc1 are opened from the same copied file. docCur becomes the
-                    // original test and doc1 becomes the solution document saved at line 2030.
+                    // original test and doc1 becomes the solution document saved at the end of the test.
                     docCur = new Document(strFileCur);
 
                     doc1 = new Document(strFileCur);
@@ -667,7 +667,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             string kytu = "";
                             strLoai = LegacyShims.ConvertAsc(RemoveControlChar(drValues.Cells[4].Range.Text).Trim().ToUpper());
                             // A header row opens a new part and stores its score text. That score
-                            // overrides per-question scores at line 919.
+                            // overrides per-question scores.
                             if (strLoai == "1" || strLoai == "NH" || IsGroupCode(strLoai) || IsPrCode(strLoai))
                             {
                                 numberPart++;
@@ -682,8 +682,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 numberPart = 0;
                             }
 
-                            // DS/TF and DT/FILL counts feed the default score calculation at line
-                            // 734.
+                            // DS/TF and DT/FILL counts feed the default score calculation below.
                             if (strLoai == "DS" || strLoai == "TF")
                             {
                                 trueAnswerCount++;
@@ -719,7 +718,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     {
                                         keepWhole = true;
                                         // A closing row is taken into the group. The nextRow++
-                                        // then the nextRow-- at line 645 leave nextRow on the
+                                        // then the nextRow-- after the loop leave nextRow on the
                                         // closing row itself.
                                         nextRow++;
                                         break;
@@ -727,7 +726,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     if (memberValue == "1" || memberValue == "NH" || IsGroupCode(memberValue) || IsPrCode(memberValue))
                                     {
                                         // A following header is not part of this group, so
-                                        // nextRow-- at line 645 steps back to the last member.
+                                        // nextRow-- after the loop steps back to the last member.
                                         break;
                                     }
                                 }
@@ -745,8 +744,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 else
                                 {
                                     // Records the header row of the first unpacked group in each
-                                    // part. The header text is printed above the part's questions
-                                    // at line 1274.
+                                    // part. The header text is printed above the part's questions.
                                     if (!mapFgrStart.ContainsKey(numberPart))
                                         mapFgrStart.Add(numberPart, j);
                                     for (int prIdx = j + 1; prIdx <= nextRow; prIdx++)
@@ -909,7 +907,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 }
                                 // rdmDetailArr and rdmAnswerLevel only grow after the first test,
                                 // and only one test is built. So normally nothing is added here,
-                                // and the fallback at line 803 offers every question.
+                                // and the fallback below offers every question.
                                 if (rdmDetailArr.Count > 0 && !rdmDetailArr.Contains(strMaChars) || rdmAnswerLevel.Count > 0 && !rdmAnswerLevel.Contains(strMaChars))
                                 {
                                     detailQuestion.Add(l);
@@ -1325,8 +1323,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     if (isStop) break;
                                     List<QuestionRange> listPart = new List<QuestionRange>(rdmAnswerIndex[key]);
                                     List<int> dictPartQuestionIndex = new List<int>();
-                                    // indexAns records the first shown number of each part. Line
-                                    // 1271 uses it to detect the start of an FGR part.
+                                    // indexAns records the first shown number of each part. The
+                                    // content loop uses it to detect the start of an FGR part.
                                     indexAns.Add(newQuestionIndex);
                                     for (int i2a = 0; i2a < listPart.Count; i2a++)
                                     {
@@ -1342,9 +1340,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                             // Mixed passages also shuffle their sub-questions.
                                             if (listPart[i2a].mixChildren && width > 1)
                                             {
-                                                // The same order is used for the mix rule rows at
-                                                // line 1234, the content at line 1247 and the
-                                                // passage numbering at line 1324.
+                                                // The same order is used for the mix rule rows, the
+                                                // content and the passage numbering below.
                                                 int[] order = ShuffledOrder(width, rand);
                                                 composOrder[newQuestionIndex] = order;
                                                 pinMap[listPart[i2a]] = order;
@@ -2341,8 +2338,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             foreach (string stChar in lsChucaiOneTest)
                             {
                                 if (isStop) break;
-                                // Questions used in this test become the candidate filter at line
-                                // 792 for any later test.
+                                // Questions used in this test become the candidate filter for any
+                                // later test.
                                 rdmDetailArr.Add(stChar.ToLower());
                             }
                             for (int i6 = 0; i6 < ans.Count; i6++)
