@@ -1934,8 +1934,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     for (int j6 = 0; j6 < newAnswerList.Count; j6++) // Bắt đầu ghi đáp án
                                                     {
                                                         if (isStop) break;
-                                                        int i4a = dtOrder[j6];
-                                                        selectedOrder.Add(i4a);
+                                                        int originalIndex = dtOrder[j6];
+                                                        selectedOrder.Add(originalIndex);
                                                         // Wraps to the next row after columnMin cells. Rows
                                                         // without a question text keep column 0 for the
                                                         // number.
@@ -1990,19 +1990,19 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                         // Removes the original letter, "B." or "#B.", before
                                                         // the new letter is written. DS questions also try
                                                         // "b)" and "b.".
-                                                        if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(65 + i4a) + "\\."), true))
+                                                        if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(65 + originalIndex) + "\\."), true))
                                                         {
-                                                            ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(65 + i4a) + "\\."), true);
+                                                            ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(65 + originalIndex) + "\\."), true);
                                                         }
                                                         if (ddSub[i4].qtype == "DS")
                                                         {
-                                                            if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(97 + i4a) + "\\)"), true))
+                                                            if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(97 + originalIndex) + "\\)"), true))
                                                             {
-                                                                if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(97 + i4a) + "\\."), true))
+                                                                if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(97 + originalIndex) + "\\."), true))
                                                                 {
-                                                                    if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(97 + i4a) + "\\)"), true))
+                                                                    if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(97 + originalIndex) + "\\)"), true))
                                                                     {
-                                                                        ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(97 + i4a) + "\\."), true);
+                                                                        ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(97 + originalIndex) + "\\."), true);
                                                                     }
                                                                 }
                                                             }
