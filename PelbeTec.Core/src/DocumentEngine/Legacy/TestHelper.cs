@@ -408,7 +408,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 logs.Add("calculate question count");
                 CalculateQuestionCount(docSourceQuestions);
 
-                // The pattern is lowercased at line 369, so the "[A-Z]" classes become "[a-z]". It
+                // The pattern is lowercased below, so the "[A-Z]" classes become "[a-z]". It
                 // matches options such as "cả A và B", whose letters decide which options must
                 // keep their position.
                 string strMixPattern = contentLang == "vi"
@@ -506,7 +506,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     File.Copy(templateFile, strFileCur);
 
                     // docCur and doc1 are opened from the same copied file. docCur becomes the
-                    // original test and doc1 becomes the solution document saved at line 2030.
+                    // original test and doc1 becomes the solution document saved at the end of the test.
                     docCur = new Document(strFileCur);
 
                     doc1 = new Document(strFileCur);
@@ -637,18 +637,18 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     }
 
                     List<string> rdmSaved = new List<string>();
-                    Node nodeBody1 = GetBody(docSourceQuestions).GetChild(NodeType.Table, 0, true);// Nếu không có bảng thì để nguyên
+                    Node sourceTable = GetBody(docSourceQuestions).GetChild(NodeType.Table, 0, true);// Nếu không có bảng thì để nguyên
                     Dictionary<int, List<object[]>> questions = new Dictionary<int, List<object[]>>();
 
                     Table tblMain = null;
                     int trueAnswerCount = 0;
-                    int tfAnswerCount = 0;
+                    int fillAnswerCount = 0;
                     int totalAnswers = 0;
                     logs.Add("Lay danh sach cau hoi");
                     Dictionary<int, string> rdmScore = new Dictionary<int, string>();
-                    if (nodeBody1 != null)
+                    if (sourceTable != null)
                     {
-                        tblMain = (Table)nodeBody1;
+                        tblMain = (Table)sourceTable;
                         int rowCount1 = tblMain.Rows.Count;
                         int numberPart = -1;
                         for (int j = 1; j < rowCount1; j++)
@@ -662,12 +662,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             {
                                 continue;
                             }
-                            string strMa = RemoveControlChar(((Node)drValues.Cells[1]).Range.Text).Trim();
+                            string strMa = RemoveControlChar(drValues.Cells[1].Range.Text).Trim();
                             string strLoai = "";
                             string kytu = "";
-                            strLoai = LegacyShims.ConvertAsc(RemoveControlChar(((Node)drValues.Cells[4]).Range.Text).Trim().ToUpper());
+                            strLoai = LegacyShims.ConvertAsc(RemoveControlChar(drValues.Cells[4].Range.Text).Trim().ToUpper());
                             // A header row opens a new part and stores its score text. That score
-                            // overrides per-question scores at line 919.
+                            // overrides per-question scores.
                             if (strLoai == "1" || strLoai == "NH" || IsGroupCode(strLoai) || IsPrCode(strLoai))
                             {
                                 numberPart++;
@@ -675,22 +675,21 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 {
                                     fgrParts.Add(numberPart);
                                 }
-                                rdmScore[numberPart] = RemoveControlChar(((Node)drValues.Cells[3]).Range.Text).Trim();
+                                rdmScore[numberPart] = RemoveControlChar(drValues.Cells[3].Range.Text).Trim();
                             }
                             else if (numberPart < 0)
                             {
                                 numberPart = 0;
                             }
 
-                            // DS/TF and DT/FILL counts feed the default score calculation at line
-                            // 734.
+                            // DS/TF and DT/FILL counts feed the default score calculation below.
                             if (strLoai == "DS" || strLoai == "TF")
                             {
                                 trueAnswerCount++;
                             }
                             else if (strLoai == "DT" || strLoai == "FILL")
                             {
-                                tfAnswerCount++;
+                                fillAnswerCount++;
                             }
 
                             if (!questions.ContainsKey(numberPart))
@@ -708,18 +707,18 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // Scans member rows until a closing row (0, KT, END) or the next
                                 // header row.
                                 int nextRow = j + 1;
-                                bool hasEndDate = IsPrCode(strLoai);
+                                bool keepWhole = IsPrCode(strLoai);
                                 var memberTypes = new List<string>();
                                 for (; nextRow < tblMain.Rows.Count; nextRow++)
                                 {
                                     drValues = tblMain.Rows[nextRow];
-                                    string memberValue = RemoveControlChar(((Node)drValues.Cells[4]).Range.Text).Trim();
+                                    string memberValue = RemoveControlChar(drValues.Cells[4].Range.Text).Trim();
                                     memberTypes.Add(LegacyShims.ConvertAsc(memberValue.Trim()));
                                     if (memberValue == "0" || memberValue == "KT" || memberValue == "END")
                                     {
-                                        hasEndDate = true;
+                                        keepWhole = true;
                                         // A closing row is taken into the group. The nextRow++
-                                        // then the nextRow-- at line 645 leave nextRow on the
+                                        // then the nextRow-- after the loop leave nextRow on the
                                         // closing row itself.
                                         nextRow++;
                                         break;
@@ -727,7 +726,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     if (memberValue == "1" || memberValue == "NH" || IsGroupCode(memberValue) || IsPrCode(memberValue))
                                     {
                                         // A following header is not part of this group, so
-                                        // nextRow-- at line 645 steps back to the last member.
+                                        // nextRow-- after the loop steps back to the last member.
                                         break;
                                     }
                                 }
@@ -735,7 +734,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // A closed group, a PR-type group, or text mode keeps the group as
                                 // a single entry spanning rows j..nextRow. Otherwise every member
                                 // becomes its own question.
-                                if (hasEndDate | rdmText)
+                                if (keepWhole | rdmText)
                                 {
                                     questions[numberPart].Add(new object[] { j, nextRow, strMa, "1", kytu, strLoai, memberTypes });
                                     // Members exclude the header row, so a header at row 10 with
@@ -745,15 +744,14 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 else
                                 {
                                     // Records the header row of the first unpacked group in each
-                                    // part. The header text is printed above the part's questions
-                                    // at line 1274.
+                                    // part. The header text is printed above the part's questions.
                                     if (!mapFgrStart.ContainsKey(numberPart))
                                         mapFgrStart.Add(numberPart, j);
                                     for (int prIdx = j + 1; prIdx <= nextRow; prIdx++)
                                     {
                                         if (tblMain.Rows[prIdx].Cells[0].CellFormat.VerticalMerge == CellMerge.Previous) continue;
-                                        strLoai = LegacyShims.ConvertAsc(RemoveControlChar(((Node)tblMain.Rows[prIdx].Cells[4]).Range.Text).Trim().ToUpper());
-                                        strMa = RemoveControlChar(((Node)tblMain.Rows[prIdx].Cells[1]).Range.Text).Trim();
+                                        strLoai = LegacyShims.ConvertAsc(RemoveControlChar(tblMain.Rows[prIdx].Cells[4].Range.Text).Trim().ToUpper());
+                                        strMa = RemoveControlChar(tblMain.Rows[prIdx].Cells[1].Range.Text).Trim();
                                         questions[numberPart].Add(new object[] { prIdx, prIdx, strMa, "1", kytu, strLoai });
                                         totalAnswers++;
                                     }
@@ -762,17 +760,17 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     int nd = nextRow + 1;
                                     while (nd < tblMain.Rows.Count)
                                     {
-                                        string ndType = LegacyShims.ConvertAsc(RemoveControlChar(((Node)tblMain.Rows[nd].Cells[4]).Range.Text).Trim().ToUpper());
+                                        string ndType = LegacyShims.ConvertAsc(RemoveControlChar(tblMain.Rows[nd].Cells[4].Range.Text).Trim().ToUpper());
                                         if (!IsPrCode(ndType))
                                         {
                                             break;
                                         }
-                                        string ndMa = RemoveControlChar(((Node)tblMain.Rows[nd].Cells[1]).Range.Text).Trim();
+                                        string ndMa = RemoveControlChar(tblMain.Rows[nd].Cells[1].Range.Text).Trim();
                                         int ndEnd = nd + 1;
                                         var ndMemberTypes = new List<string>();
                                         while (ndEnd < tblMain.Rows.Count)
                                         {
-                                            string ndMember = LegacyShims.ConvertAsc(RemoveControlChar(((Node)tblMain.Rows[ndEnd].Cells[4]).Range.Text).Trim().ToUpper());
+                                            string ndMember = LegacyShims.ConvertAsc(RemoveControlChar(tblMain.Rows[ndEnd].Cells[4].Range.Text).Trim().ToUpper());
                                             if (ndMember == "1" || ndMember == "NH" || IsGroupCode(ndMember) || IsPrCode(ndMember))
                                             {
                                                 break;
@@ -800,7 +798,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             else
                             {
                                 // Normal question with kind=0
-                                strLoai = RemoveControlChar(((Node)drValues.Cells[4]).Range.Text).Trim();
+                                strLoai = RemoveControlChar(drValues.Cells[4].Range.Text).Trim();
                                 questions[numberPart].Add(new object[] { j, j, strMa, "1", kytu, strLoai });
                                 totalAnswers++;
                             }
@@ -818,35 +816,35 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         }
                     }
                     removeChilds.Sort();
-                    foreach (int state in removeChilds)
+                    foreach (int removedPart in removeChilds)
                     {
                         int ix = -1;
                         foreach (int key in dicParts.Keys)
                         {
-                            if (key < state && questions.ContainsKey(key))
+                            if (key < removedPart && questions.ContainsKey(key))
                             {
                                 ix = key;
                             }
                         }
                         if (ix >= 0)
                         {
-                            dicParts[ix] = dicParts[ix] + dicParts[state];
+                            dicParts[ix] = dicParts[ix] + dicParts[removedPart];
                         }
                         // A removed part with no lower present part simply loses its quota.
-                        dicParts.Remove(state);
+                        dicParts.Remove(removedPart);
                     }
                     string minScore = "1";
                     string validScores = "0 0.25 0.5 1";
-                    string tfDtScore = "0.5";
+                    string fillScore = "0.5";
                     // The default score per plain question shares what is left of 10 points after
                     // DS/TF (1 each) and DT/FILL (0.5 each). Example: 4 DS, 2 DT and 20 answers in
                     // all gives avg 5. (10 - 5) / (20 - 4 - 2) = 5/14 for each of the other 14.
                     if (trueAnswerCount > 0)
                     {
-                        double avgTrueAnswers = trueAnswerCount + tfAnswerCount * 0.5;
+                        double avgTrueAnswers = trueAnswerCount + fillAnswerCount * 0.5;
                         if (avgTrueAnswers < 10)
                         {
-                            double rate = (10 - avgTrueAnswers) / (totalAnswers - trueAnswerCount - tfAnswerCount);
+                            double rate = (10 - avgTrueAnswers) / (totalAnswers - trueAnswerCount - fillAnswerCount);
                             minScore = rate.ToString();
                         }
                         else
@@ -909,7 +907,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 }
                                 // rdmDetailArr and rdmAnswerLevel only grow after the first test,
                                 // and only one test is built. So normally nothing is added here,
-                                // and the fallback at line 803 offers every question.
+                                // and the fallback below offers every question.
                                 if (rdmDetailArr.Count > 0 && !rdmDetailArr.Contains(strMaChars) || rdmAnswerLevel.Count > 0 && !rdmAnswerLevel.Contains(strMaChars))
                                 {
                                     detailQuestion.Add(l);
@@ -972,13 +970,13 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         }
                         // FGR parts keep source order, so index 0 is always taken. Other parts
                         // pick at random.
-                        bool isRNKRandom = fgrParts.Contains(cs);
+                        bool keepSourceOrder = fgrParts.Contains(cs);
                         while (indexLeft.Count > 0 && questions[cs].Count > 0 && maxQuestions > 0)
                         {
                             if (isStop) break;
                             string strMa1 = "";
                             int state = 0;
-                            int randIndex = isRNKRandom ? 0 : rand.Next(indexLeft.Count);
+                            int randIndex = keepSourceOrder ? 0 : rand.Next(indexLeft.Count);
                             state = indexLeft[randIndex];
                             // Saved questions come first, in saved order. Next come the
                             // candidates, and then any remaining index.
@@ -992,7 +990,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             }
                             else if (detailQuestion.Count > 0)
                             {
-                                int nextIndex = isRNKRandom ? 0 : rand.Next(detailQuestion.Count);
+                                int nextIndex = keepSourceOrder ? 0 : rand.Next(detailQuestion.Count);
                                 state = detailQuestion[nextIndex];
                                 strMa1 = questions[cs][state][2].ToString().Trim();
                                 detailQuestion.Remove(state);
@@ -1061,10 +1059,10 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     }
                                     else
                                     {
-                                        strDiem = rs.qtype == "DS" || rs.qtype == "TF" ? validScores : rs.qtype == "DT" || rs.qtype == "FILL" ? tfDtScore : minScore;
+                                        strDiem = rs.qtype == "DS" || rs.qtype == "TF" ? validScores : rs.qtype == "DT" || rs.qtype == "FILL" ? fillScore : minScore;
                                         if (rs.qtype != "DS" && rs.qtype != "TF" && rs.qtype != "DT" && rs.qtype != "FILL")
                                         {
-                                            double dblScore = GetScoreFromText(((Node)drSource.Cells[3]).GetText().Trim());
+                                            double dblScore = GetScoreFromText(drSource.Cells[3].GetText().Trim());
                                             if (dblScore > 0)
                                             {
                                                 strDiem = dblScore.ToString();
@@ -1152,12 +1150,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     // branch below is not reached with this data.
                                     if (questions[cs][state][3].ToString() == "1" || questions[cs][state][3].ToString() == "FIXED")
                                     {
-                                        ((CompositeNode)newRow.Cells[1]).GetChildNodes(NodeType.Any, false).Clear();
-                                        foreach (Node node in ((CompositeNode)drSource.Cells[2]).GetChildNodes(NodeType.Any, false))
+                                        newRow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
+                                        foreach (Node node in drSource.Cells[2].GetChildNodes(NodeType.Any, false))
                                         {
-                                            ((CompositeNode)newRow.Cells[1]).AppendChild(newRow.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles));
+                                            newRow.Cells[1].AppendChild(newRow.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles));
                                         }
-                                        AppendKeyLine(newRow.Cells[1], drSource.Cells[2], RemoveControlChar(((Node)drSource.Cells[3]).Range.Text).Trim(), LegacyShims.Translate("correct_col_label", lang));
+                                        AppendKeyLine(newRow.Cells[1], drSource.Cells[2], RemoveControlChar(drSource.Cells[3].Range.Text).Trim(), LegacyShims.Translate("correct_col_label", lang));
                                     }
                                     else
                                     {
@@ -1185,12 +1183,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                         isRowGroup = false;
                                                         newRow = tblB.Rows[tblB.Rows.Count - 1];
                                                     }
-                                                    ((CompositeNode)newRow.Cells[1]).GetChildNodes(NodeType.Any, false).Clear();
-                                                    foreach (Node node in ((CompositeNode)drX.Cells[2]).GetChildNodes(NodeType.Any, false))
+                                                    newRow.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
+                                                    foreach (Node node in drX.Cells[2].GetChildNodes(NodeType.Any, false))
                                                     {
-                                                        ((CompositeNode)newRow.Cells[1]).AppendChild(newRow.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles));
+                                                        newRow.Cells[1].AppendChild(newRow.Document.ImportNode(node, true, ImportFormatMode.UseDestinationStyles));
                                                     }
-                                                    newRow.Cells[2].FirstParagraph.Runs[0].Text=((Node)drX.Cells[3]).Range.Text;
+                                                    newRow.Cells[2].FirstParagraph.Runs[0].Text=drX.Cells[3].Range.Text;
                                                 }
                                                 else break;
                                             }
@@ -1204,7 +1202,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         // ans holds one entry per numbered question, in original
                                         // order: {key, type, score, option count}. Passage rows
                                         // are not included.
-                                        ans.Add(new string[] { RemoveControlChar(((Node)drSource.Cells[3]).Range.Text).Trim(), strCurLoai, strDiem, rs.answers.Count.ToString() });
+                                        ans.Add(new string[] { RemoveControlChar(drSource.Cells[3].Range.Text).Trim(), strCurLoai, strDiem, rs.answers.Count.ToString() });
                                     }
                                     isMixedQuestion = false;
                                 }
@@ -1215,7 +1213,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             // reordered per test.
                             rdmAnswerIndex[cs].Add(new QuestionRange { id = id, subQuestions = subQuestions, mixChildren = IsMixedPrCode((string)questions[cs][state][5]),
                                 type = (string)questions[cs][state][3],
-                                contents = questionCount1 == 0 ? ((CompositeNode)tblMain.Rows[int.Parse(questions[cs][state][0].ToString())].Cells[2]).GetChildNodes(NodeType.Any, false).ToList() : new List<Node>() });
+                                contents = questionCount1 == 0 ? tblMain.Rows[int.Parse(questions[cs][state][0].ToString())].Cells[2].GetChildNodes(NodeType.Any, false).ToList() : new List<Node>() });
                             // ids are spaced by the entry size plus 5, so they stay unique within
                             // the test.
                             id += questionCount1 + 5;
@@ -1314,20 +1312,19 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 statusText = string.Format(LegacyShims.Translate("mixing_test_number", lang), r.ToString() + " - " + i3.ToString() + ":" + strrMa.ToString());
                                 logs.Add(statusText);
                                 if (onReport != null) onReport(this, new EventArgs());
-                                List<int> dictPartList1 = new List<int>();
-                                dictPartList1 = new List<int>();
+                                List<int> partKeys = new List<int>();
                                 foreach (int key in dicParts.Keys)
                                 {
-                                    dictPartList1.Add(key);
+                                    partKeys.Add(key);
                                 }
 
-                                foreach (int key in dictPartList1)
+                                foreach (int key in partKeys)
                                 {
                                     if (isStop) break;
                                     List<QuestionRange> listPart = new List<QuestionRange>(rdmAnswerIndex[key]);
                                     List<int> dictPartQuestionIndex = new List<int>();
-                                    // indexAns records the first shown number of each part. Line
-                                    // 1271 uses it to detect the start of an FGR part.
+                                    // indexAns records the first shown number of each part. The
+                                    // content loop uses it to detect the start of an FGR part.
                                     indexAns.Add(newQuestionIndex);
                                     for (int i2a = 0; i2a < listPart.Count; i2a++)
                                     {
@@ -1343,9 +1340,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                             // Mixed passages also shuffle their sub-questions.
                                             if (listPart[i2a].mixChildren && width > 1)
                                             {
-                                                // The same order is used for the mix rule rows at
-                                                // line 1234, the content at line 1247 and the
-                                                // passage numbering at line 1324.
+                                                // The same order is used for the mix rule rows, the
+                                                // content and the passage numbering below.
                                                 int[] order = ShuffledOrder(width, rand);
                                                 composOrder[newQuestionIndex] = order;
                                                 pinMap[listPart[i2a]] = order;
@@ -1470,9 +1466,9 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         {
                                             // Mixed question group (FGR)
                                             Row drMainX = tblMain.Rows[mapFgrStart[indexAns.IndexOf(questionIndex)]];
-                                            if (((Node)drMainX.Cells[2]).GetText().Trim().Length > 2)
+                                            if (drMainX.Cells[2].GetText().Trim().Length > 2)
                                             {
-                                                foreach (Node nquest in ((CompositeNode)drMainX.Cells[2]).GetChildNodes(NodeType.Any, false))
+                                                foreach (Node nquest in drMainX.Cells[2].GetChildNodes(NodeType.Any, false))
                                                 {
                                                     Node nnquest = ImportNode(compositeNodeTest, nquest, sectRun);
                                                     if (nnquest.NodeType == NodeType.Paragraph)
@@ -1581,7 +1577,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                             if (onReport != null) onReport(this, new EventArgs());
                                             double dblScoreMd = 1;
                                             bool questionCreated = ddSub[i4].contents.Count > 0;
-                                            Table drui = null;
+                                            Table layoutTable = null;
                                             Table tbl1 = null;
                                             // A single table with one or two columns as the
                                             // content is treated as a layout table, and the title
@@ -1593,27 +1589,27 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     tbl1 = (Table)ddSub[i4].contents[0];
                                                     if (tbl1.FirstRow.Cells.Count == 1 || tbl1.FirstRow.Cells.Count == 2)
                                                     {
-                                                        drui = tbl1;
+                                                        layoutTable = tbl1;
                                                     }
                                                 }
                                                 else if (ddSub[i4].contents[0] is CompositeNode)
                                                 {
-                                                    var dc1 = (CompositeNode)ddSub[i4].contents[0];
-                                                    if (dc1.FirstChild is Table)
+                                                    var container = (CompositeNode)ddSub[i4].contents[0];
+                                                    if (container.FirstChild is Table)
                                                     {
-                                                        var dr1 = (Table)dc1.FirstChild;
-                                                        if (dr1.FirstRow.Cells.Count == 1 || dr1.FirstRow.Cells.Count == 2)
+                                                        var innerTable = (Table)container.FirstChild;
+                                                        if (innerTable.FirstRow.Cells.Count == 1 || innerTable.FirstRow.Cells.Count == 2)
                                                         {
-                                                            drui = dr1;
+                                                            layoutTable = innerTable;
                                                         }
                                                     }
                                                 }
                                             }
-                                            bool treeTest = true;
+                                            bool isFirstContent = true;
                                             // isEmptyParagraph is set when the previous question
                                             // had no options. A blank line is then added before a
                                             // layout-table question.
-                                            if (isEmptyParagraph && questionCreated && drui != null)
+                                            if (isEmptyParagraph && questionCreated && layoutTable != null)
                                             {
                                                 AddParagraph(compositeNodeTest, "", sectRun);
                                             }
@@ -1623,7 +1619,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                 {
                                                     AddParagraph(compositeNodeTest, "", sectRun); // Bổ sung khi ghép đôi mà tách thì cần giãn cái dòng tiêu đề
                                                 }
-                                                if (drui == null)
+                                                if (layoutTable == null)
                                                 {
                                                     paraPosition = AddParagraph(compositeNodeTest, strQuestion + (questionIndex + testIndex - 1).ToString() + strSign, sectRun);
                                                     paraPosition.ParagraphFormat.SpaceBefore = (float)spaceQ;
@@ -1650,11 +1646,11 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     // The first content paragraph is merged into the
                                                     // title paragraph, so the number and the question
                                                     // text share one line.
-                                                    if (treeTest && node1 is Paragraph)
+                                                    if (isFirstContent && node1 is Paragraph)
                                                     {
                                                         pNewQ = (Paragraph)node1;
                                                         paraPosition.ParagraphFormat.Alignment = pNewQ.ParagraphFormat.Alignment;
-                                                        foreach (Node node2 in ((CompositeNode)pNewQ).GetChildNodes(NodeType.Any, false))
+                                                        foreach (Node node2 in pNewQ.GetChildNodes(NodeType.Any, false))
                                                         {
                                                             ImportNode(paraPosition, node2);
                                                         }
@@ -1663,7 +1659,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     {
                                                         ImportNode(compositeNodeTest, node1, sectRun);
                                                     }
-                                                    treeTest = false;
+                                                    isFirstContent = false;
                                                 }
                                             }
                                             logs.Add("Dan dap an");
@@ -1835,7 +1831,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     }
                                                     if (!questionCreated)
                                                     {
-                                                        ((CompositeNode)tblAns.Rows[0].Cells[0]).GetChildNodes(NodeType.Any, false).Clear();
+                                                        tblAns.Rows[0].Cells[0].GetChildNodes(NodeType.Any, false).Clear();
                                                         tblAns.Rows[0].Cells[0].CellFormat.PreferredWidth = PreferredWidth.FromPoints(40 + strQuestion.Length * 5);
                                                         paraPosition = AddParagraph(tblAns.Rows[0].Cells[0], strQuestion + (questionIndex + testIndex - 1).ToString() + strSign);
                                                         paraPosition.Runs[0].Font.Bold = true;
@@ -1859,20 +1855,20 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                                 ansText = ansText + " " + node.GetText();
                                                             }
                                                             string ansUnmodified = ansText;
-                                                            string[] bB = ansText.ToLower().Split(' ');
-                                                            for (int j5 = 0; j5 < bB.Length; j5++)
+                                                            string[] tokens = ansText.ToLower().Split(' ');
+                                                            for (int j5 = 0; j5 < tokens.Length; j5++)
                                                             {
                                                                 // Single letters a..m are upper-cased, so "a và b"
                                                                 // reads "A và B" for the match below.
-                                                                if (bB[j5].Length == 1 && bB[j5][0] >= 'a' && bB[j5][0] <= 'm')
+                                                                if (tokens[j5].Length == 1 && tokens[j5][0] >= 'a' && tokens[j5][0] <= 'm')
                                                                 {
-                                                                    bB[j5] = bB[j5].ToUpper();
+                                                                    tokens[j5] = tokens[j5].ToUpper();
                                                                 }
                                                             }
                                                             // Strips this option's own leading letter and dot.
                                                             // This only works on the lower-case form, which was
                                                             // upper-cased just above.
-                                                            ansText = string.Join(" ", bB).Trim().TrimStart((char)(j3 + 97)).TrimStart('.'); // Bỏ bớt phần thừa nếu text: a Chọn a hay a.Chọn a
+                                                            ansText = string.Join(" ", tokens).Trim().TrimStart((char)(j3 + 97)).TrimStart('.'); // Bỏ bớt phần thừa nếu text: a Chọn a hay a.Chọn a
                                                             var marks = new List<int>();
                                                             // Options that name other options, e.g. "both A and
                                                             // B", pin themselves and the options they name.
@@ -1938,8 +1934,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     for (int j6 = 0; j6 < newAnswerList.Count; j6++) // Bắt đầu ghi đáp án
                                                     {
                                                         if (isStop) break;
-                                                        int i4a = dtOrder[j6];
-                                                        selectedOrder.Add(i4a);
+                                                        int originalIndex = dtOrder[j6];
+                                                        selectedOrder.Add(originalIndex);
                                                         // Wraps to the next row after columnMin cells. Rows
                                                         // without a question text keep column 0 for the
                                                         // number.
@@ -1965,7 +1961,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                             tblAns.Rows[current].Cells[colCounter].CellFormat.PreferredWidth = PreferredWidth.FromPercent(100 / columnMin);
                                                         }
                                                         logs.Add("Dan noi dung da");
-                                                        ((CompositeNode)tblAns.Rows[current].Cells[colCounter]).GetChildNodes(NodeType.Any, false).Clear();
+                                                        tblAns.Rows[current].Cells[colCounter].GetChildNodes(NodeType.Any, false).Clear();
                                                         paraPosition = AddParagraph(tblAns.Rows[current].Cells[colCounter]);
                                                         paraPosition.ParagraphFormat.SpaceBefore = (float)spaceA;
                                                         paraPosition.ParagraphFormat.LineSpacing = (12 + lineHeight * 6);
@@ -1977,7 +1973,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                             {
                                                                 Paragraph pC = (Paragraph)node1;
                                                                 paraPosition.ParagraphFormat.Alignment = pC.ParagraphFormat.Alignment;
-                                                                foreach (Node node2 in (CompositeNode)pC)
+                                                                foreach (Node node2 in pC)
                                                                 {
                                                                     Node impNode = paraPosition.Document.ImportNode(node2, true, ImportFormatMode.UseDestinationStyles);
                                                                     paraPosition.AppendChild(impNode);
@@ -1994,31 +1990,31 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                         // Removes the original letter, "B." or "#B.", before
                                                         // the new letter is written. DS questions also try
                                                         // "b)" and "b.".
-                                                        if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(65 + i4a) + "\\."), true))
+                                                        if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(65 + originalIndex) + "\\."), true))
                                                         {
-                                                            ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(65 + i4a) + "\\."), true);
+                                                            ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(65 + originalIndex) + "\\."), true);
                                                         }
                                                         if (ddSub[i4].qtype == "DS")
                                                         {
-                                                            if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(97 + i4a) + "\\)"), true))
+                                                            if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(97 + originalIndex) + "\\)"), true))
                                                             {
-                                                                if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(97 + i4a) + "\\."), true))
+                                                                if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?" + (char)(97 + originalIndex) + "\\."), true))
                                                                 {
-                                                                    if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(97 + i4a) + "\\)"), true))
+                                                                    if (!ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(97 + originalIndex) + "\\)"), true))
                                                                     {
-                                                                        ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(97 + i4a) + "\\."), true);
+                                                                        ConvertHelper.RemoveFirstText(paraPosition, new Regex("^\\s?#" + (char)(97 + originalIndex) + "\\."), true);
                                                                     }
                                                                 }
                                                             }
                                                         }
-                                                        Run aC = new Run(paraPosition.Document);
+                                                        Run letterRun = new Run(paraPosition.Document);
                                                         // DS options get lower-case "a) ", all others get
                                                         // "A. ". asciiAnswerCounter starts at 65, so DS adds
                                                         // 32.
-                                                        string rST = (ddSub[i4].qtype == "DS" ? (char)(asciiAnswerCounter + (asciiAnswerCounter >= 97 ? 0 : 32)) + ") " : (char)asciiAnswerCounter + ". ");
-                                                        aC.Text=rST;
-                                                        aC.Font.Bold = true;
-                                                        ((CompositeNode)paraPosition).GetChildNodes(NodeType.Any, false).Insert(0, aC);
+                                                        string letterText = (ddSub[i4].qtype == "DS" ? (char)(asciiAnswerCounter + (asciiAnswerCounter >= 97 ? 0 : 32)) + ") " : (char)asciiAnswerCounter + ". ");
+                                                        letterRun.Text=letterText;
+                                                        letterRun.Font.Bold = true;
+                                                        paraPosition.GetChildNodes(NodeType.Any, false).Insert(0, letterRun);
                                                         // Removes trailing blank runs from the end of the
                                                         // copied option, going into nested nodes. Runs with
                                                         // shapes are kept.
@@ -2054,12 +2050,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     {
                                                         foreach (Cell c1 in r2.Cells)
                                                         {
-                                                            while (((CompositeNode)c1).GetChildNodes(NodeType.Any, false).Count > 0 && ((CompositeNode)c1).GetChildNodes(NodeType.Any, false)[((CompositeNode)c1).GetChildNodes(NodeType.Any, false).Count - 1].NodeType == NodeType.Paragraph)
+                                                            while (c1.GetChildNodes(NodeType.Any, false).Count > 0 && c1.GetChildNodes(NodeType.Any, false)[c1.GetChildNodes(NodeType.Any, false).Count - 1].NodeType == NodeType.Paragraph)
                                                             {
-                                                                Paragraph para1 = (Paragraph)((CompositeNode)c1).GetChildNodes(NodeType.Any, false)[((CompositeNode)c1).GetChildNodes(NodeType.Any, false).Count - 1];
-                                                                while (((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Count > 0 && ((CompositeNode)para1).GetChildNodes(NodeType.Any, false)[((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Count - 1].NodeType == NodeType.Run)
+                                                                Paragraph para1 = (Paragraph)c1.GetChildNodes(NodeType.Any, false)[c1.GetChildNodes(NodeType.Any, false).Count - 1];
+                                                                while (para1.GetChildNodes(NodeType.Any, false).Count > 0 && para1.GetChildNodes(NodeType.Any, false)[para1.GetChildNodes(NodeType.Any, false).Count - 1].NodeType == NodeType.Run)
                                                                 {
-                                                                    Run r3 = (Run)((CompositeNode)para1).GetChildNodes(NodeType.Any, false)[((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Count - 1];
+                                                                    Run r3 = (Run)para1.GetChildNodes(NodeType.Any, false)[para1.GetChildNodes(NodeType.Any, false).Count - 1];
                                                                     if (r3.HasShape)
                                                                     {
                                                                         break;
@@ -2071,7 +2067,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                                     }
                                                                     r3.Remove();
                                                                 }
-                                                                if (((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Count != 0)
+                                                                if (para1.GetChildNodes(NodeType.Any, false).Count != 0)
                                                                 {
                                                                     break;
                                                                 }
@@ -2111,16 +2107,16 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                             int countWhiteSpace = 0;
                                                             foreach (Cell cellAns in ansRow.Cells)
                                                             {
-                                                                Node[] rem = ((CompositeNode)cellAns).GetChildNodes(NodeType.Any, false).ToArray();
+                                                                Node[] rem = cellAns.GetChildNodes(NodeType.Any, false).ToArray();
                                                                 for (int m1 = 0; m1 < rem.Length; m1++)
                                                                 {
                                                                     Node node = rem[m1];
                                                                     if (node.NodeType == NodeType.Paragraph)
                                                                     {
                                                                         para1.ParagraphFormat.Alignment = ((Paragraph)node).ParagraphFormat.Alignment;
-                                                                        foreach (Node n in ((CompositeNode)(Paragraph)node).GetChildNodes(NodeType.Any, false).ToArray())
+                                                                        foreach (Node n in ((Paragraph)node).GetChildNodes(NodeType.Any, false).ToArray())
                                                                         {
-                                                                            ((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Add(n.Clone(true));
+                                                                            para1.GetChildNodes(NodeType.Any, false).Add(n.Clone(true));
                                                                         }
                                                                     }
                                                                     else if (node.NodeType == NodeType.Table)
@@ -2143,14 +2139,14 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                                     {
                                                                         try
                                                                         {
-                                                                            ((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Add(node.Clone(true));
+                                                                            para1.GetChildNodes(NodeType.Any, false).Add(node.Clone(true));
                                                                         }
                                                                         catch (Exception exNodeClone)
                                                                         {
                                                                             string snapshot = node.ToString(SaveFormat.PlainText).Trim();
                                                                             if (!string.IsNullOrEmpty(snapshot))
                                                                             {
-                                                                                ((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Add(new Run(((Node)tblAns).Document) { Text = snapshot });
+                                                                                para1.GetChildNodes(NodeType.Any, false).Add(new Run(tblAns.Document) { Text = snapshot });
                                                                             }
                                                                             LegacyShims.LogError($"[TableToText] Unexpected NodeType: {node.NodeType} | Text: '{snapshot}' | {exNodeClone.Message}");
                                                                         }
@@ -2161,7 +2157,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                                 // one.
                                                                 if (ansRow.Cells.Count > 1 && countWhiteSpace != ansRow.Cells.Count)
                                                                 {
-                                                                    ((CompositeNode)para1).GetChildNodes(NodeType.Any, false).Add(new Run(((Node)tblAns).Document) { Text = "\t" });
+                                                                    para1.GetChildNodes(NodeType.Any, false).Add(new Run(tblAns.Document) { Text = "\t" });
                                                                 }
                                                             }
                                                         }
@@ -2178,7 +2174,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                     }
                                                     // isUseSpace is written here but not read anywhere
                                                     // in this method.
-                                                    if (drui == null || drui.Rows[0].Cells.Count == 1)
+                                                    if (layoutTable == null || layoutTable.Rows[0].Cells.Count == 1)
                                                     {
                                                         isUseSpace = questionCreated;
                                                     }
@@ -2214,22 +2210,22 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 for (int i4 = 0; i4 < answerNumbers.Count; i4++)
                                 {
                                     if (isStop) break;
-                                    DataRow dru1 = answerNumbers[i4];
-                                    int j2 = int.Parse(dru1["CAUHOI"].ToString());
-                                    int j3 = int.Parse(dru1["CAUTRON"].ToString());
+                                    DataRow mixRow = answerNumbers[i4];
+                                    int j2 = int.Parse(mixRow["CAUHOI"].ToString());
+                                    int j3 = int.Parse(mixRow["CAUTRON"].ToString());
                                     int newIndex = resetIndex ? 1 : testIndex;
                                     // j2 - newIndex turns a number into a 0-based index in ans.
                                     // With resetIndex and newIndex 1, number 1 -> index 0.
-                                    string[] stA1 = ans[j2 - newIndex];
-                                    if (LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "DT" || LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "CAL")
+                                    string[] keyEntry = ans[j2 - newIndex];
+                                    if (LegacyShims.ConvertAsc(keyEntry[1]).ToUpper() == "DT" || LegacyShims.ConvertAsc(keyEntry[1]).ToUpper() == "CAL")
                                     {
-                                        mixedAnswers[j3 - newIndex] = stA1[0];
-                                        dtResultH.Rows[j3 - newIndex][strMaD] = stA1[0];
+                                        mixedAnswers[j3 - newIndex] = keyEntry[0];
+                                        dtResultH.Rows[j3 - newIndex][strMaD] = keyEntry[0];
                                     }
                                     else
                                     {
-                                        string strTmp = LegacyShims.ConvertAsc(stA1[0]).ToUpper().Trim();
-                                        bool tmpBool = false;
+                                        string strTmp = LegacyShims.ConvertAsc(keyEntry[0]).ToUpper().Trim();
+                                        bool isTrueFalseKey = false;
                                         // A key made only of T, F, D, S letters, such as "ĐSSĐ"
                                         // after ASCII conversion, is handled as true/false even
                                         // without a DS or TF type.
@@ -2238,29 +2234,29 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                             int ic = 0;
                                             foreach (char cU in strTmp)
                                                 if (cU == 'T' || cU == 'F' || cU == 'D' || cU == 'S') ic++;
-                                            tmpBool = (ic == strTmp.Length);
+                                            isTrueFalseKey = (ic == strTmp.Length);
                                         }
-                                        if (tmpBool || LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "DS" || LegacyShims.ConvertAsc(stA1[1]).ToUpper() == "TF")
+                                        if (isTrueFalseKey || LegacyShims.ConvertAsc(keyEntry[1]).ToUpper() == "DS" || LegacyShims.ConvertAsc(keyEntry[1]).ToUpper() == "TF")
                                         {
-                                            char[] chs11 = (LegacyShims.ConvertAsc(stA1[0]).ToUpper()).ToCharArray().Where(x => x == 'D' || x == 'S' || x == 'T' || x == 'F').ToArray();
-                                            char[] chs12 = new char[chs11.Length];
-                                            for (int j5 = 1; j5 <= chs11.Length; j5++)
+                                            char[] keyLetters = (LegacyShims.ConvertAsc(keyEntry[0]).ToUpper()).ToCharArray().Where(x => x == 'D' || x == 'S' || x == 'T' || x == 'F').ToArray();
+                                            char[] mixedLetters = new char[keyLetters.Length];
+                                            for (int j5 = 1; j5 <= keyLetters.Length; j5++)
                                             {
                                                 if (!dtMixRule.Columns.Contains("TRONCL" + (j5)))
                                                 {
                                                     dtMixRule.Columns.Add("TRONCL" + (j5));
                                                 }
-                                                string rdmAns = dru1["TRONCL" + j5].ToString();
+                                                string rdmAns = mixRow["TRONCL" + j5].ToString();
                                                 // The mix rule letter gives the original sub-item.
                                                 // Missing or out-of-range letters keep the item in
                                                 // place and add a row to the report.
                                                 int index = rdmAns.Length > 0 ? (int)rdmAns[0] - 65 : j5 - 1;
-                                                if (index < 0 || index >= chs11.Length)
+                                                if (index < 0 || index >= keyLetters.Length)
                                                 {
                                                     index = j5 - 1;
-                                                    if (!lsHadReportItem.Contains(stA1[0]))
+                                                    if (!lsHadReportItem.Contains(keyEntry[0]))
                                                     {
-                                                        lsHadReportItem.Add(stA1[0]);
+                                                        lsHadReportItem.Add(keyEntry[0]);
                                                         sbReport.Append("<tr><td class='cell-l'>");
                                                         sbReport.Append(j2.ToString());
                                                         sbReport.Append("</td><td class='cell'>");
@@ -2268,9 +2264,9 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                         sbReport.Append("</td></tr>");
                                                     }
                                                 }
-                                                chs12[j5 - 1] = chs11[index];
+                                                mixedLetters[j5 - 1] = keyLetters[index];
                                             }
-                                            string rdmAnsNew = new string(chs12);
+                                            string rdmAnsNew = new string(mixedLetters);
                                             // D goes back to Đ, so the key uses the Vietnamese
                                             // "Đ/S" form.
                                             rdmAnsNew = rdmAnsNew.Replace("D", "Đ");
@@ -2280,7 +2276,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         else
                                         {
                                             List<string> lsCharAns = new List<string>();
-                                            int sizeAns = int.Parse(stA1[3]);
+                                            int sizeAns = int.Parse(keyEntry[3]);
                                             // At least five letters are checked, so keys up to E
                                             // are found even when fewer options were detected.
                                             if (sizeAns < 5)
@@ -2297,7 +2293,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                                 // A new letter is correct when its original letter
                                                 // appears in the source key. Only the first match is
                                                 // kept.
-                                                if (stA1[0].Contains(dru1["TRONCL" + j4].ToString()))
+                                                if (keyEntry[0].Contains(mixRow["TRONCL" + j4].ToString()))
                                                 {
                                                     lsCharAns.Add(((char)(j4 + 64)).ToString());
                                                 }
@@ -2311,13 +2307,13 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     drk["Câu hỏi"] = j3;
                                     drk["Đáp án"] = mixedAnswers[j3 - newIndex];
                                     // An empty score defaults to 1 in the vertical key.
-                                    if (string.IsNullOrEmpty(stA1[2]))
+                                    if (string.IsNullOrEmpty(keyEntry[2]))
                                     {
                                         drk["Điểm"] = 1;
                                     }
                                     else
                                     {
-                                        drk["Điểm"] = stA1[2];
+                                        drk["Điểm"] = keyEntry[2];
                                     }
                                     dtAnswerKeys.Rows.Add(drk);
                                 }
@@ -2342,8 +2338,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             foreach (string stChar in lsChucaiOneTest)
                             {
                                 if (isStop) break;
-                                // Questions used in this test become the candidate filter at line
-                                // 792 for any later test.
+                                // Questions used in this test become the candidate filter for any
+                                // later test.
                                 rdmDetailArr.Add(stChar.ToLower());
                             }
                             for (int i6 = 0; i6 < ans.Count; i6++)
@@ -2449,7 +2445,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             for (int maxCode = 0; maxCode < lsMaDeExport.Count;)
                             {
                                 List<string> listCodeOne = new List<string>();
-                                List<string> strRename = new List<string>();
+                                List<string> codeAnswers = new List<string>();
                                 for (int i4 = 0; i4 < maxSoCot; i4++)
                                 {
                                     if (maxCode + i4 >= lsMaDeExport.Count)
@@ -2462,24 +2458,24 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     List<string> listAnswer = new List<string>();
                                     foreach (DataRow dr in subQuestionsCur)
                                     {
-                                        string strMx2 = dr["Đáp án"].ToString();
-                                        if (strMx2.Length == 0)
+                                        string answer = dr["Đáp án"].ToString();
+                                        if (answer.Length == 0)
                                         {
                                             listAnswer.Add(" ");
                                         }
-                                        else if (strMx2.Length > 1)
+                                        else if (answer.Length > 1)
                                         {
-                                            listAnswer.Add("|" + strMx2 + "|");
+                                            listAnswer.Add("|" + answer + "|");
                                         }
                                         else
                                         {
-                                            listAnswer.Add(strMx2);
+                                            listAnswer.Add(answer);
                                         }
                                     }
                                     // Builds "code":"answers", where multi-letter answers are
                                     // wrapped in "|" and a blank stands for an empty key.
-                                    // strRename is not used after the loop.
-                                    strRename.Add("\"" + codeCur + "\":\"" + string.Join("", listAnswer.ToArray()).Replace("||", "|").TrimStart('|').TrimEnd('|') + "\"");
+                                    // codeAnswers is not used after the loop.
+                                    codeAnswers.Add("\"" + codeCur + "\":\"" + string.Join("", listAnswer.ToArray()).Replace("||", "|").TrimStart('|').TrimEnd('|') + "\"");
                                 }
                                 maxCode = maxCode + maxSoCot;
                             }
@@ -3121,7 +3117,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 do
                 {
                     curRow = (Row)curRow.NextSibling;
-                    result[1].AddRange(((CompositeNode)curRow.Cells[2]).GetChildNodes(NodeType.Any, false).ToArray());
+                    result[1].AddRange(curRow.Cells[2].GetChildNodes(NodeType.Any, false).ToArray());
                 }
                 while (curRow.NextSibling != null && curRow.NextSibling is Row
                     && ((Row)curRow.NextSibling).FirstCell.CellFormat.VerticalMerge == CellMerge.Previous);
