@@ -265,7 +265,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             }
             else if (node.NodeType == NodeType.Run)
             {
-                Run run = (Run)(object)node;
+                Run run = (Run)node;
                 string text = run.Text;
                 Match m = regex.Match(text.TrimStart().TrimStart('\x15'));
                 if (m.Success)
@@ -412,7 +412,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             }
             if (node.NodeType == NodeType.Run)
             {
-                Run run = (Run)(object)node;
+                Run run = (Run)node;
                 string text = run.Text;
                 int j = text.IndexOf(find);
                 if (j >= 0)
@@ -1194,8 +1194,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     MoveToNewParagraph(contentCell, new Regex(s + "c\\."));
                     MoveToNewParagraph(contentCell, new Regex(s + "d\\."));
                     char asc = 'a';
-                    var lNodesTemp = contentCell.GetChildNodes(NodeType.Any, false).ToList();
-                    lNodes = lNodesTemp;
+                    lNodes = contentCell.GetChildNodes(NodeType.Any, false).ToList();
                     int endNodeIdx = lNodes.Count;
                     List<Table> tables = new List<Table>();
                     string str = result;
@@ -1357,7 +1356,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         }
                                         break;
                                     }
-                                    nd = (Node)nd.NextSibling;
+                                    nd = nd.NextSibling;
                                     run.Remove();
 
                                 }
@@ -1422,7 +1421,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         }
                                         break;
                                     }
-                                    nd = (Node)nd.NextSibling;
+                                    nd = nd.NextSibling;
                                     run.Remove();
 
                                 }
@@ -1543,9 +1542,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 if (runAs != null)
                 {
                     answerEnderP = runAs.ParentParagraph;
-                    Paragraph pTmp = answerEnderP;
-                    pTmp.ParagraphFormat.FirstLineIndent = 0;
-                    pTmp.ParagraphFormat.LeftIndent = 0;
+                    answerEnderP.ParagraphFormat.FirstLineIndent = 0;
+                    answerEnderP.ParagraphFormat.LeftIndent = 0;
                     answerEnderP = null;
                     for (char asc = fromAsc; asc <= toAsc; asc++)
                     {
@@ -1798,16 +1796,15 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
         {
             foreach (var p in src.GetChildNodes(NodeType.Paragraph, true).ToArray())
             {
-                PelbeTec.Words.Node target = p;
-                string text = target.GetText().TrimStart();
+                string text = p.GetText().TrimStart();
                 // Example: "<g2><pr> Đọc đoạn văn" gets a new paragraph "<g2>" inserted before it
                 // and keeps "<pr> Đọc đoạn văn". Only one split is made per paragraph.
                 var m = RegTagThenPassageTag.Match(text);
                 if (!m.Success) continue;
                 var np = new Paragraph(src);
                 np.Runs.Add(new Run(src, m.Groups[1].Value));
-                target.ParentNode.InsertBefore(np, target);
-                RemoveFirstTextTo(target, ">", true);
+                p.ParentNode.InsertBefore(np, p);
+                RemoveFirstTextTo(p, ">", true);
             }
         }
 
@@ -2008,7 +2005,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             // Collect the body nodes, expanding content controls into their children.
             foreach (var sc in src.Sections)
             {
-                foreach (var n in ((Body)sc.Body).GetChildNodes(NodeType.Any, false))
+                foreach (var n in sc.Body.GetChildNodes(NodeType.Any, false))
                 {
                     if (n.NodeType == NodeType.StructuredDocumentTag)
                     {
@@ -2514,7 +2511,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             var lNodes = new List<Node>();
             foreach (var sc in src.Sections)
             {
-                foreach (var n in ((Body)sc.Body).GetChildNodes(NodeType.Any, false))
+                foreach (var n in sc.Body.GetChildNodes(NodeType.Any, false))
                 {
                     if (n.NodeType == NodeType.StructuredDocumentTag)
                     {
