@@ -1433,7 +1433,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             }
 
             // From the first "A." paragraph on, paragraphs made only of blank runs are removed. A
-            // paragraph with a non-run child, any text or a shape is kept, and isEmpty is true for
+            // paragraph with a non-run child, any text or a shape is kept, and hasContent is true for
             // those kept paragraphs. Blank lines in the stem before the options are untouched.
             var ps = contentCell.Paragraphs.ToArray();
             bool start = false;
@@ -1445,22 +1445,22 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 }
                 if (start)
                 {
-                    bool isEmpty = false;
+                    bool hasContent = false;
                     for (int j = 0; j < ps[i].GetChildNodes(NodeType.Any, false).Count; j++)
                     {
                         if (ps[i].GetChildNodes(NodeType.Any, false)[j].NodeType != NodeType.Run)
                         {
-                            isEmpty = true;
+                            hasContent = true;
                             break;
                         }
                         if (((Run)ps[i].GetChildNodes(NodeType.Any, false)[j]).Text.Trim().Length > 0 ||
                             ((Run)ps[i].GetChildNodes(NodeType.Any, false)[j]).HasShape)
                         {
-                            isEmpty = true;
+                            hasContent = true;
                             break;
                         }
                     }
-                    if (!isEmpty)
+                    if (!hasContent)
                         ps[i].Remove();
                 }
             }
@@ -2185,7 +2185,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         }
                         if (!isFind)
                         {
-                            bool isQs = false;
+                            bool isPart = false;
                             string s1 = "";
                             string t0;
                             // A part number comes from WordKeywords.TryReadPartNumberToken. While
@@ -2200,7 +2200,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                     if (s.StartsWith(t.ToUpper() + ":") || s.StartsWith(t.ToUpper() + ".") || s.StartsWith(t.ToUpper() + "/")
                                     || s.StartsWith(t.ToUpper() + " :") || s.StartsWith(t.ToUpper() + " .") || s.StartsWith(t.ToUpper() + " /"))
                                     {
-                                        isQs = true;
+                                        isPart = true;
                                         break;
                                     }
                                 }
@@ -2213,14 +2213,14 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // only part keywords or a number token make one. Answer and
                                 // solution lines never become parts and end the current question.
                                 if (!addPart && nextType != 3 && nextType != 4 && findQS || IsPartDungSai(asc) || IsPartTuLuan(asc) || IsPartTraLoiNgan(asc) || IsPartCauHoiLuaChon(asc) || int.TryParse(s1, out _) || arr.Contains(s1))
-                                    isQs = true;
+                                    isPart = true;
                             }
                             else
                                 inQs = false;
                             // The part title runs until a part keyword types it, a passage tag
                             // appears, or a question title appears (which is read again as a
                             // question). nextType keeps the part's type for the rule above.
-                            if (isQs)
+                            if (isPart)
                             {
                                 inQs = false;
                                 partHasStarted = true;
@@ -2687,7 +2687,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     }
                     if (!isFind)
                     {
-                        bool isQs = false;
+                        bool isPart = false;
                         string s1 = "";
                         string t0;
                         if (WordKeywords.TryReadPartNumberToken(s, out t0)) s1 = t0;
@@ -2698,7 +2698,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 if (s.StartsWith(t.ToUpper() + ":") || s.StartsWith(t.ToUpper() + ".") || s.StartsWith(t.ToUpper() + "/")
                                 || s.StartsWith(t.ToUpper() + " :") || s.StartsWith(t.ToUpper() + " .") || s.StartsWith(t.ToUpper() + " /"))
                                 {
-                                    isQs = true;
+                                    isPart = true;
                                     break;
                                 }
                             }
@@ -2708,8 +2708,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         // question's options, a part keyword, or a part number starts a part. The
                         // keyword loop below only recognises true/false and short-answer parts.
                         if (findQS && s.Length > 300 || IsPartCauHoiLuaChon(asc) || IsPartDungSai(asc) || IsPartTraLoiNgan(asc) || int.TryParse(s1, out _) || arr.Contains(s1))
-                            isQs = true;
-                        if (isQs)
+                            isPart = true;
+                        if (isPart)
                         {
                             partHasStarted = true;
                             lidx.Add(new int[] { i, 1 });
