@@ -1503,29 +1503,29 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             if (type != 2 && type != 3 && type != 4 && string.IsNullOrEmpty(result))
                 result = ExtractMcqAnswerByText(contentCell);
             // Key cell
-            Cell c2 = new Cell(table.Document);
-            r.Cells.Add(c2);
-            Paragraph pEditor = new Paragraph(table.Document);
-            c2.AppendChild(pEditor);
+            Cell keyCell = new Cell(table.Document);
+            r.Cells.Add(keyCell);
+            Paragraph pKey = new Paragraph(table.Document);
+            keyCell.AppendChild(pKey);
             // Key format: the result, then ":" and the score if there is one, then "<n>" if there
             // is one. Examples: "B:0,5" or "C<3>".
-            pEditor.AppendChild(new Run(table.Document, result + (score.Length > 0 ? ":" + score : "") + (multiScore.Length > 0 ? ("<" + multiScore + ">") : "")));
+            pKey.AppendChild(new Run(table.Document, result + (score.Length > 0 ? ":" + score : "") + (multiScore.Length > 0 ? ("<" + multiScore + ">") : "")));
 
             // Type cell
-            Cell c3 = new Cell(table.Document);
-            r.Cells.Add(c3);
+            Cell typeCell = new Cell(table.Document);
+            r.Cells.Add(typeCell);
             Paragraph pType = new Paragraph(table.Document);
-            c3.AppendChild(pType);
+            typeCell.AppendChild(pType);
             // Type codes written: 99 gives "GC", 4 gives "TL", 3 gives "ĐT" and 2 gives "ĐS".
             // Choice questions and the passage types leave the cell empty.
             pType.AppendChild(new Run(table.Document, type == 99 ? "GC" : (type == 4 ? "TL" : (type == 3 ? "ĐT" : (type == 2 ? "ĐS" : "")))));
 
             // Level cell
-            Cell c4 = new Cell(table.Document);
-            r.Cells.Add(c4);
-            Paragraph p1 = new Paragraph(table.Document);
-            c4.AppendChild(p1);
-            p1.AppendChild(new Run(table.Document, "1"));
+            Cell levelCell = new Cell(table.Document);
+            r.Cells.Add(levelCell);
+            Paragraph pLevel = new Paragraph(table.Document);
+            levelCell.AppendChild(pLevel);
+            pLevel.AppendChild(new Run(table.Document, "1"));
 
             // Incremented after the index and code cells are written, so both show the same number
             // and the caller sees the next one.
