@@ -1477,15 +1477,15 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 para.ParagraphFormat.LeftIndent = 0;
                 para.ParagraphFormat.FirstLineIndent = 0;
                 para.ParagraphFormat.TabStops.Clear();
-                var lNodes2 = para.GetChildNodes(NodeType.Any, false).ToArray();
+                var children = para.GetChildNodes(NodeType.Any, false).ToArray();
                 bool hasText = false;
-                for (int j = lNodes2.Length - 1; j >= 0; j--)
+                for (int j = children.Length - 1; j >= 0; j--)
                 {
-                    if (lNodes2[j].NodeType == NodeType.Run)
+                    if (children[j].NodeType == NodeType.Run)
                     {
-                        if (lNodes2[j].GetText().Trim().Length == 0 && !((Run)lNodes2[j]).HasShape)
+                        if (children[j].GetText().Trim().Length == 0 && !((Run)children[j]).HasShape)
                         {
-                            lNodes2[j].Remove();
+                            children[j].Remove();
                             continue;
                         }
                         hasText = true;
@@ -1562,26 +1562,26 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         for (int i = j; i < nodes.Count; i++)
                         {
                             Paragraph p2 = (Paragraph)nodes[i];
-                            string str, str2;
-                            str = asc + asSign;
-                            str2 = p2.GetText();
-                            // str2[0] != str[0] means the text starts with whitespace before the
+                            string marker, text;
+                            marker = asc + asSign;
+                            text = p2.GetText();
+                            // text[0] != marker[0] means the text starts with whitespace before the
                             // marker.
-                            if (str2.TrimStart().StartsWith(str) && str2[0] != str[0])
+                            if (text.TrimStart().StartsWith(marker) && text[0] != marker[0])
                             {
                                 var cNodes = p2.GetChildNodes(NodeType.Any, false).ToArray();
                                 foreach (var childNode in cNodes)
                                 {
                                     if (childNode is not Run) break;
                                     Run run = (Run)childNode;
-                                    str2 = run.Text;
+                                    text = run.Text;
                                     if (childNode == cNodes[0])
                                     {
-                                        str2 = str2.TrimStart();
+                                        text = text.TrimStart();
                                     }
-                                    if (str2.Length > 0)
+                                    if (text.Length > 0)
                                     {
-                                        run.Text = str2;
+                                        run.Text = text;
                                         j = i + 1;
                                         break;
                                     }
@@ -3313,15 +3313,15 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
         private static Run FindRun(CompositeNode node, string text, Paragraph startParagraph, bool startWith = true, bool spaceBefore = false, bool caseCompare = true)
         {
             var pNodes = node.NodeType == NodeType.Paragraph ? new Node[] { node } : node.GetChildNodes(NodeType.Paragraph, true).ToArray();
-            bool em = startParagraph == null;
+            bool started = startParagraph == null;
             foreach (Paragraph p in pNodes)
             {
                 if (p.Runs.Count == 0) continue;
                 if (startParagraph != null && startParagraph == p)
                 {
-                    em = true;
+                    started = true;
                 }
-                if (!em) continue;
+                if (!started) continue;
                 // rr collects consecutive runs whose trimmed text could begin text, so a marker
                 // split over runs such as "B" and "." is still found, and the first of those runs
                 // is returned.
