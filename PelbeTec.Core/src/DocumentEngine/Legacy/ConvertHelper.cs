@@ -1849,12 +1849,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             if (enTitle)
             {
                 // Also split before the other spellings of the title.
-                string q1 = WordKeywords.Fold(q);
+                string folded = WordKeywords.Fold(q);
                 // Splitting is also done before the upper-case, lower-case and WordKeywords.Fold
                 // spellings of the title, and before the folded form with a capital first letter.
                 // The original spelling was already handled above.
-                string[] altQs = { q.ToUpperInvariant(), q.ToLowerInvariant(), q1,
-                    char.ToUpperInvariant(q1[0]) + q1.Substring(1) };
+                string[] altQs = { q.ToUpperInvariant(), q.ToLowerInvariant(), folded,
+                    char.ToUpperInvariant(folded[0]) + folded.Substring(1) };
                 foreach (string alt in altQs)
                     if (alt != q)
                         src.Range.Replace("&l" + alt, "&p" + alt);
@@ -1959,7 +1959,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             int lastQsNumber = 0;
             // Roman numerals i–vi are recognised as part numbers in headings such as "II." or
             // "IV:".
-            string[] arr = new string[] { "i", "ii", "iii", "iv", "v", "vi" };
+            string[] romanNumerals = new string[] { "i", "ii", "iii", "iv", "v", "vi" };
             bool addPart = false;
             // addPart records whether the document uses any part, passage or <ud> tag. When none
             // is used, untagged lines met before the questions are promoted to parts more freely
@@ -2186,16 +2186,16 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         if (!isFind)
                         {
                             bool isPart = false;
-                            string s1 = "";
-                            string t0;
+                            string partNumber = "";
+                            string token;
                             // A part number comes from WordKeywords.TryReadPartNumberToken. While
                             // headings are still being looked for, it can also be an upper-case
                             // Roman numeral i–vi followed by ":", "." or "/", optionally after one
                             // space.
-                            if (WordKeywords.TryReadPartNumberToken(s, out t0)) s1 = t0;
+                            if (WordKeywords.TryReadPartNumberToken(s, out token)) partNumber = token;
                             else if (findQS)
                             {
-                                foreach (string t in arr)
+                                foreach (string t in romanNumerals)
                                 {
                                     if (s.StartsWith(t.ToUpper() + ":") || s.StartsWith(t.ToUpper() + ".") || s.StartsWith(t.ToUpper() + "/")
                                     || s.StartsWith(t.ToUpper() + " :") || s.StartsWith(t.ToUpper() + " .") || s.StartsWith(t.ToUpper() + " /"))
@@ -2212,7 +2212,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // was short answer or essay, any line becomes a part. Otherwise
                                 // only part keywords or a number token make one. Answer and
                                 // solution lines never become parts and end the current question.
-                                if (!addPart && nextType != 3 && nextType != 4 && findQS || IsPartDungSai(asc) || IsPartTuLuan(asc) || IsPartTraLoiNgan(asc) || IsPartCauHoiLuaChon(asc) || int.TryParse(s1, out _) || arr.Contains(s1))
+                                if (!addPart && nextType != 3 && nextType != 4 && findQS || IsPartDungSai(asc) || IsPartTuLuan(asc) || IsPartTraLoiNgan(asc) || IsPartCauHoiLuaChon(asc) || int.TryParse(partNumber, out _) || romanNumerals.Contains(partNumber))
                                     isPart = true;
                             }
                             else
@@ -2486,7 +2486,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 rowc.Cells[t].CellFormat.Borders.LineWidth = 0.5;
             }
             int qtp = 1;
-            string[] arr = new string[] { "i", "ii", "iii", "iv", "v", "vi" };
+            string[] romanNumerals = new string[] { "i", "ii", "iii", "iv", "v", "vi" };
             bool addPart = TestHelper.FindRange(doc, new Regex("^" + Regex.Escape("<g"))) != null;
             if (!addPart)
             {
@@ -2688,12 +2688,12 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     if (!isFind)
                     {
                         bool isPart = false;
-                        string s1 = "";
-                        string t0;
-                        if (WordKeywords.TryReadPartNumberToken(s, out t0)) s1 = t0;
+                        string partNumber = "";
+                        string token;
+                        if (WordKeywords.TryReadPartNumberToken(s, out token)) partNumber = token;
                         else if (findQS)
                         {
-                            foreach (string t in arr)
+                            foreach (string t in romanNumerals)
                             {
                                 if (s.StartsWith(t.ToUpper() + ":") || s.StartsWith(t.ToUpper() + ".") || s.StartsWith(t.ToUpper() + "/")
                                 || s.StartsWith(t.ToUpper() + " :") || s.StartsWith(t.ToUpper() + " .") || s.StartsWith(t.ToUpper() + " /"))
@@ -2707,7 +2707,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         // A line over 300 characters seen before any question or after a
                         // question's options, a part keyword, or a part number starts a part. The
                         // keyword loop below only recognises true/false and short-answer parts.
-                        if (findQS && s.Length > 300 || IsPartCauHoiLuaChon(asc) || IsPartDungSai(asc) || IsPartTraLoiNgan(asc) || int.TryParse(s1, out _) || arr.Contains(s1))
+                        if (findQS && s.Length > 300 || IsPartCauHoiLuaChon(asc) || IsPartDungSai(asc) || IsPartTraLoiNgan(asc) || int.TryParse(partNumber, out _) || romanNumerals.Contains(partNumber))
                             isPart = true;
                         if (isPart)
                         {
@@ -2988,7 +2988,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             if (type == 1)
                             {
                                 string s0 = LegacyShims.ConvertAsc(s).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
-                                int _n0 = i;
+                                int tagLine = i;
                                 // After the tag line itself, any line starting with "<" ends the
                                 // look-ahead and is read again.
                                 while (true)
@@ -3003,7 +3003,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         lidx[lidx.Count - 1][1] = 3;
                                         break;
                                     }
-                                    else if (i > _n0 && s.ToLower().StartsWith("<"))
+                                    else if (i > tagLine && s.ToLower().StartsWith("<"))
                                     {
                                         i--;
                                         break;
