@@ -1821,16 +1821,16 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             string q = qsTitle.TrimEnd();
             string space = "[ |\xA0|\\s|\t]";
             // Titles recognised as question titles use their own number pattern.
-            bool enTitle = WordKeywords.IsNewQuestionTitle(q);
+            bool keywordTitle = WordKeywords.IsNewQuestionTitle(q);
             // When qsTitle had trailing whitespace, at least one separator is required after the
             // title; otherwise the separator is optional. An optional number word such as "No.",
             // "n°" or "Nr." may sit between the title and the digits. Example: "Câu" matches both
             // "Câu 12" and "Câu12".
-            string regStr = enTitle
+            string regStr = keywordTitle
                 ? WordKeywords.TitleNumberPattern(q)
                 : Regex.Escape(q) + space + (q.Length != qsTitle.Length ? "+" : "?")
                     + "(?i:(?:\\s*(?:n\\s*[°º˚]|n\\.\\s*[°º˚]?|nr\\.?|no\\.?|nomor|n[uú]m(?:ero|\\.)?)\\s*)?)[0-9]+";
-            var regOpt = enTitle
+            var regOpt = keywordTitle
                 ? RegexOptions.IgnoreCase | RegexOptions.CultureInvariant
                 : RegexOptions.None;
             // Non-Vietnamese titles may have a space and a full-width colon after the number.
@@ -1846,7 +1846,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             // Title occurrences after a line break are moved to their own paragraph, so each
             // question starts a body paragraph.
             src.Range.Replace("&l" + q, "&p" + q);
-            if (enTitle)
+            if (keywordTitle)
             {
                 // Also split before the other spellings of the title.
                 string folded = WordKeywords.Fold(q);
