@@ -50,7 +50,6 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 }
             }
         }
-        //add this function to convert bullet items to text
         public static void ConvertBulletToText(Document src)
         {
             // Convert bullet items to text
