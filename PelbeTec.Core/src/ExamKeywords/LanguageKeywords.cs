@@ -66,7 +66,7 @@ namespace PelbeTec.ExamKeywords
         /// <summary>
         /// The comma-separated terms that follow one of these phrases are read as the options.
         /// </summary>
-        public string[] FixedOptionPhrases = new string[0]; // fixed option structure (P1); trailing comma-term list = options.
+        public string[] FixedOptionPhrases = new string[0]; // fixed option structure; trailing comma-term list = options.
         public string[] LetterLeads = new string[0];        // single-letter token classification
         public string[] LetterConnectors = new string[0];   // multi-letter split connectors
         public string[] EssayTypeTokens = new string[0];    // question-token markers for the Essay classifier (e.g. English "essay","narrative"; empty elsewhere)
