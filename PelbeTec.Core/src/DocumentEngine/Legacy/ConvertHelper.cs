@@ -3105,30 +3105,30 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         // removed and that run is cut after ">", and removed too
                                         // when only whitespace remains. If no run holds ">",
                                         // nothing is cut.
-                                        List<Run> l = new List<Run>();
-                                        l.Add(run);
-                                        bool find = false;
+                                        List<Run> tagRuns = new List<Run>();
+                                        tagRuns.Add(run);
+                                        bool found = false;
                                         while (run.NextSibling != null && run.NextSibling.NodeType == NodeType.Run)
                                         {
                                             run = (Run)(run.NextSibling);
-                                            l.Add(run);
+                                            tagRuns.Add(run);
                                             if (run.Text.IndexOf(">", StringComparison.Ordinal) > -1)
                                             {
-                                                find = true;
+                                                found = true;
                                                 break;
                                             }
                                         }
-                                        if (find)
+                                        if (found)
                                         {
-                                            int idx2 = l[l.Count - 1].Text.IndexOf(">");
-                                            l[l.Count - 1].Text = l[l.Count - 1].Text.Substring(idx2 + 1);
-                                            for (int j = 0; j < l.Count - 1; j++)
+                                            int idx2 = tagRuns[tagRuns.Count - 1].Text.IndexOf(">");
+                                            tagRuns[tagRuns.Count - 1].Text = tagRuns[tagRuns.Count - 1].Text.Substring(idx2 + 1);
+                                            for (int j = 0; j < tagRuns.Count - 1; j++)
                                             {
-                                                l[j].Remove();
+                                                tagRuns[j].Remove();
                                             }
-                                            if (String.IsNullOrWhiteSpace(l[l.Count - 1].Text))
+                                            if (String.IsNullOrWhiteSpace(tagRuns[tagRuns.Count - 1].Text))
                                             {
-                                                l[l.Count - 1].Remove();
+                                                tagRuns[tagRuns.Count - 1].Remove();
                                             }
                                         }
                                     }
