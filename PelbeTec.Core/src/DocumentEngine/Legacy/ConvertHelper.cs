@@ -1054,8 +1054,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // non-space characters are underlined. Colour is reset on every
                                 // run checked, whether or not it is the answer.
                                 bool isUnder = UnderlinedMarker(run, asc, asSign);
-                                var p0 = run.ParentParagraph;
-                                bool multi = IsMultiOptionParagraph(p0);
+                                bool multi = IsMultiOptionParagraph(run.ParentParagraph);
                                 int count = 0, totalCount = 0;
                                 foreach (Run r1 in run.ParentParagraph.Runs)
                                 {
