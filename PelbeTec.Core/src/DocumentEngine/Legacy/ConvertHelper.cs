@@ -50,7 +50,6 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 }
             }
         }
-        //add this function to convert bullet items to text
         public static void ConvertBulletToText(Document src)
         {
             // Convert bullet items to text
@@ -265,7 +264,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             }
             else if (node.NodeType == NodeType.Run)
             {
-                Run run = (Run)(object)node;
+                Run run = (Run)node;
                 string text = run.Text;
                 Match m = regex.Match(text.TrimStart().TrimStart('\x15'));
                 if (m.Success)
@@ -412,7 +411,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             }
             if (node.NodeType == NodeType.Run)
             {
-                Run run = (Run)(object)node;
+                Run run = (Run)node;
                 string text = run.Text;
                 int j = text.IndexOf(find);
                 if (j >= 0)
@@ -1055,8 +1054,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // non-space characters are underlined. Colour is reset on every
                                 // run checked, whether or not it is the answer.
                                 bool isUnder = UnderlinedMarker(run, asc, asSign);
-                                var p0 = run.ParentParagraph;
-                                bool multi = IsMultiOptionParagraph(p0);
+                                bool multi = IsMultiOptionParagraph(run.ParentParagraph);
                                 int count = 0, totalCount = 0;
                                 foreach (Run r1 in run.ParentParagraph.Runs)
                                 {
@@ -1194,8 +1192,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     MoveToNewParagraph(contentCell, new Regex(s + "c\\."));
                     MoveToNewParagraph(contentCell, new Regex(s + "d\\."));
                     char asc = 'a';
-                    var lNodesTemp = contentCell.GetChildNodes(NodeType.Any, false).ToList();
-                    lNodes = lNodesTemp;
+                    lNodes = contentCell.GetChildNodes(NodeType.Any, false).ToList();
                     int endNodeIdx = lNodes.Count;
                     List<Table> tables = new List<Table>();
                     string str = result;
@@ -1357,7 +1354,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         }
                                         break;
                                     }
-                                    nd = (Node)nd.NextSibling;
+                                    nd = nd.NextSibling;
                                     run.Remove();
 
                                 }
@@ -1422,7 +1419,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         }
                                         break;
                                     }
-                                    nd = (Node)nd.NextSibling;
+                                    nd = nd.NextSibling;
                                     run.Remove();
 
                                 }
@@ -1434,7 +1431,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             }
 
             // From the first "A." paragraph on, paragraphs made only of blank runs are removed. A
-            // paragraph with a non-run child, any text or a shape is kept, and isEmpty is true for
+            // paragraph with a non-run child, any text or a shape is kept, and hasContent is true for
             // those kept paragraphs. Blank lines in the stem before the options are untouched.
             var ps = contentCell.Paragraphs.ToArray();
             bool start = false;
@@ -1446,22 +1443,22 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 }
                 if (start)
                 {
-                    bool isEmpty = false;
+                    bool hasContent = false;
                     for (int j = 0; j < ps[i].GetChildNodes(NodeType.Any, false).Count; j++)
                     {
                         if (ps[i].GetChildNodes(NodeType.Any, false)[j].NodeType != NodeType.Run)
                         {
-                            isEmpty = true;
+                            hasContent = true;
                             break;
                         }
                         if (((Run)ps[i].GetChildNodes(NodeType.Any, false)[j]).Text.Trim().Length > 0 ||
                             ((Run)ps[i].GetChildNodes(NodeType.Any, false)[j]).HasShape)
                         {
-                            isEmpty = true;
+                            hasContent = true;
                             break;
                         }
                     }
-                    if (!isEmpty)
+                    if (!hasContent)
                         ps[i].Remove();
                 }
             }
@@ -1478,15 +1475,15 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 para.ParagraphFormat.LeftIndent = 0;
                 para.ParagraphFormat.FirstLineIndent = 0;
                 para.ParagraphFormat.TabStops.Clear();
-                var lNodes2 = para.GetChildNodes(NodeType.Any, false).ToArray();
+                var children = para.GetChildNodes(NodeType.Any, false).ToArray();
                 bool hasText = false;
-                for (int j = lNodes2.Length - 1; j >= 0; j--)
+                for (int j = children.Length - 1; j >= 0; j--)
                 {
-                    if (lNodes2[j].NodeType == NodeType.Run)
+                    if (children[j].NodeType == NodeType.Run)
                     {
-                        if (lNodes2[j].GetText().Trim().Length == 0 && !((Run)lNodes2[j]).HasShape)
+                        if (children[j].GetText().Trim().Length == 0 && !((Run)children[j]).HasShape)
                         {
-                            lNodes2[j].Remove();
+                            children[j].Remove();
                             continue;
                         }
                         hasText = true;
@@ -1504,29 +1501,29 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             if (type != 2 && type != 3 && type != 4 && string.IsNullOrEmpty(result))
                 result = ExtractMcqAnswerByText(contentCell);
             // Key cell
-            Cell c2 = new Cell(table.Document);
-            r.Cells.Add(c2);
-            Paragraph pEditor = new Paragraph(table.Document);
-            c2.AppendChild(pEditor);
+            Cell keyCell = new Cell(table.Document);
+            r.Cells.Add(keyCell);
+            Paragraph pKey = new Paragraph(table.Document);
+            keyCell.AppendChild(pKey);
             // Key format: the result, then ":" and the score if there is one, then "<n>" if there
             // is one. Examples: "B:0,5" or "C<3>".
-            pEditor.AppendChild(new Run(table.Document, result + (score.Length > 0 ? ":" + score : "") + (multiScore.Length > 0 ? ("<" + multiScore + ">") : "")));
+            pKey.AppendChild(new Run(table.Document, result + (score.Length > 0 ? ":" + score : "") + (multiScore.Length > 0 ? ("<" + multiScore + ">") : "")));
 
             // Type cell
-            Cell c3 = new Cell(table.Document);
-            r.Cells.Add(c3);
+            Cell typeCell = new Cell(table.Document);
+            r.Cells.Add(typeCell);
             Paragraph pType = new Paragraph(table.Document);
-            c3.AppendChild(pType);
+            typeCell.AppendChild(pType);
             // Type codes written: 99 gives "GC", 4 gives "TL", 3 gives "ĐT" and 2 gives "ĐS".
             // Choice questions and the passage types leave the cell empty.
             pType.AppendChild(new Run(table.Document, type == 99 ? "GC" : (type == 4 ? "TL" : (type == 3 ? "ĐT" : (type == 2 ? "ĐS" : "")))));
 
             // Level cell
-            Cell c4 = new Cell(table.Document);
-            r.Cells.Add(c4);
-            Paragraph p1 = new Paragraph(table.Document);
-            c4.AppendChild(p1);
-            p1.AppendChild(new Run(table.Document, "1"));
+            Cell levelCell = new Cell(table.Document);
+            r.Cells.Add(levelCell);
+            Paragraph pLevel = new Paragraph(table.Document);
+            levelCell.AppendChild(pLevel);
+            pLevel.AppendChild(new Run(table.Document, "1"));
 
             // Incremented after the index and code cells are written, so both show the same number
             // and the caller sees the next one.
@@ -1543,9 +1540,8 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 if (runAs != null)
                 {
                     answerEnderP = runAs.ParentParagraph;
-                    Paragraph pTmp = answerEnderP;
-                    pTmp.ParagraphFormat.FirstLineIndent = 0;
-                    pTmp.ParagraphFormat.LeftIndent = 0;
+                    answerEnderP.ParagraphFormat.FirstLineIndent = 0;
+                    answerEnderP.ParagraphFormat.LeftIndent = 0;
                     answerEnderP = null;
                     for (char asc = fromAsc; asc <= toAsc; asc++)
                     {
@@ -1564,26 +1560,26 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         for (int i = j; i < nodes.Count; i++)
                         {
                             Paragraph p2 = (Paragraph)nodes[i];
-                            string str, str2;
-                            str = asc + asSign;
-                            str2 = p2.GetText();
-                            // str2[0] != str[0] means the text starts with whitespace before the
+                            string marker, text;
+                            marker = asc + asSign;
+                            text = p2.GetText();
+                            // text[0] != marker[0] means the text starts with whitespace before the
                             // marker.
-                            if (str2.TrimStart().StartsWith(str) && str2[0] != str[0])
+                            if (text.TrimStart().StartsWith(marker) && text[0] != marker[0])
                             {
                                 var cNodes = p2.GetChildNodes(NodeType.Any, false).ToArray();
                                 foreach (var childNode in cNodes)
                                 {
                                     if (childNode is not Run) break;
                                     Run run = (Run)childNode;
-                                    str2 = run.Text;
+                                    text = run.Text;
                                     if (childNode == cNodes[0])
                                     {
-                                        str2 = str2.TrimStart();
+                                        text = text.TrimStart();
                                     }
-                                    if (str2.Length > 0)
+                                    if (text.Length > 0)
                                     {
-                                        run.Text = str2;
+                                        run.Text = text;
                                         j = i + 1;
                                         break;
                                     }
@@ -1798,16 +1794,15 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
         {
             foreach (var p in src.GetChildNodes(NodeType.Paragraph, true).ToArray())
             {
-                PelbeTec.Words.Node target = p;
-                string text = target.GetText().TrimStart();
+                string text = p.GetText().TrimStart();
                 // Example: "<g2><pr> Đọc đoạn văn" gets a new paragraph "<g2>" inserted before it
                 // and keeps "<pr> Đọc đoạn văn". Only one split is made per paragraph.
                 var m = RegTagThenPassageTag.Match(text);
                 if (!m.Success) continue;
                 var np = new Paragraph(src);
                 np.Runs.Add(new Run(src, m.Groups[1].Value));
-                target.ParentNode.InsertBefore(np, target);
-                RemoveFirstTextTo(target, ">", true);
+                p.ParentNode.InsertBefore(np, p);
+                RemoveFirstTextTo(p, ">", true);
             }
         }
 
@@ -1824,16 +1819,16 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             string q = qsTitle.TrimEnd();
             string space = "[ |\xA0|\\s|\t]";
             // Titles recognised as question titles use their own number pattern.
-            bool enTitle = WordKeywords.IsNewQuestionTitle(q);
+            bool keywordTitle = WordKeywords.IsNewQuestionTitle(q);
             // When qsTitle had trailing whitespace, at least one separator is required after the
             // title; otherwise the separator is optional. An optional number word such as "No.",
             // "n°" or "Nr." may sit between the title and the digits. Example: "Câu" matches both
             // "Câu 12" and "Câu12".
-            string regStr = enTitle
+            string regStr = keywordTitle
                 ? WordKeywords.TitleNumberPattern(q)
                 : Regex.Escape(q) + space + (q.Length != qsTitle.Length ? "+" : "?")
                     + "(?i:(?:\\s*(?:n\\s*[°º˚]|n\\.\\s*[°º˚]?|nr\\.?|no\\.?|nomor|n[uú]m(?:ero|\\.)?)\\s*)?)[0-9]+";
-            var regOpt = enTitle
+            var regOpt = keywordTitle
                 ? RegexOptions.IgnoreCase | RegexOptions.CultureInvariant
                 : RegexOptions.None;
             // Non-Vietnamese titles may have a space and a full-width colon after the number.
@@ -1849,15 +1844,15 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             // Title occurrences after a line break are moved to their own paragraph, so each
             // question starts a body paragraph.
             src.Range.Replace("&l" + q, "&p" + q);
-            if (enTitle)
+            if (keywordTitle)
             {
                 // Also split before the other spellings of the title.
-                string q1 = WordKeywords.Fold(q);
+                string folded = WordKeywords.Fold(q);
                 // Splitting is also done before the upper-case, lower-case and WordKeywords.Fold
                 // spellings of the title, and before the folded form with a capital first letter.
                 // The original spelling was already handled above.
-                string[] altQs = { q.ToUpperInvariant(), q.ToLowerInvariant(), q1,
-                    char.ToUpperInvariant(q1[0]) + q1.Substring(1) };
+                string[] altQs = { q.ToUpperInvariant(), q.ToLowerInvariant(), folded,
+                    char.ToUpperInvariant(folded[0]) + folded.Substring(1) };
                 foreach (string alt in altQs)
                     if (alt != q)
                         src.Range.Replace("&l" + alt, "&p" + alt);
@@ -1962,7 +1957,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             int lastQsNumber = 0;
             // Roman numerals i–vi are recognised as part numbers in headings such as "II." or
             // "IV:".
-            string[] arr = new string[] { "i", "ii", "iii", "iv", "v", "vi" };
+            string[] romanNumerals = new string[] { "i", "ii", "iii", "iv", "v", "vi" };
             bool addPart = false;
             // addPart records whether the document uses any part, passage or <ud> tag. When none
             // is used, untagged lines met before the questions are promoted to parts more freely
@@ -2008,7 +2003,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             // Collect the body nodes, expanding content controls into their children.
             foreach (var sc in src.Sections)
             {
-                foreach (var n in ((Body)sc.Body).GetChildNodes(NodeType.Any, false))
+                foreach (var n in sc.Body.GetChildNodes(NodeType.Any, false))
                 {
                     if (n.NodeType == NodeType.StructuredDocumentTag)
                     {
@@ -2188,22 +2183,22 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         }
                         if (!isFind)
                         {
-                            bool isQs = false;
-                            string s1 = "";
-                            string t0;
+                            bool isPart = false;
+                            string partNumber = "";
+                            string token;
                             // A part number comes from WordKeywords.TryReadPartNumberToken. While
                             // headings are still being looked for, it can also be an upper-case
                             // Roman numeral i–vi followed by ":", "." or "/", optionally after one
                             // space.
-                            if (WordKeywords.TryReadPartNumberToken(s, out t0)) s1 = t0;
+                            if (WordKeywords.TryReadPartNumberToken(s, out token)) partNumber = token;
                             else if (findQS)
                             {
-                                foreach (string t in arr)
+                                foreach (string t in romanNumerals)
                                 {
                                     if (s.StartsWith(t.ToUpper() + ":") || s.StartsWith(t.ToUpper() + ".") || s.StartsWith(t.ToUpper() + "/")
                                     || s.StartsWith(t.ToUpper() + " :") || s.StartsWith(t.ToUpper() + " .") || s.StartsWith(t.ToUpper() + " /"))
                                     {
-                                        isQs = true;
+                                        isPart = true;
                                         break;
                                     }
                                 }
@@ -2215,15 +2210,15 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                 // was short answer or essay, any line becomes a part. Otherwise
                                 // only part keywords or a number token make one. Answer and
                                 // solution lines never become parts and end the current question.
-                                if (!addPart && nextType != 3 && nextType != 4 && findQS || IsPartDungSai(asc) || IsPartTuLuan(asc) || IsPartTraLoiNgan(asc) || IsPartCauHoiLuaChon(asc) || int.TryParse(s1, out _) || arr.Contains(s1))
-                                    isQs = true;
+                                if (!addPart && nextType != 3 && nextType != 4 && findQS || IsPartDungSai(asc) || IsPartTuLuan(asc) || IsPartTraLoiNgan(asc) || IsPartCauHoiLuaChon(asc) || int.TryParse(partNumber, out _) || romanNumerals.Contains(partNumber))
+                                    isPart = true;
                             }
                             else
                                 inQs = false;
                             // The part title runs until a part keyword types it, a passage tag
                             // appears, or a question title appears (which is read again as a
                             // question). nextType keeps the part's type for the rule above.
-                            if (isQs)
+                            if (isPart)
                             {
                                 inQs = false;
                                 partHasStarted = true;
@@ -2489,7 +2484,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                 rowc.Cells[t].CellFormat.Borders.LineWidth = 0.5;
             }
             int qtp = 1;
-            string[] arr = new string[] { "i", "ii", "iii", "iv", "v", "vi" };
+            string[] romanNumerals = new string[] { "i", "ii", "iii", "iv", "v", "vi" };
             bool addPart = TestHelper.FindRange(doc, new Regex("^" + Regex.Escape("<g"))) != null;
             if (!addPart)
             {
@@ -2514,7 +2509,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
             var lNodes = new List<Node>();
             foreach (var sc in src.Sections)
             {
-                foreach (var n in ((Body)sc.Body).GetChildNodes(NodeType.Any, false))
+                foreach (var n in sc.Body.GetChildNodes(NodeType.Any, false))
                 {
                     if (n.NodeType == NodeType.StructuredDocumentTag)
                     {
@@ -2690,18 +2685,18 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                     }
                     if (!isFind)
                     {
-                        bool isQs = false;
-                        string s1 = "";
-                        string t0;
-                        if (WordKeywords.TryReadPartNumberToken(s, out t0)) s1 = t0;
+                        bool isPart = false;
+                        string partNumber = "";
+                        string token;
+                        if (WordKeywords.TryReadPartNumberToken(s, out token)) partNumber = token;
                         else if (findQS)
                         {
-                            foreach (string t in arr)
+                            foreach (string t in romanNumerals)
                             {
                                 if (s.StartsWith(t.ToUpper() + ":") || s.StartsWith(t.ToUpper() + ".") || s.StartsWith(t.ToUpper() + "/")
                                 || s.StartsWith(t.ToUpper() + " :") || s.StartsWith(t.ToUpper() + " .") || s.StartsWith(t.ToUpper() + " /"))
                                 {
-                                    isQs = true;
+                                    isPart = true;
                                     break;
                                 }
                             }
@@ -2710,9 +2705,9 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                         // A line over 300 characters seen before any question or after a
                         // question's options, a part keyword, or a part number starts a part. The
                         // keyword loop below only recognises true/false and short-answer parts.
-                        if (findQS && s.Length > 300 || IsPartCauHoiLuaChon(asc) || IsPartDungSai(asc) || IsPartTraLoiNgan(asc) || int.TryParse(s1, out _) || arr.Contains(s1))
-                            isQs = true;
-                        if (isQs)
+                        if (findQS && s.Length > 300 || IsPartCauHoiLuaChon(asc) || IsPartDungSai(asc) || IsPartTraLoiNgan(asc) || int.TryParse(partNumber, out _) || romanNumerals.Contains(partNumber))
+                            isPart = true;
+                        if (isPart)
                         {
                             partHasStarted = true;
                             lidx.Add(new int[] { i, 1 });
@@ -2991,7 +2986,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                             if (type == 1)
                             {
                                 string s0 = LegacyShims.ConvertAsc(s).Replace(" ", "").Replace("-", "").Replace("–", "").Replace("/", "").ToLower();
-                                int _n0 = i;
+                                int tagLine = i;
                                 // After the tag line itself, any line starting with "<" ends the
                                 // look-ahead and is read again.
                                 while (true)
@@ -3006,7 +3001,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         lidx[lidx.Count - 1][1] = 3;
                                         break;
                                     }
-                                    else if (i > _n0 && s.ToLower().StartsWith("<"))
+                                    else if (i > tagLine && s.ToLower().StartsWith("<"))
                                     {
                                         i--;
                                         break;
@@ -3109,30 +3104,30 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
                                         // removed and that run is cut after ">", and removed too
                                         // when only whitespace remains. If no run holds ">",
                                         // nothing is cut.
-                                        List<Run> l = new List<Run>();
-                                        l.Add(run);
-                                        bool find = false;
+                                        List<Run> tagRuns = new List<Run>();
+                                        tagRuns.Add(run);
+                                        bool found = false;
                                         while (run.NextSibling != null && run.NextSibling.NodeType == NodeType.Run)
                                         {
                                             run = (Run)(run.NextSibling);
-                                            l.Add(run);
+                                            tagRuns.Add(run);
                                             if (run.Text.IndexOf(">", StringComparison.Ordinal) > -1)
                                             {
-                                                find = true;
+                                                found = true;
                                                 break;
                                             }
                                         }
-                                        if (find)
+                                        if (found)
                                         {
-                                            int idx2 = l[l.Count - 1].Text.IndexOf(">");
-                                            l[l.Count - 1].Text = l[l.Count - 1].Text.Substring(idx2 + 1);
-                                            for (int j = 0; j < l.Count - 1; j++)
+                                            int idx2 = tagRuns[tagRuns.Count - 1].Text.IndexOf(">");
+                                            tagRuns[tagRuns.Count - 1].Text = tagRuns[tagRuns.Count - 1].Text.Substring(idx2 + 1);
+                                            for (int j = 0; j < tagRuns.Count - 1; j++)
                                             {
-                                                l[j].Remove();
+                                                tagRuns[j].Remove();
                                             }
-                                            if (String.IsNullOrWhiteSpace(l[l.Count - 1].Text))
+                                            if (String.IsNullOrWhiteSpace(tagRuns[tagRuns.Count - 1].Text))
                                             {
-                                                l[l.Count - 1].Remove();
+                                                tagRuns[tagRuns.Count - 1].Remove();
                                             }
                                         }
                                     }
@@ -3316,15 +3311,15 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
         private static Run FindRun(CompositeNode node, string text, Paragraph startParagraph, bool startWith = true, bool spaceBefore = false, bool caseCompare = true)
         {
             var pNodes = node.NodeType == NodeType.Paragraph ? new Node[] { node } : node.GetChildNodes(NodeType.Paragraph, true).ToArray();
-            bool em = startParagraph == null;
+            bool started = startParagraph == null;
             foreach (Paragraph p in pNodes)
             {
                 if (p.Runs.Count == 0) continue;
                 if (startParagraph != null && startParagraph == p)
                 {
-                    em = true;
+                    started = true;
                 }
-                if (!em) continue;
+                if (!started) continue;
                 // rr collects consecutive runs whose trimmed text could begin text, so a marker
                 // split over runs such as "B" and "." is still found, and the first of those runs
                 // is returned.
