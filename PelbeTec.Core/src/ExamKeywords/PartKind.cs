@@ -5,9 +5,9 @@ namespace PelbeTec.ExamKeywords
     /// </summary>
     public enum PartKind
     {
-        Choice,//单项选择
-        TrueFalse,//判断
-        ShortAnswer,//简单题
-        Essay,//论述题
+        Choice,//multiple choice
+        TrueFalse,//true or false
+        ShortAnswer,//short answer
+        Essay,//essay
     }
 }

@@ -17,7 +17,7 @@ namespace PelbeTec.Core.DocumentEngine.Legacy
         public string level = "";
         public String score = "";
         /**
-         * 生成多项选择题的时候  可能需要混合不同子题的选项
+         * When multiple-choice questions are generated, the options of different sub-questions may need mixing
          */
         public Boolean mixChildren;
         public List<Node> contents;
