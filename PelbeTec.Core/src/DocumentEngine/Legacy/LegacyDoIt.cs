@@ -54,18 +54,6 @@ public class LegacyDoIt
     private const int CONTENT_COL = 2;
     private const double answerTableWeight = 1d;
     public Exception? FailureException { get; private set; }
-    // Replacement for UI panels in DoIt (Step2/Step3)
-    private class _PanelStub { public bool Visible { get; set; } }
-    private _PanelStub step1 = new _PanelStub();
-    private _PanelStub step2 = new _PanelStub();
-    private _PanelStub step3 = new _PanelStub();
-    /// <summary>
-    /// Replacement for the Windows Forms UI layer.
-    /// The CLI-only build has no form controls, so UI toggles are no-ops.
-    /// </summary>
-    private void EnableControl(bool c) { }
-    // Windows Forms cross-thread check no longer applies (no UI controls).
-    private bool CheckForIllegalCrossThreadCalls { get; set; }
 
     private static class StaticIO
     {
@@ -138,7 +126,6 @@ public class LegacyDoIt
     {
         isStop = false;
         FailureException = null;
-        EnableControl(false);
         bool success = true;
         int docCode = 0;
         Document? allDoc = null, answerAllDoc = null;
@@ -1662,12 +1649,8 @@ public class LegacyDoIt
                 catch (Exception de) { OnMessage?.Invoke("Không xóa được tệp chưa hoàn chỉnh '" + orphan + "': " + de.Message); }
             }
         }
-        EnableControl(true);
         if (success && !isStop)
         {
-            step2.Visible = false;
-            step3.Visible = true;
-
             int soDe = 0;
             int.TryParse(this.txtSoDeText, out soDe);
             int deGoc = 0;
