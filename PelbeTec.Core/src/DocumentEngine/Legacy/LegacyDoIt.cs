@@ -1665,7 +1665,7 @@ public class LegacyDoIt
     /// Builds one mixed test paper from the questions chosen for an original test,
     /// shuffling questions and answer options, and records its answer key rows.
     /// </summary>
-    private void MixTest(string stFile, int iMaDeCon, string stMaDeCon, bool removeTable, bool isTronAll, bool restartIndex, int tuCau, string tieuDeCau, string tieuDeCauSau, double spaceQ, double spaceA, double indentA, int lineHeight, int bullet, Dictionary<int, string> dicHeader, Dictionary<int, DataRow> dicPart, Dictionary<int, List<QuestionRange>> dicRange, List<string> listTestFiles, List<string[]> lsDapAn, string duration, int iMaDe, DataTable tblTronDe, DataTable tblDapAnXls, DataTable tblDapAnAll, Regex regexFix, Regex regexFixOthers, List<int> usedRandomList)
+    private void MixTest(string stFile, int iMaDeCon, string stMaDeCon, bool removeTable, bool isTronAll, bool restartIndex, int tuCau, string tieuDeCau, string tieuDeCauSau, double spaceQ, double spaceA, double indentA, int lineHeight, int bullet, Dictionary<int, string> dicHeader, Dictionary<int, DataRow> dicPart, Dictionary<int, List<QuestionRange>> dicRange, List<string> listTestFiles, List<string[]> lsDapAn, string duration, int iMaDe, DataTable tblTronDe, DataTable tblDapAnXls, DataTable tblDapAnAll, Regex regexFixOthers, Regex regexFix, List<int> usedRandomList)
     {
         // Only real variants (iMaDeCon > 0) get a column in the horizontal key sheet. The
         // original-test pass (0) writes into a copy, so its column is never added.
@@ -2163,33 +2163,33 @@ public class LegacyDoIt
                                 }
                                 key1 = string.Join(" ", words);
                                 List<int> specialFix = new List<int>();
-                                Match matchFix1 = regexFixOthers.Match(key1);
+                                Match matchFix = regexFix.Match(key1);
                                 if (PelbeTec.ExamKeywords.WordKeywords.IsFixedPositionOption(key11, specialFix))
                                 {
                                     specialKeyPos.Add(i1);
                                     specialKeyPos.AddRange(specialFix);
                                     continue;
                                 }
-                                if (matchFix1.Success)
+                                if (matchFix.Success)
                                 {
-                                    if (matchFix1.Groups.Count >= 2)
+                                    if (matchFix.Groups.Count >= 2)
                                     {
-                                        for (int j5 = 0; j5 < matchFix1.Groups.Count; j5++)
+                                        for (int j5 = 0; j5 < matchFix.Groups.Count; j5++)
                                         {
-                                            if (matchFix1.Groups[j5].Value.Length == 1 && matchFix1.Groups[j5].Value[0] >= 'A' && matchFix1.Groups[j5].Value[0] <= 'M')
+                                            if (matchFix.Groups[j5].Value.Length == 1 && matchFix.Groups[j5].Value[0] >= 'A' && matchFix.Groups[j5].Value[0] <= 'M')
                                             {
                                                 // The letter named in the option text, such as "A
                                                 // and C", is also pinned, so the reference still
                                                 // points at the same option after shuffling.
-                                                specialKeyPos.Add(matchFix1.Groups[j5].Value[0] - 65);
+                                                specialKeyPos.Add(matchFix.Groups[j5].Value[0] - 65);
                                                 specialKeyPos.Add(i1);
                                             }
                                         }
                                     }
                                     continue;
                                 }
-                                Match matchFix = regexFix.Match(key1);
-                                if (matchFix.Success)
+                                Match matchFixOthers = regexFixOthers.Match(key1);
+                                if (matchFixOthers.Success)
                                 {
                                     specialKeyPos.Add(i1);
                                     continue;
