@@ -228,10 +228,10 @@ public class LegacyDoIt
                 restartIndex = cbkRestartIndexChecked;
             }
             DataRow[] drsPhanThi = ds.Tables[2].Select("Ma='" + EscapeFilterValue(currentCauTrucRow["Ma"].ToString()) + "'");
-            bool isTronAll = true;
+            bool noVariants = true;
             int deGocCount = firstDeGoc;
-            // Any chosen topic whose question type is 1 turns off full shuffling for the whole
-            // structure.
+            // Any chosen topic whose question type is 1 (questions with options) means the
+            // structure gets shuffled variants.
             foreach (DataRow drPhan in drsPhanThi)
             {
                 // Each part's Phan field is a '$'-separated list of "topic^level^count" entries.
@@ -246,7 +246,7 @@ public class LegacyDoIt
                     DataRow[] drCauHoi = ds.Tables[0].Select("Ma='" + EscapeFilterValue(questions[0]) + "'");
                     if (drCauHoi.Length > 0 && Convert.ToInt32(drCauHoi[0]["LoaiCH"]) == 1)
                     {
-                        isTronAll = false;
+                        noVariants = false;
                         break;
                     }
                 }
@@ -425,7 +425,7 @@ public class LegacyDoIt
                 allDoc = new Document(stFileOriginalKey);
                 // Without any type-1 topic, the original files themselves are the deliverables.
                 // Otherwise the variants are, and MixTest adds them.
-                if (isTronAll)
+                if (noVariants)
                 {
                     resultTestFiles.Add(stOriginalTest);
                     resultAnswerFiles.Add(stFileOriginalKey.ToString());
@@ -1316,7 +1316,7 @@ public class LegacyDoIt
                     ResultTestFiles.Remove(stOriginalTest);
                     ResultAnswerFiles.Remove(stFileOriginalKey);
                 }
-                else if (!isTronAll)
+                else if (!noVariants)
                 {
                     if (dicRange.Count > 0)
                     {
@@ -1498,7 +1498,7 @@ public class LegacyDoIt
 
             if (!isStop)
             {
-                if (!isTronAll)
+                if (!noVariants)
                 {
                     if (tblDapAnXls != null && !isStop)
                     {
@@ -1679,7 +1679,7 @@ public class LegacyDoIt
         File.Copy(txtMauDeThiText, stFile.ToString(), true);
         Document d = new Document(stFile);
         // Only variants are listed for merging. The original test is listed by DoIt itself, and
-        // only when the whole structure is shuffled.
+        // only when no variants are made.
         if (iMaDeCon > 0)
         {
             listTestFiles.Add(stFile.ToString());
