@@ -166,7 +166,7 @@ public class LegacyDoIt
                 tieuDeCau = tieuDeCau + " ";
             }
             int kieuDapAn = this.txtKieuDapAnSelectedIndex;
-            DataRow[] drsKieuDapAn = (ds.Tables[3] as DataTable).Select("Name='KieuDapAn'");
+            DataRow[] drsKieuDapAn = ds.Tables[3].Select("Name='KieuDapAn'");
             if (drsKieuDapAn.Length > 0)
             {
                 drsKieuDapAn[0]["Value"] = kieuDapAn;
@@ -207,7 +207,7 @@ public class LegacyDoIt
             tblReUp.Columns.Add("CHECKED", typeof(bool));
             dsData.Tables.Add(tblReUp);
             dsData.Tables[0].DefaultView.RowFilter = "Ma='" + EscapeFilterValue(currentCauTrucRow["Ma"].ToString()) + "'";
-            DataRow[] drsReUp = (dsData.Tables[1] as DataTable).Select("Ma='" + EscapeFilterValue(currentCauTrucRow["Ma"].ToString()) + "'");
+            DataRow[] drsReUp = dsData.Tables[1].Select("Ma='" + EscapeFilterValue(currentCauTrucRow["Ma"].ToString()) + "'");
             DataTable tblCauHoi1 = new DataTable();
             // tblCauHoi1 holds the per-part required question codes for this structure. It is read
             // only while the structure's re-use flag is unset.
@@ -373,27 +373,27 @@ public class LegacyDoIt
                 Row rOriginalListOfUsedQuestions = new Row(docOriginalTest);
                 tblOriginalListOfUsedQuestions.Rows.Add(rOriginalListOfUsedQuestions);
                 TestHelper.AddCells(rOriginalListOfUsedQuestions, 6);
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[0].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[0].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("index_col_label", "STT");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[1].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[1].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("code_col_label", "Mã");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[2].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[2].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("content_col_label", "Nội dung");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[3].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[3].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("key_col_label", "Đáp án");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[4].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[4].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("type_col_label", "Loại");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[5].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[5].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("level_col_label", "Mức độ");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
@@ -414,10 +414,10 @@ public class LegacyDoIt
                 File.Copy(txtMauDeThiText, stOriginalTest);
                 inFlightFiles.Add(stOriginalTest);
                 tmpDoc = new Document(stOriginalTest);
-                string stFileOriginalKey = Path.Combine(dirAnswer.ToString(), LanguageData.Instance.Get("original_test_key", "DADeGoc_") + soDeGoc.ToString() + ".docx");
-                if (File.Exists(stFileOriginalKey.ToString()))
-                    File.Delete(stFileOriginalKey.ToString());
-                File.Copy(txtMauDapAnText, stFileOriginalKey.ToString());
+                string stFileOriginalKey = Path.Combine(dirAnswer, LanguageData.Instance.Get("original_test_key", "DADeGoc_") + soDeGoc.ToString() + ".docx");
+                if (File.Exists(stFileOriginalKey))
+                    File.Delete(stFileOriginalKey);
+                File.Copy(txtMauDapAnText, stFileOriginalKey);
                 inFlightFiles.Add(stFileOriginalKey);
                 // Two documents are opened from the same answer template. answerAllDoc receives
                 // the key table and allDoc the worked solutions. Each is saved to its own path.
@@ -428,7 +428,7 @@ public class LegacyDoIt
                 if (noVariants)
                 {
                     resultTestFiles.Add(stOriginalTest);
-                    resultAnswerFiles.Add(stFileOriginalKey.ToString());
+                    resultAnswerFiles.Add(stFileOriginalKey);
                 }
 
                 string maDe = AppHelper.FixLength(soDeGoc.ToString(), 0, 0);
@@ -476,15 +476,15 @@ public class LegacyDoIt
                 Row rOriginalTest = new Row(answerAllDoc);
                 tblOriginalTest.Rows.Add(rOriginalTest);
                 TestHelper.AddCells(rOriginalTest, 3);
-                pListOfUsedQuestions = (rOriginalTest.Cells[0].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalTest.Cells[0].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("question_col", "Câu số");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalTest.Cells[1].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalTest.Cells[1].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("correct_col", "Đáp án");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalTest.Cells[2].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalTest.Cells[2].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("score", "Điểm");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
@@ -585,7 +585,7 @@ public class LegacyDoIt
                             if (drdsTenTep.Length == 0) continue;
 
                             String stTenTep = drdsTenTep[0]["TenTep"].ToString(); // Tên tệp
-                            string fileName = Path.Combine(path.ToString(), stTenTep);
+                            string fileName = Path.Combine(path, stTenTep);
                             String stLoaiCH = drdsTenTep[0]["LoaiCH"].ToString(); // Loại
                             // Question bank documents are opened once per run and shared by every
                             // original test.
@@ -1344,7 +1344,7 @@ public class LegacyDoIt
                             if (isStop) break;
                             docCode++;
                             string maDeCon = listMaDe[listMaDeIndex++];
-                            stFileMix = Path.Combine(folder.ToString(), soDeGoc.ToString() + "." + iDe.ToString() + "_" + maDeCon.ToString() + ".docx");
+                            stFileMix = Path.Combine(folder.ToString(), soDeGoc.ToString() + "." + iDe.ToString() + "_" + maDeCon + ".docx");
                             inFlightFiles.Add(stFileMix);
                             MixTest(stFileMix, docCode, maDeCon, removeTable, isTron, restartIndex, startAnswer, tieuDeCau, tieuDeCauSau, spaceQ, spaceA, indentA, lineHeight, bullet, dicHeader, dicPart, dicRange, resultTestFiles, lsDapAn, duration, soDeGoc, tblTronDe, tblDapAnXls, sheet2, regexFixOthers, regexFix, excludedNumericCodes);
                             inFlightFiles.Remove(stFileMix);
@@ -1384,12 +1384,12 @@ public class LegacyDoIt
                         if (tblTronDe.Rows.Count > 0)
                         {
                             tblTronDe.TableName = LanguageData.Instance.Get("mix_rule", "TronDe");
-                            ExcelHelper.SaveExcel(Path.Combine(dirAnswer.ToString(), LanguageData.Instance.Get("mix_rule", "TronDe") + "_" + soDeGoc.ToString() + ".xlsx"), tblTronDe);
+                            ExcelHelper.SaveExcel(Path.Combine(dirAnswer, LanguageData.Instance.Get("mix_rule", "TronDe") + "_" + soDeGoc.ToString() + ".xlsx"), tblTronDe);
                         }
                         if (tblDapAn.Rows.Count > 0)
                         {
                             tblDapAn.TableName = LanguageData.Instance.Get("answer_key", "DapAn");
-                            ExcelHelper.SaveExcel(Path.Combine(dirAnswer.ToString(), LanguageData.Instance.Get("answer_key", "DapAn") + "_" + soDeGoc.ToString() + ".xlsx"), tblDapAn);
+                            ExcelHelper.SaveExcel(Path.Combine(dirAnswer, LanguageData.Instance.Get("answer_key", "DapAn") + "_" + soDeGoc.ToString() + ".xlsx"), tblDapAn);
                         }
                         tmpDoc = null;
                         answerAllDoc = null;
@@ -1451,7 +1451,7 @@ public class LegacyDoIt
                 pListOfUsedQuestions = AppHelper.AddParagraph(bListOfUsedQuestions, string.Format(LanguageData.Instance.Get("original_test_index", "ĐỀ GỐC: {0}"), soDeGoc), null);
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 // Long lists are split into 4 column pairs. Example: 2500 questions give 625 rows.
-                int listRowCount = cauHoiList.Count < 30 ? cauHoiList.Count : (int)cauHoiList.Count / 4; // 2500 câu thì 625 dòng. Trải dài ra ngang
+                int listRowCount = cauHoiList.Count < 30 ? cauHoiList.Count : cauHoiList.Count / 4; // 2500 câu thì 625 dòng. Trải dài ra ngang
                 int colCount = 2 * (int)Math.Ceiling(cauHoiList.Count / (listRowCount * 1.0));
                 Table tblDSCauHoiDaChon = new Table(docMatrix);
                 bListOfUsedQuestions.AppendChild(tblDSCauHoiDaChon);
@@ -1463,8 +1463,8 @@ public class LegacyDoIt
                 }
                 for (int i = 0; i < colCount / 2; i++)
                 {
-                    ((Run)((CompositeNode)tblDSCauHoiDaChon.Rows[0].Cells[2 * i].FirstParagraph).FirstChild).Text = LanguageData.Instance.Get("question_col", "Câu hỏi");
-                    ((Run)((CompositeNode)tblDSCauHoiDaChon.Rows[0].Cells[2 * i + 1].FirstParagraph).FirstChild).Text = LanguageData.Instance.Get("code", "Mã");
+                    ((Run)tblDSCauHoiDaChon.Rows[0].Cells[2 * i].FirstParagraph.FirstChild).Text = LanguageData.Instance.Get("question_col", "Câu hỏi");
+                    ((Run)tblDSCauHoiDaChon.Rows[0].Cells[2 * i + 1].FirstParagraph.FirstChild).Text = LanguageData.Instance.Get("code", "Mã");
                 }
                 colCount = 0;
                 int ii = 1;
@@ -1472,8 +1472,8 @@ public class LegacyDoIt
                 {
                     if (colCount >= tblDSCauHoiDaChon.Rows[ii].Cells.Count)
                         TestHelper.AddCells(tblDSCauHoiDaChon.Rows[ii], 2);
-                    ((Run)((CompositeNode)tblDSCauHoiDaChon.Rows[ii].Cells[colCount].FirstParagraph).FirstChild).Text = (i + 1).ToString();
-                    ((Run)((CompositeNode)tblDSCauHoiDaChon.Rows[ii].Cells[colCount + 1].FirstParagraph).FirstChild).Text = cauHoiList[i];
+                    ((Run)tblDSCauHoiDaChon.Rows[ii].Cells[colCount].FirstParagraph.FirstChild).Text = (i + 1).ToString();
+                    ((Run)tblDSCauHoiDaChon.Rows[ii].Cells[colCount + 1].FirstParagraph.FirstChild).Text = cauHoiList[i];
                     ii++;
                     if (ii == listRowCount + 1)
                     {
@@ -1569,7 +1569,7 @@ public class LegacyDoIt
                         docx.Save(Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("error_question_list", "CauHoi_Loi") + ".docx"));
                     }
                 }
-                string stFile = Path.Combine(dirDSCauHoi.ToString(), LanguageData.Instance.Get("picked_matrix", "MaTranDe") + ".docx");
+                string stFile = Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("picked_matrix", "MaTranDe") + ".docx");
                 if (File.Exists(stFile))
                 {
                     File.Delete(stFile);
@@ -1676,13 +1676,13 @@ public class LegacyDoIt
         // The template is copied over any existing file, and then the copy is opened and filled in
         // place. The caller adds the file to inFlightFiles before this call, so a failure here
         // removes the partial file.
-        File.Copy(txtMauDeThiText, stFile.ToString(), true);
+        File.Copy(txtMauDeThiText, stFile, true);
         Document d = new Document(stFile);
         // Only variants are listed for merging. The original test is listed by DoIt itself, and
         // only when no variants are made.
         if (iMaDeCon > 0)
         {
-            listTestFiles.Add(stFile.ToString());
+            listTestFiles.Add(stFile);
         }
         AppHelper.ReplaceAll(d, "{MADE}", stMaDeCon);
         AppHelper.ReplaceAll(d, "{CODE}", stMaDeCon);
@@ -2119,7 +2119,7 @@ public class LegacyDoIt
 
                         if (!flag)
                         {
-                            ((CompositeNode)newTable.Rows[0].Cells[0]).GetChildNodes(NodeType.Any, false).Clear(); // Little gain memory
+                            newTable.Rows[0].Cells[0].GetChildNodes(NodeType.Any, false).Clear(); // Little gain memory
                             newTable.Rows[0].Cells[0].CellFormat.PreferredWidth = PreferredWidth.FromPoints(40 + tieuDeCau.Length * 5);
                             tmp = AppHelper.AddParagraph(newTable.Rows[0].Cells[0], tieuDeCau + (count + tuCau - 1).ToString() + tieuDeCauSau, null);
                             tmp.Runs[0].Font.Bold = true;
@@ -2242,7 +2242,7 @@ public class LegacyDoIt
                                 newTable.Rows[rowCount].Cells[aCount].CellFormat.PreferredWidth = PreferredWidth.FromPercent((97 - tieuDeCau.Length * 2) / (answerCount - 1));
                             else
                                 newTable.Rows[rowCount].Cells[aCount].CellFormat.PreferredWidth = PreferredWidth.FromPercent(100 / answerCount);
-                            ((CompositeNode)newTable.Rows[rowCount].Cells[aCount]).GetChildNodes(NodeType.Any, false).Clear(); // Little gain memory 
+                            newTable.Rows[rowCount].Cells[aCount].GetChildNodes(NodeType.Any, false).Clear(); // Little gain memory 
                             tmp = AppHelper.AddParagraph(newTable.Rows[rowCount].Cells[aCount], "", null);
                             tmp.ParagraphFormat.SpaceBefore = (float)spaceA;
                             tmp.ParagraphFormat.LineSpacing = 12 + lineHeight * 6;
@@ -2442,7 +2442,7 @@ public class LegacyDoIt
                     if (row1["TRONCL" + j1].ToString().Length > 0)
                     {
                         // TRONCL letters of a lowercase bullet count from 'a' as well.
-                        int vt = (int)(char.ToUpper(row1["TRONCL" + j1].ToString()[0]) - 65);
+                        int vt = char.ToUpper(row1["TRONCL" + j1].ToString()[0]) - 65;
                         k3[j1 - 1] = k2[vt];
                     }
                 }
