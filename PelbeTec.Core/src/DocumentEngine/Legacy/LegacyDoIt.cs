@@ -626,7 +626,7 @@ public class LegacyDoIt
                                                 // Reading the content cell first lets a malformed
                                                 // row be reported and skipped instead of stopping
                                                 // the run.
-                                                _ = r.Cells[2].Range;
+                                                _ = r.Cells[CONTENT_COL].Range;
                                             }
                                             catch (Exception ex)
                                             {
@@ -900,7 +900,7 @@ public class LegacyDoIt
                                                     rOriginalListOfUsedQuestions.Cells[j1].GetChildNodes(NodeType.Any, false).Add(importNode);
                                                 }
                                             }
-                                            List<List<Node>> lsQ = TestHelper.ParseQuestionContent(r.Cells[2]);
+                                            List<List<Node>> lsQ = TestHelper.ParseQuestionContent(r.Cells[CONTENT_COL]);
                                             List<Node> questionContent = new List<Node>();
                                             foreach (Node n in lsQ[0])
                                             {
@@ -1220,11 +1220,11 @@ public class LegacyDoIt
                                                 if (dicPanQHCL[stNhomMucDo][randIndex][3].ToString() == "1")
                                                 {
                                                     rOriginalTest.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
-                                                    foreach (Node n in r.Cells[2].GetChildNodes(NodeType.Any, false))
+                                                    foreach (Node n in r.Cells[CONTENT_COL].GetChildNodes(NodeType.Any, false))
                                                     {
                                                         rOriginalTest.Cells[1].AppendChild(rOriginalTest.Document.ImportNode(n, true, ImportFormatMode.KeepSourceFormatting));
                                                     }
-                                                    TestHelper.AppendKeyLine(rOriginalTest.Cells[1], r.Cells[2], RemoveControlChar(r.Cells[3].Range.Text).Trim(), LanguageData.Instance.Get("correct_col_label", "Đáp án"));
+                                                    TestHelper.AppendKeyLine(rOriginalTest.Cells[1], r.Cells[CONTENT_COL], RemoveControlChar(r.Cells[3].Range.Text).Trim(), LanguageData.Instance.Get("correct_col_label", "Đáp án"));
                                                 }
                                                 else
                                                 {
@@ -1256,7 +1256,7 @@ public class LegacyDoIt
                                                                 }
 
                                                                 rOriginalTest.Cells[1].GetChildNodes(NodeType.Any, false).Clear(); // Previous one
-                                                                foreach (Node n in r1.Cells[2].GetChildNodes(NodeType.Any, false))
+                                                                foreach (Node n in r1.Cells[CONTENT_COL].GetChildNodes(NodeType.Any, false))
                                                                 {
                                                                     rOriginalTest.Cells[1].AppendChild(rOriginalTest.Document.ImportNode(n, true, ImportFormatMode.KeepSourceFormatting));
                                                                 }
