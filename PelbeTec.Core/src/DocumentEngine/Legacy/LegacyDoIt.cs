@@ -2150,7 +2150,7 @@ public class LegacyDoIt
                                 {
                                     key1 += " " + n.GetText();
                                 }
-                                string key11 = key1;
+                                string originalKey = key1;
                                 string[] words = key1.ToLower().Split(' ');
                                 for (int k = 0; k < words.Length; k++)
                                 {
@@ -2164,7 +2164,7 @@ public class LegacyDoIt
                                 key1 = string.Join(" ", words);
                                 List<int> specialFix = new List<int>();
                                 Match matchFix = regexFix.Match(key1);
-                                if (PelbeTec.ExamKeywords.WordKeywords.IsFixedPositionOption(key11, specialFix))
+                                if (PelbeTec.ExamKeywords.WordKeywords.IsFixedPositionOption(originalKey, specialFix))
                                 {
                                     specialKeyPos.Add(i1);
                                     specialKeyPos.AddRange(specialFix);
@@ -2205,17 +2205,17 @@ public class LegacyDoIt
                             // option index. Fixed positions never take part.
                             for (int i1 = 0; i1 < normalKeypos.Count; i1++)
                             {
-                                int s1 = normalKeypos[i1];
-                                int s11 = rand.Next(normalKeypos.Count);
-                                int s12 = normalKeypos[s11];
-                                if (s1 != s12)
+                                int pos = normalKeypos[i1];
+                                int randomIndex = rand.Next(normalKeypos.Count);
+                                int otherPos = normalKeypos[randomIndex];
+                                if (pos != otherPos)
                                 {
-                                    AnswerContent a1 = lsAnswerPos1[s1];
-                                    lsAnswerPos1[s1] = lsAnswerPos1[s12];
-                                    lsAnswerPos1[s12] = a1;
-                                    int a11 = lsOrders[s1];
-                                    lsOrders[s1] = lsOrders[s12];
-                                    lsOrders[s12] = a11;
+                                    AnswerContent answer = lsAnswerPos1[pos];
+                                    lsAnswerPos1[pos] = lsAnswerPos1[otherPos];
+                                    lsAnswerPos1[otherPos] = answer;
+                                    int order = lsOrders[pos];
+                                    lsOrders[pos] = lsOrders[otherPos];
+                                    lsOrders[otherPos] = order;
                                 }
                             }
                         }
