@@ -2431,9 +2431,9 @@ public class LegacyDoIt
                 // The true/false key is reduced to its D/S/T/F letters, one per statement. The
                 // letters are then put in printed order through TRONCLn, where a value of 'A'+k
                 // means the statement that was originally at index k.
-                char[] k2 = LegacyShims.ConvertAsc(str[0]).ToUpper().ToCharArray().Where(x => x == 'D' || x == 'S' || x == 'T' || x == 'F').ToArray();
-                char[] k3 = new char[k2.Length];
-                for (int j1 = 1; j1 <= k2.Length; j1++)
+                char[] keyLetters = LegacyShims.ConvertAsc(str[0]).ToUpper().ToCharArray().Where(x => x == 'D' || x == 'S' || x == 'T' || x == 'F').ToArray();
+                char[] printedLetters = new char[keyLetters.Length];
+                for (int j1 = 1; j1 <= keyLetters.Length; j1++)
                 {
                     if (!tblTronDe.Columns.Contains("TRONCL" + j1))
                     {
@@ -2443,16 +2443,16 @@ public class LegacyDoIt
                     {
                         // TRONCL letters of a lowercase bullet count from 'a' as well.
                         int vt = char.ToUpper(row1["TRONCL" + j1].ToString()[0]) - 65;
-                        k3[j1 - 1] = k2[vt];
+                        printedLetters[j1 - 1] = keyLetters[vt];
                     }
                 }
-                string k4 = new string(k3);
+                string printedKey = new string(printedLetters);
                 // The D for "đúng" is written back with its Vietnamese letter in the key output.
-                k4 = k4.Replace("D", "Đ");
-                deThiGốc[index - sAnswerFix] = k4;
+                printedKey = printedKey.Replace("D", "Đ");
+                deThiGốc[index - sAnswerFix] = printedKey;
                 if (iMaDeCon > 0)
                 {
-                    tblDapAnXls.Rows[index - sAnswerFix]["Đề " + stMaDeCon] = k4;
+                    tblDapAnXls.Rows[index - sAnswerFix]["Đề " + stMaDeCon] = printedKey;
                 }
             }
             else
