@@ -2334,11 +2334,10 @@ public class LegacyDoIt
                                 {
                                     Section s = d.FirstSection;
                                     double nWidth = s.PageSetup.PageWidth - (s.PageSetup.LeftMargin + s.PageSetup.RightMargin);
-                                    int x = row.Cells.Count;
                                     // The tab width divides the text area of the first section by
                                     // the number of cells. Example: 450 pt across 4 cells gives
                                     // tabs at 112.5, 225 and 337.5.
-                                    double tabStop = nWidth / x;
+                                    double tabStop = nWidth / row.Cells.Count;
                                     for (int t = 1; t < row.Cells.Count; t++)
                                     {
                                         para.ParagraphFormat.TabStops.Add(tabStop * t, TabAlignment.Left, TabLeader.None);
