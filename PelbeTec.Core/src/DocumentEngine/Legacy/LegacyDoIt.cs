@@ -1403,10 +1403,10 @@ public class LegacyDoIt
                         if (isStop) break;
                         currentUsedQuestions.Add(ma.ToLower());
                     }
-                    int n2 = 4;
+                    int triesLeft = 4;
                     Exception lastEx = null;
                     bool deSaved = false;
-                    while (n2 > 0)
+                    while (triesLeft > 0)
                     {
                         try
                         {
@@ -1415,16 +1415,16 @@ public class LegacyDoIt
                             deSaved = true;
                             break;
                         }
-                        catch (Exception ex) { lastEx = ex; n2--; if (n2 > 0) System.Threading.Thread.Sleep(1000); }
+                        catch (Exception ex) { lastEx = ex; triesLeft--; if (triesLeft > 0) System.Threading.Thread.Sleep(1000); }
                     }
                     if (!deSaved) throw new IOException("Không thể lưu đề gốc '" + stOriginalTest + "' sau 4 lần thử.", lastEx);
                     inFlightFiles.Remove(stOriginalTest);
                     dsCauTrucDaChon.Add(maDe + string.Join(",", cauHoiList.ToArray()));
                     inFlightFiles.Add(stFileOriginalKey);
-                    n2 = 4;
+                    triesLeft = 4;
                     lastEx = null;
                     bool answerSaved = false;
-                    while (n2 > 0)
+                    while (triesLeft > 0)
                     {
                         try
                         {
@@ -1436,9 +1436,9 @@ public class LegacyDoIt
                         }
                         catch (Exception ex)
                         {
-                            n2--;
+                            triesLeft--;
                             lastEx = ex;
-                            if (n2 > 0) System.Threading.Thread.Sleep(1000);
+                            if (triesLeft > 0) System.Threading.Thread.Sleep(1000);
                         }
                     }
                     if (!answerSaved) throw new IOException("Không thể lưu đáp án '" + stFileOriginalKey + "' sau 4 lần thử.", lastEx);
