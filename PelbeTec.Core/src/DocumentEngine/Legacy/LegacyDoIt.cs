@@ -2247,7 +2247,7 @@ public class LegacyDoIt
                             tmp.ParagraphFormat.SpaceBefore = (float)spaceA;
                             tmp.ParagraphFormat.LineSpacing = 12 + lineHeight * 6;
                             tmp.ParagraphFormat.LineSpacingRule = LineSpacingRule.Exactly;
-                            List<Node> n3 = new List<Node>();
+                            List<Node> importedNodes = new List<Node>();
                             foreach (Node n in lsAnswerPos1[i1].contents)
                             {
                                 if (n is Paragraph)
@@ -2256,14 +2256,14 @@ public class LegacyDoIt
                                     {
                                         Node df = tmp.Document.ImportNode(n1, true, ImportFormatMode.KeepSourceFormatting);
                                         tmp.AppendChild(df);
-                                        n3.Add(df);
+                                        importedNodes.Add(df);
                                     }
                                 }
                                 else
                                 {
                                     Node df = tmp.Document.ImportNode(n, true, ImportFormatMode.KeepSourceFormatting);
                                     newTable.Rows[rowCount].Cells[aCount].AppendChild(df);
-                                    n3.Add(df);
+                                    importedNodes.Add(df);
                                 }
                             }
                             // The source letter prefix, either "X." or "#X.", is stripped using
@@ -2296,23 +2296,23 @@ public class LegacyDoIt
                             // Trailing blank runs are trimmed from the imported option, descending
                             // into the last composite node. The loop stops at any shape, so images
                             // are kept.
-                            while (n3.Count > 0)
+                            while (importedNodes.Count > 0)
                             {
-                                if (n3[n3.Count - 1] is Run)
+                                if (importedNodes[importedNodes.Count - 1] is Run)
                                 {
-                                    Run runLast1 = (Run)n3[n3.Count - 1];
+                                    Run runLast1 = (Run)importedNodes[importedNodes.Count - 1];
                                     if (runLast1.Text.Trim().Length == 0 && runLast1.HasShape == false)
                                     {
-                                        n3[n3.Count - 1].Remove();
-                                        n3.RemoveAt(n3.Count - 1);
+                                        importedNodes[importedNodes.Count - 1].Remove();
+                                        importedNodes.RemoveAt(importedNodes.Count - 1);
                                     }
                                     else break;
                                 }
-                                else if (n3[n3.Count - 1] is CompositeNode)
+                                else if (importedNodes[importedNodes.Count - 1] is CompositeNode)
                                 {
-                                    CompositeNode c1 = (CompositeNode)n3[n3.Count - 1];
+                                    CompositeNode c1 = (CompositeNode)importedNodes[importedNodes.Count - 1];
                                     if (c1.GetChildNodes(NodeType.Any, true).OfType<Run>().Any(rr => rr.HasShape)) break;
-                                    n3 = c1.GetChildNodes(NodeType.Any, false).ToList();
+                                    importedNodes = c1.GetChildNodes(NodeType.Any, false).ToList();
                                 }
                                 else break;
                             }
