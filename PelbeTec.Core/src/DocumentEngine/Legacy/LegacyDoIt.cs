@@ -706,10 +706,10 @@ public class LegacyDoIt
                                         {
                                             // A group of n rows gives n-1 questions, because its
                                             // first row is the stem. Example: rows 4..7 give 3.
-                                            int i1 = (int)objs[1] - (int)objs[0] + 1;
-                                            if (i1 > 1)
-                                                i1--; // Exclude self-defined answer
-                                            count1 += i1;
+                                            int questionCount = (int)objs[1] - (int)objs[0] + 1;
+                                            if (questionCount > 1)
+                                                questionCount--; // Exclude self-defined answer
+                                            count1 += questionCount;
                                         }
                                     }
                                     // When there are too few questions for the requested count,
@@ -1274,8 +1274,8 @@ public class LegacyDoIt
                                             }
                                             if (!first)
                                             {
-                                                string part1 = dicPanQHCL[stNhomMucDo][randIndex][5].ToString().ToUpper();
-                                                lsDapAn.Add(new string[] { RemoveControlChar(r.Cells[3].Range.Text).Trim(), part1, drPhan["Diem"].ToString(), qrc.answers.Count.ToString() });
+                                                string itemType = dicPanQHCL[stNhomMucDo][randIndex][5].ToString().ToUpper();
+                                                lsDapAn.Add(new string[] { RemoveControlChar(r.Cells[3].Range.Text).Trim(), itemType, drPhan["Diem"].ToString(), qrc.answers.Count.ToString() });
                                             }
                                             first = false;
                                         }
@@ -1855,11 +1855,11 @@ public class LegacyDoIt
                     List<QuestionRange> gIn = vv.ToList();
                     for (int i = 0; i < gIn.Count; i++)
                     {
-                        int siRamdom = rand1.Next(gIn.Count);
-                        if (siRamdom != i)
+                        int randomIndex = rand1.Next(gIn.Count);
+                        if (randomIndex != i)
                         {
-                            QuestionRange vars1 = gIn[siRamdom];
-                            gIn[siRamdom] = gIn[i];
+                            QuestionRange vars1 = gIn[randomIndex];
+                            gIn[randomIndex] = gIn[i];
                             gIn[i] = vars1;
                         }
                     }
