@@ -20,7 +20,7 @@ public class LegacyDoIt
     public bool isStop;
     public string successMessage = "";
     private Random rand = new Random();
-    // Replacement for UI textboxes
+    // Generator settings, set by the caller before DoIt
     public string txtTieuDeCauText = "";
     public string txtTieuDeCauSauText = "";
     public string txtSoDeText = "1";
