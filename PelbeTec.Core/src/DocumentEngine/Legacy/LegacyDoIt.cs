@@ -57,14 +57,14 @@ public class LegacyDoIt
 
     private static class StaticIO
     {
-        public static void SaveConfigs(string file, _ConfigsType cfg)
+        public static void SaveConfigs(string file, ConfigValues cfg)
         {
         }
 
         public static string SettingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelbeTec");
-        public static readonly _ConfigsType Configs = new _ConfigsType();
+        public static readonly ConfigValues Configs = new ConfigValues();
 
-        public class _ConfigsType
+        public class ConfigValues
         {
             private readonly Dictionary<string, string> _data = new Dictionary<string, string>();
 
