@@ -20,7 +20,7 @@ public class LegacyDoIt
     public bool isStop;
     public string successMessage = "";
     private Random rand = new Random();
-    // Replacement for UI textboxes
+    // Generator settings, set by the caller before DoIt
     public string txtTieuDeCauText = "";
     public string txtTieuDeCauSauText = "";
     public string txtSoDeText = "1";
@@ -54,29 +54,17 @@ public class LegacyDoIt
     private const int CONTENT_COL = 2;
     private const double answerTableWeight = 1d;
     public Exception? FailureException { get; private set; }
-    // Replacement for UI panels in DoIt (Step2/Step3)
-    private class _PanelStub { public bool Visible { get; set; } }
-    private _PanelStub step1 = new _PanelStub();
-    private _PanelStub step2 = new _PanelStub();
-    private _PanelStub step3 = new _PanelStub();
-    /// <summary>
-    /// Replacement for the Windows Forms UI layer.
-    /// The CLI-only build has no form controls, so UI toggles are no-ops.
-    /// </summary>
-    private void EnableControl(bool c) { }
-    // Windows Forms cross-thread check no longer applies (no UI controls).
-    private bool CheckForIllegalCrossThreadCalls { get; set; }
 
     private static class StaticIO
     {
-        public static void SaveConfigs(string file, _ConfigsType cfg)
+        public static void SaveConfigs(string file, ConfigValues cfg)
         {
         }
 
         public static string SettingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelbeTec");
-        public static readonly _ConfigsType Configs = new _ConfigsType();
+        public static readonly ConfigValues Configs = new ConfigValues();
 
-        public class _ConfigsType
+        public class ConfigValues
         {
             private readonly Dictionary<string, string> _data = new Dictionary<string, string>();
 
@@ -138,7 +126,6 @@ public class LegacyDoIt
     {
         isStop = false;
         FailureException = null;
-        EnableControl(false);
         bool success = true;
         int docCode = 0;
         Document? allDoc = null, answerAllDoc = null;
@@ -179,7 +166,7 @@ public class LegacyDoIt
                 tieuDeCau = tieuDeCau + " ";
             }
             int kieuDapAn = this.txtKieuDapAnSelectedIndex;
-            DataRow[] drsKieuDapAn = (ds.Tables[3] as DataTable).Select("Name='KieuDapAn'");
+            DataRow[] drsKieuDapAn = ds.Tables[3].Select("Name='KieuDapAn'");
             if (drsKieuDapAn.Length > 0)
             {
                 drsKieuDapAn[0]["Value"] = kieuDapAn;
@@ -220,7 +207,7 @@ public class LegacyDoIt
             tblReUp.Columns.Add("CHECKED", typeof(bool));
             dsData.Tables.Add(tblReUp);
             dsData.Tables[0].DefaultView.RowFilter = "Ma='" + EscapeFilterValue(currentCauTrucRow["Ma"].ToString()) + "'";
-            DataRow[] drsReUp = (dsData.Tables[1] as DataTable).Select("Ma='" + EscapeFilterValue(currentCauTrucRow["Ma"].ToString()) + "'");
+            DataRow[] drsReUp = dsData.Tables[1].Select("Ma='" + EscapeFilterValue(currentCauTrucRow["Ma"].ToString()) + "'");
             DataTable tblCauHoi1 = new DataTable();
             // tblCauHoi1 holds the per-part required question codes for this structure. It is read
             // only while the structure's re-use flag is unset.
@@ -241,10 +228,10 @@ public class LegacyDoIt
                 restartIndex = cbkRestartIndexChecked;
             }
             DataRow[] drsPhanThi = ds.Tables[2].Select("Ma='" + EscapeFilterValue(currentCauTrucRow["Ma"].ToString()) + "'");
-            bool isTronAll = true;
+            bool noVariants = true;
             int deGocCount = firstDeGoc;
-            // Any chosen topic whose question type is 1 turns off full shuffling for the whole
-            // structure.
+            // Any chosen topic whose question type is 1 (questions with options) means the
+            // structure gets shuffled variants.
             foreach (DataRow drPhan in drsPhanThi)
             {
                 // Each part's Phan field is a '$'-separated list of "topic^level^count" entries.
@@ -259,7 +246,7 @@ public class LegacyDoIt
                     DataRow[] drCauHoi = ds.Tables[0].Select("Ma='" + EscapeFilterValue(questions[0]) + "'");
                     if (drCauHoi.Length > 0 && Convert.ToInt32(drCauHoi[0]["LoaiCH"]) == 1)
                     {
-                        isTronAll = false;
+                        noVariants = false;
                         break;
                     }
                 }
@@ -386,27 +373,27 @@ public class LegacyDoIt
                 Row rOriginalListOfUsedQuestions = new Row(docOriginalTest);
                 tblOriginalListOfUsedQuestions.Rows.Add(rOriginalListOfUsedQuestions);
                 TestHelper.AddCells(rOriginalListOfUsedQuestions, 6);
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[0].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[0].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("index_col_label", "STT");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[1].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[1].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("code_col_label", "Mã");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[2].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[2].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("content_col_label", "Nội dung");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[3].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[3].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("key_col_label", "Đáp án");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[4].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[4].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("type_col_label", "Loại");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalListOfUsedQuestions.Cells[5].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalListOfUsedQuestions.Cells[5].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("level_col_label", "Mức độ");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
@@ -427,10 +414,10 @@ public class LegacyDoIt
                 File.Copy(txtMauDeThiText, stOriginalTest);
                 inFlightFiles.Add(stOriginalTest);
                 tmpDoc = new Document(stOriginalTest);
-                string stFileOriginalKey = Path.Combine(dirAnswer.ToString(), LanguageData.Instance.Get("original_test_key", "DADeGoc_") + soDeGoc.ToString() + ".docx");
-                if (File.Exists(stFileOriginalKey.ToString()))
-                    File.Delete(stFileOriginalKey.ToString());
-                File.Copy(txtMauDapAnText, stFileOriginalKey.ToString());
+                string stFileOriginalKey = Path.Combine(dirAnswer, LanguageData.Instance.Get("original_test_key", "DADeGoc_") + soDeGoc.ToString() + ".docx");
+                if (File.Exists(stFileOriginalKey))
+                    File.Delete(stFileOriginalKey);
+                File.Copy(txtMauDapAnText, stFileOriginalKey);
                 inFlightFiles.Add(stFileOriginalKey);
                 // Two documents are opened from the same answer template. answerAllDoc receives
                 // the key table and allDoc the worked solutions. Each is saved to its own path.
@@ -438,10 +425,10 @@ public class LegacyDoIt
                 allDoc = new Document(stFileOriginalKey);
                 // Without any type-1 topic, the original files themselves are the deliverables.
                 // Otherwise the variants are, and MixTest adds them.
-                if (isTronAll)
+                if (noVariants)
                 {
                     resultTestFiles.Add(stOriginalTest);
-                    resultAnswerFiles.Add(stFileOriginalKey.ToString());
+                    resultAnswerFiles.Add(stFileOriginalKey);
                 }
 
                 string maDe = AppHelper.FixLength(soDeGoc.ToString(), 0, 0);
@@ -489,15 +476,15 @@ public class LegacyDoIt
                 Row rOriginalTest = new Row(answerAllDoc);
                 tblOriginalTest.Rows.Add(rOriginalTest);
                 TestHelper.AddCells(rOriginalTest, 3);
-                pListOfUsedQuestions = (rOriginalTest.Cells[0].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalTest.Cells[0].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("question_col", "Câu số");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalTest.Cells[1].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalTest.Cells[1].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("correct_col", "Đáp án");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
-                pListOfUsedQuestions = (rOriginalTest.Cells[2].FirstChild as Paragraph) as Paragraph;
+                pListOfUsedQuestions = rOriginalTest.Cells[2].FirstChild as Paragraph;
                 pListOfUsedQuestions.Runs[0].Text = LanguageData.Instance.Get("score", "Điểm");
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 pListOfUsedQuestions.ParagraphFormat.Alignment = ParagraphAlignment.Center;
@@ -598,7 +585,7 @@ public class LegacyDoIt
                             if (drdsTenTep.Length == 0) continue;
 
                             String stTenTep = drdsTenTep[0]["TenTep"].ToString(); // Tên tệp
-                            string fileName = Path.Combine(path.ToString(), stTenTep);
+                            string fileName = Path.Combine(path, stTenTep);
                             String stLoaiCH = drdsTenTep[0]["LoaiCH"].ToString(); // Loại
                             // Question bank documents are opened once per run and shared by every
                             // original test.
@@ -639,7 +626,7 @@ public class LegacyDoIt
                                                 // Reading the content cell first lets a malformed
                                                 // row be reported and skipped instead of stopping
                                                 // the run.
-                                                _ = r.Cells[2].Range;
+                                                _ = r.Cells[CONTENT_COL].Range;
                                             }
                                             catch (Exception ex)
                                             {
@@ -719,10 +706,10 @@ public class LegacyDoIt
                                         {
                                             // A group of n rows gives n-1 questions, because its
                                             // first row is the stem. Example: rows 4..7 give 3.
-                                            int i1 = (int)objs[1] - (int)objs[0] + 1;
-                                            if (i1 > 1)
-                                                i1--; // Exclude self-defined answer
-                                            count1 += i1;
+                                            int questionCount = (int)objs[1] - (int)objs[0] + 1;
+                                            if (questionCount > 1)
+                                                questionCount--; // Exclude self-defined answer
+                                            count1 += questionCount;
                                         }
                                     }
                                     // When there are too few questions for the requested count,
@@ -913,7 +900,7 @@ public class LegacyDoIt
                                                     rOriginalListOfUsedQuestions.Cells[j1].GetChildNodes(NodeType.Any, false).Add(importNode);
                                                 }
                                             }
-                                            List<List<Node>> lsQ = TestHelper.ParseQuestionContent(r.Cells[2]);
+                                            List<List<Node>> lsQ = TestHelper.ParseQuestionContent(r.Cells[CONTENT_COL]);
                                             List<Node> questionContent = new List<Node>();
                                             foreach (Node n in lsQ[0])
                                             {
@@ -1233,11 +1220,11 @@ public class LegacyDoIt
                                                 if (dicPanQHCL[stNhomMucDo][randIndex][3].ToString() == "1")
                                                 {
                                                     rOriginalTest.Cells[1].GetChildNodes(NodeType.Any, false).Clear();
-                                                    foreach (Node n in r.Cells[2].GetChildNodes(NodeType.Any, false))
+                                                    foreach (Node n in r.Cells[CONTENT_COL].GetChildNodes(NodeType.Any, false))
                                                     {
                                                         rOriginalTest.Cells[1].AppendChild(rOriginalTest.Document.ImportNode(n, true, ImportFormatMode.KeepSourceFormatting));
                                                     }
-                                                    TestHelper.AppendKeyLine(rOriginalTest.Cells[1], r.Cells[2], RemoveControlChar(r.Cells[3].Range.Text).Trim(), LanguageData.Instance.Get("correct_col_label", "Đáp án"));
+                                                    TestHelper.AppendKeyLine(rOriginalTest.Cells[1], r.Cells[CONTENT_COL], RemoveControlChar(r.Cells[3].Range.Text).Trim(), LanguageData.Instance.Get("correct_col_label", "Đáp án"));
                                                 }
                                                 else
                                                 {
@@ -1269,7 +1256,7 @@ public class LegacyDoIt
                                                                 }
 
                                                                 rOriginalTest.Cells[1].GetChildNodes(NodeType.Any, false).Clear(); // Previous one
-                                                                foreach (Node n in r1.Cells[2].GetChildNodes(NodeType.Any, false))
+                                                                foreach (Node n in r1.Cells[CONTENT_COL].GetChildNodes(NodeType.Any, false))
                                                                 {
                                                                     rOriginalTest.Cells[1].AppendChild(rOriginalTest.Document.ImportNode(n, true, ImportFormatMode.KeepSourceFormatting));
                                                                 }
@@ -1287,8 +1274,8 @@ public class LegacyDoIt
                                             }
                                             if (!first)
                                             {
-                                                string part1 = dicPanQHCL[stNhomMucDo][randIndex][5].ToString().ToUpper();
-                                                lsDapAn.Add(new string[] { RemoveControlChar(r.Cells[3].Range.Text).Trim(), part1, drPhan["Diem"].ToString(), qrc.answers.Count.ToString() });
+                                                string itemType = dicPanQHCL[stNhomMucDo][randIndex][5].ToString().ToUpper();
+                                                lsDapAn.Add(new string[] { RemoveControlChar(r.Cells[3].Range.Text).Trim(), itemType, drPhan["Diem"].ToString(), qrc.answers.Count.ToString() });
                                             }
                                             first = false;
                                         }
@@ -1329,7 +1316,7 @@ public class LegacyDoIt
                     ResultTestFiles.Remove(stOriginalTest);
                     ResultAnswerFiles.Remove(stFileOriginalKey);
                 }
-                else if (!isTronAll)
+                else if (!noVariants)
                 {
                     if (dicRange.Count > 0)
                     {
@@ -1357,7 +1344,7 @@ public class LegacyDoIt
                             if (isStop) break;
                             docCode++;
                             string maDeCon = listMaDe[listMaDeIndex++];
-                            stFileMix = Path.Combine(folder.ToString(), soDeGoc.ToString() + "." + iDe.ToString() + "_" + maDeCon.ToString() + ".docx");
+                            stFileMix = Path.Combine(folder.ToString(), soDeGoc.ToString() + "." + iDe.ToString() + "_" + maDeCon + ".docx");
                             inFlightFiles.Add(stFileMix);
                             MixTest(stFileMix, docCode, maDeCon, removeTable, isTron, restartIndex, startAnswer, tieuDeCau, tieuDeCauSau, spaceQ, spaceA, indentA, lineHeight, bullet, dicHeader, dicPart, dicRange, resultTestFiles, lsDapAn, duration, soDeGoc, tblTronDe, tblDapAnXls, sheet2, regexFixOthers, regexFix, excludedNumericCodes);
                             inFlightFiles.Remove(stFileMix);
@@ -1397,12 +1384,12 @@ public class LegacyDoIt
                         if (tblTronDe.Rows.Count > 0)
                         {
                             tblTronDe.TableName = LanguageData.Instance.Get("mix_rule", "TronDe");
-                            ExcelHelper.SaveExcel(Path.Combine(dirAnswer.ToString(), LanguageData.Instance.Get("mix_rule", "TronDe") + "_" + soDeGoc.ToString() + ".xlsx"), tblTronDe);
+                            ExcelHelper.SaveExcel(Path.Combine(dirAnswer, LanguageData.Instance.Get("mix_rule", "TronDe") + "_" + soDeGoc.ToString() + ".xlsx"), tblTronDe);
                         }
                         if (tblDapAn.Rows.Count > 0)
                         {
                             tblDapAn.TableName = LanguageData.Instance.Get("answer_key", "DapAn");
-                            ExcelHelper.SaveExcel(Path.Combine(dirAnswer.ToString(), LanguageData.Instance.Get("answer_key", "DapAn") + "_" + soDeGoc.ToString() + ".xlsx"), tblDapAn);
+                            ExcelHelper.SaveExcel(Path.Combine(dirAnswer, LanguageData.Instance.Get("answer_key", "DapAn") + "_" + soDeGoc.ToString() + ".xlsx"), tblDapAn);
                         }
                         tmpDoc = null;
                         answerAllDoc = null;
@@ -1416,10 +1403,10 @@ public class LegacyDoIt
                         if (isStop) break;
                         currentUsedQuestions.Add(ma.ToLower());
                     }
-                    int n2 = 4;
+                    int triesLeft = 4;
                     Exception lastEx = null;
                     bool deSaved = false;
-                    while (n2 > 0)
+                    while (triesLeft > 0)
                     {
                         try
                         {
@@ -1428,16 +1415,16 @@ public class LegacyDoIt
                             deSaved = true;
                             break;
                         }
-                        catch (Exception ex) { lastEx = ex; n2--; if (n2 > 0) System.Threading.Thread.Sleep(1000); }
+                        catch (Exception ex) { lastEx = ex; triesLeft--; if (triesLeft > 0) System.Threading.Thread.Sleep(1000); }
                     }
                     if (!deSaved) throw new IOException("Không thể lưu đề gốc '" + stOriginalTest + "' sau 4 lần thử.", lastEx);
                     inFlightFiles.Remove(stOriginalTest);
                     dsCauTrucDaChon.Add(maDe + string.Join(",", cauHoiList.ToArray()));
                     inFlightFiles.Add(stFileOriginalKey);
-                    n2 = 4;
+                    triesLeft = 4;
                     lastEx = null;
                     bool answerSaved = false;
-                    while (n2 > 0)
+                    while (triesLeft > 0)
                     {
                         try
                         {
@@ -1449,9 +1436,9 @@ public class LegacyDoIt
                         }
                         catch (Exception ex)
                         {
-                            n2--;
+                            triesLeft--;
                             lastEx = ex;
-                            if (n2 > 0) System.Threading.Thread.Sleep(1000);
+                            if (triesLeft > 0) System.Threading.Thread.Sleep(1000);
                         }
                     }
                     if (!answerSaved) throw new IOException("Không thể lưu đáp án '" + stFileOriginalKey + "' sau 4 lần thử.", lastEx);
@@ -1464,7 +1451,7 @@ public class LegacyDoIt
                 pListOfUsedQuestions = AppHelper.AddParagraph(bListOfUsedQuestions, string.Format(LanguageData.Instance.Get("original_test_index", "ĐỀ GỐC: {0}"), soDeGoc), null);
                 pListOfUsedQuestions.ParagraphFormat.Style.Font.Bold = true;
                 // Long lists are split into 4 column pairs. Example: 2500 questions give 625 rows.
-                int listRowCount = cauHoiList.Count < 30 ? cauHoiList.Count : (int)cauHoiList.Count / 4; // 2500 câu thì 625 dòng. Trải dài ra ngang
+                int listRowCount = cauHoiList.Count < 30 ? cauHoiList.Count : cauHoiList.Count / 4; // 2500 câu thì 625 dòng. Trải dài ra ngang
                 int colCount = 2 * (int)Math.Ceiling(cauHoiList.Count / (listRowCount * 1.0));
                 Table tblDSCauHoiDaChon = new Table(docMatrix);
                 bListOfUsedQuestions.AppendChild(tblDSCauHoiDaChon);
@@ -1476,8 +1463,8 @@ public class LegacyDoIt
                 }
                 for (int i = 0; i < colCount / 2; i++)
                 {
-                    ((Run)((CompositeNode)tblDSCauHoiDaChon.Rows[0].Cells[2 * i].FirstParagraph).FirstChild).Text = LanguageData.Instance.Get("question_col", "Câu hỏi");
-                    ((Run)((CompositeNode)tblDSCauHoiDaChon.Rows[0].Cells[2 * i + 1].FirstParagraph).FirstChild).Text = LanguageData.Instance.Get("code", "Mã");
+                    ((Run)tblDSCauHoiDaChon.Rows[0].Cells[2 * i].FirstParagraph.FirstChild).Text = LanguageData.Instance.Get("question_col", "Câu hỏi");
+                    ((Run)tblDSCauHoiDaChon.Rows[0].Cells[2 * i + 1].FirstParagraph.FirstChild).Text = LanguageData.Instance.Get("code", "Mã");
                 }
                 colCount = 0;
                 int ii = 1;
@@ -1485,8 +1472,8 @@ public class LegacyDoIt
                 {
                     if (colCount >= tblDSCauHoiDaChon.Rows[ii].Cells.Count)
                         TestHelper.AddCells(tblDSCauHoiDaChon.Rows[ii], 2);
-                    ((Run)((CompositeNode)tblDSCauHoiDaChon.Rows[ii].Cells[colCount].FirstParagraph).FirstChild).Text = (i + 1).ToString();
-                    ((Run)((CompositeNode)tblDSCauHoiDaChon.Rows[ii].Cells[colCount + 1].FirstParagraph).FirstChild).Text = cauHoiList[i];
+                    ((Run)tblDSCauHoiDaChon.Rows[ii].Cells[colCount].FirstParagraph.FirstChild).Text = (i + 1).ToString();
+                    ((Run)tblDSCauHoiDaChon.Rows[ii].Cells[colCount + 1].FirstParagraph.FirstChild).Text = cauHoiList[i];
                     ii++;
                     if (ii == listRowCount + 1)
                     {
@@ -1511,7 +1498,7 @@ public class LegacyDoIt
 
             if (!isStop)
             {
-                if (!isTronAll)
+                if (!noVariants)
                 {
                     if (tblDapAnXls != null && !isStop)
                     {
@@ -1582,7 +1569,7 @@ public class LegacyDoIt
                         docx.Save(Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("error_question_list", "CauHoi_Loi") + ".docx"));
                     }
                 }
-                string stFile = Path.Combine(dirDSCauHoi.ToString(), LanguageData.Instance.Get("picked_matrix", "MaTranDe") + ".docx");
+                string stFile = Path.Combine(dirDSCauHoi, LanguageData.Instance.Get("picked_matrix", "MaTranDe") + ".docx");
                 if (File.Exists(stFile))
                 {
                     File.Delete(stFile);
@@ -1662,12 +1649,8 @@ public class LegacyDoIt
                 catch (Exception de) { OnMessage?.Invoke("Không xóa được tệp chưa hoàn chỉnh '" + orphan + "': " + de.Message); }
             }
         }
-        EnableControl(true);
         if (success && !isStop)
         {
-            step2.Visible = false;
-            step3.Visible = true;
-
             int soDe = 0;
             int.TryParse(this.txtSoDeText, out soDe);
             int deGoc = 0;
@@ -1682,7 +1665,7 @@ public class LegacyDoIt
     /// Builds one mixed test paper from the questions chosen for an original test,
     /// shuffling questions and answer options, and records its answer key rows.
     /// </summary>
-    private void MixTest(string stFile, int iMaDeCon, string stMaDeCon, bool removeTable, bool isTronAll, bool restartIndex, int tuCau, string tieuDeCau, string tieuDeCauSau, double spaceQ, double spaceA, double indentA, int lineHeight, int bullet, Dictionary<int, string> dicHeader, Dictionary<int, DataRow> dicPart, Dictionary<int, List<QuestionRange>> dicRange, List<string> listTestFiles, List<string[]> lsDapAn, string duration, int iMaDe, DataTable tblTronDe, DataTable tblDapAnXls, DataTable tblDapAnAll, Regex regexFix, Regex regexFixOthers, List<int> usedRandomList)
+    private void MixTest(string stFile, int iMaDeCon, string stMaDeCon, bool removeTable, bool isTronAll, bool restartIndex, int tuCau, string tieuDeCau, string tieuDeCauSau, double spaceQ, double spaceA, double indentA, int lineHeight, int bullet, Dictionary<int, string> dicHeader, Dictionary<int, DataRow> dicPart, Dictionary<int, List<QuestionRange>> dicRange, List<string> listTestFiles, List<string[]> lsDapAn, string duration, int iMaDe, DataTable tblTronDe, DataTable tblDapAnXls, DataTable tblDapAnAll, Regex regexFixOthers, Regex regexFix, List<int> usedRandomList)
     {
         // Only real variants (iMaDeCon > 0) get a column in the horizontal key sheet. The
         // original-test pass (0) writes into a copy, so its column is never added.
@@ -1693,13 +1676,13 @@ public class LegacyDoIt
         // The template is copied over any existing file, and then the copy is opened and filled in
         // place. The caller adds the file to inFlightFiles before this call, so a failure here
         // removes the partial file.
-        File.Copy(txtMauDeThiText, stFile.ToString(), true);
+        File.Copy(txtMauDeThiText, stFile, true);
         Document d = new Document(stFile);
         // Only variants are listed for merging. The original test is listed by DoIt itself, and
-        // only when the whole structure is shuffled.
+        // only when no variants are made.
         if (iMaDeCon > 0)
         {
-            listTestFiles.Add(stFile.ToString());
+            listTestFiles.Add(stFile);
         }
         AppHelper.ReplaceAll(d, "{MADE}", stMaDeCon);
         AppHelper.ReplaceAll(d, "{CODE}", stMaDeCon);
@@ -1872,11 +1855,11 @@ public class LegacyDoIt
                     List<QuestionRange> gIn = vv.ToList();
                     for (int i = 0; i < gIn.Count; i++)
                     {
-                        int siRamdom = rand1.Next(gIn.Count);
-                        if (siRamdom != i)
+                        int randomIndex = rand1.Next(gIn.Count);
+                        if (randomIndex != i)
                         {
-                            QuestionRange vars1 = gIn[siRamdom];
-                            gIn[siRamdom] = gIn[i];
+                            QuestionRange vars1 = gIn[randomIndex];
+                            gIn[randomIndex] = gIn[i];
                             gIn[i] = vars1;
                         }
                     }
@@ -2136,7 +2119,7 @@ public class LegacyDoIt
 
                         if (!flag)
                         {
-                            ((CompositeNode)newTable.Rows[0].Cells[0]).GetChildNodes(NodeType.Any, false).Clear(); // Little gain memory
+                            newTable.Rows[0].Cells[0].GetChildNodes(NodeType.Any, false).Clear(); // Little gain memory
                             newTable.Rows[0].Cells[0].CellFormat.PreferredWidth = PreferredWidth.FromPoints(40 + tieuDeCau.Length * 5);
                             tmp = AppHelper.AddParagraph(newTable.Rows[0].Cells[0], tieuDeCau + (count + tuCau - 1).ToString() + tieuDeCauSau, null);
                             tmp.Runs[0].Font.Bold = true;
@@ -2167,7 +2150,7 @@ public class LegacyDoIt
                                 {
                                     key1 += " " + n.GetText();
                                 }
-                                string key11 = key1;
+                                string originalKey = key1;
                                 string[] words = key1.ToLower().Split(' ');
                                 for (int k = 0; k < words.Length; k++)
                                 {
@@ -2180,33 +2163,33 @@ public class LegacyDoIt
                                 }
                                 key1 = string.Join(" ", words);
                                 List<int> specialFix = new List<int>();
-                                Match matchFix1 = regexFixOthers.Match(key1);
-                                if (PelbeTec.ExamKeywords.WordKeywords.IsFixedPositionOption(key11, specialFix))
+                                Match matchFix = regexFix.Match(key1);
+                                if (PelbeTec.ExamKeywords.WordKeywords.IsFixedPositionOption(originalKey, specialFix))
                                 {
                                     specialKeyPos.Add(i1);
                                     specialKeyPos.AddRange(specialFix);
                                     continue;
                                 }
-                                if (matchFix1.Success)
+                                if (matchFix.Success)
                                 {
-                                    if (matchFix1.Groups.Count >= 2)
+                                    if (matchFix.Groups.Count >= 2)
                                     {
-                                        for (int j5 = 0; j5 < matchFix1.Groups.Count; j5++)
+                                        for (int j5 = 0; j5 < matchFix.Groups.Count; j5++)
                                         {
-                                            if (matchFix1.Groups[j5].Value.Length == 1 && matchFix1.Groups[j5].Value[0] >= 'A' && matchFix1.Groups[j5].Value[0] <= 'M')
+                                            if (matchFix.Groups[j5].Value.Length == 1 && matchFix.Groups[j5].Value[0] >= 'A' && matchFix.Groups[j5].Value[0] <= 'M')
                                             {
                                                 // The letter named in the option text, such as "A
                                                 // and C", is also pinned, so the reference still
                                                 // points at the same option after shuffling.
-                                                specialKeyPos.Add(matchFix1.Groups[j5].Value[0] - 65);
+                                                specialKeyPos.Add(matchFix.Groups[j5].Value[0] - 65);
                                                 specialKeyPos.Add(i1);
                                             }
                                         }
                                     }
                                     continue;
                                 }
-                                Match matchFix = regexFix.Match(key1);
-                                if (matchFix.Success)
+                                Match matchFixOthers = regexFixOthers.Match(key1);
+                                if (matchFixOthers.Success)
                                 {
                                     specialKeyPos.Add(i1);
                                     continue;
@@ -2222,17 +2205,17 @@ public class LegacyDoIt
                             // option index. Fixed positions never take part.
                             for (int i1 = 0; i1 < normalKeypos.Count; i1++)
                             {
-                                int s1 = normalKeypos[i1];
-                                int s11 = rand.Next(normalKeypos.Count);
-                                int s12 = normalKeypos[s11];
-                                if (s1 != s12)
+                                int pos = normalKeypos[i1];
+                                int randomIndex = rand.Next(normalKeypos.Count);
+                                int otherPos = normalKeypos[randomIndex];
+                                if (pos != otherPos)
                                 {
-                                    AnswerContent a1 = lsAnswerPos1[s1];
-                                    lsAnswerPos1[s1] = lsAnswerPos1[s12];
-                                    lsAnswerPos1[s12] = a1;
-                                    int a11 = lsOrders[s1];
-                                    lsOrders[s1] = lsOrders[s12];
-                                    lsOrders[s12] = a11;
+                                    AnswerContent answer = lsAnswerPos1[pos];
+                                    lsAnswerPos1[pos] = lsAnswerPos1[otherPos];
+                                    lsAnswerPos1[otherPos] = answer;
+                                    int order = lsOrders[pos];
+                                    lsOrders[pos] = lsOrders[otherPos];
+                                    lsOrders[otherPos] = order;
                                 }
                             }
                         }
@@ -2259,12 +2242,12 @@ public class LegacyDoIt
                                 newTable.Rows[rowCount].Cells[aCount].CellFormat.PreferredWidth = PreferredWidth.FromPercent((97 - tieuDeCau.Length * 2) / (answerCount - 1));
                             else
                                 newTable.Rows[rowCount].Cells[aCount].CellFormat.PreferredWidth = PreferredWidth.FromPercent(100 / answerCount);
-                            ((CompositeNode)newTable.Rows[rowCount].Cells[aCount]).GetChildNodes(NodeType.Any, false).Clear(); // Little gain memory 
+                            newTable.Rows[rowCount].Cells[aCount].GetChildNodes(NodeType.Any, false).Clear(); // Little gain memory 
                             tmp = AppHelper.AddParagraph(newTable.Rows[rowCount].Cells[aCount], "", null);
                             tmp.ParagraphFormat.SpaceBefore = (float)spaceA;
                             tmp.ParagraphFormat.LineSpacing = 12 + lineHeight * 6;
                             tmp.ParagraphFormat.LineSpacingRule = LineSpacingRule.Exactly;
-                            List<Node> n3 = new List<Node>();
+                            List<Node> importedNodes = new List<Node>();
                             foreach (Node n in lsAnswerPos1[i1].contents)
                             {
                                 if (n is Paragraph)
@@ -2273,14 +2256,14 @@ public class LegacyDoIt
                                     {
                                         Node df = tmp.Document.ImportNode(n1, true, ImportFormatMode.KeepSourceFormatting);
                                         tmp.AppendChild(df);
-                                        n3.Add(df);
+                                        importedNodes.Add(df);
                                     }
                                 }
                                 else
                                 {
                                     Node df = tmp.Document.ImportNode(n, true, ImportFormatMode.KeepSourceFormatting);
                                     newTable.Rows[rowCount].Cells[aCount].AppendChild(df);
-                                    n3.Add(df);
+                                    importedNodes.Add(df);
                                 }
                             }
                             // The source letter prefix, either "X." or "#X.", is stripped using
@@ -2313,23 +2296,23 @@ public class LegacyDoIt
                             // Trailing blank runs are trimmed from the imported option, descending
                             // into the last composite node. The loop stops at any shape, so images
                             // are kept.
-                            while (n3.Count > 0)
+                            while (importedNodes.Count > 0)
                             {
-                                if (n3[n3.Count - 1] is Run)
+                                if (importedNodes[importedNodes.Count - 1] is Run)
                                 {
-                                    Run runLast1 = (Run)n3[n3.Count - 1];
+                                    Run runLast1 = (Run)importedNodes[importedNodes.Count - 1];
                                     if (runLast1.Text.Trim().Length == 0 && runLast1.HasShape == false)
                                     {
-                                        n3[n3.Count - 1].Remove();
-                                        n3.RemoveAt(n3.Count - 1);
+                                        importedNodes[importedNodes.Count - 1].Remove();
+                                        importedNodes.RemoveAt(importedNodes.Count - 1);
                                     }
                                     else break;
                                 }
-                                else if (n3[n3.Count - 1] is CompositeNode)
+                                else if (importedNodes[importedNodes.Count - 1] is CompositeNode)
                                 {
-                                    CompositeNode c1 = (CompositeNode)n3[n3.Count - 1];
+                                    CompositeNode c1 = (CompositeNode)importedNodes[importedNodes.Count - 1];
                                     if (c1.GetChildNodes(NodeType.Any, true).OfType<Run>().Any(rr => rr.HasShape)) break;
-                                    n3 = c1.GetChildNodes(NodeType.Any, false).ToList();
+                                    importedNodes = c1.GetChildNodes(NodeType.Any, false).ToList();
                                 }
                                 else break;
                             }
@@ -2351,11 +2334,10 @@ public class LegacyDoIt
                                 {
                                     Section s = d.FirstSection;
                                     double nWidth = s.PageSetup.PageWidth - (s.PageSetup.LeftMargin + s.PageSetup.RightMargin);
-                                    int x = row.Cells.Count;
                                     // The tab width divides the text area of the first section by
                                     // the number of cells. Example: 450 pt across 4 cells gives
                                     // tabs at 112.5, 225 and 337.5.
-                                    double tabStop = nWidth / x;
+                                    double tabStop = nWidth / row.Cells.Count;
                                     for (int t = 1; t < row.Cells.Count; t++)
                                     {
                                         para.ParagraphFormat.TabStops.Add(tabStop * t, TabAlignment.Left, TabLeader.None);
@@ -2448,9 +2430,9 @@ public class LegacyDoIt
                 // The true/false key is reduced to its D/S/T/F letters, one per statement. The
                 // letters are then put in printed order through TRONCLn, where a value of 'A'+k
                 // means the statement that was originally at index k.
-                char[] k2 = LegacyShims.ConvertAsc(str[0]).ToUpper().ToCharArray().Where(x => x == 'D' || x == 'S' || x == 'T' || x == 'F').ToArray();
-                char[] k3 = new char[k2.Length];
-                for (int j1 = 1; j1 <= k2.Length; j1++)
+                char[] keyLetters = LegacyShims.ConvertAsc(str[0]).ToUpper().ToCharArray().Where(x => x == 'D' || x == 'S' || x == 'T' || x == 'F').ToArray();
+                char[] printedLetters = new char[keyLetters.Length];
+                for (int j1 = 1; j1 <= keyLetters.Length; j1++)
                 {
                     if (!tblTronDe.Columns.Contains("TRONCL" + j1))
                     {
@@ -2459,17 +2441,17 @@ public class LegacyDoIt
                     if (row1["TRONCL" + j1].ToString().Length > 0)
                     {
                         // TRONCL letters of a lowercase bullet count from 'a' as well.
-                        int vt = (int)(char.ToUpper(row1["TRONCL" + j1].ToString()[0]) - 65);
-                        k3[j1 - 1] = k2[vt];
+                        int vt = char.ToUpper(row1["TRONCL" + j1].ToString()[0]) - 65;
+                        printedLetters[j1 - 1] = keyLetters[vt];
                     }
                 }
-                string k4 = new string(k3);
+                string printedKey = new string(printedLetters);
                 // The D for "đúng" is written back with its Vietnamese letter in the key output.
-                k4 = k4.Replace("D", "Đ");
-                deThiGốc[index - sAnswerFix] = k4;
+                printedKey = printedKey.Replace("D", "Đ");
+                deThiGốc[index - sAnswerFix] = printedKey;
                 if (iMaDeCon > 0)
                 {
-                    tblDapAnXls.Rows[index - sAnswerFix]["Đề " + stMaDeCon] = k4;
+                    tblDapAnXls.Rows[index - sAnswerFix]["Đề " + stMaDeCon] = printedKey;
                 }
             }
             else
