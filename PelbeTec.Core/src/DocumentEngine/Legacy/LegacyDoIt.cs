@@ -1697,8 +1697,8 @@ public class LegacyDoIt
         Node childNode = pListOfUsedQuestions.NextSibling;
         pListOfUsedQuestions.Remove();
         List<QuestionRange> addedQs = new List<QuestionRange>(); // nhớ lại danh sách câu hỏi đã thêm vào để sau trộn câu trả lại
-        List<string> deThiGốc = new List<string>();
-        deThiGốc.AddRange(lsDapAn.Select(x => x[0]));
+        List<string> variantKeys = new List<string>();
+        variantKeys.AddRange(lsDapAn.Select(x => x[0]));
         List<int> gINDEXES = new List<int>();
         List<int> lsGROrders = new List<int>();
         int countDapAn = tblTronDe.Rows.Count; // Số dòng hiện có trong table đáp án
@@ -2419,7 +2419,7 @@ public class LegacyDoIt
             if (LegacyShims.ConvertAsc(str[1]).ToUpper() == "DT" || LegacyShims.ConvertAsc(str[1]).ToUpper() == "CAL")
             {
                 // Tự luận
-                deThiGốc[index - sAnswerFix] = str[0];
+                variantKeys[index - sAnswerFix] = str[0];
                 if (iMaDeCon > 0)
                 {
                     tblDapAnXls.Rows[index - sAnswerFix]["Đề " + stMaDeCon] = str[0];
@@ -2448,7 +2448,7 @@ public class LegacyDoIt
                 string printedKey = new string(printedLetters);
                 // The D for "đúng" is written back with its Vietnamese letter in the key output.
                 printedKey = printedKey.Replace("D", "Đ");
-                deThiGốc[index - sAnswerFix] = printedKey;
+                variantKeys[index - sAnswerFix] = printedKey;
                 if (iMaDeCon > 0)
                 {
                     tblDapAnXls.Rows[index - sAnswerFix]["Đề " + stMaDeCon] = printedKey;
@@ -2479,17 +2479,17 @@ public class LegacyDoIt
                 }
                 // Only the first matching slot is kept, so a question with several correct options
                 // yields a single letter here.
-                deThiGốc[index - sAnswerFix] = khoas.Count > 0 ? khoas[0].ToString() : "";
+                variantKeys[index - sAnswerFix] = khoas.Count > 0 ? khoas[0].ToString() : "";
                 if (iMaDeCon > 0)
                 {
-                    tblDapAnXls.Rows[index - sAnswerFix]["Đề " + stMaDeCon] = deThiGốc[index - sAnswerFix];
+                    tblDapAnXls.Rows[index - sAnswerFix]["Đề " + stMaDeCon] = variantKeys[index - sAnswerFix];
                 }
             }
 
             DataRow d2 = tblDapAnAll.NewRow();
             d2["Mã đề"] = stMaDeCon;
             d2["Câu hỏi"] = index;
-            d2["Đáp án"] = deThiGốc[index - sAnswerFix];
+            d2["Đáp án"] = variantKeys[index - sAnswerFix];
             // An empty part score defaults to 1 point per question in the vertical key sheet.
             if (string.IsNullOrEmpty(str[2]))
             {
